@@ -1,0 +1,17 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace VelteLin.UI.Controls;
+
+/// <summary>
+/// Code-behind only loads XAML; all data comes from bound UserHoverCardViewModel.
+/// </summary>
+public class UserHoverCard : UserControl
+{
+    public UserHoverCard()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+}

@@ -1,0 +1,4 @@
+namespace VelteLin.UI.Services;
+
+/// <summary>Layout size class for review screens.</summary>
+public enum LayoutMode { Phone, Tablet, Desktop }

@@ -1,0 +1,362 @@
+using System;
+using System.Collections;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using VelteLin.UI.ViewModels.Pages;
+
+namespace VelteLin.UI.Views;
+
+public partial class FileExplorerView : UserControl
+{
+    private void OnCardTapped(object? sender, TappedEventArgs e)
+    {
+        // Taps that start on the overflow button, a menu entry or an icon path belong to that
+        // control, so they must not also change the selection.
+        if (e.Source is Button or MenuItem or global::Avalonia.Controls.Shapes.Path) return;
+        if (DataContext is not FileExplorerViewModel vm) return;
+        if (sender is not Control c || c.DataContext is not VelteLin.UI.Models.FileItem item) return;
+        // A syncing item ignores selection and open until it finishes; the card still shows, but
+        // taps pass through unhandled.
+        if (item.IsSyncing) return;
+
+        // Modifiers travel with the item so the view model can tell a plain click from a Ctrl or
+        // Shift extension of the selection.
+        vm.SelectionCommand.Execute(new FileExplorerViewModel.PointerCommandParameter { Item = item, Modifiers = e.KeyModifiers });
+        // Marking the tap handled stops it bubbling on to outer handlers, which would otherwise
+        // see the same tap a second time.
+        e.Handled = true;
+    }
+
+    private void OnItemDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (DataContext is not FileExplorerViewModel vm) return;
+        if (sender is not Control c || c.DataContext is not VelteLin.UI.Models.FileItem item) return;
+        if (item.IsSyncing) return;
+
+        vm.OpenCommand.Execute(item);
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// The context menu is created once per card, so the item in its DataContext can differ from
+    /// the card's current item; it is synced just before the menu shows.
+    /// </summary>
+    private void OnCardContextMenuOpening(object? sender, System.ComponentModel.CancelEventArgs e)
+    {
+        if (sender is not Control element || element.ContextMenu is not { } menu) return;
+        // Only a FileItem is copied across, so a card without an item leaves the menu's existing
+        // DataContext as it is.
+        if (!ReferenceEquals(menu.DataContext, element.DataContext) && element.DataContext is VelteLin.UI.Models.FileItem item)
+            menu.DataContext = item;
+    }
+
+    /// <summary>
+    /// Builds one card entirely in code. Item-level bindings resolve against the card's FileItem,
+    /// while RootBinding reaches the view's own DataContext for commands and sizes shared by all
+    /// cards.
+    /// </summary>
+    private Control BuildFileCard()
+    {
+        var card = new Border
+        {
+            Margin = new Thickness(0, 0, 12, 12),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
+            Cursor = new Cursor(StandardCursorType.Hand),
+        };
+        card.Classes.Add("files-card");
+        card.Bind(Layoutable.WidthProperty, RootBinding("CardWidth"));
+        card.Bind(Layoutable.HeightProperty, RootBinding("CardHeight"));
+        // Direct and Bubble are both registered so taps raised on the card itself and taps
+        // bubbling up from its children both reach the handler.
+        card.AddHandler(InputElement.TappedEvent, OnCardTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        card.AddHandler(InputElement.DoubleTappedEvent, OnItemDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+
+        var contextMenu = new ContextMenu();
+        card.ContextMenu = contextMenu;
+        contextMenu.Classes.Add("files-context");
+        contextMenu.Opening += OnCardContextMenuOpening;
+        // Only the context menu gets the cross-department entry; the overflow flyout is built
+        // without it.
+        AddItemMenuEntries(contextMenu.Items, includeDepartmentShare: true);
+
+        // DockPanel children are docked in the order they are added, so the sequence below sets
+        // the layout. The button takes the top, the text lines stack up from the bottom, and the
+        // preview panel, added last, fills what remains.
+        var panel = new DockPanel { LastChildFill = true };
+        card.Child = panel;
+
+        var moreButton = new Button
+        {
+            Width = 28,
+            Height = 28,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(0, 0, 0, 2),
+        };
+        panel.Children.Add(moreButton);
+        DockPanel.SetDock(moreButton, Dock.Top);
+        moreButton.Classes.Add("files-icon");
+        // The overflow button first runs SelectItemCommand with its own item, so the item is
+        // selected when the flyout opens.
+        moreButton.Bind(Button.CommandProperty, RootBinding("SelectItemCommand"));
+        // An empty Binding passes the whole FileItem as the command parameter.
+        moreButton.Bind(Button.CommandParameterProperty, new Binding());
+        var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
+        flyout.FlyoutPresenterClasses.Add("files-context");
+        AddItemMenuEntries(flyout.Items, includeDepartmentShare: false);
+        moreButton.Flyout = flyout;
+        moreButton.Content = new MaterialIcon { Kind = MaterialIconKind.DotsVertical, Width = 16, Height = 16 };
+
+        // Added first among the bottom-docked children, so the modified text sits lowest;
+        // favourite badge, status, size and name stack above it in that order.
+        var modifiedText = CreateDetailText("ModifiedText", 11);
+        panel.Children.Add(modifiedText);
+
+        var favoriteBadge = new Border
+        {
+            CornerRadius = new CornerRadius(6),
+            Padding = new Thickness(8, 2, 8, 2),
+            Margin = new Thickness(0, 2, 0, 0),
+            HorizontalAlignment = HorizontalAlignment.Center,
+        };
+        panel.Children.Add(favoriteBadge);
+        DockPanel.SetDock(favoriteBadge, Dock.Bottom);
+        favoriteBadge.Bind(Border.BackgroundProperty, favoriteBadge.GetResourceObservable("App.AccentSoft"));
+        favoriteBadge.Bind(Visual.IsVisibleProperty, new Binding("IsFavorite"));
+        var favoriteText = new TextBlock { Text = "Favorite", FontSize = 10 };
+        favoriteText.Bind(TextBlock.ForegroundProperty, favoriteText.GetResourceObservable("App.Accent"));
+        favoriteBadge.Child = favoriteText;
+
+        // Hidden when HasStatus is false, so a card without a status takes up no extra line.
+        var statusText = CreateDetailText("StatusText", 10);
+        statusText.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+        panel.Children.Add(statusText);
+
+        var sizeText = CreateDetailText("SizeText", 11);
+        panel.Children.Add(sizeText);
+
+        var nameText = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 13,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            TextWrapping = TextWrapping.NoWrap,
+            Margin = new Thickness(0, 4, 0, 0),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            TextAlignment = TextAlignment.Center,
+        };
+        panel.Children.Add(nameText);
+        DockPanel.SetDock(nameText, Dock.Bottom);
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("App.TextPrimary"));
+
+        var previewPanel = new Panel
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch,
+        };
+        // As the last child it receives the remaining space under LastChildFill.
+        panel.Children.Add(previewPanel);
+
+        var lockIcon = new MaterialIcon
+        {
+            Kind = MaterialIconKind.Lock,
+            Width = 14,
+            Height = 14,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Top,
+        };
+        lockIcon.Bind(MaterialIcon.ForegroundProperty, lockIcon.GetResourceObservable("App.Accent"));
+        lockIcon.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
+        lockIcon.Bind(ToolTip.TipProperty, new Binding("LockedByText"));
+        previewPanel.Children.Add(lockIcon);
+
+        var sharedIcon = new MaterialIcon
+        {
+            Kind = MaterialIconKind.AccountMultiple,
+            Width = 14,
+            Height = 14,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Bottom,
+        };
+        sharedIcon.Bind(MaterialIcon.ForegroundProperty, sharedIcon.GetResourceObservable("App.Accent"));
+        sharedIcon.Bind(Visual.IsVisibleProperty, new Binding("IsShared"));
+        sharedIcon.Bind(ToolTip.TipProperty, new Binding("SharedWithText"));
+        previewPanel.Children.Add(sharedIcon);
+
+        var starIcon = new MaterialIcon
+        {
+            Kind = MaterialIconKind.Star,
+            Width = 14,
+            Height = 14,
+            Foreground = new ImmutableSolidColorBrush(0xFFF59E0B),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top,
+        };
+        starIcon.Bind(Visual.IsVisibleProperty, new Binding("IsFavorite"));
+        previewPanel.Children.Add(starIcon);
+
+        // ClipToBounds keeps a UniformToFill thumbnail inside the rounded corners; otherwise it
+        // overflows the frame.
+        var thumbnailFrame = new Border
+        {
+            CornerRadius = new CornerRadius(10),
+            ClipToBounds = true,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        previewPanel.Children.Add(thumbnailFrame);
+        thumbnailFrame.Bind(Layoutable.WidthProperty, RootBinding("ThumbnailSize"));
+        thumbnailFrame.Bind(Layoutable.HeightProperty, RootBinding("ThumbnailSize"));
+        thumbnailFrame.Bind(Border.BackgroundProperty, thumbnailFrame.GetResourceObservable("App.SurfaceMuted"));
+
+        var thumbnailPanel = new Panel();
+        thumbnailFrame.Child = thumbnailPanel;
+
+        var thumbnail = new Image { Stretch = Stretch.UniformToFill };
+        thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        thumbnail.Bind(Visual.IsVisibleProperty, new Binding("HasThumbnail"));
+        thumbnailPanel.Children.Add(thumbnail);
+
+        var typeIconPanel = new Panel();
+        // The "!" negation shows the type icons only when no thumbnail exists, so exactly one of
+        // image or icon set is visible.
+        typeIconPanel.Bind(Visual.IsVisibleProperty, new Binding("!HasThumbnail"));
+        thumbnailPanel.Children.Add(typeIconPanel);
+
+        // The type flags choose which of the four stacked icons is shown; they share one cell and
+        // depend on the item setting only one flag.
+        var folderIcon = CreateTypeIcon(MaterialIconKind.Folder, 36, "IsFolder");
+        folderIcon.Bind(MaterialIcon.ForegroundProperty, folderIcon.GetResourceObservable("App.Accent"));
+        typeIconPanel.Children.Add(folderIcon);
+
+        var imageIcon = CreateTypeIcon(MaterialIconKind.FileImage, 32, "IsImage");
+        imageIcon.Foreground = new ImmutableSolidColorBrush(0xFF3B82F6);
+        typeIconPanel.Children.Add(imageIcon);
+
+        var videoIcon = CreateTypeIcon(MaterialIconKind.FileVideo, 32, "IsVideo");
+        videoIcon.Foreground = new ImmutableSolidColorBrush(0xFF8B5CF6);
+        typeIconPanel.Children.Add(videoIcon);
+
+        var fileIcon = CreateTypeIcon(MaterialIconKind.File, 32, "IsGenericFile");
+        fileIcon.Bind(MaterialIcon.ForegroundProperty, fileIcon.GetResourceObservable("App.TextMuted"));
+        typeIconPanel.Children.Add(fileIcon);
+
+        return card;
+    }
+
+    /// <summary>
+    /// Fills a context menu or flyout with the same entries; the item-level bindings resolve
+    /// against whichever FileItem that menu's DataContext holds.
+    /// </summary>
+    private void AddItemMenuEntries(IList items, bool includeDepartmentShare)
+    {
+        var openFolder = CreateMenuItem("Open", "OpenCommand", MaterialIconKind.FolderOpen);
+        // Only the folder Open entry passes the item as parameter; the other entries bind a
+        // command alone.
+        openFolder.Bind(MenuItem.CommandParameterProperty, new Binding());
+        openFolder.Bind(Visual.IsVisibleProperty, new Binding("IsFolder"));
+        items.Add(openFolder);
+
+        // Files and folders each get their own Open entry, bound to a different command; the
+        // opposite IsFolder bindings ensure only one is ever visible.
+        var openFile = CreateMenuItem("Open", "OpenFileCommand", MaterialIconKind.FolderOpen);
+        openFile.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        items.Add(openFile);
+
+        var history = CreateMenuItem("Version history", "ShowVersionHistoryCommand", MaterialIconKind.History);
+        history.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        items.Add(history);
+
+        var download = CreateMenuItem("Download", "DownloadCommand", MaterialIconKind.Download);
+        download.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        items.Add(download);
+
+        items.Add(CreateMenuItem("Share", "ShareCommand", MaterialIconKind.ShareVariant));
+
+        if (includeDepartmentShare)
+        {
+            var departmentShare = CreateMenuItem("Departmanlar arasında paylaş", "ShareAcrossDepartmentsCommand", null);
+            // Visibility comes from the view model rather than the item, so every card shows or
+            // hides this entry together.
+            departmentShare.Bind(Visual.IsVisibleProperty, RootBinding("CanShareAcrossDepartments"));
+            items.Add(departmentShare);
+        }
+
+        var favorite = CreateMenuItem("Favorite", "ToggleFavoriteCommand", MaterialIconKind.StarOutline);
+        favorite.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        items.Add(favorite);
+
+        items.Add(new Separator());
+
+        items.Add(CreateMenuItem("Rename", "RenameCommand", MaterialIconKind.Pencil));
+
+        // The icon is added by hand after creation instead of through CreateMenuItem, so it can
+        // take the App.Danger brush.
+        var delete = CreateMenuItem("Delete", "DeleteCommand", null);
+        delete.Classes.Add("danger");
+        var deleteIcon = new MaterialIcon { Kind = MaterialIconKind.Delete, Width = 16, Height = 16 };
+        deleteIcon.Bind(MaterialIcon.ForegroundProperty, deleteIcon.GetResourceObservable("App.Danger"));
+        delete.Icon = deleteIcon;
+        items.Add(delete);
+    }
+
+    private MenuItem CreateMenuItem(string header, string commandPath, MaterialIconKind? icon)
+    {
+        var menuItem = new MenuItem { Header = header };
+        menuItem.Bind(MenuItem.CommandProperty, RootBinding(commandPath));
+        // A null kind leaves the entry without an icon.
+        if (icon is { } kind)
+            menuItem.Icon = new MaterialIcon { Kind = kind, Width = 16, Height = 16 };
+        return menuItem;
+    }
+
+    private static TextBlock CreateDetailText(string textPath, double fontSize)
+    {
+        var text = new TextBlock
+        {
+            FontSize = fontSize,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            TextAlignment = TextAlignment.Center,
+            Margin = new Thickness(0, 2, 0, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        DockPanel.SetDock(text, Dock.Bottom);
+        text.Bind(TextBlock.TextProperty, new Binding(textPath));
+        text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("App.TextMuted"));
+        return text;
+    }
+
+    private static MaterialIcon CreateTypeIcon(MaterialIconKind kind, double size, string visibilityPath)
+    {
+        var icon = new MaterialIcon
+        {
+            Kind = kind,
+            Width = size,
+            Height = size,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        icon.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+        return icon;
+    }
+
+    /// <summary>
+    /// Resolves against the element named "Root" in this view's name scope, so bindings inside
+    /// generated cards and popup menus still reach the view model. The name scope is held by a weak
+    /// reference so a binding does not keep it alive.
+    /// </summary>
+    private Binding RootBinding(string path) => new($"DataContext.{path}")
+    {
+        ElementName = "Root",
+        NameScope = new WeakReference<INameScope?>(Avalonia.Controls.NameScope.GetNameScope(this)),
+    };
+}

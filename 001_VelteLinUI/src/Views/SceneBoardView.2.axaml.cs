@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace VelteLin.UI.Views;
+
+public partial class SceneBoardView : UserControl
+{
+}

@@ -1,0 +1,140 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using VelteLin.UI.ViewModels.Pages;
+
+namespace VelteLin.UI.Views;
+
+public partial class TaskBoardView : UserControl
+{
+    /// <summary>
+    /// The icon is picked by its numeric enum value, so it depends on the member order in the
+    /// referenced Material.Icons version.
+    /// </summary>
+    private static readonly MaterialIconKind ListQuickOptionIcon = (MaterialIconKind)102;
+
+    /// <summary>
+    /// Binding through the resource observable keeps the value in step when the resource changes,
+    /// such as on a theme switch, where a one-time lookup would not.
+    /// </summary>
+    private static void BindResource(Control control, AvaloniaProperty property, string key)
+    {
+        control.Bind(property, control.GetResourceObservable(key));
+    }
+
+    private static Control BuildListQuickOptionTemplate()
+    {
+        var button = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left
+        };
+        button.Classes.Add("list-quick-option");
+        // Passing null for the third argument means no explicit anchor for the class binding.
+        button.BindClass("selected", new Binding("IsSelected"), null);
+        // ElementName "Root" reaches past the item's DataContext to the view's own DataContext,
+        // where the command lives; a plain path would resolve against the item and find nothing.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectListCommand") { ElementName = "Root" });
+        // An empty binding passes the item itself as the command parameter.
+        button.Bind(Button.CommandParameterProperty, new Binding());
+
+        var badge = new Border
+        {
+            Width = 22d,
+            Height = 22d,
+            CornerRadius = new CornerRadius(11d)
+        };
+        BindResource(badge, Border.BackgroundProperty, "App.AccentSoft");
+        // Only one of the badge and the icon holder should show, so HasBadge and HasNoBadge are
+        // expected to stay opposite.
+        badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+
+        var badgeText = new TextBlock();
+        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        // The font size reuses ClickMoveTolerance, so changing that tolerance also resizes the
+        // badge text.
+        badgeText.FontSize = ClickMoveTolerance;
+        badgeText.FontWeight = FontWeight.SemiBold;
+        BindResource(badgeText, TextBlock.ForegroundProperty, "App.Accent");
+        badgeText.HorizontalAlignment = HorizontalAlignment.Center;
+        badgeText.VerticalAlignment = VerticalAlignment.Center;
+        badge.Child = badgeText;
+
+        var iconHolder = new Border
+        {
+            Width = 22d,
+            Height = 22d,
+            CornerRadius = new CornerRadius(11d)
+        };
+        BindResource(iconHolder, Border.BackgroundProperty, "App.SurfaceMuted");
+        iconHolder.Bind(Visual.IsVisibleProperty, new Binding("HasNoBadge"));
+
+        var icon = new MaterialIcon
+        {
+            Kind = ListQuickOptionIcon,
+            Width = 12d,
+            Height = 12d
+        };
+        BindResource(icon, TemplatedControl.ForegroundProperty, "App.TextMuted");
+        icon.HorizontalAlignment = HorizontalAlignment.Center;
+        icon.VerticalAlignment = VerticalAlignment.Center;
+        iconHolder.Child = icon;
+
+        var label = new TextBlock();
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
+        label.FontSize = 12d;
+        label.VerticalAlignment = VerticalAlignment.Center;
+        BindResource(label, TextBlock.ForegroundProperty, "App.TextPrimary");
+
+        var content = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8d
+        };
+        content.Children.Add(badge);
+        content.Children.Add(iconHolder);
+        content.Children.Add(label);
+        button.Content = content;
+
+        return button;
+    }
+
+    private static Control BuildQuickOptionTemplate()
+    {
+        var button = new Button();
+        button.Classes.Add("list-quick-option");
+        button.BindClass("selected", new Binding("IsSelected"), null);
+        // A disabled option still keeps its tooltip binding, so the hint can explain why it is
+        // unavailable.
+        button.Bind(InputElement.IsEnabledProperty, new Binding("IsAvailable"));
+        button.Bind(ToolTip.TipProperty, new Binding("Hint"));
+        button.HorizontalAlignment = HorizontalAlignment.Stretch;
+        button.HorizontalContentAlignment = HorizontalAlignment.Left;
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectQuickOptionCommand") { ElementName = "Root" });
+        button.Bind(Button.CommandParameterProperty, new Binding());
+
+        var label = new TextBlock();
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.FontSize = 12d;
+        button.Content = label;
+
+        return button;
+    }
+
+    /// <summary>
+    /// A Canvas lays its children out only by their attached Canvas.Left and Canvas.Top values,
+    /// with no automatic arrangement.
+    /// </summary>
+    private static Panel BuildCanvasItemsPanel()
+    {
+        return new Canvas();
+    }
+}

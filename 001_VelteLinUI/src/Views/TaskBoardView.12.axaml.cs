@@ -1,0 +1,144 @@
+using Avalonia;
+using Avalonia.Controls;
+using ListBox = Avalonia.Controls.ListBox;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using VelteLin.UI.Services.Search;
+using VelteLin.UI.ViewModels.Pages;
+
+namespace VelteLin.UI.Views;
+
+public partial class TaskBoardView : UserControl
+{
+    private const MaterialIconKind OpenFileIconKind = (MaterialIconKind)2863;
+
+    public TaskBoardView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Builds one file row whose bindings resolve against a file item supplying IconKind, FileName
+    /// and Detail.
+    /// </summary>
+    private static Control BuildFileRow()
+    {
+        var openButton = new Button
+        {
+            Padding = new Thickness(ClickMoveTolerance, 6, ClickMoveTolerance, 6),
+            Margin = new Thickness(ClickMoveTolerance, 0, 0, 0),
+            Content = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 6,
+                Children =
+                {
+                    new MaterialIcon { Kind = OpenFileIconKind, Width = 14, Height = 14 },
+                    new TextBlock { Text = "Open file", FontSize = 12, FontWeight = FontWeight.SemiBold }
+                }
+            }
+        };
+        // The button is docked right and added first, so it keeps its width and the name and
+        // detail text take what remains.
+        DockPanel.SetDock(openButton, Dock.Right);
+        openButton.Classes.Add("settings-ghost");
+        // The row's DataContext is the file item, so the command is reached through the element
+        // named "Root", whose DataContext is the page view model.
+        openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenFileCommand") { ElementName = "Root" });
+        // An empty binding passes the row's own data item, the file, as the command parameter.
+        openButton.Bind(Button.CommandParameterProperty, new Binding());
+
+        var icon = new MaterialIcon
+        {
+            Width = 18,
+            Height = 18,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        icon.Bind(MaterialIcon.KindProperty, new Binding("IconKind"));
+        // A resource observable re-applies the brush whenever the resource changes, for example on
+        // a theme switch; a one-time lookup would keep the old colour.
+        icon.Bind(MaterialIcon.ForegroundProperty, icon.GetResourceObservable("App.FileChipFg"));
+
+        var chip = new Border
+        {
+            Width = 36,
+            Height = 36,
+            CornerRadius = new CornerRadius(ClickMoveTolerance, ClickMoveTolerance, ClickMoveTolerance, ClickMoveTolerance),
+            Margin = new Thickness(0, 0, 12, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = icon
+        };
+        DockPanel.SetDock(chip, Dock.Left);
+        chip.Bind(Border.BackgroundProperty, chip.GetResourceObservable("App.FileChipBg"));
+
+        var nameText = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 13,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+
+        var detailText = new TextBlock
+        {
+            FontSize = 11,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detailText.Bind(TextBlock.ForegroundProperty, detailText.GetResourceObservable("App.TextMuted"));
+
+        var texts = new StackPanel
+        {
+            Spacing = 2,
+            VerticalAlignment = VerticalAlignment.Center,
+            Children = { nameText, detailText }
+        };
+
+        // LastChildFill gives the text stack the leftover width, and its text blocks trim with an
+        // ellipsis instead of pushing the button off the row.
+        var dock = new DockPanel
+        {
+            LastChildFill = true,
+            Children = { openButton, chip, texts }
+        };
+
+        var row = new Border { Child = dock };
+        row.Classes.Add("settings-row");
+        return row;
+    }
+
+    /// <summary>
+    /// Builds one day group bound to an item with Title and Events.
+    /// </summary>
+    private static Control BuildCalendarDayGroup()
+    {
+        var header = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 13,
+            Margin = new Thickness(0, 0, 0, 8)
+        };
+        header.Bind(TextBlock.TextProperty, new Binding("Title"));
+        header.Bind(TextBlock.ForegroundProperty, header.GetResourceObservable("App.TextSecondary"));
+
+        var events = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<CalendarEventItemViewModel>((_, _) => BuildCalendarEventItem())
+        };
+        events.Bind(ItemsControl.ItemsSourceProperty, new Binding("Events"));
+
+        return new StackPanel
+        {
+            Margin = new Thickness(0, 0, 0, 16),
+            Children = { header, events }
+        };
+    }
+}

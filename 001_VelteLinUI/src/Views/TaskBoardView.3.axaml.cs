@@ -1,0 +1,73 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.Input;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using VelteLin.UI.ViewModels.Board;
+
+namespace VelteLin.UI.Views;
+
+public partial class TaskBoardView : UserControl
+{
+    public TaskBoardView() => InitializeComponent();
+
+    /// <summary>
+    /// Returns a deferred action rather than acting now, so the caller can run it once the box is
+    /// ready to take focus. The caret goes to the end of the text; a null Text puts it at 0.
+    /// </summary>
+    private static Action FocusAtEnd(TextBox box) => () =>
+    {
+        box.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
+        box.CaretIndex = box.Text?.Length ?? 0;
+    };
+
+    private static Control BuildHandleTemplate()
+    {
+        var icon = new MaterialIcon
+        {
+            Kind = MaterialIconKind.DragVertical,
+            Width = 18,
+            Height = 18
+        };
+        // Binding to the resource observable lets the icon colour follow theme changes instead of
+        // fixing the value found at build time.
+        icon.Bind(TemplatedControl.ForegroundProperty, icon.GetResourceObservable("App.TextSecondary"));
+
+        return new Border
+        {
+            Background = Brushes.Transparent,
+            Padding = new Thickness(6),
+            Child = icon
+        };
+    }
+
+    private static Control BuildTitleTemplate() => new TextBlock
+    {
+        [!TextBlock.TextProperty] = new Binding("Title"),
+        TextTrimming = TextTrimming.CharacterEllipsis
+    };
+
+    private static Control BuildNameTemplate() => new TextBlock
+    {
+        [!TextBlock.TextProperty] = new Binding("Name")
+    };
+
+    private static Control BuildLabelTemplate() => new TextBlock
+    {
+        [!TextBlock.TextProperty] = new Binding("Label")
+    };
+
+    private static Panel BuildColumnsPanel() => new StackPanel
+    {
+        Orientation = Orientation.Horizontal,
+        Spacing = 14
+    };
+}

@@ -1,0 +1,130 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using VelteLin.UI.ViewModels.Pages;
+
+namespace VelteLin.UI.Views;
+
+public partial class TaskBoardView : UserControl
+{
+    /// <summary>
+    /// Builds one section row in code: header with add and toggle buttons, then the group content
+    /// and the task list. Bindings without a source resolve against the section item's DataContext.
+    /// </summary>
+    private Control BuildSectionRow(INameScope nameScope)
+    {
+        var root = new StackPanel
+        {
+            Spacing = 0,
+            Margin = new Thickness(0, 0, 0, 18)
+        };
+
+        var header = new Border();
+        root.Children.Add(header);
+        header.Classes.Add("list-section-row");
+        header.Bind(Border.BackgroundProperty, new Binding("HeaderBackground"));
+        header.Bind(Border.BorderBrushProperty, new Binding("HeaderBorderBrush"));
+
+        var headerDock = new DockPanel();
+        header.Child = headerDock;
+
+        var addButton = new Button();
+        headerDock.Children.Add(addButton);
+        // The right-docked button must be added before the title panel, because the last DockPanel
+        // child fills whatever space is left.
+        DockPanel.SetDock(addButton, Dock.Right);
+        addButton.Classes.Add("board-add-task");
+        addButton.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentBrush"));
+        addButton.Bind(Button.CommandProperty, SectionRootBinding("AddTaskCommand", nameScope));
+        // An empty binding passes the section item itself, so the page command knows which section
+        // to act on.
+        addButton.Bind(Button.CommandParameterProperty, new Binding());
+        // Visibility comes from the page, so every section shows or hides the add button together.
+        addButton.Bind(Visual.IsVisibleProperty, SectionRootBinding("CanAddTasks", nameScope));
+
+        var addContent = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8
+        };
+        addButton.Content = addContent;
+        addContent.Children.Add(new MaterialIcon
+        {
+            Kind = MaterialIconKind.Plus,
+            Width = 16,
+            Height = 16
+        });
+        addContent.Children.Add(new TextBlock { Text = "Add task" });
+
+        var toggleButton = new Button();
+        headerDock.Children.Add(toggleButton);
+        DockPanel.SetDock(toggleButton, Dock.Left);
+        toggleButton.Classes.Add("list-icon-btn");
+        toggleButton.Margin = new Thickness(0, 0, ClickMoveTolerance, 0);
+        toggleButton.Bind(Button.CommandProperty, SectionRootBinding("ToggleSectionCommand", nameScope));
+        toggleButton.Bind(Button.CommandParameterProperty, new Binding());
+
+        var toggleIcon = new MaterialIcon();
+        toggleButton.Content = toggleIcon;
+        toggleIcon.Bind(MaterialIcon.KindProperty, new Binding("ExpandIconKind"));
+        toggleIcon.Width = 18;
+        toggleIcon.Height = 18;
+        toggleIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentBrush"));
+
+        var titlePanel = new StackPanel();
+        // Added last so it takes the remaining width between the toggle and add buttons.
+        headerDock.Children.Add(titlePanel);
+        titlePanel.Orientation = Orientation.Horizontal;
+        titlePanel.Spacing = ClickMoveTolerance;
+        titlePanel.VerticalAlignment = VerticalAlignment.Center;
+
+        var titleText = new TextBlock();
+        titlePanel.Children.Add(titleText);
+        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.Classes.Add("board-task-title");
+        titleText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+
+        var countText = new TextBlock();
+        titlePanel.Children.Add(countText);
+        countText.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        countText.Classes.Add("board-section-label");
+        countText.VerticalAlignment = VerticalAlignment.Center;
+        countText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+
+        var groupContent = new ContentControl();
+        root.Children.Add(groupContent);
+        groupContent.Bind(ContentControl.ContentProperty, new Binding("Group"));
+        groupContent.ContentTemplate = new FuncDataTemplate<SectionTaskGroupViewModel>(
+            (_, scope) => BuildSectionGroup(scope));
+
+        var taskList = new ItemsControl();
+        root.Children.Add(taskList);
+        taskList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tasks"));
+        // Only the task list collapses; the group content stays visible whatever IsExpanded is.
+        taskList.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
+        taskList.ItemTemplate = new FuncDataTemplate<TaskCardViewModel>(
+            (_, scope) => BuildTaskCard(scope));
+
+        return root;
+    }
+
+    /// <summary>
+    /// Commands and page-level flags live on the page view model, not on the section, so these
+    /// bindings climb to the element named "Root" and read its DataContext. The name scope is held
+    /// weakly so a binding does not keep the scope alive.
+    /// </summary>
+    private static Binding SectionRootBinding(string path, INameScope nameScope)
+    {
+        return new Binding("DataContext." + path)
+        {
+            ElementName = "Root",
+            NameScope = new WeakReference<INameScope?>(nameScope)
+        };
+    }
+}
