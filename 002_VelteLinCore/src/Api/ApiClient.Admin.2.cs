@@ -295,7 +295,7 @@ public sealed partial class ApiClient
         return (await response.Content.ReadFromJsonAsync<NamingCheckResult>(ApiJsonOptions.Default, cancellationToken))!;
     }
 
-    public async Task<List<AdminFolderWriteRole>> ListFolderWriteRolesAsync(
+    public async Task<List<AdminFolderWriteRoleItem>> ListFolderWriteRolesAsync(
         string? departmentId = null,
         CancellationToken cancellationToken = default)
     {
@@ -303,15 +303,15 @@ public sealed partial class ApiClient
             WithDepartment(ApiBase + "/admin/default-folder-template/write-roles", departmentId),
             cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<AdminFolderWriteRole>>(ApiJsonOptions.Default, cancellationToken)
-               ?? new List<AdminFolderWriteRole>();
+        return await response.Content.ReadFromJsonAsync<List<AdminFolderWriteRoleItem>>(ApiJsonOptions.Default, cancellationToken)
+               ?? new List<AdminFolderWriteRoleItem>();
     }
 
     /// <summary>
     /// PUT sends the whole role set in one request; the returned list is the server's resulting set
     /// and becomes empty if the body is JSON null.
     /// </summary>
-    public async Task<List<AdminFolderWriteRole>> UpdateFolderWriteRolesAsync(
+    public async Task<List<AdminFolderWriteRoleItem>> UpdateFolderWriteRolesAsync(
         AdminFolderWriteRolesUpdateRequest request,
         string? departmentId = null,
         CancellationToken cancellationToken = default)
@@ -322,11 +322,11 @@ public sealed partial class ApiClient
             ApiJsonOptions.Default,
             cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<AdminFolderWriteRole>>(ApiJsonOptions.Default, cancellationToken)
-               ?? new List<AdminFolderWriteRole>();
+        return await response.Content.ReadFromJsonAsync<List<AdminFolderWriteRoleItem>>(ApiJsonOptions.Default, cancellationToken)
+               ?? new List<AdminFolderWriteRoleItem>();
     }
 
-    public async Task<List<AdminArchiveMapping>> ListArchiveMappingsAsync(
+    public async Task<List<AdminArchiveMappingItem>> ListArchiveMappingsAsync(
         string? departmentId = null,
         CancellationToken cancellationToken = default)
     {
@@ -334,15 +334,15 @@ public sealed partial class ApiClient
             WithDepartment(ApiBase + "/admin/default-folder-template/archive-mappings", departmentId),
             cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<AdminArchiveMapping>>(ApiJsonOptions.Default, cancellationToken)
-               ?? new List<AdminArchiveMapping>();
+        return await response.Content.ReadFromJsonAsync<List<AdminArchiveMappingItem>>(ApiJsonOptions.Default, cancellationToken)
+               ?? new List<AdminArchiveMappingItem>();
     }
 
     /// <summary>
     /// PUT replaces the mapping set as a whole; the response list is what the server stored, or
     /// empty on a JSON null body.
     /// </summary>
-    public async Task<List<AdminArchiveMapping>> UpdateArchiveMappingsAsync(
+    public async Task<List<AdminArchiveMappingItem>> UpdateArchiveMappingsAsync(
         AdminArchiveMappingsUpdateRequest request,
         string? departmentId = null,
         CancellationToken cancellationToken = default)
@@ -353,8 +353,8 @@ public sealed partial class ApiClient
             ApiJsonOptions.Default,
             cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<AdminArchiveMapping>>(ApiJsonOptions.Default, cancellationToken)
-               ?? new List<AdminArchiveMapping>();
+        return await response.Content.ReadFromJsonAsync<List<AdminArchiveMappingItem>>(ApiJsonOptions.Default, cancellationToken)
+               ?? new List<AdminArchiveMappingItem>();
     }
 
     public async Task<AdminNamingRuleList> ListNamingRulesAsync(

@@ -139,28 +139,28 @@ public sealed partial class ApiClient
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
     }
 
-    public async Task<List<AdminAnnouncement>> ListAdminAnnouncementsAsync(CancellationToken cancellationToken = default)
+    public async Task<List<Announcement>> ListAdminAnnouncementsAsync(CancellationToken cancellationToken = default)
     {
         using var response = await _httpClient.GetAsync($"{ApiBase}/admin/announcements", cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<List<AdminAnnouncement>>(ApiJsonOptions.Default, cancellationToken)
+        return await response.Content.ReadFromJsonAsync<List<Announcement>>(ApiJsonOptions.Default, cancellationToken)
                ?? [];
     }
 
-    public async Task<AdminAnnouncement> CreateAdminAnnouncementAsync(AdminAnnouncementCreateRequest request, CancellationToken cancellationToken = default)
+    public async Task<Announcement> CreateAdminAnnouncementAsync(AdminAnnouncementCreateRequest request, CancellationToken cancellationToken = default)
     {
         using var response = await _httpClient.PostAsJsonAsync($"{ApiBase}/admin/announcements", request, ApiJsonOptions.Default, cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<AdminAnnouncement>(ApiJsonOptions.Default, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<Announcement>(ApiJsonOptions.Default, cancellationToken);
     }
 
-    public async Task<AdminAnnouncement> UpdateAdminAnnouncementAsync(string id, AdminAnnouncementUpdateRequest request, CancellationToken cancellationToken = default)
+    public async Task<Announcement> UpdateAdminAnnouncementAsync(string id, AdminAnnouncementUpdateRequest request, CancellationToken cancellationToken = default)
     {
         // The announcement id is inserted without escaping, and the same applies to the delete
         // call below.
         using var response = await _httpClient.PatchAsJsonAsync($"{ApiBase}/admin/announcements/{id}", request, ApiJsonOptions.Default, cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<AdminAnnouncement>(ApiJsonOptions.Default, cancellationToken);
+        return await response.Content.ReadFromJsonAsync<Announcement>(ApiJsonOptions.Default, cancellationToken);
     }
 
     public async Task DeleteAdminAnnouncementAsync(string id, CancellationToken cancellationToken = default)

@@ -1,6 +1,8 @@
 namespace VelteLin.Core.Services;
 
-/// <summary>File open/save dialogs.</summary>
+/// <summary>File open/save dialogs.
+/// Open returns a list that can be empty. Save returns null when no file is picked.
+/// </summary>
 public interface IFilePickerService
 {
     /// <summary>Open one or more files.</summary>
