@@ -60,6 +60,7 @@ public partial class DirectoryUserViewModel : ObservableObject, IMentionCandidat
         nameof(RoleIconKind), nameof(RoleChipBackground), nameof(RoleChipBorder), nameof(NameBrush))]
     private RoleAppearance? _role;
     public bool HasRole => Role is not null;
+    public bool HasRoleIcon => Role?.HasIcon == true;
     public string RoleName => Role?.Name ?? string.Empty;
     public MaterialIconKind RoleIconKind => Role?.IconKind ?? (MaterialIconKind)103;
     public IBrush RoleChipBackground => Role?.ChipBackground ?? Brushes.Transparent;

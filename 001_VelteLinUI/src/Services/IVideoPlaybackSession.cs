@@ -27,4 +27,4 @@ public interface IVideoPlaybackSession
 }
 
 /// <summary>Minimal modern playback states, including Ready and the Seeking status required by the UX contract.</summary>
-public enum PlaybackState { Ready, Loading, Playing, Paused, Seeking, Ended, Error, Closed }
+public enum PlaybackState { Ready, Loading, Buffering, Playing, Paused, Seeking, Ended, Error, Closed }

@@ -14,9 +14,16 @@ public static partial class RolePalette
     /// order is stable.
     /// </summary>
     public static IReadOnlyList<MaterialIconKind> IconChoices { get; } = Enum.GetValues<MaterialIconKind>()
+        .Distinct()
         .Where(IsChoosableIcon)
         .OrderBy(kind => kind.ToString(), StringComparer.OrdinalIgnoreCase)
         .ToArray();
+
+    /// <summary>
+    /// A kind is offered when the icon set has a drawable path for it.
+    /// </summary>
+    private static bool IsChoosableIcon(MaterialIconKind kind) =>
+        !string.IsNullOrEmpty(MaterialIconDataProvider.GetData(kind));
 
     /// <summary>
     /// Returns null for blank or unknown names, so a stale icon name shows no icon instead of

@@ -353,8 +353,8 @@ public sealed class SupervisionTask
     public string? StatusLabel { get; set; }
     public string? ApprovalStatus { get; set; }
     public string? ScheduleState { get; set; }
-    public string? DueDate { get; set; }
-    public DateTimeOffset? ChangedAt { get; set; }
+    public DateTimeOffset? DueDate { get; set; }
+    public DateTimeOffset ChangedAt { get; set; }
 }
 
 public sealed class UserScoreLeaderboardEntry

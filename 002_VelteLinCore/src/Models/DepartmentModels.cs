@@ -24,6 +24,8 @@ public sealed class DepartmentFeatureDef
     public string Label { get; set; } = string.Empty;
     public string? ModuleKey { get; set; }
     public string? ParentKey { get; set; }
+    /// <summary>Keys of the features this one needs enabled.</summary>
+    public List<string> Requires { get; set; } = [];
 }
 
 public sealed class DepartmentMember

@@ -76,6 +76,33 @@ public sealed class ActivityPendingQueue
         }
     }
 
+    /// <summary>Null when nothing is pending; the rows stay queued until AdvanceCursor.</summary>
+    public ActivityBatch? PeekBatch(int size)
+    {
+        var rows = ListPending(size);
+        return rows.Count == 0 ? null : new ActivityBatch(rows[^1].ClientBlockId, rows);
+    }
+
+    /// <summary>
+    /// Drops every row up to and including the batch's last block. A cursor no longer queued (the
+    /// cap or a wipe removed it) drops nothing.
+    /// </summary>
+    public void AdvanceCursor(string batchId)
+    {
+        lock (_gate)
+        {
+            var state = ReadStateUnlocked();
+            var index = state.Pending.FindIndex(row => row.ClientBlockId == batchId);
+            if (index < 0)
+            {
+                return;
+            }
+
+            state.Pending.RemoveRange(0, index + 1);
+            WriteStateUnlocked(state);
+        }
+    }
+
     public void RemoveByClientBlockIds(IEnumerable<string> ids)
     {
         // Blank ids are ignored and matching is ordinal, so ids that differ only in letter case do
