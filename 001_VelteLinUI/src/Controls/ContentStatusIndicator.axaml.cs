@@ -62,7 +62,7 @@ public class ContentStatusIndicator : StackPanel {
         _icon.Kind = State switch {
             "approved" => MaterialIconKind.CheckCircle,
             "draft" => MaterialIconKind.FileDocumentOutline,
-            _ => MaterialIconKind.ClockCircleOutline
+            _ => MaterialIconKind.ClockOutline
         };
 
         _label.Text = State switch {

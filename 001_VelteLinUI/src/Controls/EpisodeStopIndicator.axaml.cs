@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace VelteLin.UI.Controls;
 
-public class EpisodeStopIndicator : UserControl
+public partial class EpisodeStopIndicator : UserControl
 {
     /// <summary>
     /// Defaults to false, so the status line stays hidden unless a parent sets ShowStatus; the XAML

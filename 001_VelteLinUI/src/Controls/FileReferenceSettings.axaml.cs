@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using VelteLin.Core.Models;
-using VelteLin.UI.Models;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels;
 

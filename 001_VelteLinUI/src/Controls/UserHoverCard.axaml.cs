@@ -4,9 +4,9 @@ using Avalonia.Markup.Xaml;
 namespace VelteLin.UI.Controls;
 
 /// <summary>
-/// Code-behind only loads XAML; all data comes from bound UserHoverCardViewModel.
+/// Code-behind only loads XAML; all data comes from bound DirectoryUserViewModel.
 /// </summary>
-public class UserHoverCard : UserControl
+public partial class UserHoverCard : UserControl
 {
     public UserHoverCard()
     {

@@ -54,6 +54,8 @@ public partial class DirectoryUserViewModel : ObservableObject, IMentionCandidat
     public string DisplayName { get; }
     public string? AvatarPath { get; }
     public IBrush AvatarBrush { get; }
+    /// <summary>How a comment mentions this user (see MentionParser).</summary>
+    public string Handle => "@" + DisplayName;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasRole), nameof(RoleName), nameof(HasRoleIcon),
