@@ -1,0 +1,158 @@
+// Stand-in for the VelteLin backend (not the real server): a project's scene workspace with its
+// groups, scenes (layout and background files), asset states, locks, comments and notes.
+using VelteLin.Core.Models;
+
+namespace VelteLin.Stub;
+
+public static class ScenesApi
+{
+    public static void Map(RouteGroupBuilder api, Store s)
+    {
+        var g = api.MapGroup("/projects/{pid}");
+        g.MapGet("/workspace", (string pid) => R.Ok(s.Ws(pid) is { } w ? s.View(w) : null));
+        g.MapPatch("/scenes/{sid}/asset-state", (string pid, string sid, UpdateAssetStateRequest r) =>
+            // Persist false moves the asset for the answer only, without saving it.
+            R.Ok(s.State(pid, sid, r.Role) is { } st ? Store.Copy(r, r.Persist ? s.Touch(st) : Store.Clone(st)) : null));
+        g.MapPost("/scenes/{sid}/lock", (string pid, string sid, SceneLockRequest r) => s.Lock(pid, sid, r.Role, true));
+        g.MapPost("/scenes/{sid}/unlock", (string pid, string sid, SceneLockRequest r) => s.Lock(pid, sid, r.Role, false));
+        g.MapPost("/scenes/{sid}/comments", (string pid, string sid, CreateSceneCommentRequest r) =>
+        {
+            if (s.Ws(pid) is not { } w || !w.Scenes.ContainsKey(sid)) return R.NotFound();
+            var c = Store.Stamp(Store.Copy(r, new SceneBoardComment { SceneId = sid, AuthorId = s.Me.Id, AuthorName = s.Me.DisplayName }));
+            (w.CommentsBySceneId.TryGetValue(sid, out var list) ? list : w.CommentsBySceneId[sid] = []).Add(c);
+            foreach (var uid in c.MentionedUserIds) s.Notify(uid, "mention", $"{s.Me.DisplayName} mentioned you", c.Content, n => n.ProjectId = pid);
+            return R.Ok(c);
+        });
+        g.MapPatch("/scenes/{sid}/comments/{cid}", (string pid, string sid, string cid, UpdateSceneCommentRequest r) =>
+            R.Ok(s.SceneComment(pid, sid, cid) is { } c ? Store.Copy(r, c) : null));
+        g.MapDelete("/scenes/{sid}/comments/{cid}", (string pid, string sid, string cid) =>
+            s.Ws(pid)?.CommentsBySceneId.GetValueOrDefault(sid)?.RemoveAll(c => c.Id == cid) > 0 ? R.Done : R.NotFound());
+        g.MapPost("/scenes/{sid}/comments/{cid}/reactions", (string pid, string sid, string cid, ToggleCommentReactionRequest r) =>
+        {
+            if (s.SceneComment(pid, sid, cid) is not { } c) return R.NotFound();
+            var x = c.Reactions.FirstOrDefault(x => x.Emoji == r.Emoji) ?? Store.With(new CommentReactionSummary { Emoji = r.Emoji }, c.Reactions.Add);
+            if (!x.UserIds.Remove(s.Me.Id)) x.UserIds.Add(s.Me.Id);
+            (x.Count, x.Self) = (x.UserIds.Count, x.UserIds.Contains(s.Me.Id));
+            c.Reactions.RemoveAll(y => y.Count == 0);
+            return R.Ok(c);
+        });
+        g.MapPost("/scene-groups", (string pid, CreateSceneGroupRequest r) => R.Ok(s.Ws(pid) is { } w ? Store.With(
+            Store.Stamp(new SceneGroup { Name = r.Name ?? $"Group {w.GroupOrder.Count + 1}", SortOrder = w.GroupOrder.Count }),
+            x => { w.Groups[x.Id] = x; w.GroupOrder.Add(x.Id); }) : null));
+        g.MapPatch("/scene-groups/reorder", (string pid, ReorderSceneGroupsRequest r) => s.EditWs(pid, w =>
+        {
+            w.GroupOrder = r.GroupIds.Where(w.Groups.ContainsKey).Concat(w.GroupOrder.Except(r.GroupIds)).ToList();
+            for (var i = 0; i < w.GroupOrder.Count; i++) w.Groups[w.GroupOrder[i]].SortOrder = i;
+        }));
+        g.MapPatch("/scene-groups/{gid}", (string pid, string gid, UpdateSceneGroupRequest r) =>
+            R.Ok(s.Ws(pid)?.Groups.GetValueOrDefault(gid) is { } x ? Store.Copy(r, x) : null));
+        g.MapDelete("/scene-groups/{gid}", (string pid, string gid) => s.Ws(pid)?.Groups.ContainsKey(gid) != true ? R.NotFound() : s.EditWs(pid, w =>
+        {
+            w.Groups.Remove(gid);
+            w.GroupOrder.Remove(gid);
+            foreach (var sc in w.Scenes.Values.Where(x => x.GroupId == gid).ToList()) Store.RemoveScene(w, sc.Id);
+            w.Notes.RemoveAll(n => n.GroupId == gid);
+        }));
+        g.MapPatch("/scenes/reorder", (string pid, ReorderScenesRequest r) => s.EditWs(pid, w =>
+        {
+            w.SceneOrder = r.SceneIds.Where(w.Scenes.ContainsKey).Concat(w.SceneOrder.Except(r.SceneIds)).ToList();
+            for (var i = 0; i < w.SceneOrder.Count; i++) w.Scenes[w.SceneOrder[i]].SortOrder = i;
+        }));
+        g.MapDelete("/scenes/{sid}", (string pid, string sid) =>
+            s.Ws(pid)?.Scenes.ContainsKey(sid) == true ? s.EditWs(pid, w => Store.RemoveScene(w, sid)) : R.NotFound());
+        g.MapPost("/scenes/layouts/upload", async (string pid, HttpRequest q) =>
+        {
+            var form = await q.ReadFormAsync();
+            var gid = form["group_id"].ToString();
+            if (s.Ws(pid) is not { } w || !w.Groups.ContainsKey(gid)) return R.NotFound();
+            foreach (var part in form.Files)
+            {
+                var file = s.SaveFile(part, s.FolderFor("scenes:" + pid, "Scenes", s.Proj(pid)!.FolderId));
+                var sc = Store.Stamp(new ProjectScene { GroupId = gid, Name = Path.GetFileNameWithoutExtension(part.FileName), SortOrder = w.SceneOrder.Count, LayoutFile = s.Asset(w, file) });
+                w.Scenes[sc.Id] = sc;
+                w.SceneOrder.Add(sc.Id);
+                w.AssetStatesBySceneId[sc.Id] = [s.NewState(sc.Id, file, "layout")];
+            }
+            return R.Ok(s.View(w));
+        });
+        g.MapPost("/scenes/arrange-layouts", (string pid) => s.EditWs(pid, w =>
+        {
+            // Lays each group's layouts side by side in scene order, a small gap apart.
+            foreach (var gid in w.GroupOrder)
+            {
+                double x = 0;
+                foreach (var st in w.SceneOrder.Where(id => w.Scenes[id].GroupId == gid).SelectMany(id => w.AssetStatesBySceneId[id]).Where(st => st.Role == "layout"))
+                {
+                    (st.X, st.Y) = (x, 0);
+                    x += st.Width + 24;
+                }
+            }
+        }));
+        g.MapPost("/scenes/{sid}/background", async (string pid, string sid, HttpRequest q) =>
+        {
+            var part = (await q.ReadFormAsync()).Files.FirstOrDefault();
+            if (s.Ws(pid) is not { } w || w.Scenes.GetValueOrDefault(sid) is not { } sc || part is null) return R.NotFound();
+            var file = s.SaveFile(part, s.FolderFor("scenes:" + pid, "Scenes", s.Proj(pid)!.FolderId));
+            sc.BackgroundFile = s.Asset(w, file);
+            w.AssetStatesBySceneId[sid].RemoveAll(x => x.Role == "background");
+            w.AssetStatesBySceneId[sid].Add(s.NewState(sid, file, "background"));
+            return R.Ok(sc);
+        });
+        g.MapDelete("/scenes/{sid}/background", (string pid, string sid) => R.Ok(s.Ws(pid) is { } w && w.Scenes.GetValueOrDefault(sid) is { } sc
+            ? Store.With(sc, sc => { sc.BackgroundFile = null; w.AssetStatesBySceneId[sid].RemoveAll(x => x.Role == "background"); }) : null));
+        g.MapPost("/scene-groups/{gid}/notes", (string pid, string gid, SceneNoteRequest r) =>
+            R.Ok(s.Ws(pid) is { } w && w.Groups.ContainsKey(gid) ? s.AddNote(w, gid, r, null) : null));
+        g.MapPost("/scene-groups/{gid}/stickers", async (string pid, string gid, HttpRequest q) =>
+        {
+            var part = (await q.ReadFormAsync()).Files.FirstOrDefault();
+            if (s.Ws(pid) is not { } w || !w.Groups.ContainsKey(gid) || part is null) return R.NotFound();
+            var file = s.SaveFile(part, s.FolderFor("scenes:" + pid, "Scenes", s.Proj(pid)!.FolderId));
+            return R.Ok(s.AddNote(w, gid, new SceneNoteRequest { Kind = "sticker" }, s.Asset(w, file)));
+        });
+        g.MapPatch("/scene-notes/{nid}", (string pid, string nid, SceneNoteRequest r) =>
+            R.Ok(s.Ws(pid)?.Notes.FirstOrDefault(n => n.Id == nid) is { } n ? Store.Copy(r, Store.With(n, n => (n.UpdatedAt, n.UpdatedByName) = (Store.Now, s.Me.DisplayName))) : null));
+        g.MapDelete("/scene-notes/{nid}", (string pid, string nid) => s.Ws(pid)?.Notes.RemoveAll(n => n.Id == nid) > 0 ? R.Done : R.NotFound());
+    }
+}
+
+public sealed partial class Store
+{
+    public ProjectSceneWorkspace? Ws(string pid) => Proj(pid) is null ? null : With(Keep<ProjectSceneWorkspace>("workspace:" + pid), w => w.ProjectId = pid);
+    public IResult EditWs(string pid, Action<ProjectSceneWorkspace> change) => Ws(pid) is { } w ? R.Ok(View(With(w, change))) : R.NotFound();
+    public ProjectSceneWorkspace View(ProjectSceneWorkspace w)
+    {
+        foreach (var r in w.CommentsBySceneId.Values.SelectMany(l => l).SelectMany(c => c.Reactions)) r.Self = r.UserIds.Contains(Me.Id);
+        return w;
+    }
+    public SceneAssetState? State(string pid, string sid, string role) => Ws(pid)?.AssetStatesBySceneId.GetValueOrDefault(sid)?.FirstOrDefault(x => x.Role == role);
+    public SceneBoardComment? SceneComment(string pid, string sid, string cid) => Ws(pid)?.CommentsBySceneId.GetValueOrDefault(sid)?.FirstOrDefault(c => c.Id == cid);
+    public SceneAssetState Touch(SceneAssetState st) { (st.UpdatedAt, st.UpdatedByName) = (Now, Me.DisplayName); return st; }
+    public SceneAssetFile Asset(ProjectSceneWorkspace w, AppFile f) => w.AssetsById[f.Id] = Copy(f, new SceneAssetFile());
+    public SceneAssetState NewState(string sid, AppFile f, string role) => new()
+    {
+        SceneId = sid, FileId = f.Id, Role = role, ZIndex = role == "layout" ? 1 : 0, UploadedAt = Now, UploadedByName = Me.DisplayName,
+    };
+    public static void RemoveScene(ProjectSceneWorkspace w, string sid)
+    {
+        w.Scenes.Remove(sid);
+        w.SceneOrder.Remove(sid);
+        w.AssetStatesBySceneId.Remove(sid);
+        w.CommentsBySceneId.Remove(sid);
+        w.Locks.RemoveAll(l => l.SceneId == sid);
+    }
+    public SceneNote AddNote(ProjectSceneWorkspace w, string gid, SceneNoteRequest r, SceneAssetFile? file) => With(Copy(r, new SceneNote
+    {
+        Id = NewId(), GroupId = gid, File = file, AuthorName = Me.DisplayName, UpdatedAt = Now, UpdatedByName = Me.DisplayName,
+    }), w.Notes.Add);
+
+    public IResult Lock(string pid, string sid, string role, bool on)
+    {
+        if (Ws(pid) is not { } w || State(pid, sid, role) is not { } st) return R.NotFound();
+        if (w.Locks.FirstOrDefault(l => l.SceneId == sid && l.Role == role) is { } held && held.LockedById != Me.Id)
+            return R.Err(409, $"Locked by {held.LockedByName}");
+        w.Locks.RemoveAll(l => l.SceneId == sid && l.Role == role);
+        if (on) w.Locks.Add(new SceneBoardLock { SceneId = sid, Role = role, LockedById = Me.Id, LockedByName = Me.DisplayName });
+        (st.LockedById, st.LockedByName) = on ? (Me.Id, Me.DisplayName) : (null, null);
+        return R.Ok(st);
+    }
+}
