@@ -74,37 +74,37 @@ public static class ChatApi
         });
     }
 
-    /// <summary>Serves one WebSocket: registers it in its room, stores and broadcasts what the client sends.</summary>
+    /// <summary>Serves one WebSocket: registers it in its room (before the upgrade answers, so
+    /// nothing sent after the client is connected is missed), stores and broadcasts what it sends.</summary>
     public static async Task Socket(HttpContext c, Store s, string kind, string? id)
     {
         if (!c.WebSockets.IsWebSocketRequest) { c.Response.StatusCode = 400; return; }
         User? u = null;
-        string? room = null;
+        Sock? k = null;
         await s.Locked(() =>
         {
             u = s.UserByToken(c.Request.Query["token"]);
-            room = kind switch
+            var room = u is null ? null : kind switch
             {
                 "channels" when s.Get<Channel>(id) != null => "ch:" + id,
-                "dm" when u != null && s.Get<User>(id) != null => "dm:" + Store.Pair(u.Id, id!),
+                "dm" when s.Get<User>(id) != null => "dm:" + Store.Pair(u.Id, id!),
                 "user-events" => "ue",
                 _ => null,
             };
-        });
-        if (u is null || room is null) { c.Response.StatusCode = u is null ? 401 : 404; return; }
-        using var ws = await c.WebSockets.AcceptWebSocketAsync();
-        var k = new Sock(u.Id, room);
-        var pump = Task.Run(async () =>
-        {
-            await foreach (var b in k.Out.Reader.ReadAllAsync()) await ws.SendAsync(b, WebSocketMessageType.Text, true, default);
-        });
-        await s.Locked(() =>
-        {
-            s.Socks.Add(k);
+            if (room is null) return;
+            s.Socks.Add(k = new Sock(u!.Id, room));
             if (room == "ue" && s.Socks.Count(x => x.Room == "ue" && x.UserId == u.Id) == 1) s.PushPresence(u);
         });
+        if (u is null || k is null) { c.Response.StatusCode = u is null ? 401 : 404; return; }
+        WebSocket? ws = null;
+        Task pump = Task.CompletedTask;
         try
         {
+            ws = await c.WebSockets.AcceptWebSocketAsync();
+            pump = Task.Run(async () =>
+            {
+                await foreach (var b in k.Out.Reader.ReadAllAsync()) await ws.SendAsync(b, WebSocketMessageType.Text, true, default);
+            });
             var buf = new byte[1 << 16];
             while (true)
             {
@@ -123,12 +123,13 @@ public static class ChatApi
             await s.Locked(() =>
             {
                 s.Socks.Remove(k);
-                if (room == "ue" && !s.Socks.Any(x => x.Room == "ue" && x.UserId == u.Id)) s.PushPresence(u);
+                if (k.Room == "ue" && !s.Socks.Any(x => x.Room == "ue" && x.UserId == u.Id)) s.PushPresence(u);
             });
             k.Out.Writer.TryComplete();
-            try { await pump; } catch (WebSocketException) { }
-            if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
+            try { await pump; } catch (Exception) { /* the peer is gone */ }
+            if (ws?.State is WebSocketState.Open or WebSocketState.CloseReceived)
                 try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, default); } catch (WebSocketException) { }
+            ws?.Dispose();
         }
     }
 }

@@ -12,6 +12,7 @@ internal static class TempHome
     internal static void Apply()
     {
         Environment.SetEnvironmentVariable("HOME", Path);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(Path, ".config"));
+        // GetFolderPath answers "" for a config folder that does not exist yet, so it is made here.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(System.IO.Path.Combine(Path, ".config")).FullName);
     }
 }
