@@ -12,7 +12,6 @@ internal static class TempHome
     internal static void Apply()
     {
         Environment.SetEnvironmentVariable("HOME", Path);
-        // GetFolderPath answers "" for a config folder that does not exist yet, so it is made here.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(System.IO.Path.Combine(Path, ".config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(Path, ".config"));
     }
 }

@@ -20,7 +20,7 @@ public sealed class ActivityPendingQueue
     public ActivityPendingQueue()
     {
         var root = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "VelteLin");
         Directory.CreateDirectory(root);
         _path = Path.Combine(root, "activity-pending-blocks.json");
@@ -120,7 +120,7 @@ public sealed class ActivityPendingQueue
     public string EnsureClientInstanceId()
     {
         var root = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "VelteLin");
         Directory.CreateDirectory(root);
         var path = Path.Combine(root, "activity-client-instance-id");

@@ -31,7 +31,7 @@ public sealed class CrashLogService
     public CrashLogService(string? appRoot = null)
     {
         _appRoot = appRoot ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             "VelteLin");
         _logsDir = Path.Combine(_appRoot, "logs");
         _lockPath = Path.Combine(_logsDir, "session.lock");

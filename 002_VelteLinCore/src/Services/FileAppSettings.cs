@@ -19,7 +19,7 @@ public sealed class FileAppSettings : IAppSettings
     public FileAppSettings(string? appRoot = null)
     {
         _path = Path.Combine(
-            appRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelteLin"),
+            appRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "VelteLin"),
             "settings.json");
     }
 

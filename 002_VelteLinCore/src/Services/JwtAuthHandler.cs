@@ -33,9 +33,10 @@ public sealed class JwtAuthHandler : DelegatingHandler
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", sentToken);
 
         var response = await base.SendAsync(request, cancellationToken);
-        // Auth calls answer 401 for a wrong password; those are not retried.
+        // Sign-in, registration and refresh answer 401 for wrong credentials; those are not retried.
         if (response.StatusCode != HttpStatusCode.Unauthorized || ownHeader || sentToken is null ||
-            request.RequestUri?.AbsolutePath.Contains("/api/auth/", StringComparison.Ordinal) == true)
+            request.RequestUri?.AbsolutePath is { } path &&
+            (path.EndsWith("/auth/login", StringComparison.Ordinal) || path.EndsWith("/auth/register", StringComparison.Ordinal) || path.EndsWith("/auth/refresh", StringComparison.Ordinal)))
         {
             return response;
         }

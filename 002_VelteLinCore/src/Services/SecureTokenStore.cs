@@ -14,7 +14,7 @@ public sealed class SecureTokenStore : ITokenStore
     public SecureTokenStore(string? appRoot = null)
     {
         _path = Path.Combine(
-            appRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelteLin"),
+            appRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "VelteLin"),
             "tokens.json");
     }
 

@@ -46,14 +46,19 @@ public sealed class SessionTests(StubFixture stub)
     public async Task An_expired_access_token_is_refreshed_and_the_call_goes_through()
     {
         await using var server = await StubServerHost.StartAsync("--Stub:AdminEmail=lead@studio.test", "--Stub:AdminPassword=lead-Passw0rd", "--Stub:AccessTokenSeconds=1");
-        var client = await server.ClientAsync();
+        var home = Directory.CreateTempSubdirectory("veltelin-client-").FullName;
+        var client = await server.ClientAsync(home);
         await client.AuthService.LoginAsync("lead@studio.test", "lead-Passw0rd");
         var expired = client.TokenStore.AccessToken;
         await Task.Delay(1500);
 
-        // Not /api/auth/me: JwtAuthHandler leaves every /api/auth/ call unrefreshed.
         var presence = await client.ApiClient.FetchPresenceAsync();
         Assert.Contains(client.AuthService.CurrentUser!.Id, presence.Keys);
         Assert.NotEqual(expired, client.TokenStore.AccessToken);
+
+        // The next start finds an expired token too: auth/me is refreshed, not the session lost.
+        await Task.Delay(1500);
+        var next = await server.ClientAsync(home);
+        Assert.Equal(client.AuthService.CurrentUser.Id, next.AuthService.CurrentUser?.Id);
     }
 }
