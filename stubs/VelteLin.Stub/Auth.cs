@@ -192,7 +192,7 @@ public sealed partial class Store
         SupervisionTask T(ProjectTask t) => new()
         {
             Id = t.Id, Title = t.Title, ProjectName = Proj(t.ProjectId)?.Name, StatusLabel = t.Status, ApprovalStatus = t.DoneApprovalStatus,
-            DueDate = t.DueDate, ChangedAt = Dt(t.StatusChangedAt),
+            DueDate = t.DueDate is null ? null : Dt(t.DueDate), ChangedAt = Dt(t.StatusChangedAt),
         };
         bool Within(ProjectTask t, int days) => Dt(t.StatusChangedAt) > DateTimeOffset.UtcNow.AddDays(-days);
         return new SupervisionProfile
