@@ -15,7 +15,7 @@ public sealed class AdminModule : ShellModule
 
     public override IReadOnlyList<ShellNavItem> NavItems =>
     [
-        new("admin", "Admin", "ShieldAccountOutline", Order: 80)
+        new("admin", "Admin", "ShieldAccountOutline", SortOrder: 80)
     ];
 
     public override void Attach(IShellHost host)

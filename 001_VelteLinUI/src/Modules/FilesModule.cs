@@ -15,7 +15,7 @@ public sealed class FilesModule : ShellModule
     public override IReadOnlyList<string> FeatureKeys => [];
     public override IReadOnlyList<ShellNavItem> NavItems =>
     [
-        new("files", "Files", "FolderOutline", Order: 30)
+        new("files", "Files", "FolderOutline", SortOrder: 30)
     ];
 
     public override void Attach(IShellHost host)

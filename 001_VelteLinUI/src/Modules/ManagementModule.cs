@@ -28,7 +28,7 @@ public sealed class ManagementModule : ShellModule
 
     public override IReadOnlyList<ShellNavItem> NavItems =>
     [
-        new("management", "Paneller", "ViewDashboardOutline", Order: 75)
+        new("management", "Paneller", "ViewDashboardOutline", SortOrder: 75)
         {
             // With DisableWhenEmpty set, the parent item is disabled when the user has none of the
             // features behind the children.

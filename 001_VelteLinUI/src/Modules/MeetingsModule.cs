@@ -14,7 +14,7 @@ public sealed class MeetingsModule : ShellModule
     public override IReadOnlyList<string> FeatureKeys => ["meetings"];
     public override IReadOnlyList<ShellNavItem> NavItems =>
     [
-        new("meetings", "Toplantılar", "ChatOutline", "meetings", Order: 65)
+        new("meetings", "Toplantılar", "ChatOutline", "meetings", SortOrder: 65)
     ];
 
     public override void Attach(IShellHost host)

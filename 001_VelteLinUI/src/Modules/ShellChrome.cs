@@ -2,17 +2,6 @@ using Avalonia.Controls;
 
 namespace VelteLin.UI.Modules;
 
-/// <summary>Which slot of the chrome a <see cref="ShellChrome"/> contribution renders into.</summary>
-public enum ChromeSlot
-{
-    /// <summary>Bottom-left notification/bell dock.</summary>
-    BottomDock,
-    /// <summary>Right-hand rail (the people rail).</summary>
-    RightRail,
-    /// <summary>Full-screen overlay (the search palette).</summary>
-    Overlay,
-}
-
 /// <summary>
 /// A piece of persistent chrome a module contributes — the bottom dock, the right rail, an overlay.
 /// A module ships a <b>ViewModel</b> and, where needed, a View factory.

@@ -38,14 +38,14 @@ public partial class MainShellView : UserControl
         navButton.Classes.Add("shell-page-tab");
         // The "active" class is present only while IsActive is true.
         navButton.BindClass("active", new Binding("IsActive"), null);
-        navButton.Bind(Button.CommandProperty, new Binding("NavigateCommand"));
+        navButton.Bind(Button.CommandProperty, new Binding("ActivateCommand"));
         header.Children.Add(navButton);
 
         var navContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         navButton.Content = navContent;
 
         var icon = new MaterialIcon { Width = 16, Height = 16 };
-        icon.Bind(MaterialIcon.KindProperty, new Binding("Icon"));
+        icon.Bind(MaterialIcon.KindProperty, new Binding("IconKind"));
         navContent.Children.Add(icon);
 
         // The star column caps the title's width, so long titles end in an ellipsis.
@@ -54,7 +54,7 @@ public partial class MainShellView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         navContent.Children.Add(title);
 
         var toggleButton = new Button
@@ -96,4 +96,26 @@ public partial class MainShellView : UserControl
     }
 
     private static Panel BuildNavChildrenPanel() => new StackPanel { Spacing = 2 };
+
+    private static Control BuildNavChildItem(ShellNavItemViewModel item, INameScope scope)
+    {
+        var button = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+        };
+        button.Classes.Add("shell-nav");
+        button.BindClass("active", new Binding("IsActive"), null);
+        button.Bind(Button.CommandProperty, new Binding("ActivateCommand"));
+
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        var icon = new MaterialIcon { Width = 14, Height = 14 };
+        icon.Bind(MaterialIcon.KindProperty, new Binding("IconKind"));
+        content.Children.Add(icon);
+        var title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
+        content.Children.Add(title);
+        button.Content = content;
+        return button;
+    }
 }

@@ -11,11 +11,6 @@ namespace VelteLin.UI.Views;
 
 public partial class MainShellView : UserControl
 {
-    public MainShellView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Bindings resolve against the tab's DataContext, which must expose IsActive, SelectCommand,
     /// Icon and Title.

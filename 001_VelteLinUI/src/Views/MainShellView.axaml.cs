@@ -7,7 +7,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Material.Icons.Avalonia;
-using VelteLin.UI.Messages;
 using VelteLin.UI.ViewModels;
 
 namespace VelteLin.UI.Views;
@@ -43,7 +42,7 @@ public partial class MainShellView : UserControl
         button.Classes.Add("dept-avatar");
         button.Margin = new Thickness(0, 0, 0, 8);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("ActivateCommand"));
         // The item's Id is passed to SelectCommand when the button is clicked.
         button.Bind(Button.CommandParameterProperty, new Binding("Id"));
         button.Bind(ToolTip.TipProperty, new Binding("Name"));
@@ -77,20 +76,20 @@ public partial class MainShellView : UserControl
 
         var image = new Image();
         avatarPanel.Children.Add(image);
-        image.Bind(Image.SourceProperty, new Binding("AvatarImage"));
+        image.Bind(Image.SourceProperty, new Binding("LogoImage"));
         image.Stretch = Stretch.UniformToFill;
-        image.Bind(Visual.IsVisibleProperty, new Binding("HasAvatarImage"));
+        image.Bind(Visual.IsVisibleProperty, new Binding("HasLogoImage"));
 
         var icon = new MaterialIcon();
         avatarPanel.Children.Add(icon);
-        icon.Bind(MaterialIcon.KindProperty, new Binding("Icon"));
+        icon.Bind(MaterialIcon.KindProperty, new Binding("IconKind"));
         icon.Classes.Add("dept-icon");
         icon.BindClass("active", new Binding("IsActive"), null!);
         icon.Width = 20;
         icon.Height = 20;
         icon.HorizontalAlignment = HorizontalAlignment.Center;
         icon.VerticalAlignment = VerticalAlignment.Center;
-        icon.Bind(Visual.IsVisibleProperty, new Binding("ShowIcon"));
+        icon.Bind(Visual.IsVisibleProperty, new Binding("ShowMaterialIcon"));
 
         var initials = new TextBlock();
         avatarPanel.Children.Add(initials);

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using VelteLin.UI.ViewModels;
@@ -21,6 +22,9 @@ public partial class MainShellView : UserControl
     public MainShellView()
     {
         InitializeComponent();
+        NavList.ItemTemplate = new FuncDataTemplate<ShellNavItemViewModel>(BuildNavGroup);
+        DepartmentList.ItemsPanel = DepartmentListPanelTemplate;
+        DepartmentList.ItemTemplate = DepartmentItemTemplate;
         // Tunnel routing lets the shell see Ctrl/Cmd+K before a focused child such as a text box
         // can consume it; handled events are skipped, so a child that already marked the key wins.
         AddHandler(

@@ -104,6 +104,15 @@ public sealed class AuthService
     public Task DeleteMyActivityDataAsync(CancellationToken cancellationToken = default) =>
         _api.DeleteMyActivityDataAsync(cancellationToken);
 
+    /// <summary>Signs out on this device: the stored tokens are dropped and the user is
+    /// gone.</summary>
+    public async Task LogoutAsync(CancellationToken cancellationToken = default)
+    {
+        await _tokenStore.ClearAsync(cancellationToken);
+        CurrentUser = null;
+        RaiseAuthStateChanged();
+    }
+
     /// <summary>JwtAuthHandler gave up refreshing: the tokens are gone, so the user is signed
     /// out.</summary>
     public void HandleSessionExpired()

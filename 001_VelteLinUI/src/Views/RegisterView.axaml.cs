@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace VelteLin.UI.Views;
+
+public partial class RegisterView : UserControl
+{
+    public RegisterView()
+    {
+        InitializeComponent();
+    }
+}
