@@ -26,7 +26,8 @@ public static class FilesApi
         g.MapGet("/folders/{id}/logs", (string id, int? limit) => s.Under<FileLog>(id).Reverse().Take(limit ?? 50).Select(l => Store.Copy(l, new FolderLog())).ToList());
         g.MapPatch("/folders/{id}/permissions", (string id, FolderPermissionsUpdate r) => s.Patch<Folder>(id, r));
         g.MapPatch("/folders/{id}/sharing", (string id, FolderSharingUpdate r) => s.Patch<Folder>(id, r));
-        g.MapGet("/folders/{id}/references", (string id) => s.L<FileReference>().Where(r => r.FolderId == id).ToList());
+        g.MapGet("/folders/{id}/references", (string id) => s.L<FileReference>().Where(r => r.FolderId == id)
+            .Select(r => Store.With(r, r => r.CurrentVersionId = s.Get<AppFile>(r.FileId)?.VersionId)).ToList());
         g.MapPost("/folders/{id}/references", (string id, FileReference r) => R.Ok(s.Get<AppFile>(r.FileId) is { } f
             ? s.Add(new FileReference { FolderId = id, FileId = f.Id, TaskId = r.TaskId, Locked = r.Locked, VersionId = r.Locked ? r.VersionId ?? f.VersionId : r.VersionId, FileName = f.Name })
             : null));

@@ -20,7 +20,7 @@ public static class MeetingsApi
             m.ChannelId = s.ChannelFor("meeting:" + m.Id, m.Title, m.DepartmentId).Id;
             s.Invite(m, s.Me.Id, "host").Invitation = "accepted";
             foreach (var uid in r.ParticipantIds) s.Invite(m, uid, "participant");
-            if (r.StartNow) (m.Status, m.StartedAt) = ("active", DateTimeOffset.UtcNow);
+            if (r.StartNow == true) (m.Status, m.StartedAt) = ("active", DateTimeOffset.UtcNow);
             return s.MeetView(m);
         });
         g.MapGet("/{id}", (string id) => R.Ok(s.Get<Meeting>(id) is { } m ? s.MeetView(m) : null));

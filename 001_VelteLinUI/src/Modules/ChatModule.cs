@@ -101,9 +101,8 @@ public sealed class ChatModule : ShellModule
             _host.Services,
             channelId: channelId,
             channelName: channelName,
-            showInMainArea: () => _host!.Dispatch("page.open", "chat"),
-            showHeader: false,
-            showComposer: false,
-            onSendCompleted: null));
+            goBack: () => _host!.Dispatch("page.open", "chat"),
+            isEmbedded: true,
+            isMessagingLocked: true));
     }
 }

@@ -36,14 +36,14 @@ public sealed class DashboardModule : ShellModule
         return new DashboardViewModel(
             host.Services,
             openChannel: id => host.Dispatch("channel.open", id),
-            onOpenDirectMessages: id => host.Dispatch("dm.open", id),
-            onNavigatePlanning: () => host.Dispatch("page.open", "planner"),
-            onNavigateChat: () => host.Dispatch("page.open", "chat"),
-            onSelectProject: (projectId, projectName) => host.Dispatch("task.open", new OpenTaskBoardIntent(projectId, projectName)),
-            onSelectMeeting: id => host.Dispatch("meeting.open", id),
-            onOpenNotifications: () => host.Dispatch("page.open", "notifications"),
-            embedded: true,
-            openTask: (projectId, projectName, taskId) => host.Dispatch(
+            openDm: id => host.Dispatch("dm.open", id),
+            openPlanner: () => host.Dispatch("page.open", "planner"),
+            openChat: () => host.Dispatch("page.open", "chat"),
+            openTaskBoard: (projectId, projectName) => host.Dispatch("task.open", new OpenTaskBoardIntent(projectId, projectName)),
+            openMeeting: id => host.Dispatch("meeting.open", id),
+            openNotifications: () => host.Dispatch("page.open", "notifications"),
+            initialize: true,
+            openCalendarTask: (projectId, projectName, taskId) => host.Dispatch(
                 "task.open", new OpenTaskBoardIntent(projectId, projectName, taskId, null, "dashboard")));
     }
 }

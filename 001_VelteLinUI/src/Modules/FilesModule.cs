@@ -112,7 +112,7 @@ public sealed class FilesModule : ShellModule
         var host = Host();
         host.NavigateAsync(() => new SharedLibraryViewModel(
             host.Services,
-            onBack: GoBack,
+            goBack: GoBack,
             openAsset: OpenAsset,
             openVideoReview: OpenVideoReview));
     }
@@ -126,7 +126,7 @@ public sealed class FilesModule : ShellModule
     private ShareLinkViewModel ShareLink(string? token = null) => new(
         Host().Services,
         string.IsNullOrWhiteSpace(token) ? null : token,
-        onBack: GoBack);
+        goBack: GoBack);
 
     private IShellHost Host() => _host ?? throw new InvalidOperationException("FilesModule is not attached.");
 }

@@ -28,8 +28,8 @@ public sealed class MeetingsModule : ShellModule
             host.NavigateAsync(new MeetingsViewModel(
                 host.Services,
                 openFile: id => host.Dispatch("file.open", id),
-                embedded: true,
-                preferredCalendarFolderName: arg as string));
+                initialize: true,
+                initialMeetingId: arg as string));
         });
     }
 
@@ -41,7 +41,7 @@ public sealed class MeetingsModule : ShellModule
             return new MeetingsViewModel(
                 host.Services,
                 openFile: id => host.Dispatch("file.open", id),
-                embedded: true);
+                initialize: true);
 
         return null;
     }

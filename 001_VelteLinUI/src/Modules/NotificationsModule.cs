@@ -50,9 +50,9 @@ public sealed class NotificationsModule : ShellModule
         _host = host;
         _dock = new NotificationDockViewModel(
             host.Services,
-            onOpen: OpenTarget,
-            onOpenSettings: () => host.Dispatch("page.open", "settings"),
-            onOpenInbox: () => host.Dispatch("page.open", "notifications"));
+            navigate: OpenTarget,
+            openSettings: () => host.Dispatch("page.open", "settings"),
+            viewAll: () => host.Dispatch("page.open", "notifications"));
         // The first load is fire-and-forget, so live notifications can arrive before it completes
         // and are handled by IngestLiveNotification.
         _ = _dock.RefreshAsync();

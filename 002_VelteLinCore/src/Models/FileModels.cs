@@ -88,6 +88,8 @@ public sealed class FileReference
     public string? TaskId { get; set; }
     public string? VersionId { get; set; }
     public bool Locked { get; set; }
+    /// <summary>The source file's latest version, which an unlocked reference can move to.</summary>
+    public string? CurrentVersionId { get; set; }
     public string? FileName { get; set; }
     public string CreatedAt { get; set; } = string.Empty;
 }

@@ -40,6 +40,6 @@ public sealed class MeetingSaveRequest
     public string Timezone { get; set; } = "Europe/Istanbul";
     public int ReminderMinutes { get; set; } = 15;
     public List<string> ParticipantIds { get; set; } = [];
-    public bool StartNow { get; set; }
+    public bool? StartNow { get; set; }
     public int? Version { get; set; }
 }

@@ -201,7 +201,7 @@ public partial class ChannelStreamViewModel : ViewModelBase, IAsyncDisposable
             try
             {
                 var folder = await _services.ApiClient.GetChannelFilesFolderAsync(ChannelId);
-                var files = await _services.ApiClient.ListFilesAsync(folder.FolderId, onlyCurrent: false, limit: 200);
+                var files = await _services.ApiClient.ListFilesAsync(folder.FolderId, limit: 200);
                 // Up to 200 files are fetched, newest 12 kept.
                 foreach (var file in files.OrderByDescending(f => f.CreatedAt).Take(12))
                 {

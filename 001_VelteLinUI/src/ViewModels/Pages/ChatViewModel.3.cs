@@ -35,7 +35,7 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
 
         try
         {
-            var recent = await _services.ApiClient.ListDmMessagesAsync(partner.UserId, take: 50);
+            var recent = await _services.ApiClient.ListDmMessagesAsync(partner.UserId, limit: 50);
             var currentUserId = _services.AuthService.CurrentUser?.Id;
             // The list is put in ascending CreatedAt order regardless of the order the request
             // returns. Grouping and date headers below compare each message only with the one
@@ -73,7 +73,7 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
 
             // The room is connected only after the initial history is in place. Live messages that
             // duplicate loaded ones are dropped by the id check in HandleIncomingMessage.
-            await ConnectRoomAsync(ChatRoomKind.Dm, partner.UserId);
+            await ConnectRoomAsync(ChatRoomKind.DirectMessage, partner.UserId);
             if (ConversationTab == "files")
             {
                 await LoadSharedFilesAsync();

@@ -6,11 +6,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core.Models;
 using VelteLin.Core.Services;
-using VelteLin.UI.Messages;
 using VelteLin.UI.Modules;
 using VelteLin.UI.ViewModels;
-using VelteLin.UI.ViewModels.Dialogs;
-using VelteLin.UI.Views.Dialogs.Chat;
 
 namespace VelteLin.UI.ViewModels.Pages;
 
@@ -81,32 +78,19 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
         _mentionUsers = _mentionUsers.Where(u => allowed.Contains(u.Id)).ToList();
     }
 
-    [ObservableProperty] private bool _showEditChannelDialog;
     [ObservableProperty] private string _editChannelName = "";
     [ObservableProperty] private string _editChannelDescription = "";
     [ObservableProperty] private string _editChannelIcon = "";
-    [ObservableProperty] private bool _showEditChannelEmojiPicker;
 
-    [ObservableProperty] private bool _isLoadingSharedFiles;
     [ObservableProperty] private string _sharedFilesStatus = "";
 
-    [ObservableProperty] private bool _isDmMode;
-    [ObservableProperty] private bool _isLoading;
-    [ObservableProperty] private bool _isLoadingMessages;
-    [ObservableProperty] private bool _isLoadingOlder;
     [ObservableProperty] private string _errorMessage = "";
-    [ObservableProperty] private ChannelListItemViewModel? _selectedChannelItem;
-    [ObservableProperty] private DmPartnerItemViewModel? _selectedDmPartner;
     [ObservableProperty] private string _messageDraft = "";
     [ObservableProperty] private string _typingIndicator = "";
-    [ObservableProperty] private bool _isConnected;
 
     // CREATE CHANNEL
-    [ObservableProperty] private bool _showCreateChannelDialog;
-    [ObservableProperty] private bool _showCreateChannelEmojiPicker;
     [ObservableProperty] private string _newChannelName = "";
     [ObservableProperty] private string _newChannelIcon = "";
-    [ObservableProperty] private bool _showCreateProjectDialog;
     [ObservableProperty] private string _createProjectName = "";
     [ObservableProperty] private string _createProjectDescription = "";
     [ObservableProperty] private string _createProjectSeason = "";

@@ -3,15 +3,9 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using VelteLin.UI.Configs;
-using VelteLin.UI.Models;
 using Avalonia.Media;
 using Material.Icons;
 using System.Windows.Input;
-using VelteLin.UI.Modules.Theme;
-using VelteLin.UI.Views;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 using Path = System.IO.Path;
 using System.Net.Http.Headers;
 using VelteLin.UI.Modules;
@@ -20,33 +14,16 @@ namespace VelteLin.UI.ViewModels.Pages;
 
 public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersistentPage
 {
-    [ObservableProperty] private bool _showThreadPanel;
-    [ObservableProperty] private MessageItemViewModel? _threadRoot;
     [ObservableProperty] private string _threadDraft = string.Empty;
-    [ObservableProperty] private bool _isLoadingThread;
-    [ObservableProperty] private bool _showMentionSuggestions;
     [ObservableProperty] private string _conversationTab = string.Empty;
-    [ObservableProperty] private bool _showEditDialog;
     [ObservableProperty] private string _editDraft = string.Empty;
-    [ObservableProperty] private bool _showDeleteMessageDialog;
     [ObservableProperty] private string _deleteMessagePrompt = string.Empty;
-    [ObservableProperty] private bool _showReceiptsDialog;
     [ObservableProperty] private string _receiptsSummary = string.Empty;
     [ObservableProperty] private string _newFolderName = string.Empty;
-    [ObservableProperty] private bool _showNewFolderBar;
-    [ObservableProperty] private bool _showNewDmBar;
-    [ObservableProperty] private bool _showComposerEmojiPicker;
-    [ObservableProperty] private bool _showComposerStickerPicker;
-    [ObservableProperty] private bool _isLoadingStickers;
-    [ObservableProperty] private bool _isUploadingSticker;
     [ObservableProperty] private string _stickerStatusMessage = string.Empty;
-    [ObservableProperty] private bool _isDragOver;
-    [ObservableProperty] private bool _isSendingAttachments;
     [ObservableProperty] private bool _isChannelsExpanded;
     [ObservableProperty] private bool _isEpisodesExpanded;
     [ObservableProperty] private bool _isDmsExpanded;
-    [ObservableProperty] private ICommand? _annotateMessageCommand;
-    [ObservableProperty] private bool _canAnnotateMessage;
 
     partial void OnEditChannelNameChanged(string value)
     {
@@ -216,21 +193,6 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
     {
         NotifyConversationPaneVisibility();
         RebuildThreadRootMessages();
-    }
-
-    [RelayCommand]
-    public void BeginEditChannel()
-    {
-        // In DM mode the conversation's channel comes from the selected partner, so the same edit
-        // dialog serves both channels and direct messages.
-        var channel = IsDmMode ? SelectedDmPartner?.Channel : SelectedChannelItem?.Channel;
-        if (channel is null) return;
-
-        EditChannelName = channel.Name;
-        // A missing description is shown as empty text so the length check and counter always have
-        // a string to work on.
-        EditChannelDescription = channel.Description ?? string.Empty;
-        ShowEditChannel = true;
     }
 
     partial void OnIsChannelsExpandedChanged(bool value) => OnPropertyChanged(nameof(ShowEmptyChannelList));

@@ -1,18 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core;
 using VelteLin.Core.Models;
 using VelteLin.Core.Services;
 using VelteLin.UI.Modules;
+using VelteLin.UI.Services;
+using VelteLin.UI.ViewModels.Overlays;
 
 namespace VelteLin.UI.ViewModels.Pages;
 
@@ -50,7 +55,6 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
     [ObservableProperty] private bool _showCreateChannelDialog;
     [ObservableProperty] private bool _showCreateChannelEmojiPicker;
     [ObservableProperty] private bool _showCreateProjectDialog;
-    [ObservableProperty] private string _selectedImportance = "normal";
     [ObservableProperty] private bool _showThreadPanel;
     [ObservableProperty] private MessageItemViewModel? _threadRoot;
     [ObservableProperty] private bool _isLoadingThread;
@@ -272,4 +276,317 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
 
         await OpenThreadAsync(message);
     }
+
+    /// <summary>
+    /// A mention in progress: an "@" at the start or after whitespace, followed by the name typed
+    /// so far up to the end of the draft.
+    /// </summary>
+    private static readonly Regex MentionPattern = new(@"(?:^|\s)@([^\s@]*)$");
+
+    private List<UserSummary> _mentionUsers = [];
+    private bool _hasMoreMessages = true;
+    private Task _sidebarLoad = Task.CompletedTask;
+
+    /// <summary>
+    /// <paramref name="initialized"/> marks a chat embedded in another page (a meeting): it loads
+    /// no sidebar and shows the room its host hands it. Otherwise the sidebar loads at once, since
+    /// it is the chat module's nav-list chrome.
+    /// </summary>
+    public ChatViewModel(
+        AppServices services,
+        string? channelId,
+        string? partnerId,
+        Action<string>? openChannel,
+        Action<string>? openFile,
+        Action<string>? openVideoReview,
+        Action? showInMainArea,
+        bool initialized)
+    {
+        _services = services;
+        _initialChannelId = channelId;
+        _initialDmPartnerId = partnerId;
+        _isDmMode = !string.IsNullOrWhiteSpace(partnerId);
+        _openStream = openChannel ?? (_ => { });
+        _openAsset = openFile ?? (_ => { });
+        _openVideoReview = openVideoReview ?? (_ => { });
+        _ensureVisible = showInMainArea ?? (() => { });
+        IsEmbedded = initialized;
+        MediaViewer = new MediaViewerOverlayViewModel(services, openFile, openVideoReview);
+
+        Messages.CollectionChanged += (_, _) => OnPropertyChanged(nameof(ShowEmptyMessages));
+        _services.UnreadStore.Changed += OnUnreadChanged;
+        _services.ChatPreferences.Changed += OnPreferencesChanged;
+        _services.DepartmentContext.ActiveDepartmentChanged += OnDepartmentContextChanged;
+        _services.DepartmentContext.DepartmentsChanged += OnDepartmentContextChanged;
+
+        _ = LoadMentionUsersAsync();
+        if (!initialized)
+            _sidebarLoad = LoadSidebarAsync();
+    }
+
+    public MediaViewerOverlayViewModel MediaViewer { get; }
+
+    public event Action? ScrollToEndRequested;
+
+    public ObservableCollection<MessageItemViewModel> Messages { get; } = [];
+    public ObservableCollection<MessageItemViewModel> ThreadMessages { get; } = [];
+    public ObservableCollection<MessageItemViewModel> ThreadRootMessages { get; } = [];
+    public ObservableCollection<ChannelListItemViewModel> Channels { get; } = [];
+    public ObservableCollection<ChannelFolder> ChannelFolders { get; } = [];
+    public ObservableCollection<ChannelFolderGroupViewModel> ChannelGroups { get; } = [];
+    public ObservableCollection<EpisodeChatItemViewModel> EpisodeChats { get; } = [];
+    public ObservableCollection<DmPartnerItemViewModel> DmPartners { get; } = [];
+    public ObservableCollection<UserSummary> DmUserSuggestions { get; } = [];
+    public ObservableCollection<UserSummary> MentionSuggestions { get; } = [];
+    public ObservableCollection<StickerItemViewModel> Stickers { get; } = [];
+    public ObservableCollection<PendingChatAttachmentViewModel> PendingAttachments { get; } = [];
+    public ObservableCollection<ChatSharedFileItemViewModel> SharedFiles { get; } = [];
+
+    public LayoutState Layout => _services.GetLayoutState();
+    public bool IsCompactToolbar => Layout.IsCompact;
+
+    public bool HasChatSelection => IsDmMode ? SelectedDmPartner is not null : SelectedChannelItem is not null;
+    public bool ShowSelectChannel => !IsDmMode && SelectedChannelItem is null;
+    public bool ShowSelectDm => IsDmMode && SelectedDmPartner is null;
+    public bool ShowEmptyMessages => HasChatSelection && !IsLoadingMessages && Messages.Count == 0;
+    public bool CanLoadOlder => HasChatSelection && _hasMoreMessages && !IsLoadingOlder;
+    public bool CanOpenStream => !IsDmMode && SelectedChannelItem is not null;
+    public bool HasEpisodeChats => EpisodeChats.Count > 0;
+    public bool ShowEmptyChannelList => IsChannelsExpanded && !IsLoading && Channels.Count == 0;
+    public bool ShowEmptyEpisodeList => IsEpisodesExpanded && !IsLoading && EpisodeChats.Count == 0;
+    public bool ShowEmptyDmList => IsDmsExpanded && !IsLoading && DmPartners.Count == 0;
+    public bool HasPendingAttachments => PendingAttachments.Count > 0;
+    public bool HasStickers => Stickers.Count > 0;
+    public bool ShowComposerPicker => ShowComposerEmojiPicker || ShowComposerStickerPicker;
+
+    public bool SelectedIsMuted => IsDmMode ? SelectedDmPartner?.IsMuted == true : SelectedChannelItem?.IsMuted == true;
+    public bool SelectedIsFavorite => IsDmMode ? SelectedDmPartner?.IsFavorite == true : SelectedChannelItem?.IsFavorite == true;
+    public string MuteLabel => SelectedIsMuted ? "Unmute" : "Mute";
+    public string FavoriteLabel => SelectedIsFavorite ? "Remove favorite" : "Add favorite";
+
+    public string ConversationTargetName =>
+        (IsDmMode ? SelectedDmPartner?.DisplayName : SelectedChannelItem?.Channel.Name) ?? string.Empty;
+
+    public string ComposerPlaceholder => IsDmMode
+        ? $"Message {ConversationTargetName}"
+        : $"Message #{ConversationTargetName}";
+
+    public bool ImportanceNone => SelectedImportance is "none";
+    public bool ImportanceGreen => SelectedImportance is "green";
+    public bool ImportanceYellow => SelectedImportance is "yellow";
+    public bool ImportanceRed => SelectedImportance is "red";
+
+    /// <summary>
+    /// Opens a channel from outside (a notification or the dashboard). A channel the sidebar does
+    /// not list yet, such as one created since it loaded, reloads the sidebar, which then selects
+    /// it as the initial channel.
+    /// </summary>
+    public async Task ShowChannelAsync(string? channelId)
+    {
+        if (string.IsNullOrWhiteSpace(channelId))
+            return;
+        _initialChannelId = channelId;
+        await _sidebarLoad;
+        if (!Channels.Any(c => c.Channel.Id == channelId) && !EpisodeChats.Any(e => e.ChannelId == channelId))
+            await (_sidebarLoad = LoadSidebarAsync());
+
+        if (Channels.FirstOrDefault(c => c.Channel.Id == channelId) is { } item)
+            SelectChannel(item);
+        else if (EpisodeChats.FirstOrDefault(e => e.ChannelId == channelId) is { } episode)
+            await SelectEpisodeChatAsync(episode);
+    }
+
+    /// <summary>Opens the conversation with one user; a partner never messaged before is listed first.</summary>
+    public async Task ShowDmAsync(string? partnerId)
+    {
+        if (string.IsNullOrWhiteSpace(partnerId))
+            return;
+        _initialDmPartnerId = partnerId;
+        await _sidebarLoad;
+        if (DmPartners.All(p => p.UserId != partnerId))
+            await (_sidebarLoad = LoadSidebarAsync());
+
+        if (DmPartners.FirstOrDefault(p => p.UserId == partnerId) is { } partner)
+            SelectDmPartner(partner);
+    }
+
+    [RelayCommand]
+    private void OpenStream()
+    {
+        if (CanOpenStream)
+            _openStream(SelectedChannelItem!.Channel.Id);
+    }
+
+    [RelayCommand]
+    private void ToggleCreateChannel()
+    {
+        ShowCreateChannelDialog = !ShowCreateChannelDialog;
+        ShowCreateChannelEmojiPicker = false;
+        NewChannelName = string.Empty;
+        NewChannelIcon = string.Empty;
+    }
+
+    [RelayCommand]
+    private void CancelCreateChannel()
+    {
+        ShowCreateChannelEmojiPicker = false;
+        ShowCreateChannelDialog = false;
+    }
+
+    [RelayCommand]
+    private void ToggleCreateChannelEmojiPicker()
+        => ShowCreateChannelEmojiPicker = !ShowCreateChannelEmojiPicker;
+
+    [RelayCommand]
+    private void InsertCreateChannelEmoji(string? emoji)
+    {
+        if (string.IsNullOrEmpty(emoji))
+            return;
+
+        NewChannelIcon = emoji;
+        ShowCreateChannelEmojiPicker = false;
+    }
+
+    /// <summary>The new channel belongs to the active department and is opened once created.</summary>
+    [RelayCommand]
+    private async Task ConfirmCreateChannelAsync()
+    {
+        if (string.IsNullOrWhiteSpace(NewChannelName))
+            return;
+
+        try
+        {
+            var channel = await _services.ApiClient.CreateChannelAsync(new CreateChannelRequest
+            {
+                Name = NewChannelName.Trim()[..Math.Min(NewChannelName.Trim().Length, MaxChannelNameLength)],
+                Icon = string.IsNullOrWhiteSpace(NewChannelIcon) ? null : NewChannelIcon.Trim(),
+                DepartmentId = _services.DepartmentContext.ActiveDepartmentId,
+            });
+            CancelCreateChannel();
+            await ShowChannelAsync(channel.Id);
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
+    }
+
+    private void ShowConversationPage() => _ensureVisible();
+
+    private void NotifyPaneVisibility()
+    {
+        OnPropertyChanged(nameof(ShowSelectChannel));
+        OnPropertyChanged(nameof(ShowSelectDm));
+        OnPropertyChanged(nameof(ShowEmptyMessages));
+        OnPropertyChanged(nameof(CanOpenStream));
+        OnPropertyChanged(nameof(ConversationTargetName));
+        OnPropertyChanged(nameof(ComposerPlaceholder));
+    }
+
+    private void SyncDmPartnerSelection()
+    {
+        foreach (var partner in DmPartners)
+            partner.IsSelected = IsDmMode && ReferenceEquals(partner, SelectedDmPartner);
+    }
+
+    private async Task<IReadOnlyList<UserSummary>> LoadDmDirectoryAsync(bool forceRefresh = false)
+    {
+        if (_dmDirectory is null || forceRefresh)
+            _dmDirectory = await _services.ApiClient.ListDmDirectoryAsync();
+        return _dmDirectory;
+    }
+
+    /// <summary>Offers up to eight users whose name contains what follows the "@" being typed.</summary>
+    private void UpdateMentionSuggestions(string draft)
+    {
+        MentionSuggestions.Clear();
+        var match = MentionPattern.Match(draft ?? string.Empty);
+        if (match.Success)
+        {
+            var query = match.Groups[1].Value;
+            var me = _services.AuthService.CurrentUser?.Id;
+            foreach (var user in _mentionUsers
+                         .Where(u => u.Id != me && u.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase))
+                         .Take(8))
+                MentionSuggestions.Add(user);
+        }
+
+        ShowMentionSuggestions = MentionSuggestions.Count > 0;
+    }
+
+    /// <summary>
+    /// Channel files come from the channel's files folder; a DM's files are those its loaded
+    /// messages carry.
+    /// </summary>
+    private async Task LoadSharedFilesAsync()
+    {
+        SharedFiles.Clear();
+        SharedFilesStatus = string.Empty;
+        IsLoadingSharedFiles = true;
+        NotifyConversationPaneVisibility();
+        try
+        {
+            if (!IsDmMode && SelectedChannelItem is not null)
+            {
+                var folder = await _services.ApiClient.GetChannelFilesFolderAsync(SelectedChannelItem.Channel.Id);
+                foreach (var file in (await _services.ApiClient.ListFilesAsync(folder.FolderId)).OrderByDescending(f => f.CreatedAt))
+                    SharedFiles.Add(new ChatSharedFileItemViewModel(file));
+            }
+            else if (IsDmMode)
+            {
+                foreach (var message in Messages.Where(m => m.HasFile).DistinctBy(m => m.FileId).Reverse().ToList())
+                {
+                    if (await _services.ApiClient.GetFileAsync(message.FileId!) is { } file)
+                        SharedFiles.Add(new ChatSharedFileItemViewModel(file));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            SharedFilesStatus = ex.Message;
+        }
+        finally
+        {
+            IsLoadingSharedFiles = false;
+            OnPropertyChanged(nameof(HasSharedFiles));
+            NotifyConversationPaneVisibility();
+        }
+    }
+
+    private void OnUnreadChanged() => Dispatcher.UIThread.Post(() =>
+    {
+        foreach (var channel in Channels)
+            channel.UnreadCount = _services.UnreadStore.GetChannel(channel.Channel.Id);
+        foreach (var episode in EpisodeChats.Where(e => !string.IsNullOrWhiteSpace(e.ChannelId)))
+            episode.UnreadCount = _services.UnreadStore.GetChannel(episode.ChannelId!);
+        foreach (var partner in DmPartners)
+            partner.UnreadCount = _services.UnreadStore.GetDm(partner.UserId);
+    });
+
+    private void OnPreferencesChanged() => Dispatcher.UIThread.Post(() =>
+    {
+        foreach (var channel in Channels)
+        {
+            var pref = _services.ChatPreferences.GetChannel(channel.Channel.Id);
+            (channel.IsMuted, channel.IsFavorite) = (pref.Muted, pref.Favorite);
+        }
+        foreach (var partner in DmPartners)
+        {
+            var pref = _services.ChatPreferences.GetDm(partner.UserId);
+            (partner.IsMuted, partner.IsFavorite) = (pref.Muted, pref.Favorite);
+        }
+        OnPropertyChanged(nameof(SelectedIsMuted));
+        OnPropertyChanged(nameof(SelectedIsFavorite));
+        OnPropertyChanged(nameof(MuteLabel));
+        OnPropertyChanged(nameof(FavoriteLabel));
+    });
+
+    /// <summary>Channels, episodes and mention candidates are per department, so they reload with it.</summary>
+    private void OnDepartmentContextChanged(object? sender, EventArgs e) => Dispatcher.UIThread.Post(() =>
+    {
+        if (IsEmbedded)
+            return;
+        _sidebarLoad = LoadSidebarAsync();
+        _ = LoadMentionUsersAsync();
+    });
 }

@@ -6,7 +6,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core;
-using VelteLin.Core.Abstractions;
 using VelteLin.Core.Models;
 using VelteLin.Core.Services;
 using VelteLin.UI.Services;
@@ -97,12 +96,12 @@ public partial class ChatViewModel
             if (IsDmMode && SelectedDmPartner is not null)
             {
                 list = await _services.ApiClient.ListDmMessagesAsync(
-                    SelectedDmPartner.UserId, take: 100, parentId: message.Id);
+                    SelectedDmPartner.UserId, limit: 100, parentId: message.Id);
             }
             else if (SelectedChannelItem is not null)
             {
                 list = await _services.ApiClient.ListMessagesAsync(
-                    SelectedChannelItem.Channel.Id, take: 100, parentId: message.Id);
+                    SelectedChannelItem.Channel.Id, limit: 100, parentId: message.Id);
             }
             else
                 return;
@@ -158,7 +157,7 @@ public partial class ChatViewModel
         ThreadDraft = string.Empty;
         var pending = MessageItemViewModel.CreatePending(content,
             _services.AuthService.CurrentUser?.DisplayName ?? "You", ThreadRoot.Id,
-            content_type: "text", importance: SelectedImportance);
+            kind: "text", importance: SelectedImportance);
         ThreadMessages.Add(pending);
         try
         {
@@ -192,12 +191,12 @@ public partial class ChatViewModel
             if (IsDmMode && SelectedDmPartner is not null)
             {
                 list = await _services.ApiClient.ListDmMessagesAsync(
-                    SelectedDmPartner.UserId, take: pageSize, before: oldest.Id);
+                    SelectedDmPartner.UserId, limit: pageSize, before: oldest.Id);
             }
             else if (SelectedChannelItem is not null)
             {
                 list = await _services.ApiClient.ListMessagesAsync(
-                    SelectedChannelItem.Channel.Id, take: pageSize, before: oldest.Id,
+                    SelectedChannelItem.Channel.Id, limit: pageSize, before: oldest.Id,
                     threadRootsOnly: ConversationTab == "threads");
             }
             else return;
@@ -284,7 +283,7 @@ public partial class ChatViewModel
         {
             // The text is shown at once as a pending message and removed again if the websocket
             // send throws.
-            var pending = MessageItemViewModel.CreatePending(content, senderName, importance: importance, content_type: "text");
+            var pending = MessageItemViewModel.CreatePending(content, senderName, importance: importance, kind: "text");
             Messages.Add(pending);
             ApplyMessageGrouping();
             ScrollToEndRequested?.Invoke();
@@ -326,7 +325,7 @@ public partial class ChatViewModel
                     var file = await _services.ApiClient.UploadFileAsync(
                         attachment.LocalPath,
                         channelId: channelId,
-                        dmId: dmId);
+                        dmWithUserId: dmId);
 
                     // Only the first uploaded file carries the typed text. Each later file, and
                     // every file when the text is empty, gets a generated "Shared a file" caption,
@@ -338,7 +337,7 @@ public partial class ChatViewModel
 
                     var pending = MessageItemViewModel.CreatePending(
                         caption, senderName, fileId: file.Id, fileName: file.Name, importance: importance,
-                        content_type: "text");
+                        kind: "text");
                     Messages.Add(pending);
                     ApplyMessageGrouping();
                     _ = HydrateMessageFilePreviewsAsync([pending]);

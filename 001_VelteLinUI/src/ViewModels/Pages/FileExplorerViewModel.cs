@@ -144,7 +144,7 @@ public partial class FileExplorerViewModel : ViewModelBase
 
     public ObservableCollection<BreadcrumbItemViewModel> Breadcrumbs { get; } = new();
 
-    public ObservableCollection<FileVersionItemViewModel> Versions { get; } = new();
+    public ObservableCollection<VersionHistoryItemViewModel> Versions { get; } = new();
 
     public ObservableCollection<Tag> FileTags { get; } = new();
 
@@ -553,8 +553,14 @@ public partial class FileExplorerViewModel : ViewModelBase
     {
         if (row is null)
             return;
-        // The dialog is closed before the browser is launched, and this also clears its resource.
+        // The dialog is closed before the link is opened, and this also clears its resource. A
+        // host that shows share links itself gets the token; otherwise the browser opens the link.
         CloseShareDialog();
+        if (_openShareToken is not null)
+        {
+            _openShareToken(row.Token);
+            return;
+        }
         await _services.UriLauncher.OpenAsync(new Uri(row.PublicUrl));
     }
 
@@ -772,7 +778,7 @@ public partial class FileExplorerViewModel : ViewModelBase
         {
             var list = await _services.ApiClient.ListFileVersionsAsync(_versionsFileId);
             foreach (var version in list)
-                Versions.Add(FileVersionItemViewModel.From(version));
+                Versions.Add(VersionHistoryItemViewModel.From(version));
         }
         catch (Exception ex)
         {
@@ -1006,7 +1012,7 @@ public partial class FileExplorerViewModel : ViewModelBase
             await _services.ApiClient.ReplaceFileContentAsync(_versionsFileId, localPath);
             Versions.Clear();
             foreach (var version in await _services.ApiClient.ListFileVersionsAsync(_versionsFileId))
-                Versions.Add(FileVersionItemViewModel.From(version));
+                Versions.Add(VersionHistoryItemViewModel.From(version));
             _versionsChanged = true;
             ShareLinkMessage = "New version uploaded.";
         }
@@ -1119,7 +1125,7 @@ public partial class FileExplorerViewModel : ViewModelBase
                 .FirstOrDefault(r => r.Id == file.ReferenceId);
             // Nothing is updated when the reference is no longer listed in its folder, has no
             // current version, or is locked.
-            if (reference?.CurrentVersionId is null || reference.IsLocked)
+            if (reference?.CurrentVersionId is null || reference.Locked)
                 return;
             await _services.ApiClient.UpdateFileReferenceAsync(reference.Id, reference.CurrentVersionId);
             await LoadCurrentAsync();
@@ -1782,9 +1788,13 @@ public partial class FileExplorerViewModel : ViewModelBase
                 // Progress may be reported off the UI thread, so updates are posted to it. The
                 // overall fraction is (files done + current fraction) / total. For example, with 3
                 // files and the second file at 0.5, the bar shows (1 + 0.5) / 3 = 0.5.
+                // A report that lands after its file finished is stale and dropped, so it cannot
+                // overwrite the completion status.
+                var current = completed;
                 var fileProgress = new Progress<double>(p =>
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {
+                        if (completed != current) return;
                         UploadProgress = (completed + p) / files.Count;
                         UploadStatus = $"Uploading {file.Name}… {p:P0}";
                     }));

@@ -73,6 +73,7 @@ public sealed partial class DecisionRow
     public DecisionRow(MeetingDecision data, string actor, string zone) { Data = data; this.actor = actor; this.zone = zone; }
     public MeetingDecision Data { get; }
     public string Content => Data.Content;
+    public bool IsRevoked => Data.RevokedAt is not null;
     /// <summary>
     /// The time is converted with the zone passed in, not the viewer's. The revoked label takes
     /// priority over the task link.

@@ -8,6 +8,11 @@ namespace VelteLin.UI.ViewModels.Pages;
 /// </remarks>
 public enum SettingsSection
 {
+    /// <summary>
+    /// The section the page opens on when none is asked for; it shows the connection settings.
+    /// </summary>
+    General,
+
     /// <summary>서버 연결</summary>
     Connection,
 

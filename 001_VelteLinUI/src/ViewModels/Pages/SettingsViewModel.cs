@@ -310,7 +310,7 @@ public partial class SettingsViewModel : ViewModelBase
 
         NavItems.Add(new SettingsNavItem("Tools", isHeader: true));
         NavItems.Add(new SettingsNavItem(
-            SettingsNavAction.TestResolve, "Test / Resolve", MaterialIconKind.Connectivity));
+            SettingsNavAction.TestResolve, "Test / Resolve", MaterialIconKind.LanConnect));
         NavItems.Add(new SettingsNavItem(
             SettingsNavAction.ResolveLanWan, "Resolve LAN → WAN", MaterialIconKind.Network));
 
