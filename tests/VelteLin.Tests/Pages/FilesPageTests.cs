@@ -66,4 +66,47 @@ public sealed class FilesPageTests(StubFixture stub)
         await Until(() => page.HasInfo);
         Assert.Equal(("bolum1.mp4", true, true), (page.Info!.Name, page.IsFileShare, page.ShowContent));
     });
+
+    [Fact]
+    public Task Staged_files_upload_together_into_the_chosen_folder() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var folder = await admin.ApiClient.CreateFolderAsync(new() { Name = $"Sahne {Tag()}" });
+        var completed = 0;
+        var staging = new UploadStagingViewModel(admin, folder.Id, onBack: () => { }, onComplete: () => completed++);
+        await Until(() => staging.SelectedFolder?.FolderId == folder.Id);
+
+        await staging.AddPickedFilesAsync([Picked("a.png", [1]), Picked("b.png", [2, 2])]);
+        Assert.Equal((true, "Upload 2 file(s)"), (staging.CanUpload, staging.UploadButtonText));
+        await staging.UploadCommand.ExecuteAsync(null);
+
+        Assert.Equal(("Upload complete.", false), (staging.StatusMessage, staging.CanUpload));
+        Assert.All(staging.Items, i => Assert.Equal(("Done", 1.0), (i.StatusText, i.Progress)));
+        Assert.Equal(["a.png", "b.png"], (await admin.ApiClient.ListFilesAsync(folder.Id)).Select(f => f.Name));
+        staging.ClearCompletedCommand.Execute(null);
+        staging.ViewFilesCommand.Execute(null);
+        Assert.Equal((false, 1), (staging.HasItems, completed));
+    });
+
+    [Fact]
+    public Task An_older_version_is_restored_from_the_version_history() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var dir = Directory.CreateTempSubdirectory("veltelin-version-").FullName;
+        File.WriteAllBytes(Path.Combine(dir, "script.txt"), [1]);
+        var file = await admin.ApiClient.UploadFileAsync(Path.Combine(dir, "script.txt"));
+        File.WriteAllBytes(Path.Combine(dir, "script.txt"), [2, 2]);
+        await admin.ApiClient.ReplaceFileContentAsync(file.Id, Path.Combine(dir, "script.txt"));
+
+        var history = new FileVersionHistoryViewModel(admin, file.Id, onBack: () => { });
+        await Until(() => history.HasVersions && !history.IsLoading);
+        Assert.Equal(["v2", "v1"], history.Versions.Select(v => v.VersionLabel));
+        Assert.Equal((true, false, true), (history.Versions[0].IsCurrent, history.Versions[0].CanRestore, history.Versions[1].CanRestore));
+
+        await history.RestoreVersionCommand.ExecuteAsync(history.Versions[1]);
+
+        Assert.Equal((string.Empty, "v1 restored."), (history.ErrorMessage, history.StatusMessage));
+        Assert.Equal([1], await admin.ApiClient.DownloadFileAsync(file.Id));
+        Assert.True(history.Versions[0].IsCurrent);
+    });
 }

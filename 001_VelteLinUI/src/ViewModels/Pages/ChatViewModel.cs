@@ -377,9 +377,9 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
     public bool ImportanceRed => SelectedImportance is "red";
 
     /// <summary>
-    /// Opens a channel from outside (a notification or the dashboard). A channel the sidebar does
-    /// not list yet, such as one created since it loaded, reloads the sidebar, which then selects
-    /// it as the initial channel.
+    /// Opens a channel from outside (a notification or the dashboard). For a channel the sidebar
+    /// does not list yet, such as one created since it loaded, the selection is cleared and the
+    /// sidebar reloaded, which then opens it as the initial channel.
     /// </summary>
     public async Task ShowChannelAsync(string? channelId)
     {
@@ -387,13 +387,17 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
             return;
         _initialChannelId = channelId;
         await _sidebarLoad;
-        if (!Channels.Any(c => c.Channel.Id == channelId) && !EpisodeChats.Any(e => e.ChannelId == channelId))
-            await (_sidebarLoad = LoadSidebarAsync());
-
         if (Channels.FirstOrDefault(c => c.Channel.Id == channelId) is { } item)
             SelectChannel(item);
         else if (EpisodeChats.FirstOrDefault(e => e.ChannelId == channelId) is { } episode)
             await SelectEpisodeChatAsync(episode);
+        else
+        {
+            SelectedChannelItem = null;
+            IsDmMode = false;
+            await (_sidebarLoad = LoadSidebarAsync());
+            ShowConversationPage();
+        }
     }
 
     /// <summary>Opens the conversation with one user; a partner never messaged before is listed first.</summary>
@@ -403,11 +407,10 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
             return;
         _initialDmPartnerId = partnerId;
         await _sidebarLoad;
-        if (DmPartners.All(p => p.UserId != partnerId))
-            await (_sidebarLoad = LoadSidebarAsync());
-
         if (DmPartners.FirstOrDefault(p => p.UserId == partnerId) is { } partner)
             SelectDmPartner(partner);
+        else if ((await LoadDmDirectoryAsync()).FirstOrDefault(u => u.Id == partnerId) is { } user)
+            await StartDmWithUserAsync(user);
     }
 
     [RelayCommand]
