@@ -30,7 +30,7 @@ public static class AdminApi
         g.MapGet("/departments/{id}/members", (string id) => s.Members(id));
         g.MapPut("/departments/{id}/members", (string id, SetDepartmentMembersRequest r) => s.Sets["members:" + id] = s.L<User>()
             .Where(u => r.UserIds.Contains(u.Id) || r.LeadUserIds.Contains(u.Id))
-            .Select(u => new DepartmentMember { UserId = u.Id, DisplayName = u.DisplayName, IsLead = r.LeadUserIds.Contains(u.Id) }).ToList());
+            .Select(u => new DepartmentMember { UserId = u.Id, DisplayName = u.DisplayName, Email = u.Email, IsLead = r.LeadUserIds.Contains(u.Id) }).ToList());
 
         g.MapGet("/stats", (string? department_ids) =>
         {
@@ -269,7 +269,13 @@ public static class AdminApi
         g.MapGet("/default-project-template/board-columns", (string? department_id) => s.Under<AdminDefaultBoardColumn>(department_id).OrderBy(c => c.SortOrder).ToList());
         g.MapPost("/default-project-template/board-columns", (AdminDefaultBoardColumnCreateRequest r) =>
             s.Add(Store.Copy(r, new AdminDefaultBoardColumn { SortOrder = s.Under<AdminDefaultBoardColumn>(r.DepartmentId).Count() }), r.DepartmentId ?? ""));
-        g.MapPatch("/default-project-template/board-columns/{id}", (string id, AdminDefaultBoardColumnUpdateRequest r) => s.Patch<AdminDefaultBoardColumn>(id, r));
+        // A department has one done column: marking one clears the others.
+        g.MapPatch("/default-project-template/board-columns/{id}", (string id, AdminDefaultBoardColumnUpdateRequest r) => s.Edit<AdminDefaultBoardColumn>(id, c =>
+        {
+            if (r.IsDoneColumn == true)
+                foreach (var other in s.Under<AdminDefaultBoardColumn>(s.Of.GetValueOrDefault(id))) other.IsDoneColumn = false;
+            Store.Copy(r, c);
+        }));
         g.MapDelete("/default-project-template/board-columns/{id}", (string id) => s.Del<AdminDefaultBoardColumn>(id));
 
         g.MapGet("/default-folder-template", (string? department_id, string? layout_scope) => s.Under<Node>(department_id)
@@ -277,7 +283,10 @@ public static class AdminApi
         g.MapPost("/default-folder-template/nodes", (AdminDefaultFolderTemplateNodeCreateRequest r) =>
         {
             var parent = s.Get<Node>(r.ParentId);
-            var n = s.Add(Store.Copy(r, new Node { SortOrder = parent?.Children.Count ?? s.Under<Node>(r.DepartmentId).Count(x => s.NodeParent(x) is null) }), r.DepartmentId ?? "");
+            // A child belongs to its parent's department and layout, and keeps them when moved to the root.
+            var dept = parent is null ? r.DepartmentId ?? "" : s.Of.GetValueOrDefault(parent.Id, "");
+            var n = s.Add(Store.Copy(r, new Node { SortOrder = parent?.Children.Count ?? s.Under<Node>(dept).Count(x => s.NodeParent(x) is null && x.LayoutScope == r.LayoutScope) }), dept);
+            n.LayoutScope = parent?.LayoutScope ?? n.LayoutScope;
             parent?.Children.Add(n);
             return n;
         });
@@ -288,24 +297,41 @@ public static class AdminApi
             var j = (await JsonNode.ParseAsync(q.Body))?.AsObject() ?? new JsonObject();
             if (s.Get<Node>(id) is not { } n) return R.NotFound();
             Store.Copy(j.Deserialize<AdminDefaultFolderTemplateNodeUpdateRequest>(Store.O), n);
+            if (j.ContainsKey("sort_order"))
+            {
+                // The node takes the asked place among its siblings, which are numbered again from 0.
+                var siblings = s.Siblings(n).Where(x => x != n).OrderBy(x => x.SortOrder).ToList();
+                siblings.Insert(Math.Clamp(n.SortOrder, 0, siblings.Count), n);
+                Store.Renumber(siblings, ordered: true);
+            }
             if (j.ContainsKey("system_role")) (n.SystemRole, n.NamingStageCode) = ((string?)j["system_role"], (string?)j["naming_stage_code"]);
             if (j.ContainsKey("parent_id") && s.Get<Node>((string?)j["parent_id"]) is var to && (to is null || !Store.Within(n, to)))
             {
+                var left = s.Siblings(n).Where(x => x != n).ToList();
                 s.NodeParent(n)?.Children.Remove(n);
                 to?.Children.Add(n);
+                Store.Renumber(left);
+                n.SortOrder = int.MaxValue;
+                Store.Renumber(s.Siblings(n));
             }
             return R.Ok(n);
         });
         g.MapDelete("/default-folder-template/nodes/{id}", (string id) =>
         {
             if (s.Get<Node>(id) is not { } n) return R.NotFound();
+            var left = s.Siblings(n).Where(x => x != n).ToList();
             s.NodeParent(n)?.Children.Remove(n);
             s.L<Node>().RemoveAll(x => Store.Within(n, x));
+            Store.Renumber(left);
             return R.Done;
         });
-        g.MapGet("/default-folder-template/write-roles", (string? department_id) => s.Keep<List<AdminFolderWriteRoleItem>>("write-roles:" + department_id));
+        // Every folder of the department's project layout, with the roles stored for it.
+        g.MapGet("/default-folder-template/write-roles", (string? department_id) => s.Under<Node>(department_id).Where(n => n.LayoutScope == "project")
+            .Select(n => new AdminFolderWriteRoleItem { NodeId = n.Id, RoleIds = s.Keep<List<AdminFolderWriteRoleItem>>("write-roles:" + department_id).FirstOrDefault(x => x.NodeId == n.Id)?.RoleIds ?? [] }).ToList());
         g.MapPut("/default-folder-template/write-roles", (string? department_id, AdminFolderWriteRolesUpdateRequest r) => s.Sets["write-roles:" + department_id] = r.Items);
-        g.MapGet("/default-folder-template/archive-mappings", (string? department_id) => s.Keep<List<AdminArchiveMappingItem>>("archive:" + department_id));
+        // Every section of the department's project template, with the folder stored for it.
+        g.MapGet("/default-folder-template/archive-mappings", (string? department_id) => s.Under<AdminDefaultProjectTemplateSection>(department_id).OrderBy(x => x.SortOrder)
+            .Select(x => new AdminArchiveMappingItem { SectionId = x.Id, FolderNodeId = s.Keep<List<AdminArchiveMappingItem>>("archive:" + department_id).FirstOrDefault(m => m.SectionId == x.Id)?.FolderNodeId }).ToList());
         g.MapPut("/default-folder-template/archive-mappings", (string? department_id, AdminArchiveMappingsUpdateRequest r) => s.Sets["archive:" + department_id] = r.Mappings);
 
         g.MapGet("/naming-standard/stages", (string? department_id) => s.Under<NamingStage>(department_id).OrderBy(x => x.SortOrder).ToList());
@@ -325,14 +351,15 @@ public static class AdminApi
         g.MapDelete("/naming-rules/{id}", (string id) => s.Del<AdminNamingRule>(id));
         g.MapGet("/nav-labels", (string? department_id) => new AdminNavLabelList
         {
-            DepartmentId = department_id ?? "", Entries = s.Keep<List<AdminNavLabel>>("nav:" + department_id), MaxLength = Store.NavLabelMax,
+            DepartmentId = department_id ?? "", MaxLength = Store.NavLabelMax,
+            Entries = Store.NavItems.Select(x => new AdminNavLabel { NavId = x.Key, DefaultLabel = x.Value, Label = s.Keep<List<AdminNavLabel>>("nav:" + department_id).FirstOrDefault(l => l.NavId == x.Key)?.Label }).ToList(),
         });
         g.MapPut("/nav-labels/{navId}", (string navId, string? department_id, UpdateNavLabelRequest r) =>
         {
             if (r.Label?.Length > Store.NavLabelMax) return R.Err(422, $"A label has at most {Store.NavLabelMax} characters");
             var list = s.Keep<List<AdminNavLabel>>("nav:" + department_id);
             list.RemoveAll(x => x.NavId == navId);
-            var label = new AdminNavLabel { NavId = navId, Label = string.IsNullOrEmpty(r.Label) ? null : r.Label };
+            var label = new AdminNavLabel { NavId = navId, DefaultLabel = Store.NavItems.GetValueOrDefault(navId, navId), Label = string.IsNullOrEmpty(r.Label) ? null : r.Label };
             if (label.Label != null) list.Add(label);
             return R.Ok(label);
         });
@@ -343,11 +370,24 @@ public sealed partial class Store
 {
     /// <summary>The longest nav label override accepted.</summary>
     public const int NavLabelMax = 40;
+    /// <summary>The workspace's standard nav items (the shell modules' ids) and their default labels.</summary>
+    public static readonly Dictionary<string, string> NavItems = new()
+    {
+        ["dashboard"] = "Ana sayfa", ["files"] = "Files", ["projects"] = "Proje Yönetimi", ["meetings"] = "Toplantılar", ["management"] = "Paneller",
+    };
     public static bool Active(AdminIpBan b) => b.ExpiresAt is null || Dt(b.ExpiresAt) > DateTimeOffset.UtcNow;
     public bool InDepts(string userId, string? departmentIds) =>
         string.IsNullOrEmpty(departmentIds) || departmentIds.Split(',').Any(d => Members(d).Any(m => m.UserId == userId));
     public AdminDefaultProjectTemplateTask? TemplateTask(string id) => L<AdminDefaultProjectTemplateSection>().SelectMany(x => x.Tasks).FirstOrDefault(t => t.Id == id);
     public Node? NodeParent(Node n) => L<Node>().FirstOrDefault(x => x.Children.Contains(n));
+    /// <summary>Numbers sibling nodes 0, 1, 2... in their order (by SortOrder unless already ordered).</summary>
+    public static void Renumber(IEnumerable<Node> nodes, bool ordered = false)
+    {
+        var i = 0;
+        foreach (var x in (ordered ? nodes : nodes.OrderBy(x => x.SortOrder)).ToList()) x.SortOrder = i++;
+    }
+    public IEnumerable<Node> Siblings(Node n) => NodeParent(n)?.Children
+        ?? Under<Node>(Of.GetValueOrDefault(n.Id)).Where(x => NodeParent(x) is null && x.LayoutScope == n.LayoutScope);
     public static bool Within(Node root, Node x) => root == x || root.Children.Any(c => Within(c, x));
     public NamingSettings Naming(string? departmentId) => With(Keep<NamingSettings>("naming:" + departmentId), n => n.DepartmentId = departmentId ?? "");
 

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core.Api;
 using VelteLin.Core.Models;
-using VelteLin.UI.Converters;
 using Material.Icons;
 using System.Collections.ObjectModel;
 using VelteLin.UI.ViewModels.Components;

@@ -9,58 +9,6 @@ namespace VelteLin.UI.ViewModels;
 
 public sealed partial class DepartmentSettingsViewModel : ViewModelBase
 {
-    [ObservableProperty] private string _editTemplateTaskTitle = string.Empty;
-    [ObservableProperty] private FolderNodeOption? _selectedTemplateTaskFolder;
-
-    [RelayCommand]
-    private void Close() => ErrorMessage = string.Empty;
-
-
-    [ObservableProperty]
-    private bool _stopsLoaded;
-
-    [ObservableProperty]
-    private string _departmentStopName = string.Empty;
-
-    [ObservableProperty]
-    private string _newBoardColumnLabel = string.Empty;
-
-    [ObservableProperty]
-    private string _boardColumnMessage = string.Empty;
-
-    [ObservableProperty]
-    private string _newTagName = string.Empty;
-
-    [ObservableProperty]
-    private AdminRole? _selectedRole;
-
-    [ObservableProperty]
-    private string _newRoleName = string.Empty;
-
-    [ObservableProperty]
-    private string _newRoleDescription = string.Empty;
-
-    [ObservableProperty]
-    private string _editRoleName = string.Empty;
-
-    [ObservableProperty]
-    private string _editRoleDescription = string.Empty;
-
-    [ObservableProperty]
-    private RoleColorOption? _selectedRoleColorOption;
-
-    [ObservableProperty]
-    private RoleIconOption? _selectedRoleIconOption;
-
-    [ObservableProperty]
-    private bool _hasRolePermissionChanges;
-
-    [ObservableProperty]
-    private bool _hasRoleControlChanges;
-
-    [ObservableProperty]
-    private DepartmentStop? _selectedDepartmentStop;
-
     /// <summary>
     /// Every Can* gate also checks IsBusy, so all of them are re-raised here or buttons would stay
     /// in their old enabled state after a save finishes.

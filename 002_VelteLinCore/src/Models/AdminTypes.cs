@@ -45,6 +45,7 @@ public sealed class AdminRoleUpdateRequest
     public string? Icon { get; set; }
     public string? Color { get; set; }
     public List<AdminPermissionEffect>? Permissions { get; set; }
+    public List<string>? ControlledRoleIds { get; set; }
 }
 
 public sealed class AdminScoringRule

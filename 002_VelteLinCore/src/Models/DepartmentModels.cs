@@ -32,6 +32,7 @@ public sealed class DepartmentMember
 {
     public string UserId { get; set; } = string.Empty;
     public string? DisplayName { get; set; }
+    public string Email { get; set; } = string.Empty;
     public bool IsLead { get; set; }
 }
 

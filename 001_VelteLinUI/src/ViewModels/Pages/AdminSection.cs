@@ -54,4 +54,6 @@ public enum AdminSection
     Contact,
     /// <summary>스레드 잘 쓴 글 규칙 — 문서 길이, 체크박스 보고, 출처 URL 감점 기준.</summary>
     Scoring,
+    Invitations,
+    S3,
 }

@@ -49,7 +49,7 @@ public partial class AdminViewModel : ViewModelBase
     [ObservableProperty] private string _storageTab = "storage";
     [ObservableProperty] private string _announcementTitle = string.Empty;
     [ObservableProperty] private string _announcementBody = string.Empty;
-    public ObservableCollection<AdminAnnouncement> Announcements { get; } = [];
+    public ObservableCollection<Announcement> Announcements { get; } = [];
 
     public ObservableCollection<Department> Departments { get; } = [];
     [ObservableProperty] private string _newDepartmentCode = string.Empty;

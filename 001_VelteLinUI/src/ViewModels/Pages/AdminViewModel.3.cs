@@ -458,9 +458,6 @@ public partial class AdminViewModel : ViewModelBase
     {
         var events = await this._services.ApiClient.ListAdminActivityAsync(
             100,
-            device: null,
-            upn: null,
-            eventName: null,
             departmentIds: ReportDepartmentIdsParam);
         ActivityEvents.Clear();
         ActivityRows.Clear();

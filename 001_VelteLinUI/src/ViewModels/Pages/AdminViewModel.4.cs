@@ -388,8 +388,8 @@ public partial class AdminViewModel : ViewModelBase
         var page = await _services.ApiClient.ListTrashAsync(
             TrashTab,
             page: 1,
-            pageSize: 100,
-            query: string.IsNullOrWhiteSpace(TrashSearch) ? null : TrashSearch.Trim());
+            size: 100,
+            search: string.IsNullOrWhiteSpace(TrashSearch) ? null : TrashSearch.Trim());
         // Math.Max keeps the label from showing "page 1/0" when the result is empty. For example,
         // 0 items gives "page 1/0" without it and "page 1/1" with it.
         TrashPageLabel = $"{page.Tab}: {page.Total} items (page {page.Page}/{Math.Max(page.Pages, 1)})";

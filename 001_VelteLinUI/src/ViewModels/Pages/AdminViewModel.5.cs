@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core.Models;
 using VelteLin.Core.Services;
-using VelteLin.UI.Navigation;
 using VelteLin.UI.Services;
 
 namespace VelteLin.UI.ViewModels.Pages;
@@ -574,8 +573,8 @@ public partial class AdminViewModel : ViewModelBase
     private async Task LoadScoringAdjustmentsAsync()
     {
         var events = await _services.ApiClient.ListAdminScoreEventsAsync(
-            user: null,
-            manualOnly: true,
+            userId: null,
+            adjustmentsOnly: true,
             limit: 50);
         ScoringAdjustments.Clear();
         foreach (var ev in events)

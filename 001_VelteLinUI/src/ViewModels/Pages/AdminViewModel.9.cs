@@ -5,12 +5,6 @@ namespace VelteLin.UI.ViewModels.Pages;
 
 public partial class AdminViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    public partial string ScoringResetNote { get; set; } = string.Empty;
-
-    [ObservableProperty]
-    public partial bool ShowScoringResetConfirm { get; set; }
-
     partial void OnSelectedSectionChanged(AdminSection value)
     {
         // Leaving both security views clears the one-time MCP key secret so it is no longer shown
@@ -105,7 +99,7 @@ public partial class AdminViewModel : ViewModelBase
             LoadSectionAsync();
     }
 
-    partial void OnSelectedAnnouncementChanged(AdminAnnouncement? value)
+    partial void OnSelectedAnnouncementChanged(Announcement? value)
     {
         OnPropertyChanged(nameof(HasSelectedAnnouncement));
         AnnouncementTitle = value?.Title ?? string.Empty;

@@ -34,7 +34,7 @@ public partial class AdminViewModel : ViewModelBase
     private bool _registrationEnabled;
 
     [ObservableProperty]
-    private AdminAnnouncement? _selectedAnnouncement;
+    private Announcement? _selectedAnnouncement;
 
     [ObservableProperty]
     private bool _messageUnreadReminderEnabled;
