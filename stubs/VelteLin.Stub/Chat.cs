@@ -1,6 +1,7 @@
 // Stand-in for the VelteLin backend (not the real server): channels, channel folders, messages,
 // DMs, read marks and unread counts, stickers, search, notifications and the three WebSockets
-// (/ws/channels/{id}, /ws/dm/{userId}, /ws/user-events).
+// (/ws/channels/{id}, /ws/dm/{userId}, /ws/user-events); the scene-board and video-review rooms
+// share the socket code here and live in Scenes.cs and Projects.cs.
 using System.Net.WebSockets;
 using System.Text.Json;
 using VelteLin.Core.Models;
@@ -89,11 +90,14 @@ public static class ChatApi
                 "channels" when s.Get<Channel>(id) != null => "ch:" + id,
                 "dm" when s.Get<User>(id) != null => "dm:" + Store.Pair(u.Id, id!),
                 "user-events" => "ue",
+                "scene-board" when s.Ws(id!) != null => "scene:" + id,
+                "video-review" when s.Get<AppFile>(id) != null => "video:" + id,
                 _ => null,
             };
             if (room is null) return;
             s.Socks.Add(k = new Sock(u!.Id, room));
             if (room == "ue" && s.Socks.Count(x => x.Room == "ue" && x.UserId == u.Id) == 1) s.PushPresence(u);
+            if (kind == "scene-board") { s.Me = u; s.JoinBoard(k, id!); }
         });
         if (u is null || k is null) { c.Response.StatusCode = u is null ? 401 : 404; return; }
         WebSocket? ws = null;
@@ -113,7 +117,9 @@ public static class ChatApi
                 do { r = await ws.ReceiveAsync(buf, c.RequestAborted); ms.Write(buf, 0, r.Count); }
                 while (!r.EndOfMessage && r.MessageType != WebSocketMessageType.Close);
                 if (r.MessageType == WebSocketMessageType.Close) break;
-                if (JsonSerializer.Deserialize<WsOutgoingMessage>(ms.ToArray(), Store.O) is { } m)
+                if (kind == "scene-board")
+                    await s.Locked(() => s.MoveCursor(k, ms.ToArray()));
+                else if (JsonSerializer.Deserialize<WsOutgoingMessage>(ms.ToArray(), Store.O) is { } m)
                     await s.Locked(() => { s.Me = u; s.OnSocket(k, kind, id, m); });
             }
         }
@@ -124,6 +130,7 @@ public static class ChatApi
             {
                 s.Socks.Remove(k);
                 if (k.Room == "ue" && !s.Socks.Any(x => x.Room == "ue" && x.UserId == u.Id)) s.PushPresence(u);
+                if (kind == "scene-board") s.LeaveBoard(k);
             });
             k.Out.Writer.TryComplete();
             try { await pump; } catch (Exception) { /* the peer is gone */ }

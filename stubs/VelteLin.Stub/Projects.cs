@@ -1,6 +1,7 @@
 // Stand-in for the VelteLin backend (not the real server): departments (read side), projects,
 // members, sections, board columns, tasks with comments, attachments, reminders and approvals,
-// project content (chat, folders, subtitles, comments, revision videos, video comments),
+// project content (chat, folders, subtitles, comments, revision videos, video comments and the
+// video-review room /ws/video-review/{fileId} that passes them to the other reviewers),
 // calendar, stops and the director panel.
 using VelteLin.Core.Models;
 
@@ -130,9 +131,12 @@ public static class ProjectsApi
             s.Edit<ProjectRevisionVideo>(vid, v => v.IsLocked = r.Locked));
         g.MapDelete("/projects/{id}/revision-videos/{vid}", (string id, string vid) => s.Del<ProjectRevisionVideo>(vid));
         g.MapGet("/files/{id}/comments", (string id) => s.Under<VideoComment>(id).OrderBy(c => c.TimecodeSeconds).ToList());
-        g.MapPost("/files/{id}/comments", (string id, CreateVideoCommentRequest r) => s.Add(s.NewVideoComment(r.Content, r.TimecodeSeconds, r.AttachmentFileIds), id));
-        g.MapPatch("/files/{id}/comments/{cid}", (string id, string cid, UpdateVideoCommentRequest r) => s.Patch<VideoComment>(cid, r));
-        g.MapDelete("/files/{id}/comments/{cid}", (string id, string cid) => s.Del<VideoComment>(cid));
+        g.MapPost("/files/{id}/comments", (string id, CreateVideoCommentRequest r) =>
+            s.ToReview(id, "comment_created", s.Add(s.NewVideoComment(r.Content, r.TimecodeSeconds, r.AttachmentFileIds), id)));
+        g.MapPatch("/files/{id}/comments/{cid}", (string id, string cid, UpdateVideoCommentRequest r) =>
+            s.Patch<VideoComment>(cid, r, c => s.ToReview(id, "comment_updated", c)));
+        g.MapDelete("/files/{id}/comments/{cid}", (string id, string cid) => s.L<VideoComment>().RemoveAll(c => c.Id == cid) > 0
+            ? R.Ok(s.ToReview(id, "comment_deleted", new OkResponse { Ok = true }, cid)) : R.NotFound());
         g.MapPost("/files/{id}/frame-revision-task", (string id, CreateVideoFrameRevisionRequest r) =>
         {
             if (s.ProjectOfFile(id) is not { } pid) return R.Err(404, "The video belongs to no project");
@@ -142,6 +146,7 @@ public static class ProjectsApi
             });
             var c = s.Add(s.NewVideoComment(r.Content ?? r.Title, r.TimecodeSeconds, [r.FrameFileId]), id);
             c.TaskId = t.Id;
+            s.ToReview(id, "comment_created", c);
             return R.Ok(new VideoFrameRevisionResult { TaskId = t.Id, FrameFileId = r.FrameFileId, Comment = c });
         });
         g.MapGet("/projects/{id}/task-activity", (string id, int? limit) => s.L<Act>().Where(a => a.ProjectId == id).Reverse().Take(limit ?? 20)
@@ -299,6 +304,13 @@ public sealed partial class Store
     }
     public ProjectSubtitleLanguage SubView(ProjectSubtitleLanguage l) { l.FileCount = Files().Count(f => f.FolderId == l.FolderId); return l; }
 
+    /// <summary>Tells the video's other reviewers (room "video:{fileId}") about a comment, and hands the value on.</summary>
+    public T ToReview<T>(string fileId, string type, T value, string? deletedId = null) where T : notnull
+    {
+        Push(k => k.Room == "video:" + fileId && k.UserId != Me.Id,
+            deletedId is null ? new { Type = type, Comment = value } : new { Type = type, CommentId = deletedId });
+        return value;
+    }
     public VideoComment NewVideoComment(string content, double? timecode, List<string>? fileIds) => new()
     {
         AuthorId = Me.Id, AuthorName = Me.DisplayName, Content = content, TimecodeSeconds = timecode,

@@ -86,12 +86,14 @@ public sealed class Bag
     public string? SectionId { get; set; }
 }
 
-/// <summary>An open socket: its user, its room ("ch:id", "dm:a|b" or "ue") and its send queue.</summary>
+/// <summary>An open socket: its user, its room ("ch:id", "dm:a|b", "ue", "scene:pid" or "video:fileId") and its send queue.</summary>
 public sealed class Sock(string userId, string room)
 {
     public string UserId { get; } = userId;
     public string Room { get; } = room;
     public System.Threading.Channels.Channel<byte[]> Out { get; } = System.Threading.Channels.Channel.CreateUnbounded<byte[]>();
+    /// <summary>On a scene-board socket: the viewer and where its cursor is.</summary>
+    public ScenePresence? Cursor { get; set; }
 }
 
 public static class R

@@ -104,3 +104,16 @@ public sealed class SceneNote : SceneNoteRequest
     public string? UpdatedAt { get; set; }
     public string? UpdatedByName { get; set; }
 }
+
+/// <summary>Another viewer of the scene board: who, which tab and scene, and where the cursor is
+/// (no coordinates while it is off the canvas).</summary>
+public sealed class ScenePresence
+{
+    public string UserId { get; set; } = string.Empty;
+    public string UserName { get; set; } = string.Empty;
+    public string? GroupId { get; set; }
+    public string? SceneId { get; set; }
+    public double? CursorX { get; set; }
+    public double? CursorY { get; set; }
+    public bool Visible { get; set; }
+}

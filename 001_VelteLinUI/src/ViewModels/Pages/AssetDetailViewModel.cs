@@ -156,18 +156,18 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
     public AssetDetailViewModel(
         AppServices services,
         string fileId,
-        Action? goBack = null,
+        Action? onBack = null,
         Action<string>? openVideoReview = null,
         Action<string>? openAsset = null,
-        Action<string, string>? openTaskBoard = null,
+        Action<string, string>? openProject = null,
         Action<string>? openVersionHistory = null)
     {
         _services = services;
         FileId = fileId;
-        _goBack = goBack;
+        _goBack = onBack;
         _openVideoReview = openVideoReview;
         _openAsset = openAsset;
-        _openTaskBoard = openTaskBoard;
+        _openTaskBoard = openProject;
         ActivityLogs = new ActivityLogsOverlayViewModel(services);
         FileDetail = new FileDetailOverlayViewModel(services, openVersionHistory);
         // Loading starts from the constructor without being awaited; errors are caught inside
@@ -235,7 +235,7 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
             // A unique temp name keeps the original extension, so the uploaded replacement keeps
             // the same file type.
             var tempPath = Path.Combine(Path.GetTempPath(), $"zallelor-asset-{FileId}-{Guid.NewGuid():N}{ext}");
-            await File.WriteAllTextAsync(tempPath, EditDraft, Encoding.UTF8);
+            await File.WriteAllTextAsync(tempPath, EditDraft, new UTF8Encoding(false));
 
             try
             {
@@ -594,7 +594,7 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
         const string mediumSize = "medium";
         // Tries the medium preview, then the default preview, then the full file; each fallback
         // runs only when the previous call returns null.
-        var bytes = await _services.ApiClient.GetPreviewAsync(FileId, size: mediumSize)
+        var bytes = await _services.ApiClient.GetPreviewAsync(FileId, variant: mediumSize)
                     ?? await _services.ApiClient.GetPreviewAsync(FileId)
                     ?? await _services.ApiClient.DownloadFileAsync(FileId);
         // An empty payload leaves the preview and palette cleared by the steps above.

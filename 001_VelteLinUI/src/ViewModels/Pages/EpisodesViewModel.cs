@@ -91,14 +91,14 @@ public partial class EpisodesViewModel : ViewModelBase
 
     public EpisodesViewModel(
         AppServices services,
-        Action<string, string> openTaskBoard,
-        Action<string, string> openSceneBoard,
-        Action<string>? openScenario = null)
+        Action<string, string> openBoard,
+        Action<string, string> openScenarios,
+        Action<string>? onOpenScenario = null)
     {
         _services = services;
-        _openTaskBoard = openTaskBoard;
-        _openSceneBoard = openSceneBoard;
-        _openScenario = openScenario;
+        _openTaskBoard = openBoard;
+        _openSceneBoard = openScenarios;
+        _openScenario = onOpenScenario;
 
         // Set the initial filter selections
         SelectedFavoriteFilter = FavoriteFilterOptions[0];

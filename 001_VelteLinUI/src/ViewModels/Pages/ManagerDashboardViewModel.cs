@@ -77,7 +77,7 @@ public partial class ManagerDashboardViewModel : ViewModelBase, IAsyncDisposable
         Action<Modules.OpenTaskBoardIntent> openTask,
         Action<string> openMeeting,
         Action openCalendar,
-        bool initialize = true)
+        bool embedded = true)
     {
         _services = services;
         PeopleAudit = new PeopleAuditTableViewModel(services, "Proje yöneticisi / Kısıtlı ekip");
@@ -86,7 +86,7 @@ public partial class ManagerDashboardViewModel : ViewModelBase, IAsyncDisposable
         _openCalendar = openCalendar;
         _services.DepartmentContext.ActiveDepartmentChanged += DepartmentChanged;
         _timer.Tick += Tick;
-        if (initialize)
+        if (embedded)
         {
             _timer.Start();
             _ = RefreshAsync();

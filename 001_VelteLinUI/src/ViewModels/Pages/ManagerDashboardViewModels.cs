@@ -3,11 +3,8 @@ using CommunityToolkit.Mvvm.Input;
 using System.Threading;
 using System.Timers;
 using System.Windows.Input;
-using VelteLin.Core.Planning;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels.Components;
-using VelteLin.UI.ViewModels.Dialogs;
-using VelteLin.UI.ViewModels.Shell;
 using Timer = System.Timers.Timer;
 
 namespace VelteLin.UI.ViewModels.Pages;

@@ -45,10 +45,10 @@ public partial class ScenarioEditorViewModel : ViewModelBase
 
     public ObservableCollection<VideoComment> Comments { get; } = new();
 
-    public ScenarioEditorViewModel(AppServices services, string fileId, Action goBack)
+    public ScenarioEditorViewModel(AppServices services, string fileId, Action onBack)
     {
         _services = services;
-        _goBack = goBack;
+        _goBack = onBack;
         FileId = fileId;
         // A blank id puts the page into a fatal state that blocks load, save and comment commands
         // for its lifetime.
@@ -86,9 +86,9 @@ public partial class ScenarioEditorViewModel : ViewModelBase
         var tempPath = Path.Combine(Path.GetTempPath(), $"zallelor-scenario-{FileId}-{Guid.NewGuid():N}.txt");
         try
         {
-            // Writes UTF-8, matching the UTF-8 decoding in LoadAsync, so text survives a save and
-            // reload.
-            await File.WriteAllTextAsync(tempPath, Content, Encoding.UTF8);
+            // Writes UTF-8 without a byte-order mark, matching the UTF-8 decoding in LoadAsync, so
+            // text survives a save and reload unchanged.
+            await File.WriteAllTextAsync(tempPath, Content, new UTF8Encoding(false));
             var updated = await _services.ApiClient.ReplaceFileContentAsync(FileId, tempPath);
             // Takes the name from the server reply, which may differ from the one loaded earlier.
             FileName = updated.Name;

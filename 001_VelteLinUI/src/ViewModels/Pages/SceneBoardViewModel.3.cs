@@ -116,7 +116,7 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
         RedoCommand.NotifyCanExecuteChanged();
     }
 
-    private void RecordPlacements(string label, IEnumerable<(CanvasItemViewModel Item, Placement Target)> changed)
+    private void RecordPlacements(string label, params IEnumerable<(CanvasItemViewModel Item, Placement Target)> changed)
     {
         // Target is the placement before the change and Placement.Of reads the item now, so
         // unchanged items are filtered out and a gesture that moved nothing records no edit.

@@ -144,16 +144,6 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
             return;
         }
 
-        // Snapshots are taken and origins cleared before awaiting the save, so a new drag can
-        // start without the pending save being altered.
-        var snaps = _moveOrigins.Keys.Select(i => i.Snapshot()).ToList();
-        _moveOrigins.Clear();
-        await RunCanvasMutationAsync(async () =>
-        {
-            var result = await _services.SceneService.UpdateItemsAsync(snaps);
-            if (result.IsSuccess)
-                StatusMessage = snaps.Count == 1 ? $"{snaps[0].Name} taşındı" : $"{snaps.Count} öğe taşındı";
-            return result;
-        });
+        await MoveCanvasItemsAsync();
     }
 }

@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core.Models;
-using VelteLin.UI.Helpers;
-using VelteLin.UI.Models;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels.Comments;
 
@@ -13,43 +11,6 @@ namespace VelteLin.UI.ViewModels.Pages;
 
 public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
 {
-    [ObservableProperty]
-    private double _canvasZoom = 1.0;
-
-    /// <summary>ノートモード（ドラッグで作成）。</summary>
-    [ObservableProperty]
-    private bool _isAddingNote;
-
-    /// <summary>左端のツールバー: select / note / box / label / progress。</summary>
-    [ObservableProperty]
-    private string _activeTool = SceneCanvasTools.Select;
-
-    /// <summary>ペン（note）の線の太さ。</summary>
-    [ObservableProperty]
-    private double _penWidth = 3;
-
-    /// <summary>ペン（note）の先端形状。</summary>
-    [ObservableProperty]
-    private string _penTip = SceneCanvasTools.Brush;
-
-    /// <summary>作成時の進捗（ラベル・バー共通、作成後は詳細で編集）。</summary>
-    [ObservableProperty]
-    private int _editProgress;
-
-    /// <summary>作成時の仕上がり状態（バーのみ・作成後は詳細で編集）。</summary>
-    [ObservableProperty]
-    private bool _editCompleted;
-
-    [ObservableProperty]
-    private string _noteColor = "#FFE9B3";
-
-    [ObservableProperty]
-    private string _editNoteContent = "";
-
-    /// <summary>選択中のシーンフレームの色。</summary>
-    [ObservableProperty]
-    private string _editFrameColor = "#008B8B";
-
     /// <summary>選択中のシーン（変わるたびに詳細の数値を入れ替える）。</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSelectedScene))]
@@ -229,59 +190,4 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
         }
         OnPropertyChanged(nameof(ShowNoteMentions));
     }
-
-    [RelayCommand] private void GoBack() => Back();
-    [RelayCommand] private async Task RefreshAsync() => await LoadAllAsync();
-
-    [RelayCommand] private void ToggleCanvasFocusMode() => IsCanvasFocusMode = !IsCanvasFocusMode;
-    [RelayCommand] private void ToggleCanvasFullScreen() => IsCanvasFullScreen = !IsCanvasFullScreen;
-
-    [RelayCommand] private void SelectScene(SceneCardViewModel card) => SelectItem(card);
-    /// <summary>
-    /// The note selection is cleared before the new item is assigned, so the change handler starts
-    /// from an empty note selection.
-    /// </summary>
-    [RelayCommand] private void SelectItem(CanvasItemViewModel? item) { ClearNoteSelection(); SelectedItem = item; }
-    /// <summary>
-    /// Choosing the group that is already selected (same Id) deselects it, which removes the
-    /// filter.
-    /// </summary>
-    [RelayCommand] private void SelectGroup(SceneGroupItemViewModel group) => SelectedGroup = SelectedGroup?.Id == group.Id ? null : group;
-    [RelayCommand] private void CloseDetail() { SelectedScene = null; SelectedItem = null; ShowDetail = false; }
-
-    // 削除はキャンバスから直接行わない：いつもの確認モーダルを経由する。
-    [RelayCommand] private void RequestDeleteSelected() { if (CanDeleteSelected) ShowDeleteConfirm = true; }
-    [RelayCommand] private void CancelDelete() => ShowDeleteConfirm = false;
-    [RelayCommand] private async Task ConfirmDeleteAsync() => await DeleteSelectedAsync();
-    [RelayCommand] private async Task SaveLayoutAsync() => await SaveDetailLayoutAsync();
-    [RelayCommand] private async Task ToggleLockAsync() => await ToggleLockAsync(ViewSelectedScene?.LayoutState);
-
-    [RelayCommand] private async Task CreateGroupAsync() => await CreateGroupNamedAsync("");
-    [RelayCommand] private async Task CreateSceneTabAsync() => await OpenSceneViewAsync();
-    [RelayCommand] private async Task RenameGroupAsync() => await RenameGroupAsync(RenameGroupName);
-    /// <summary>
-    /// -1 is passed when no group is selected.
-    /// </summary>
-    [RelayCommand] private async Task DeleteGroupAsync() => await DeleteGroupAsync(SelectedGroup?.Id ?? -1);
-    [RelayCommand] private async Task MoveGroupUpAsync() => await MoveGroupNavAsync(-1);
-    [RelayCommand] private async Task MoveGroupDownAsync() => await MoveGroupNavAsync(1);
-    [RelayCommand] private async Task MoveSceneUpAsync() => await MoveSceneNavAsync(-1);
-    [RelayCommand] private async Task MoveSceneDownAsync() => await MoveSceneNavAsync(1);
-
-    [RelayCommand] private async Task UploadLayoutsAsync() => await UploadCanvasAssetsAsync();
-    [RelayCommand] private async Task UploadBackgroundAsync() => await UploadBackgroundAssetsAsync();
-    [RelayCommand] private async Task DownloadSelectedLayoutAsync() => await DownloadSelectedLayoutAssetAsync();
-
-    [RelayCommand(CanExecute = nameof(CanUndo), AllowConcurrentExecutions = true)] private async Task UndoAsync() => await UndoAsync();
-    [RelayCommand(CanExecute = nameof(CanRedo), AllowConcurrentExecutions = true)] private async Task RedoAsync() => await RedoAsync();
-
-    /// <summary>
-    /// A null user is ignored, and the note text stays as it was.
-    /// </summary>
-    [RelayCommand] private void InsertNoteMention(DirectoryUserViewModel? u) { if (u is not null) EditNoteContent = MentionParser.InsertMention(EditNoteContent, u.Handle); }
-
-    /// <summary>
-    /// A null tool falls back to the select tool.
-    /// </summary>
-    [RelayCommand] private void SelectTool(string? tool) => ActiveTool = tool ?? SceneCanvasTools.Select;
 }

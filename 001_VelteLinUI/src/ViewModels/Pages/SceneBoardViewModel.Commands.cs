@@ -6,8 +6,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core.Models;
 using VelteLin.UI.Services;
-using VelteLin.UI.ViewModels.Dialogs;
-using VelteLin.UI.Views.Dialogs;
 
 namespace VelteLin.UI.ViewModels.Pages;
 
@@ -55,11 +53,9 @@ public partial class SceneBoardViewModel
                 }
                 else
                 {
-                    var after = Placement.Of(item);
                     // The recorded placement keeps the new size but the pre-drag position, so undo
                     // restores where the item started.
-                    after.X = before.X;
-                    after.Y = before.Y;
+                    var after = Placement.Of(item) with { X = before.X, Y = before.Y };
                     placements.Add((item, after));
                 }
             }

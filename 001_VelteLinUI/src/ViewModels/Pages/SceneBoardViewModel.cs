@@ -31,7 +31,7 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
 
     private readonly AppServices _services;
     private readonly Action _goBack;
-    private readonly Dictionary<string, List<SceneBoardComment>> _commentsByScene = new();
+    private Dictionary<string, List<SceneBoardComment>> _commentsByScene = new();
     private SceneBoardWebSocketService? _webSocket;
     private bool _suppressGroupSelection;
     private int _thumbnailLoadGeneration;
@@ -57,12 +57,6 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
     private string _statusMessage = string.Empty;
 
     [ObservableProperty]
-    private SceneCardViewModel? _selectedScene;
-
-    [ObservableProperty]
-    private CanvasItemViewModel? _selectedItem;
-
-    [ObservableProperty]
     private bool _showDeleteDialog;
 
     [ObservableProperty]
@@ -70,9 +64,6 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
 
     [ObservableProperty]
     private string _deleteDialogMessage = string.Empty;
-
-    [ObservableProperty]
-    private SceneGroupItemViewModel? _selectedGroup;
 
     [ObservableProperty]
     private bool _showDetail;
@@ -99,9 +90,6 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
     private string _newGroupName = string.Empty;
 
     [ObservableProperty]
-    private bool _isEmbedded;
-
-    [ObservableProperty]
     private string _renameGroupName = string.Empty;
 
     [ObservableProperty]
@@ -111,16 +99,10 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
     private double _boardHeight = MinBoardHeight;
 
     [ObservableProperty]
-    private bool _isCanvasFocusMode;
-
-    [ObservableProperty]
-    private bool _isCanvasFullScreen;
-
-    [ObservableProperty]
     private double _canvasZoom = 1;
 
     private readonly Dictionary<string, CanvasHistory> _histories = new();
-    private readonly List<SceneNoteViewModel> _allNotes = new();
+    private List<SceneNoteViewModel> _allNotes = new();
     private readonly Dictionary<string, string> _restoredNoteIds = new();
 
     public ObservableCollection<DirectoryUserViewModel> NoteMentionCandidates { get; } = new();
@@ -225,14 +207,14 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
     [ObservableProperty]
     private bool _editCompleted;
 
-    public SceneBoardViewModel(AppServices services, string projectId, string? projectName, Action? goBack = null, bool isEmbedded = false)
+    public SceneBoardViewModel(AppServices services, string projectId, string? projectName, Action? onBack = null, bool embedded = false)
     {
         _services = services;
         // A no-op default lets GoBack call the delegate without a null check when the board is
         // embedded.
-        _goBack = goBack ?? (() => { });
+        _goBack = onBack ?? (() => { });
         CommentThread = new CommentThreadViewModel(UserDirectory.Shared(services));
-        IsEmbedded = isEmbedded;
+        IsEmbedded = embedded;
         ProjectId = projectId;
         ProjectName = projectName ?? "Canva";
         // An explicit "mouse" or "trackpad" setting wins; any other or missing value falls back to

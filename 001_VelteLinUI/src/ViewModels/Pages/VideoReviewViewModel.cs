@@ -106,10 +106,10 @@ public partial class VideoReviewViewModel : ViewModelBase, IAsyncDisposable
         }
     }
 
-    public VideoReviewViewModel(AppServices services, string fileId, Action? goBack = null)
+    public VideoReviewViewModel(AppServices services, string fileId, Action? onBack = null)
     {
         _services = services;
-        _goBack = goBack;
+        _goBack = onBack;
         FileId = fileId;
         double? lastPosition = null;
         Playback.PropertyChanged += (_, e) =>
