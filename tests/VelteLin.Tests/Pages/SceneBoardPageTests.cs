@@ -98,4 +98,34 @@ public sealed class SceneBoardPageTests(StubFixture stub)
         await board.DisposeAsync();
         await other.DisposeAsync();
     });
+
+    [Fact]
+    public Task Undo_and_redo_replay_a_notes_creation_and_edit_even_after_it_comes_back_under_a_new_id() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await AdminAsync();
+        var project = (await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Pilot {Guid.NewGuid():N}"[..14] }))!;
+        await admin.ApiClient.CreateSceneGroupAsync(project.Id, "Orman");
+        var board = await OpenAsync(admin, project);
+        async Task<string> Stored() => string.Join(",", (await admin.ApiClient.GetProjectWorkspaceAsync(project.Id)).Notes.Select(n => $"{n.Id}:{n.Content}"));
+
+        board.SelectToolCommand.Execute("note");
+        await board.CreateNoteAsync(10, 10, 200, 120);
+        var first = board.SelectedNote!.Note.Id;
+        board.EditNoteContent = "Sis";
+        await board.SaveNoteCommand.ExecuteAsync(null);
+        Assert.Equal($"{first}:Sis", await Stored());
+
+        await board.UndoCommand.ExecuteAsync(null);
+        Assert.Equal($"{first}:", await Stored());
+        await board.UndoCommand.ExecuteAsync(null);
+        Assert.Equal(("", false, true), (await Stored(), board.CanUndo, board.CanRedo));
+
+        await board.RedoCommand.ExecuteAsync(null);
+        var second = Assert.Single(board.CanvasItems.OfType<SceneNoteViewModel>()).Note.Id;
+        Assert.NotEqual(first, second);
+        await board.RedoCommand.ExecuteAsync(null);
+        Assert.Equal(($"{second}:Sis", "", false), (await Stored(), board.ErrorMessage, board.CanRedo));
+        Assert.Equal("Düzenleme yinelendi.", board.StatusMessage);
+        await board.DisposeAsync();
+    });
 }

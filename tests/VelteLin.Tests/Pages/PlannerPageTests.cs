@@ -1,0 +1,42 @@
+using VelteLin.Tests.Stub;
+using VelteLin.Tests.UI;
+using VelteLin.UI.ViewModels.Pages;
+
+namespace VelteLin.Tests.Pages;
+
+/// <summary>The episodes planner as ProjectsModule creates it, against the stand-in.</summary>
+[Collection("stub")]
+public sealed class PlannerPageTests(StubFixture stub)
+{
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
+        Assert.True(condition());
+    }
+
+    [Fact]
+    public Task An_episode_created_in_the_planner_is_listed_in_its_season_and_opens_its_scene_board() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.ClientAsync();
+        await admin.AuthService.LoginAsync(StubFixture.AdminEmail, StubFixture.AdminPassword);
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var scenes = new List<(string Id, string Name)>();
+        var planner = new EpisodesViewModel(admin,
+            openBoard: (_, _) => { },
+            openScenarios: (id, name) => scenes.Add((id, name)),
+            onOpenScenario: _ => { });
+        await Until(() => !planner.IsLoading);
+
+        planner.BeginCreateCommand.Execute(null);
+        (planner.CreateName, planner.CreateSeason, planner.CreateEpisode) = ($"Kayıp Anahtar {tag}", "2", "7");
+        await planner.ConfirmCreateCommand.ExecuteAsync(null);
+        Assert.Equal(("", false), (planner.ErrorMessage, planner.ShowCreateDialog));
+        var card = planner.SeasonGroups.SelectMany(g => g.Episodes).Single(e => e.Name.EndsWith(tag));
+        Assert.Equal(("Sezon 2", "S2 · B7", "ACTIVE"), (planner.SeasonGroups.Single(g => g.Episodes.Contains(card)).Title, card.EpisodeBadge, card.StatusLabel));
+
+        planner.SearchText = tag;
+        Assert.Equal((true, 1), (planner.ShowFlatList, planner.VisibleProjectCount));
+        planner.OpenEpisodeScenesCommand.Execute(planner.FlatEpisodes[0]);
+        Assert.Equal((card.ProjectId, card.Name), Assert.Single(scenes));
+    });
+}
