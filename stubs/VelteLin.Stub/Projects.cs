@@ -141,7 +141,7 @@ public static class ProjectsApi
                 ProjectId = pid, Title = r.Title, Description = r.Content, SectionId = r.SectionId, AssigneeId = r.AssigneeId, DueDate = r.DueDate, AttachmentFileIds = [r.FrameFileId],
             });
             var c = s.Add(s.NewVideoComment(r.Content ?? r.Title, r.TimecodeSeconds, [r.FrameFileId]), id);
-            c.TaskId = t.Id;
+            (c.TaskId, c.RevisionKind) = (t.Id, r.RevisionKind);
             return R.Ok(new VideoFrameRevisionResult { TaskId = t.Id, FrameFileId = r.FrameFileId, Comment = c });
         });
         g.MapGet("/projects/{id}/task-activity", (string id, int? limit) => s.L<Act>().Where(a => a.ProjectId == id).Reverse().Take(limit ?? 20)

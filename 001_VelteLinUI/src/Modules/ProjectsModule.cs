@@ -105,10 +105,10 @@ public sealed class ProjectsModule : ShellModule
             ? new EpisodesListViewModel(host.Services,
                 (projectId, projectName, initialView) => OpenTaskBoard(projectId, projectName, initialView, () => ShowPlannerAsync()),
                 ScenarioBoard,
-                onOpenScenario: OpenScenario,
-                onOpenRadar: id => host.Dispatch("video.review", id))
+                openScenario: OpenScenario,
+                openVideo: id => host.Dispatch("video.review", id))
             : new ProjectsListViewModel(host.Services,
-                onOpenBoard: (projectId, projectName, initialView) => OpenTaskBoard(projectId, projectName, initialView, () => ShowPlannerAsync()));
+                openTaskBoard: (projectId, projectName, initialView) => OpenTaskBoard(projectId, projectName, initialView, () => ShowPlannerAsync()));
 
         void ScenarioBoard(string projectId, string projectName) =>
             OpenSceneBoard(projectId, projectName, () => ShowPlannerAsync());
@@ -139,11 +139,11 @@ public sealed class ProjectsModule : ShellModule
         var host = Host();
         _ = host.NavigateAsync(() =>
             new TaskBoardViewModel(host.Services, projectId, projectName,
-                onBack: () => (goBack ?? ShowProjectListAsync)(),
-                onOpenChannel: id => host.Dispatch("channel.open", id),
-                onOpenScenarios: OpenScenario,
-                onOpenFile: id => host.Dispatch("file.open", id),
-                onOpenVideoReview: id => host.Dispatch("video.review", id),
+                goBack: () => (goBack ?? ShowProjectListAsync)(),
+                openChannel: id => host.Dispatch("channel.open", id),
+                openScenario: OpenScenario,
+                openAsset: id => host.Dispatch("file.open", id),
+                openVideoReview: id => host.Dispatch("video.review", id),
                 initialView, initialTaskId));
     }
 

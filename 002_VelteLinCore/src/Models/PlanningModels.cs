@@ -178,4 +178,6 @@ public sealed class VideoComment
     public bool Resolved { get; set; }
     public string CreatedAt { get; set; } = string.Empty;
     public List<VideoCommentAttachment> Attachments { get; set; } = [];
+    /// <summary>"frame" or "channel" for a comment made with a revision task.</summary>
+    public string RevisionKind { get; set; } = "frame";
 }

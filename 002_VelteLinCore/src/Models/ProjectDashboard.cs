@@ -14,6 +14,11 @@ namespace VelteLin.Core.Models;
 /// </summary>
 public static class ProjectDashboard
 {
+    public const string ApprovedStatus = "approved";
+
+    /// <summary>The supervisor has approved; the director's approval is still to come.</summary>
+    public const string SupervisorApprovedStatus = "pending_director";
+
     /// <summary>
     /// An explicitly flagged column wins, and if several are flagged the first one listed is used.
     /// Otherwise the column with the highest SortOrder is used, and ties go to the first listed. An
@@ -76,4 +81,10 @@ public static class ProjectDashboard
     /// An empty or whitespace-only id counts as unassigned, the same as null.
     /// </summary>
     public static bool Unassigned(ProjectTask task) => string.IsNullOrWhiteSpace(task.AssigneeId);
+
+    /// <summary>
+    /// The dashboard's default bucket: overdue, awaiting approval, or open and unassigned.
+    /// </summary>
+    public static bool NeedsAttention(ProjectTask task, string done, DateTime today) =>
+        Overdue(task, done, today) || Pending(task, done) || (Unassigned(task) && !Completed(task, done));
 }

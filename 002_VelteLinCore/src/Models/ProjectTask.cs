@@ -46,6 +46,10 @@ public sealed class ProjectTask
     public List<string> SubtaskIds { get; set; } = [];
     public string CreatedAt { get; set; } = string.Empty;
     public string StatusChangedAt { get; set; } = string.Empty;
+
+    /// <summary>A subtask whose parent is among the given tasks.</summary>
+    public bool IsSubtask(IReadOnlyDictionary<string, ProjectTask> tasksById) =>
+        !string.IsNullOrWhiteSpace(ParentTaskId) && tasksById.ContainsKey(ParentTaskId);
 }
 
 public sealed class TaskDoneApprovalRequest

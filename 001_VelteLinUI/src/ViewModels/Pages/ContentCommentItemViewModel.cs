@@ -52,7 +52,7 @@ public partial class ContentCommentItemViewModel : ObservableObject
     public bool HasDirectoryUser => DirectoryUser is not null;
     public IBrush? AuthorNameBrush => RolePalette.NameBrushOrDefault(DirectoryUser?.Role);
     [ObservableProperty] private string _presenceLabel = "offline";
-    [ObservableProperty] private IBrush _statusRingBrush = PresencePalette.Offline;
+    [ObservableProperty] private IBrush _statusRingBrush = PresenceBrushes.Offline;
     /// <summary>
     /// Matches the 0.55 that SetPresence applies for "offline", so the first render already looks
     /// offline.
@@ -102,7 +102,7 @@ public partial class ContentCommentItemViewModel : ObservableObject
             "online" => "online",
             _ => "offline",
         };
-        StatusRingBrush = PresencePalette.RingFor(PresenceLabel);
+        StatusRingBrush = PresenceBrushes.For(PresenceLabel);
         AvatarOpacity = PresenceLabel == "offline" ? 0.55 : 1;
         // PresenceTooltip is computed, so it has to be raised by hand after PresenceLabel changes.
         OnPropertyChanged(nameof(PresenceTooltip));

@@ -146,8 +146,8 @@ public partial class EpisodesListViewModel : ProjectListViewModel, IAsyncDisposa
             episode.ProjectId,
             episode.Name,
             () => CloseEpisodeEditorCommand.Execute(null),
-            defaultContentId: "content",
-            embedded: true);
+            initialView: "content",
+            contentOnly: true);
         EpisodeEditor.ContentTaskSaved += OnEpisodeContentTaskSaved;
     }
 

@@ -120,7 +120,7 @@ public partial class ProgressMatrixViewModel : ObservableObject
                 NormalizeSectionKey(section.Label), out var themeColors
             ) ? themeColors.ForTheme(dark) : SectionThemeColors.Slate.ForTheme(dark);
             headers.Add(new ProgressSectionHeaderViewModel(
-                section.Key, section.Label, colors.Header, colors.Body, colors.GridLine));
+                section.Key, section.Label, colors.Header, colors.Background, colors.Foreground));
         }
 
         // Any theme, column-count, key or label change counts as a header change. Every row is

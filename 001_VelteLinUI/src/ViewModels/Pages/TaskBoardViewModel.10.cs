@@ -477,7 +477,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
                     }
                     catch
                     {
-                        return Array.Empty<TaskAttachment>();
+                        return new List<TaskAttachment>();
                     }
                 }).ToList());
 

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using AppThemeService = VelteLin.UI.Services.ThemeService;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
@@ -10,7 +9,6 @@ using Material.Icons;
 using VelteLin.Core.Models;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels.Components;
-using BoardFilterItemViewModel = VelteLin.UI.ViewModels.Components.BoardFilterItemViewModel;
 
 namespace VelteLin.UI.ViewModels.Pages;
 
@@ -240,7 +238,7 @@ public partial class TaskBoardViewModel
         {
             return;
         }
-        await PatchTaskAsync(ListQuickEditTask, new UpdateTaskRequest { AssigneeId = chip.UserId ?? string.Empty }, recordHistory: false);
+        await PatchTaskAsync(ListQuickEditTask, new UpdateTaskRequest { AssigneeId = chip.UserId ?? string.Empty }, rebuildBoard: false);
         RebuildListAssigneeOptions();
     }
 
@@ -277,7 +275,7 @@ public partial class TaskBoardViewModel
                 StartDate = ListEditStartDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
                 DueDate = ListEditDueDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty
             },
-            recordHistory: false);
+            rebuildBoard: false);
     }
 
     [RelayCommand]

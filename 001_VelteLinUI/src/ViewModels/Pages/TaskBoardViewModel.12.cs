@@ -138,6 +138,39 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
     }
 
     /// <summary>
+    /// Fills the map of revision comments by task outside the revision view, so the board and list
+    /// can leave revision tasks out; the map is loaded once, from the active revision video.
+    /// </summary>
+    private async Task EnsureRevisionTaskIdsLoadedAsync()
+    {
+        if (_revisionCommentByTaskId.Count > 0)
+            return;
+        try
+        {
+            var fileId = (await _services.ApiClient.GetProjectAsync(ProjectId)).RevisionVideoFileId;
+            if (string.IsNullOrWhiteSpace(fileId))
+            {
+                var videos = await _services.ApiClient.ListProjectRevisionVideosAsync(ProjectId);
+                fileId = (videos.FirstOrDefault(v => v.IsActive) ?? videos.LastOrDefault())?.FileId;
+            }
+            if (string.IsNullOrWhiteSpace(fileId) || _revisionCommentByTaskId.Count > 0)
+                return;
+
+            var comments = await _services.ApiClient.ListVideoCommentsAsync(fileId);
+            _revisionCommentByTaskId = comments
+                .Where(c => !string.IsNullOrWhiteSpace(c.TaskId))
+                .GroupBy(c => c.TaskId!, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+            if (_revisionCommentByTaskId.Count > 0)
+                RebuildBoardColumns();
+        }
+        catch (Exception)
+        {
+            // Without the map the board simply keeps showing revision tasks.
+        }
+    }
+
+    /// <summary>
     /// A non-ready video (for example still processing) gets a null source. The URL is built lazily
     /// so the access token current at open time is used.
     /// </summary>

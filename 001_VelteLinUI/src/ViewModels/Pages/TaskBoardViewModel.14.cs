@@ -1,5 +1,3 @@
-using VelteLin.Core.Enums;
-using VelteLin.Core.Helpers;
 using VelteLin.Core.Models;
 using VelteLin.UI.Services;
 using CommunityToolkit.Mvvm.Input;

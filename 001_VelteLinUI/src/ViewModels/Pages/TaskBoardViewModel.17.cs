@@ -10,104 +10,11 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using VelteLin.UI.Services;
-using VelteLin.UI.Services.Theme;
-using VelteLin.UI.ViewModels.Common;
-using VelteLin.UI.ViewModels.Content;
-using VelteLin.UI.ViewModels.Discussions;
 
 namespace VelteLin.UI.ViewModels.Pages;
 
 public partial class TaskBoardViewModel
 {
-    [ObservableProperty]
-    private bool _isLoadingSettings;
-
-    [ObservableProperty]
-    private bool _isSavingProjectSettings;
-
-    [ObservableProperty]
-    private bool _isDeletingProject;
-
-    [ObservableProperty]
-    private bool _showDeleteProjectConfirm;
-
-    [ObservableProperty]
-    private bool _deleteProjectFiles;
-
-    [ObservableProperty]
-    private string deleteProjectErrorMessage = string.Empty;
-
-    [ObservableProperty]
-    private string settingsErrorMessage = string.Empty;
-
-    [ObservableProperty]
-    private UserSummary? selectedUserToAdd;
-
-    [ObservableProperty]
-    private RoleSimple? selectedRoleToAdd;
-
-    [ObservableProperty]
-    private string settingsProjectName = "Project";
-
-    [ObservableProperty]
-    private string settingsDescription = string.Empty;
-
-    [ObservableProperty]
-    private decimal settingsSeasonNumber;
-
-    [ObservableProperty]
-    private decimal settingsEpisodeNumber;
-
-    [ObservableProperty]
-    private bool settingsIsPrivate;
-
-    [ObservableProperty]
-    private bool settingsIsCompleted;
-
-    [ObservableProperty]
-    private bool settingsIsPassive;
-
-    [ObservableProperty]
-    private string settingsStatus = "TODO";
-
-    [ObservableProperty]
-    private bool settingsRoleBasedTaskVisibility;
-
-    [ObservableProperty]
-    private DateTime? settingsStartDate = DateTime.Today;
-
-    [ObservableProperty]
-    private DateTime? settingsEndDate = DateTime.Today;
-
-    [ObservableProperty]
-    private string settingsOwnerName = "No owner";
-
-
-    [ObservableProperty]
-    private string newSubtaskTitle = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanAddSubtask))]
-    private bool isCreatingSubtask;
-
-    /// <summary>
-    /// HasSelectedHiddenSubtasks is derived from this note, so a change here also raises it.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedHiddenSubtasks))]
-    private string selectedHiddenSubtaskNote = "0 hidden subtasks";
-
-    /// <summary>
-    /// Timeline layout: the width of one week in pixels, and how many weeks the scale spans.
-    /// </summary>
-    [ObservableProperty]
-    private double timelineWeekWidth = 260;
-
-    [ObservableProperty]
-    private int timelineScaleWeeks = 6;
-
-    [ObservableProperty]
-    private DateTime timelineFocusDate = DateTime.Today;
     partial void OnShowBoardFilterPanelChanged(bool value)
     {
         OnPropertyChanged(nameof(ShowVisibleBoardFilterPanel));

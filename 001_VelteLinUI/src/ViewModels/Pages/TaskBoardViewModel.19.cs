@@ -12,7 +12,6 @@ using Avalonia.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelteLin.Core.Models;
-using VelteLin.UI.Assets;
 using VelteLin.UI.Controls;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;

@@ -397,6 +397,12 @@ public partial class TaskBoardViewModel : ViewModelBase
 
     public bool HasCalendarEvents => CalendarDayGroups.Count > 0;
 
+    private async Task WaitForBoardLoadAsync()
+    {
+        while (IsLoading)
+            await Task.Delay(50);
+    }
+
     private async Task LoadCalendarAsync()
     {
         if (!IsCalendarView)

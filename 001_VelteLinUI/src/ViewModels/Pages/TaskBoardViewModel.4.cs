@@ -14,11 +14,8 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using LibVLCSharp.Shared;
 using VelteLin.Core;
-using VelteLin.Core.Auth;
 using VelteLin.Core.Models;
-using VelteLin.Core.Presence;
 using VelteLin.Core.Services;
-using VelteLin.UI.Navigation;
 using VelteLin.UI.Services;
 
 namespace VelteLin.UI.ViewModels.Pages;
@@ -919,7 +916,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
                 column.FolderId);
 
             // A new upload starts as inactive and becomes the only selected file in the column.
-            var item = new ContentFileItemViewModel(column, uploaded, isActive: false, canApprove: true);
+            var item = new ContentFileItemViewModel(column, uploaded, isActive: false, isSelected: true);
             foreach (ContentFileItemViewModel existing in column.Files)
             {
                 existing.IsSelected = false;

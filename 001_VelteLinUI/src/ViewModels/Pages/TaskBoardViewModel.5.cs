@@ -13,7 +13,6 @@ using VelteLin.Core.Models;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels;
 using VelteLin.UI.ViewModels.Components;
-using VelteLin.UI.ViewModels.Panels;
 
 namespace VelteLin.UI.ViewModels.Pages;
 

@@ -8,11 +8,10 @@ using Material.Icons;
 using VelteLin.Core;
 using VelteLin.Core.Models;
 using VelteLin.UI.Controls;
-using VelteLin.UI.Models;
-using VelteLin.UI.Localization;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels.Components;
 using LibVLCSharp.Shared;
+using LayoutBreakpoints = VelteLin.UI.Services.LayoutState;
 
 namespace VelteLin.UI.ViewModels.Pages;
 
@@ -375,7 +374,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         ScriptsColumn = new ContentKindColumnViewModel(
             "scripts",
             "Senaryo",
-            MaterialIconKind.FormatSubject,
+            MaterialIconKind.ScriptTextOutline,
             ProjectMembers);
         MusicColumn = new ContentKindColumnViewModel(
             "music",

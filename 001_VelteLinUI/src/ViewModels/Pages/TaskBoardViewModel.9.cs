@@ -20,11 +20,9 @@ using DocumentFormat.OpenXml.Packaging;
 using LibVLCSharp.Shared;
 using Markdig;
 using VelteLin.UI;
-using VelteLin.UI.Assets;
 using VelteLin.UI.Services;
 using VelteLin.UI.Controls;
 using VelteLin.Core.Models;
-using VelteLin.UI.ViewModels.Modals;
 using VelteLin.UI.ViewModels;
 
 namespace VelteLin.UI.ViewModels.Pages;
@@ -62,8 +60,8 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         DashboardIncompleteCount = main.Count;
         DashboardOverdueCount = main.Count(t => ProjectDashboard.Overdue(t, done, today));
         DashboardUnassignedCount = main.Count(ProjectDashboard.Unassigned);
-        DashboardPendingCount = tasks.Count(t => ProjectDashboard.AwaitingApproval(t, done));
-        DashboardUpcomingCount = tasks.Count(t => ProjectDashboard.Upcoming(t, done, today));
+        DashboardPendingCount = tasks.Count(t => ProjectDashboard.Pending(t, done));
+        DashboardUpcomingCount = tasks.Count(t => ProjectDashboard.Upcoming(t, done, today, DashboardDays));
         DashboardSectionCount = Sections.Count;
         // Rounded to a whole percent; for example 2 done of 3 gives 66.67, shown as 67. An empty
         // list shows 0 instead of dividing by zero.
@@ -88,9 +86,9 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         IEnumerable<ProjectTask> attention = DashboardFilter switch
         {
             "overdue" => main.Where(t => ProjectDashboard.Overdue(t, done, today)),
-            "pending" => main.Where(t => ProjectDashboard.AwaitingApproval(t, done)),
+            "pending" => main.Where(t => ProjectDashboard.Pending(t, done)),
             "unassigned" => main.Where(ProjectDashboard.Unassigned),
-            "upcoming" => main.Where(t => ProjectDashboard.Upcoming(t, done, today)),
+            "upcoming" => main.Where(t => ProjectDashboard.Upcoming(t, done, today, DashboardDays)),
             "completed" => tasks.Where(t => ProjectDashboard.Completed(t, done)),
             "all" => tasks,
             _ => main.Where(t => ProjectDashboard.NeedsAttention(t, done, today))
@@ -108,7 +106,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         foreach (var t in attention.OrderByDescending(t => ProjectDashboard.Overdue(t, done, today)).ThenBy(t => ProjectDashboard.Date(t.DueDate) ?? DateTime.MaxValue)) DashboardAttention.Add(ActionRow(t));
 
         DashboardUpcoming.Clear();
-        foreach (var t in main.Where(t => ProjectDashboard.Upcoming(t, done, today)).OrderBy(t => ProjectDashboard.Date(t.DueDate))) DashboardUpcoming.Add(ActionRow(t));
+        foreach (var t in main.Where(t => ProjectDashboard.Upcoming(t, done, today, DashboardDays)).OrderBy(t => ProjectDashboard.Date(t.DueDate))) DashboardUpcoming.Add(ActionRow(t));
         DashboardDependencies.Clear();
         // One row is added for each unfinished blocker of each unfinished main task, so a blocker
         // shared by two tasks appears twice. Blocker ids missing from the lookup are skipped.
@@ -146,14 +144,37 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         foreach (var p in new[] { nameof(DashboardDateLabel), nameof(DashboardPeriodLabel), nameof(DashboardAttentionEmpty), nameof(DashboardUpcomingEmpty), nameof(DashboardDependenciesEmpty), nameof(DashboardSectionsEmpty), nameof(DashboardTeamEmpty), nameof(DashboardIsAttention), nameof(DashboardIsOverdue), nameof(DashboardIsPending), nameof(DashboardIsUnassigned) }) OnPropertyChanged(p);
     }
 
+    private void AddStat(string label, int count, string tone) =>
+        DashboardStatusStats.Add(new DashboardStatusStatViewModel(label, count, tone));
+
+    /// <summary>
+    /// A dashboard row for a task: its section, assignee and due day, with its most pressing state.
+    /// </summary>
+    private DashboardRow ActionRow(ProjectTask task)
+    {
+        var done = GetDoneColumnId();
+        var today = DateTime.Today;
+        var (status, tone) = ProjectDashboard.Overdue(task, done, today) ? ("Gecikti", "danger")
+            : ProjectDashboard.Pending(task, done) ? ("Onay bekliyor", "warning")
+            : ProjectDashboard.Completed(task, done) ? ("Onaylandı", "success")
+            : ProjectDashboard.Unassigned(task) ? ("Atanmamış", "muted")
+            : (Columns.FirstOrDefault(c => c.Column.ColumnId == task.Status)?.Label ?? task.Status, "info");
+        var section = Sections.FirstOrDefault(s => s.Id == task.SectionId)?.Name ?? "Bölümsüz";
+        var due = ProjectDashboard.Date(task.DueDate) is { } date
+            ? " · " + date.ToString("d MMM", CultureInfo.GetCultureInfo("tr-TR"))
+            : string.Empty;
+        return new DashboardRow(task.Title, $"{section} · {task.AssigneeName ?? "Atanmamış"}{due}", status, tone,
+            new AsyncRelayCommand(() => OpenDashboardTaskAsync(task.Id)));
+    }
+
     private void RefreshDashboardContent()
     {
         DashboardContent.Clear();
         var project = _dashboardProject;
         if (project is null || !ShowContentTab) return;
-        Add("Senaryo", project.ActiveScriptFileId, project.ScriptsApproved, project.ScriptsTaskId);
-        Add("Altyazı", project.ActiveSubtitleFileId, project.SubtitlesApproved, project.SubtitlesTaskId);
-        Add("Müzik", project.ActiveMusicFileId, project.MusicApproved, project.MusicTaskId);
+        AddDashboardContentRow("Senaryo", project.ActiveScriptFileId, project.ScriptsApproved, project.ScriptsTaskId);
+        AddDashboardContentRow("Altyazı", project.ActiveSubtitleFileId, project.SubtitlesApproved, project.SubtitlesTaskId);
+        AddDashboardContentRow("Müzik", project.ActiveMusicFileId, project.MusicApproved, project.MusicTaskId);
     }
 
     private void RefreshDashboardActivity()
