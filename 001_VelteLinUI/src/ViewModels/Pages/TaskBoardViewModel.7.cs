@@ -699,8 +699,8 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
                     _services,
                     ProjectChatChannelId!,
                     ProjectName,
-                    onClose: CloseProjectChatPanel,
-                    compactComposer: true,
+                    goBack: CloseProjectChatPanel,
+                    isEmbedded: true,
                     isMessagingLocked: chatLocked,
                     messagingLockedMessage: lockMessage);
             }
