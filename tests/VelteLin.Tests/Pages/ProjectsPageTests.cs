@@ -47,27 +47,42 @@ public sealed class ProjectsPageTests(StubFixture stub)
         Assert.Equal([(card.ProjectId, name, (string?)null)], opened);
     });
 
-    /// <summary>A project with one section, and its board as ProjectsModule opens it.</summary>
-    private async Task<(AppServices Admin, TaskBoardViewModel Board)> BoardAsync(string sectionName)
+    /// <summary>A new project with one section.</summary>
+    private static async Task<(Project Project, ProjectSection Section)> ProjectAsync(AppServices admin, string sectionName)
     {
-        var admin = await AdminAsync();
         var project = await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Bölüm {Guid.NewGuid():N}"[..14] });
-        await admin.ApiClient.CreateProjectSectionAsync(project!.Id, new CreateSectionRequest { Name = sectionName, SortOrder = 0 });
+        var section = await admin.ApiClient.CreateProjectSectionAsync(project!.Id, new CreateSectionRequest { Name = sectionName, SortOrder = 0 });
+        return (project, section);
+    }
+
+    /// <summary>The project's board as ProjectsModule opens it, once loaded.</summary>
+    private static async Task<TaskBoardViewModel> BoardAsync(AppServices admin, Project project, string? initialView = null)
+    {
         var board = new TaskBoardViewModel(admin, project.Id, project.Name,
             goBack: () => { },
             openChannel: _ => { },
             openScenario: _ => { },
             openAsset: _ => { },
             openVideoReview: _ => { },
-            null, null);
+            initialView, null);
         await Until(() => !board.IsLoading && board.Columns.Count > 0);
-        return (admin, board);
+        return board;
     }
+
+    private static Task<ProjectTask> CreateTaskAsync(AppServices admin, Project project, ProjectSection section, string title,
+        DateTime? start = null, DateTime? due = null, string? parentId = null) =>
+        admin.ApiClient.CreateTaskAsync(new CreateTaskRequest
+        {
+            ProjectId = project.Id, SectionId = section.Id, Title = title, ParentTaskId = parentId,
+            StartDate = start?.ToString("yyyy-MM-dd"), DueDate = due?.ToString("yyyy-MM-dd"),
+        });
 
     [Fact]
     public Task A_task_added_to_a_section_moves_column_and_takes_a_comment_a_reminder_and_a_subtask() => HeadlessUi.RunAsync(async () =>
     {
-        var (_, board) = await BoardAsync("Animatik");
+        var admin = await AdminAsync();
+        var (project, _) = await ProjectAsync(admin, "Animatik");
+        var board = await BoardAsync(admin, project);
         var section = Assert.Single(board.SectionGroups, g => g.SectionName == "Animatik");
 
         board.BeginCreateInSectionCommand.Execute(section);
@@ -106,22 +121,13 @@ public sealed class ProjectsPageTests(StubFixture stub)
     public Task The_timeline_draws_each_task_over_its_dates_and_a_resize_saves_new_dates() => HeadlessUi.RunAsync(async () =>
     {
         var admin = await AdminAsync();
-        var project = await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Plan {Guid.NewGuid():N}"[..12] });
-        var section = await admin.ApiClient.CreateProjectSectionAsync(project!.Id, new CreateSectionRequest { Name = "Animasyon", SortOrder = 0 });
+        var (project, section) = await ProjectAsync(admin, "Animasyon");
         var monday = DateTime.Today.AddDays(7 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
-        Task<ProjectTask> Create(string title, int startDay, int dueDay) => admin.ApiClient.CreateTaskAsync(new CreateTaskRequest
-        {
-            ProjectId = project.Id, SectionId = section.Id, Title = title,
-            StartDate = monday.AddDays(startDay).ToString("yyyy-MM-dd"), DueDate = monday.AddDays(dueDay).ToString("yyyy-MM-dd"),
-        });
-        var layout = await Create("Layout", 0, 2);
-        var animation = await Create("Animasyon 1", 3, 9);
+        var layout = await CreateTaskAsync(admin, project, section, "Layout", monday, monday.AddDays(2));
+        var animation = await CreateTaskAsync(admin, project, section, "Animasyon 1", monday.AddDays(3), monday.AddDays(9));
         await admin.ApiClient.UpdateTaskAsync(animation.Id, new UpdateTaskRequest { DependencyTaskIds = [layout.Id] });
 
-        var board = new TaskBoardViewModel(admin, project.Id, project.Name,
-            goBack: () => { }, openChannel: _ => { }, openScenario: _ => { }, openAsset: _ => { }, openVideoReview: _ => { },
-            "timeline", null);
-        await Until(() => !board.IsLoading && board.TimelineGroups.Count > 0);
+        var board = await BoardAsync(admin, project, "timeline");
 
         Assert.True(board.IsTimelineView);
         var day = board.TimelineDayWidth;
@@ -178,5 +184,43 @@ public sealed class ProjectsPageTests(StubFixture stub)
         var first = Assert.Single(list.Cards);
         list.OpenEpisodeContentCommand.Execute(first);
         Assert.Equal([first.ProjectId], opened);
+    });
+
+    [Fact]
+    public Task A_task_leaves_its_column_only_once_its_dependency_and_subtasks_are_done_and_approved() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await AdminAsync();
+        var (project, section) = await ProjectAsync(admin, "Animatik");
+        var layout = await CreateTaskAsync(admin, project, section, "Layout");
+        var animation = await CreateTaskAsync(admin, project, section, "Animasyon");
+        var render = await CreateTaskAsync(admin, project, section, "Render");
+        await CreateTaskAsync(admin, project, section, "Işık", parentId: render.Id);
+        await admin.ApiClient.UpdateTaskAsync(animation.Id, new UpdateTaskRequest { DependencyTaskIds = [layout.Id] });
+        var board = await BoardAsync(admin, project);
+        TaskCardViewModel Card(string title) => board.Columns.SelectMany(c => c.Tasks).Single(t => t.Title == title);
+        async Task<string> Move(string title, string columnId)
+        {
+            await board.SelectTaskCommand.ExecuteAsync(Card(title));
+            board.ErrorMessage = string.Empty;
+            await board.MoveTaskCommand.ExecuteAsync(columnId);
+            return board.ErrorMessage;
+        }
+
+        Assert.Equal("Önce tamamlanıp onaylanmalı: Layout", await Move("Animasyon", "in_progress"));
+        Assert.Equal("Önce alt görevler tamamlanıp onaylanmalı (0/1 tamamlandı): Işık", await Move("Render", "done"));
+        Assert.Equal(string.Empty, await Move("Layout", "done"));
+        Assert.Equal("pending_supervisor", Card("Layout").Task.DoneApprovalStatus);
+        Assert.Equal("Önce tamamlanıp onaylanmalı: Layout", await Move("Animasyon", "in_progress"));
+        Assert.Equal((1, 0), (board.DashboardPendingCount, board.DashboardCompletedCount));
+
+        await board.ApproveTaskDoneCommand.ExecuteAsync(Card("Layout"));
+        Assert.Equal("pending_director", Card("Layout").Task.DoneApprovalStatus);
+        await board.ApproveTaskDoneCommand.ExecuteAsync(Card("Layout"));
+        Assert.Equal("approved", Card("Layout").Task.DoneApprovalStatus);
+
+        Assert.Equal(string.Empty, await Move("Animasyon", "in_progress"));
+        Assert.Equal("in_progress", Card("Animasyon").Task.Status);
+        // The approved task is no longer pending; the two open top-level tasks still need attention.
+        Assert.Equal((0, 1, 2), (board.DashboardPendingCount, board.DashboardCompletedCount, board.DashboardAttention.Count));
     });
 }
