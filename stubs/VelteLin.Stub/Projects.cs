@@ -145,7 +145,7 @@ public static class ProjectsApi
                 ProjectId = pid, Title = r.Title, Description = r.Content, SectionId = r.SectionId, AssigneeId = r.AssigneeId, DueDate = r.DueDate, AttachmentFileIds = [r.FrameFileId],
             });
             var c = s.Add(s.NewVideoComment(r.Content ?? r.Title, r.TimecodeSeconds, [r.FrameFileId]), id);
-            c.TaskId = t.Id;
+            (c.TaskId, c.RevisionKind) = (t.Id, r.RevisionKind);
             s.ToReview(id, "comment_created", c);
             return R.Ok(new VideoFrameRevisionResult { TaskId = t.Id, FrameFileId = r.FrameFileId, Comment = c });
         });
