@@ -76,11 +76,11 @@ public sealed class ManagementModule : ShellModule
         if (navId == "production-overview" && HasOverview && _host is { } host)
             return new EpisodesListViewModel(
                 host.Services,
-                openEpisode: (projectId, projectName, view) => host.Dispatch(
+                openTaskBoard: (projectId, projectName, view) => host.Dispatch(
                     "task.open",
                     new OpenTaskBoardIntent(projectId, projectName, View: view, ReturnNavId: "production-overview")),
-                openDocument: (_, _) => { },
-                openReview: id => host.Dispatch("video.review", id))
+                openSceneBoard: (_, _) => { },
+                openVideo: id => host.Dispatch("video.review", id))
             {
                 IsProductionOverviewPage = true,
                 ShowStatusPanel = true
