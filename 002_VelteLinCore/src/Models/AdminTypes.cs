@@ -325,8 +325,8 @@ public sealed class DirectorItem
     public string Title { get; set; } = string.Empty;
     public string? Label { get; set; }
     public string? ProjectId { get; set; }
-    public string? ProjectName { get; set; }
-    public string? Assignee { get; set; }
+    public string ProjectName { get; set; } = string.Empty;
+    public string Assignee { get; set; } = string.Empty;
     public string? Date { get; set; }
 }
 

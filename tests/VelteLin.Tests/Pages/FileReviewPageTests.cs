@@ -11,12 +11,6 @@ namespace VelteLin.Tests.Pages;
 [Collection("stub")]
 public sealed class FileReviewPageTests(StubFixture stub)
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     private static async Task<string> UploadAsync(AppServices services, string name, string text)
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("veltelin-review-").FullName, name);
@@ -35,7 +29,7 @@ public sealed class FileReviewPageTests(StubFixture stub)
         var fileId = await UploadAsync(user, "notlar.md", "# Sahne 4\nGece, yağmur.");
         var reviews = new List<string>();
         var asset = OpenAsset(user, fileId, reviews);
-        await Until(() => !asset.IsLoading);
+        await PageTestKit.Until(() => !asset.IsLoading);
 
         Assert.Equal(("notlar.md", true, true, "# Sahne 4\nGece, yağmur."), (asset.FileName, asset.IsText, asset.IsMarkdown, asset.TextContent));
         asset.CommentDraft = "Yağmur sesi eklensin";
@@ -43,7 +37,7 @@ public sealed class FileReviewPageTests(StubFixture stub)
         Assert.Equal(("", "Comment added.", ""), (asset.ErrorMessage, asset.StatusMessage, asset.CommentDraft));
 
         var again = OpenAsset(user, fileId, reviews);
-        await Until(() => !again.IsLoading);
+        await PageTestKit.Until(() => !again.IsLoading);
         Assert.Equal(("Yağmur sesi eklensin", "Deniz"), (Assert.Single(again.Comments).Content, again.Comments[0].AuthorName));
         Assert.Empty(reviews);
     });
@@ -56,7 +50,7 @@ public sealed class FileReviewPageTests(StubFixture stub)
         var fileId = await UploadAsync(director, "bolum3.mp4", "not really a video");
         var review = new VideoReviewViewModel(director, fileId, onBack: () => { });
         var other = new VideoReviewViewModel(editor, fileId, onBack: () => { });
-        await Until(() => review.IsConnected && other.IsConnected);
+        await PageTestKit.Until(() => review.IsConnected && other.IsConnected);
 
         review.TimecodeSeconds = 83.45;
         review.CommentDraft = "Kesme erken";
@@ -66,7 +60,7 @@ public sealed class FileReviewPageTests(StubFixture stub)
         await review.AddCommentCommand.ExecuteAsync(null);
 
         Assert.Equal(["00:12.0 Ses düşük", "01:23.4 Kesme erken"], review.Comments.Select(c => $"{c.TimecodeLabel} {c.Content}"));
-        await Until(() => other.Comments.Count == 2);
+        await PageTestKit.Until(() => other.Comments.Count == 2);
         Assert.Equal(["Ses düşük", "Kesme erken"], other.Comments.Select(c => c.Content));
         Assert.Equal(("", "bolum3.mp4"), (review.ErrorMessage, review.FileName));
         await review.DisposeAsync();
@@ -79,7 +73,7 @@ public sealed class FileReviewPageTests(StubFixture stub)
         var writer = await stub.Server.NewUserAsync("Senarist");
         var fileId = await UploadAsync(writer, "senaryo.txt", "İÇ. MUTFAK - GECE");
         var scenario = new ScenarioEditorViewModel(writer, fileId, onBack: () => { });
-        await Until(() => !scenario.IsLoading);
+        await PageTestKit.Until(() => !scenario.IsLoading);
         Assert.Equal(("senaryo.txt", "İÇ. MUTFAK - GECE"), (scenario.FileName, scenario.Content));
 
         scenario.Content += "\nAyşe çayı demler.";
@@ -87,7 +81,7 @@ public sealed class FileReviewPageTests(StubFixture stub)
         Assert.Equal(("", "Scenario saved."), (scenario.ErrorMessage, scenario.StatusMessage));
 
         var again = new ScenarioEditorViewModel(writer, fileId, onBack: () => { });
-        await Until(() => !again.IsLoading);
+        await PageTestKit.Until(() => !again.IsLoading);
         Assert.Equal("İÇ. MUTFAK - GECE\nAyşe çayı demler.", again.Content);
         Assert.Equal(Encoding.UTF8.GetBytes(again.Content), await writer.ApiClient.DownloadFileAsync(fileId));
     });

@@ -11,19 +11,12 @@ namespace VelteLin.Tests.Pages;
 [Collection("stub")]
 public sealed class ManagementPageTests(StubFixture stub)
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     /// <summary>The admin in a new department holding one project with an overdue, a due-today
     /// and an unassigned task.</summary>
     private async Task<(AppServices Admin, Project Project, ProjectTask Overdue)> StoredProjectAsync()
     {
-        var admin = await stub.Server.ClientAsync();
-        await admin.AuthService.LoginAsync(StubFixture.AdminEmail, StubFixture.AdminPassword);
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var admin = await stub.Server.AdminAsync();
+        var tag = PageTestKit.Tag();
         var department = (await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = $"Animasyon {tag}", Code = tag }))!;
         await admin.DepartmentContext.RefreshAsync();
         await admin.DepartmentContext.SelectAsync(department.Id);
@@ -42,7 +35,7 @@ public sealed class ManagementPageTests(StubFixture stub)
         var (admin, project, overdue) = await StoredProjectAsync();
         var opened = new List<OpenTaskBoardIntent>();
         var dashboard = new ManagerDashboardViewModel(admin, opened.Add, _ => { }, () => { }, embedded: true);
-        await Until(() => dashboard.Projects.Any(p => p.Id == project.Id) && !dashboard.IsLoading);
+        await PageTestKit.Until(() => dashboard.Projects.Any(p => p.Id == project.Id) && !dashboard.IsLoading);
         dashboard.SelectedProject = dashboard.Projects.Single(p => p.Id == project.Id);
 
         Assert.Equal((1, 1, 1, 2, 0), (dashboard.OverdueCount, dashboard.DueTodayCount, dashboard.UnassignedCount, dashboard.RiskCount, dashboard.CompletedCount));

@@ -8,24 +8,17 @@ namespace VelteLin.Tests.Pages;
 [Collection("stub")]
 public sealed class PlannerPageTests(StubFixture stub)
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     [Fact]
     public Task An_episode_created_in_the_planner_is_listed_in_its_season_and_opens_its_scene_board() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await stub.Server.ClientAsync();
-        await admin.AuthService.LoginAsync(StubFixture.AdminEmail, StubFixture.AdminPassword);
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var admin = await stub.Server.AdminAsync();
+        var tag = PageTestKit.Tag();
         var scenes = new List<(string Id, string Name)>();
         var planner = new EpisodesViewModel(admin,
             openBoard: (_, _) => { },
             openScenarios: (id, name) => scenes.Add((id, name)),
             onOpenScenario: _ => { });
-        await Until(() => !planner.IsLoading);
+        await PageTestKit.Until(() => !planner.IsLoading);
 
         planner.BeginCreateCommand.Execute(null);
         (planner.CreateName, planner.CreateSeason, planner.CreateEpisode) = ($"Kayıp Anahtar {tag}", "2", "7");

@@ -10,23 +10,10 @@ namespace VelteLin.Tests.Pages;
 [Collection("stub")]
 public sealed class SceneBoardPageTests(StubFixture stub)
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
-    private async Task<AppServices> AdminAsync()
-    {
-        var admin = await stub.Server.ClientAsync();
-        await admin.AuthService.LoginAsync(StubFixture.AdminEmail, StubFixture.AdminPassword);
-        return admin;
-    }
-
     private static async Task<SceneBoardViewModel> OpenAsync(AppServices services, Project project)
     {
         var board = new SceneBoardViewModel(services, project.Id, project.Name, onBack: () => { });
-        await Until(() => board.IsConnected);
+        await PageTestKit.Until(() => board.IsConnected);
         return board;
     }
 
@@ -40,7 +27,7 @@ public sealed class SceneBoardPageTests(StubFixture stub)
     [Fact]
     public Task A_tab_a_layout_and_a_note_added_on_the_board_are_there_when_it_is_opened_again() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var project = (await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Pilot {Guid.NewGuid():N}"[..14] }))!;
         var board = await OpenAsync(admin, project);
 
@@ -66,7 +53,7 @@ public sealed class SceneBoardPageTests(StubFixture stub)
     [Fact]
     public Task A_locked_layout_shows_its_holder_to_another_viewer_who_cannot_take_it_until_it_is_unlocked() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var artist = await stub.Server.NewUserAsync("Ece");
         var project = (await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Pilot {Guid.NewGuid():N}"[..14] }))!;
         var group = await admin.ApiClient.CreateSceneGroupAsync(project.Id, "Orman");
@@ -78,7 +65,7 @@ public sealed class SceneBoardPageTests(StubFixture stub)
         await board.ToggleLockCommand.ExecuteAsync(null);
         Assert.Equal(("Kilidi aç", true), (board.LockLabel, board.Scenes[0].IsLocked));
         var seen = other.Scenes.Single();
-        await Until(() => seen.IsLocked);
+        await PageTestKit.Until(() => seen.IsLocked);
         Assert.Equal("Kilitli · Admin", seen.LockBadge);
         Assert.False(other.CanResizeItem(seen));
         other.SelectItemCommand.Execute(seen);
@@ -88,12 +75,12 @@ public sealed class SceneBoardPageTests(StubFixture stub)
 
         await board.SendCursorAsync(120, 80, board.Scenes[0]);
         var cursor = Assert.Single(other.RemoteCursors);
-        await Until(() => cursor.IsVisible);
+        await PageTestKit.Until(() => cursor.IsVisible);
         Assert.Equal(("Admin · KU01_sahne.png", 120d, 80d, true), (cursor.Label, cursor.X, cursor.Y, cursor.IsVisible));
 
         await board.ToggleLockCommand.ExecuteAsync(null);
         Assert.Equal(("Layout'u kilitle", false), (board.LockLabel, board.Scenes[0].IsLocked));
-        await Until(() => !seen.IsLocked);
+        await PageTestKit.Until(() => !seen.IsLocked);
         Assert.True(other.CanResizeItem(seen));
         await board.DisposeAsync();
         await other.DisposeAsync();
@@ -102,7 +89,7 @@ public sealed class SceneBoardPageTests(StubFixture stub)
     [Fact]
     public Task Undo_and_redo_replay_a_notes_creation_and_edit_even_after_it_comes_back_under_a_new_id() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var project = (await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Pilot {Guid.NewGuid():N}"[..14] }))!;
         await admin.ApiClient.CreateSceneGroupAsync(project.Id, "Orman");
         var board = await OpenAsync(admin, project);

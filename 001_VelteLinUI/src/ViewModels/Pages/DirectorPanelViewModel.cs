@@ -10,7 +10,6 @@ using VelteLin.Core.Models;
 using VelteLin.UI.Modules;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels.Components;
-using Theme = VelteLin.UI.Services.ThemeService;
 
 namespace VelteLin.UI.ViewModels.Pages;
 
@@ -233,7 +232,7 @@ public partial class DirectorPanelViewModel : ViewModelBase, IAsyncDisposable
     /// rows get a thumbnail card.
     /// </summary>
     private DirectorGroup Group(string key, string title, MaterialIconKind icon, List<DirectorItem> items, string empty, bool video = false)
-        => new(key, title, icon, items.Select(i => new DirectorRow(i.Title, string.Join(" · ", new[] { i.ProjectName, i.Assignee }.Where(s => s.Length > 0)), i.Label, video ? MaterialIconKind.VideoProcessingOutline : MaterialIconKind.ShieldOutline, new RelayCommand(() => _dispatch(video ? "video.review" : "task.open", video ? i.Id : new OpenTaskBoardIntent(i.ProjectId, i.ProjectName, i.Id, null, "director-panel"))), !video ? null : new EpisodesListCardViewModel(new Project { Id = i.ProjectId, Name = i.ProjectName }, null, null, [new TaskVideo { FileId = i.Id, FileName = i.Title, TaskTitle = i.Title }], null) { ThumbnailServices = _services })), empty);
+        => new(key, title, icon, items.Select(i => new DirectorRow(i.Title, string.Join(" · ", new[] { i.ProjectName, i.Assignee }.Where(s => s.Length > 0)), i.Label, video ? MaterialIconKind.VideoCheckOutline : MaterialIconKind.ShieldOutline, new RelayCommand(() => _dispatch(video ? "video.review" : "task.open", video ? i.Id : new OpenTaskBoardIntent(i.ProjectId, i.ProjectName, i.Id, null, "director-panel"))), !video ? null : new EpisodesListCardViewModel(new Project { Id = i.ProjectId, Name = i.ProjectName }, null, null, [new TaskVideo { FileId = i.Id, FileName = i.Title, TaskTitle = i.Title }], null) { ThumbnailServices = _services })), empty);
     private async Task LoadMeasurementsAsync(string department, string? project, CancellationTokenSource load)
     {
         try
@@ -280,15 +279,14 @@ public partial class DirectorPanelViewModel : ViewModelBase, IAsyncDisposable
             new("Revizyon / bölüm", Format(a?.Revisions), Format(b?.Revisions)),
             new("Zamanında teslim", Format(a?.DeliveryRate, "%"), Format(b?.DeliveryRate, "%")),
         ];
-        MeasurementCards.Add(new("Sezon karşılaştırması", "Eşit kapsam: iki sezonun ilk 10 bölümü.", MaterialIconKind.GridOutline, "", "Eksik bölüm veya hareket kaydı varsa karşılaştırma hesaplanmaz.", [], rows, a?.Season is { } seasonA ? $"Sezon {seasonA}" : "Sezon yok", b?.Season is { } seasonB ? $"Sezon {seasonB}" : "Sezon yok"));
+        MeasurementCards.Add(new("Sezon karşılaştırması", "Eşit kapsam: iki sezonun ilk 10 bölümü.", MaterialIconKind.ViewGridOutline, "", "Eksik bölüm veya hareket kaydı varsa karşılaştırma hesaplanmaz.", [], rows, a?.Season is { } seasonA ? $"Sezon {seasonA}" : "Sezon yok", b?.Season is { } seasonB ? $"Sezon {seasonB}" : "Sezon yok"));
     }
     private static IEnumerable<MeasurementBar> Bars(IEnumerable<MeasurementValue> values, bool percent = false)
     {
         // Bars are scaled against the largest absolute value, with 1 as the lower limit, or
         // against 100 for percentages. For example, values 4 and -2 give widths of 1.0 and 0.5.
-        // Positive values get the pink brush and all others the blue one.
         var entries = values.ToList(); var max = percent ? 100.0 : Math.Max(1, entries.Select(r => Math.Abs(r.Value ?? 0)).DefaultIfEmpty(0).Max());
-        return entries.Select(r => new MeasurementBar(r.Label, r.Value, r.Unit, Math.Abs(r.Value ?? 0) / max, r.Value > 0 ? Theme.Brush("WelmeniaPink", "#B3265E") : Theme.Brush("WelmeniaBlue", "#65A9F7"), r.Value > 0, percent));
+        return entries.Select(r => new MeasurementBar(r.Label, Format(r.Value, r.Unit ?? ""), Math.Abs(r.Value ?? 0) / max, r.Value is not null, r.Count));
     }
     /// <summary>
     /// Setting _disposed before cancelling makes any continuation that resumes from the
