@@ -51,4 +51,24 @@ public sealed class ManagementPageTests(StubFixture stub)
         Assert.Equal(["Kurgu"], dashboard.Attention.Select(r => r.Title));
         await dashboard.DisposeAsync();
     });
+
+    [Fact]
+    public Task The_director_panel_lists_a_stored_projects_risks_and_deliveries_and_opens_the_risky_task() => HeadlessUi.RunAsync(async () =>
+    {
+        var (admin, project, overdue) = await StoredProjectAsync();
+        var dispatched = new List<(string Intent, object? Argument)>();
+        var panel = new DirectorPanelViewModel(admin, (intent, argument) => dispatched.Add((intent, argument)));
+        await panel.InitialLoad;
+
+        Assert.Equal(("", false), (panel.ErrorMessage, panel.IsBusy));
+        Assert.Equal(["Tüm projeler", project.Name], panel.Projects.Select(p => p.Name));
+        string Rows(string key) => string.Join(", ", panel.Groups.Single(g => g.Key == key).Items.Select(r => $"{r.Title} ({r.Subtitle})"));
+        Assert.Equal($"Layout ({project.Name} · Admin)", Rows("risks"));
+        Assert.Equal($"Renk ({project.Name} · Admin), Kurgu ({project.Name})", Rows("upcoming"));
+        Assert.Equal(("", "Bekleyen onay yok."), (Rows("approvals"), panel.Groups.Single(g => g.Key == "approvals").EmptyText));
+
+        panel.Groups.Single(g => g.Key == "risks").Items[0].Command.Execute(null);
+        Assert.Equal(("task.open", new OpenTaskBoardIntent(project.Id, project.Name, overdue.Id, null, "director-panel")), Assert.Single(dispatched));
+        await panel.DisposeAsync();
+    });
 }
