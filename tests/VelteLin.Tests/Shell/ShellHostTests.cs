@@ -25,7 +25,7 @@ public sealed class ShellHostTests(StubFixture stub)
     }
 
     private static async Task<Department> DepartmentAsync(AppServices admin, params string[] features) =>
-        await admin.ApiClient.CreateDepartmentAsync(new CreateDepartmentRequest { Name = "Dept " + Tag(), Code = Tag(), EnabledFeatures = [.. features] });
+        (await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = "Dept " + Tag(), Code = Tag(), EnabledFeatures = [.. features] }))!;
 
     [Fact]
     public Task Each_nav_id_opens_its_modules_page_and_an_intent_reaches_its_module() => HeadlessUi.RunAsync(async () =>
