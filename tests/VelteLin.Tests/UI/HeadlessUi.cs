@@ -9,7 +9,7 @@ namespace VelteLin.Tests.UI;
 /// </summary>
 public static class HeadlessUi
 {
-    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessUi)));
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessUi), AvaloniaTestIsolationLevel.PerAssembly));
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<VelteLin.UI.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
