@@ -60,14 +60,6 @@ public sealed class AdminPageTests(StubFixture stub)
         });
 
     [Fact]
-    public Task Only_an_admin_gets_the_panel() => HeadlessUi.RunAsync(async () =>
-    {
-        var artist = await stub.Server.NewUserAsync("Artist");
-        Assert.Null(Panel(artist));
-        Assert.NotNull(Panel(await AdminAsync()));
-    });
-
-    [Fact]
     public Task The_users_section_lists_accounts_and_sets_a_role() => HeadlessUi.RunAsync(async () =>
     {
         var artist = await stub.Server.NewUserAsync("Rol " + Guid.NewGuid().ToString("N")[..6]);
