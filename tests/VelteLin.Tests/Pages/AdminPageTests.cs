@@ -4,6 +4,7 @@ using VelteLin.Tests.Stub;
 using VelteLin.Tests.UI;
 using VelteLin.UI.ViewModels;
 using VelteLin.UI.ViewModels.Pages;
+using static VelteLin.Tests.Pages.PageTestKit;
 
 namespace VelteLin.Tests.Pages;
 
@@ -11,25 +12,12 @@ namespace VelteLin.Tests.Pages;
 [Collection("stub")]
 public sealed class AdminPageTests(StubFixture stub)
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     /// <summary>Completes when the view model next raises the property (a load's last step).</summary>
     private static Task Raised(System.ComponentModel.INotifyPropertyChanged vm, string property)
     {
         var raised = new TaskCompletionSource();
         vm.PropertyChanged += (_, e) => { if (e.PropertyName == property) raised.TrySetResult(); };
         return raised.Task.WaitAsync(TimeSpan.FromSeconds(5));
-    }
-
-    private async Task<AppServices> AdminAsync()
-    {
-        var admin = await stub.Server.ClientAsync();
-        await admin.AuthService.LoginAsync(StubFixture.AdminEmail, StubFixture.AdminPassword);
-        return admin;
     }
 
     /// <summary>The page as AdminModule builds it: null (refused) without admin access.</summary>
@@ -63,7 +51,7 @@ public sealed class AdminPageTests(StubFixture stub)
     public Task The_users_section_lists_accounts_and_sets_a_role() => HeadlessUi.RunAsync(async () =>
     {
         var artist = await stub.Server.NewUserAsync("Rol " + Guid.NewGuid().ToString("N")[..6]);
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var department = await DepartmentAsync(admin);
         var lead = await admin.ApiClient.CreateAdminRoleAsync(new AdminRoleCreateRequest { Name = "Lead", DepartmentId = department.Id });
         var panel = await OpenAsync(Panel(admin)!, "Users");
@@ -81,7 +69,7 @@ public sealed class AdminPageTests(StubFixture stub)
     [Fact]
     public Task A_new_department_opens_in_its_settings_where_a_feature_is_enabled() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         Department? opened = null;
         var panel = await OpenAsync(Panel(admin, d => opened = d)!, "Departments");
         var code = "an" + Guid.NewGuid().ToString("N")[..4];
@@ -110,7 +98,7 @@ public sealed class AdminPageTests(StubFixture stub)
     [Fact]
     public Task An_announcement_is_posted_for_everyone() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var panel = await OpenAsync(Panel(admin)!, "Announcements");
         Assert.True(panel.ShowAnnouncementsTab);
         var title = "Bakım " + Guid.NewGuid().ToString("N")[..6];
@@ -128,7 +116,7 @@ public sealed class AdminPageTests(StubFixture stub)
     [Fact]
     public Task A_banned_address_cannot_sign_in_until_it_is_unbanned() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var panel = await OpenAsync(Panel(admin)!, "Security");
         panel.NewBanIpAddress = "127.0.0.1";
         panel.NewBanReason = "test";
@@ -155,7 +143,7 @@ public sealed class AdminPageTests(StubFixture stub)
     [Fact]
     public Task A_deleted_file_is_listed_in_the_trash_and_restored() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var path = Path.Combine(Directory.CreateTempSubdirectory("veltelin-trash-").FullName, $"storyboard-{Guid.NewGuid():N}.txt");
         File.WriteAllText(path, "sahne 1");
         var file = await admin.ApiClient.UploadFileAsync(path);
@@ -176,7 +164,7 @@ public sealed class AdminPageTests(StubFixture stub)
     public Task A_manual_score_shows_in_the_leaderboard() => HeadlessUi.RunAsync(async () =>
     {
         var artist = await stub.Server.NewUserAsync("Puan " + Guid.NewGuid().ToString("N")[..6]);
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var panel = await OpenAsync(Panel(admin)!, "Scoring");
         panel.SetScoringTabCommand.Execute("adjust");
         panel.ScoringAdjustUser = panel.Users.Single(u => u.Id == artist.AuthService.CurrentUser!.Id);
@@ -194,7 +182,7 @@ public sealed class AdminPageTests(StubFixture stub)
     [Fact]
     public Task A_folder_template_node_and_a_naming_rule_stay_after_reopening() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var department = await DepartmentAsync(admin, Features.FilesFolderTemplate, Features.FilesNamingRules);
         var settings = Settings(admin);
         settings.Open(department);
@@ -234,7 +222,7 @@ public sealed class AdminPageTests(StubFixture stub)
     public Task The_panel_refuses_an_empty_role_set_and_out_of_range_scores_without_a_request() => HeadlessUi.RunAsync(async () =>
     {
         var artist = await stub.Server.NewUserAsync("Sınır " + Guid.NewGuid().ToString("N")[..6]);
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var panel = await OpenAsync(Panel(admin)!, "Users");
         panel.SelectedUser = panel.Users.Single(u => u.Id == admin.AuthService.CurrentUser!.Id);
         foreach (var option in panel.UserRoleOptions) option.IsSelected = false;
@@ -260,7 +248,7 @@ public sealed class AdminPageTests(StubFixture stub)
     [Fact]
     public Task Template_folders_move_among_siblings_and_parents_and_never_under_their_own_child() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var settings = Settings(admin);
         settings.Open(await DepartmentAsync(admin, Features.FilesFolderTemplate));
         var loaded = Raised(settings, nameof(settings.HasFolderRows));
@@ -303,7 +291,7 @@ public sealed class AdminPageTests(StubFixture stub)
     [Fact]
     public Task A_department_has_one_done_board_column_and_unique_column_ids() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var settings = Settings(admin);
         settings.Open(await DepartmentAsync(admin));
         var loaded = Raised(settings, nameof(settings.HasTemplateSections));

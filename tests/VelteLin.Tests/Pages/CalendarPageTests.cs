@@ -2,6 +2,7 @@ using VelteLin.Core;
 using VelteLin.Tests.Stub;
 using VelteLin.Tests.UI;
 using VelteLin.UI.ViewModels.Pages;
+using static VelteLin.Tests.Pages.PageTestKit;
 
 namespace VelteLin.Tests.Pages;
 
@@ -9,12 +10,6 @@ namespace VelteLin.Tests.Pages;
 [Collection("stub")]
 public sealed class CalendarPageTests(StubFixture stub)
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     [Fact]
     public Task An_event_created_on_a_day_is_listed_on_that_day() => HeadlessUi.RunAsync(async () =>
     {

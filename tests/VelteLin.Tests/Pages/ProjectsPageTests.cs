@@ -3,6 +3,7 @@ using VelteLin.Core.Models;
 using VelteLin.Tests.Stub;
 using VelteLin.Tests.UI;
 using VelteLin.UI.ViewModels.Pages;
+using static VelteLin.Tests.Pages.PageTestKit;
 
 namespace VelteLin.Tests.Pages;
 
@@ -10,23 +11,10 @@ namespace VelteLin.Tests.Pages;
 [Collection("stub")]
 public sealed class ProjectsPageTests(StubFixture stub)
 {
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
-    private async Task<AppServices> AdminAsync()
-    {
-        var admin = await stub.Server.ClientAsync();
-        await admin.AuthService.LoginAsync(StubFixture.AdminEmail, StubFixture.AdminPassword);
-        return admin;
-    }
-
     [Fact]
     public Task A_project_created_from_the_list_is_listed_and_opens_its_board() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var opened = new List<(string Id, string Name, string? View)>();
         var list = new ProjectsListViewModel(admin,
             openTaskBoard: (projectId, projectName, initialView) => opened.Add((projectId, projectName, initialView)));
@@ -80,7 +68,7 @@ public sealed class ProjectsPageTests(StubFixture stub)
     [Fact]
     public Task A_task_added_to_a_section_moves_column_and_takes_a_comment_a_reminder_and_a_subtask() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var (project, _) = await ProjectAsync(admin, "Animatik");
         var board = await BoardAsync(admin, project);
         var section = Assert.Single(board.SectionGroups, g => g.SectionName == "Animatik");
@@ -120,7 +108,7 @@ public sealed class ProjectsPageTests(StubFixture stub)
     [Fact]
     public Task The_timeline_draws_each_task_over_its_dates_and_a_resize_saves_new_dates() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var (project, section) = await ProjectAsync(admin, "Animasyon");
         var monday = DateTime.Today.AddDays(7 - ((int)DateTime.Today.DayOfWeek + 6) % 7);
         var layout = await CreateTaskAsync(admin, project, section, "Layout", monday, monday.AddDays(2));
@@ -149,7 +137,7 @@ public sealed class ProjectsPageTests(StubFixture stub)
     [Fact]
     public Task Episodes_are_listed_by_season_and_one_opens_in_the_content_editor() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var opened = new List<string>();
         // As ProjectsModule builds the list for an account with episodes.
         var list = new EpisodesListViewModel(admin,
@@ -189,7 +177,7 @@ public sealed class ProjectsPageTests(StubFixture stub)
     [Fact]
     public Task A_task_leaves_its_column_only_once_its_dependency_and_subtasks_are_done_and_approved() => HeadlessUi.RunAsync(async () =>
     {
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var (project, section) = await ProjectAsync(admin, "Animatik");
         var layout = await CreateTaskAsync(admin, project, section, "Layout");
         var animation = await CreateTaskAsync(admin, project, section, "Animasyon");

@@ -5,6 +5,7 @@ using VelteLin.Tests.Stub;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels.Comments;
 using VelteLin.UI.ViewModels.Overlays;
+using static VelteLin.Tests.Pages.PageTestKit;
 
 namespace VelteLin.Tests.UI;
 
@@ -25,19 +26,6 @@ public sealed class SharedLayerStubTests(StubFixture stub)
 
         public Task<SceneBoardComment> ToggleReactionAsync(string commentId, string emoji) =>
             services.ApiClient.ToggleSceneCommentReactionAsync(projectId, sceneId, commentId, emoji);
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 250 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
-    private async Task<AppServices> AdminAsync()
-    {
-        var admin = await stub.Server.ClientAsync();
-        await admin.AuthService.LoginAsync(StubFixture.AdminEmail, StubFixture.AdminPassword);
-        return admin;
     }
 
     [Fact]
@@ -63,7 +51,7 @@ public sealed class SharedLayerStubTests(StubFixture stub)
     {
         var tag = Guid.NewGuid().ToString("N")[..6];
         var artist = await stub.Server.NewUserAsync($"Ayşe {tag}");
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var project = await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Pilot {tag}" });
         var group = await admin.ApiClient.CreateSceneGroupAsync(project!.Id);
         var layout = Path.Combine(Directory.CreateTempSubdirectory("veltelin-scene-").FullName, "layout.png");
@@ -93,7 +81,7 @@ public sealed class SharedLayerStubTests(StubFixture stub)
     public async Task An_upload_against_a_naming_rule_waits_for_a_name_that_passes_and_others_go_straight_up()
     {
         var tag = Guid.NewGuid().ToString("N")[..6];
-        var admin = await AdminAsync();
+        var admin = await stub.Server.AdminAsync();
         var department = await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = $"Layout {tag}", Code = tag });
         var folder = await admin.ApiClient.CreateFolderAsync(new CreateFolderRequest { Name = "Layouts", DepartmentId = department!.Id });
         await admin.ApiClient.CreateNamingRuleAsync(new CreateNamingRuleRequest { DepartmentId = department.Id, Pattern = "KU{episode}_*.png", Extensions = "png" });
