@@ -3,7 +3,7 @@ namespace VelteLin.UI.Controls
     public partial class FileDetailOverlay : global::Avalonia.Controls.UserControl
     {
         /// <summary>
-        /// Markup compiled with typed bindings expects a MainWindowViewModel as DataContext.
+        /// Markup compiled with typed bindings expects a FileDetailOverlayViewModel as DataContext.
         /// </summary>
         public FileDetailOverlay()
         {

@@ -57,7 +57,15 @@ public partial class ExplorerItemViewModel : ObservableObject
     private bool _isFavorite;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasThumbnail), nameof(ShowImagePlaceholder), nameof(ShowFilePlaceholder))]
     private Bitmap? _thumbnail;
+
+    public bool HasThumbnail => Thumbnail is not null;
+
+    /// <summary>An image or video whose thumbnail is not loaded shows the image icon, any other file the file icon.</summary>
+    public bool ShowImagePlaceholder => !HasThumbnail && CanShowThumbnail;
+
+    public bool ShowFilePlaceholder => !HasThumbnail && !CanShowThumbnail;
 
     public bool IsFolderLike => Kind is ExplorerItemKind.Folder or ExplorerItemKind.VirtualMain;
 
