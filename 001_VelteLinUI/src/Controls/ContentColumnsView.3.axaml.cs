@@ -11,10 +11,6 @@ namespace VelteLin.UI.Controls;
 
 public partial class ContentColumnsView : UserControl {
 
-    public ContentColumnsView() {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildEntryRow() {
         var grid = new Grid {
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),

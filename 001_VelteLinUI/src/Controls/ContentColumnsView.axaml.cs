@@ -15,4 +15,16 @@ namespace VelteLin.UI.Controls;
 /// </summary>
 public partial class ContentColumnsView : UserControl
 {
+    /// <summary>
+    /// True where the column stands alone as a card (the project's content tab): its header with the
+    /// kind's icon and name shows, and the column takes the content-column style.
+    /// </summary>
+    public static readonly StyledProperty<bool> CardLayoutProperty =
+        AvaloniaProperty.Register<ContentColumnsView, bool>(nameof(CardLayout));
+
+    public bool CardLayout
+    {
+        get => GetValue(CardLayoutProperty);
+        set => SetValue(CardLayoutProperty, value);
+    }
 }

@@ -6,7 +6,7 @@ namespace VelteLin.UI.Controls;
 public partial class RevisionComposer : UserControl
 {
     /// <summary>
-    /// Code-behind for the revision form; bindings resolve against ReviewViewModel.
+    /// Code-behind for the revision form; bindings resolve against TaskBoardViewModel, which holds the revision form.
     /// </summary>
     public RevisionComposer()
     {

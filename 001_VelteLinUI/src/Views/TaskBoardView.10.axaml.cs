@@ -21,15 +21,6 @@ public partial class TaskBoardView : UserControl
     /// </summary>
     private static readonly MaterialIconKind ListQuickOptionIcon = (MaterialIconKind)102;
 
-    /// <summary>
-    /// Binding through the resource observable keeps the value in step when the resource changes,
-    /// such as on a theme switch, where a one-time lookup would not.
-    /// </summary>
-    private static void BindResource(Control control, AvaloniaProperty property, string key)
-    {
-        control.Bind(property, control.GetResourceObservable(key));
-    }
-
     private static Control BuildListQuickOptionTemplate()
     {
         var button = new Button
@@ -40,9 +31,9 @@ public partial class TaskBoardView : UserControl
         button.Classes.Add("list-quick-option");
         // Passing null for the third argument means no explicit anchor for the class binding.
         button.BindClass("selected", new Binding("IsSelected"), null);
-        // ElementName "Root" reaches past the item's DataContext to the view's own DataContext,
+        // The view, found as the item's ancestor, gives its own DataContext,
         // where the command lives; a plain path would resolve against the item and find nothing.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectListCommand") { ElementName = "Root" });
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectListCommand") { RelativeSource = ViewAncestor });
         // An empty binding passes the item itself as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -118,7 +109,7 @@ public partial class TaskBoardView : UserControl
         button.Bind(ToolTip.TipProperty, new Binding("Hint"));
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.HorizontalContentAlignment = HorizontalAlignment.Left;
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectQuickOptionCommand") { ElementName = "Root" });
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectQuickOptionCommand") { RelativeSource = ViewAncestor });
         button.Bind(Button.CommandParameterProperty, new Binding());
 
         var label = new TextBlock();

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using VelteLin.UI.Messages;
 using VelteLin.UI.ViewModels;
 using VelteLin.UI.ViewModels.Pages;
 

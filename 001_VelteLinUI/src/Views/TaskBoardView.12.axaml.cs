@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using VelteLin.UI.Services.Search;
 using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Views;
@@ -18,11 +17,6 @@ namespace VelteLin.UI.Views;
 public partial class TaskBoardView : UserControl
 {
     private const MaterialIconKind OpenFileIconKind = (MaterialIconKind)2863;
-
-    public TaskBoardView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Builds one file row whose bindings resolve against a file item supplying IconKind, FileName
@@ -49,9 +43,9 @@ public partial class TaskBoardView : UserControl
         // detail text take what remains.
         DockPanel.SetDock(openButton, Dock.Right);
         openButton.Classes.Add("settings-ghost");
-        // The row's DataContext is the file item, so the command is reached through the element
-        // named "Root", whose DataContext is the page view model.
-        openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenFileCommand") { ElementName = "Root" });
+        // The row's DataContext is the file item, so the command is reached through the view, whose
+        // DataContext is the page view model.
+        openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenFileCommand") { RelativeSource = ViewAncestor });
         // An empty binding passes the row's own data item, the file, as the command parameter.
         openButton.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -140,5 +134,26 @@ public partial class TaskBoardView : UserControl
             Margin = new Thickness(0, 0, 0, 16),
             Children = { header, events }
         };
+    }
+
+    /// <summary>
+    /// One calendar event of a day group: its title and time range, with a button that deletes it
+    /// through the page.
+    /// </summary>
+    private static Control BuildCalendarEventItem()
+    {
+        var delete = new Button { Content = new MaterialIcon { Kind = MaterialIconKind.Close, Width = 14, Height = 14 } };
+        DockPanel.SetDock(delete, Dock.Right);
+        delete.Classes.Add("settings-ghost");
+        delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteCalendarEventCommand") { RelativeSource = ViewAncestor });
+        delete.Bind(Button.CommandParameterProperty, new Binding());
+
+        var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        var range = new TextBlock { FontSize = 11 };
+        range.Bind(TextBlock.TextProperty, new Binding("RangeDisplay"));
+        range.Bind(TextBlock.ForegroundProperty, range.GetResourceObservable("App.TextMuted"));
+
+        return new DockPanel { Margin = new Thickness(0, 0, 0, 8), Children = { delete, new StackPanel { Children = { title, range } } } };
     }
 }

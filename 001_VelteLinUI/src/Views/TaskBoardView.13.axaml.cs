@@ -11,7 +11,6 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels.Pages;
-using VelteLin.UI.ViewModels.Items;
 
 namespace VelteLin.UI.Views;
 
@@ -32,7 +31,7 @@ public partial class TaskBoardView : UserControl
     {
         var chip = new Border { Margin = new Thickness(0, 0, 8, 8) };
         chip.Classes.Add("revision-chip");
-        chip.BindClass("selected", new Binding("IsSelected"), null);
+        chip.BindClass("selected", new Binding("IsActive"), null);
 
         var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         chip.Child = stack;
@@ -42,10 +41,10 @@ public partial class TaskBoardView : UserControl
         var lockButton = new Button { Width = ScrollCancelThreshold, Height = ScrollCancelThreshold };
         stack.Children.Add(lockButton);
         lockButton.Classes.Add("chat-format");
-        // ElementName "Root" reaches the view's DataContext, because the chip's own DataContext is
+        // The view, found as an ancestor, gives the DataContext, because the chip's own DataContext is
         // the revision item; the item itself goes as CommandParameter.
         lockButton.Bind(Button.CommandProperty,
-            new Binding("DataContext.ToggleRevisionLockCommand") { ElementName = "Root" });
+            new Binding("DataContext.ToggleRevisionVideoLockCommand") { RelativeSource = ViewAncestor });
         lockButton.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(lockButton, "Kilitle / aç");
 
@@ -66,11 +65,11 @@ public partial class TaskBoardView : UserControl
         stack.Children.Add(selectButton);
         selectButton.Classes.Add("revision-chip-btn");
         selectButton.Bind(Button.CommandProperty,
-            new Binding("DataContext.SelectRevisionCommand") { ElementName = "Root" });
+            new Binding("DataContext.ActivateRevisionVideoCommand") { RelativeSource = ViewAncestor });
         selectButton.Bind(Button.CommandParameterProperty, new Binding());
         // Disabling the button by IsSelectable leaves the lock toggle usable on chips that cannot
         // be selected.
-        selectButton.Bind(InputElement.IsEnabledProperty, new Binding("IsSelectable"));
+        selectButton.Bind(InputElement.IsEnabledProperty, new Binding("CanActivate"));
 
         var label = new TextBlock
         {

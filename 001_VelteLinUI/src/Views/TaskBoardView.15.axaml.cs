@@ -31,8 +31,8 @@ public partial class TaskBoardView : UserControl
             removeButton.Classes.Add("settings-ghost");
             removeButton.Content = "Remove";
             // The row's DataContext is the member, so the command is taken from the DataContext of
-            // the element named Root instead.
-            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveMemberCommand") { ElementName = "Root" });
+            // the view instead.
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveMemberCommand") { RelativeSource = ViewAncestor });
             // An empty Binding passes the row's own DataContext, the member, as the command
             // parameter.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());

@@ -20,8 +20,6 @@ public partial class TaskBoardView : UserControl
 
     private static readonly FuncTemplate<Panel> SubtaskItemsPanel = new(() => new WrapPanel());
 
-    public TaskBoardView() => InitializeComponent();
-
     private static Button CreateSubtaskButton()
     {
         var button = new Button
@@ -32,9 +30,9 @@ public partial class TaskBoardView : UserControl
             MinHeight = 38
         };
         button.Classes.Add("outline");
-        // The ElementName binding looks up an element named "Root" in this view's name scope, so
-        // the command comes from the view's DataContext, not from the subtask item.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenSubtaskCommand") { ElementName = "Root" });
+        // The binding looks up this view among the button's ancestors, so the command comes from
+        // the view's DataContext, not from the subtask item.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenSubtaskCommand") { RelativeSource = ViewAncestor });
         // An empty binding passes the card's own DataContext, so the command receives the subtask
         // item it should open.
         button.Bind(Button.CommandParameterProperty, new Binding());

@@ -23,9 +23,8 @@ public partial class TaskBoardView : UserControl
         chip.BindClass("selected", new Binding("IsSelected"), null);
         chip.Margin = new Thickness(0, 0, 6, 6);
         // The command lives on the view's data context, not on the item, so it is reached through
-        // the element named Root; without that name in scope the binding finds no command and
-        // clicks do nothing.
-        chip.Bind(Button.CommandProperty, new Binding("DataContext.ToggleAssigneeCommand") { ElementName = "Root" });
+        // the view among the chip's ancestors.
+        chip.Bind(Button.CommandProperty, new Binding("DataContext.ToggleAssigneeCommand") { RelativeSource = ViewAncestor });
         // An empty binding passes the item itself, so the toggle command receives the assignee the
         // chip stands for.
         chip.Bind(Button.CommandParameterProperty, new Binding());
@@ -96,7 +95,7 @@ public partial class TaskBoardView : UserControl
         // with the last child, so the file name takes whatever width the button leaves.
         DockPanel.SetDock(removeButton, Dock.Right);
         removeButton.Classes.Add("files-icon");
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAttachmentCommand") { ElementName = "Root" });
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAttachmentCommand") { RelativeSource = ViewAncestor });
         removeButton.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(removeButton, "Eki kaldır");
         removeButton.Content = new MaterialIcon

@@ -22,9 +22,9 @@ public partial class TaskBoardView : UserControl
             Content = text
         };
         button.Classes.Add("outline");
-        // The item's DataContext has no command, so this reaches the element named "Root" to use
-        // the board's OpenTaskCommand.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenTaskCommand") { ElementName = "Root" });
+        // The item's DataContext has no command, so this reaches the view to use the board's
+        // OpenTaskCommand.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenTaskCommand") { RelativeSource = ViewAncestor });
         // An empty Binding yields the button's own DataContext, so the command receives the task
         // item itself.
         button.Bind(Button.CommandParameterProperty, new Binding());

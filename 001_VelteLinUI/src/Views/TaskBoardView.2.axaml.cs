@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using VelteLin.UI.Models;
 using VelteLin.UI.ViewModels.Pages;
 using System;
 

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -11,13 +12,23 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using VelteLin.UI.ViewModels.Board;
+using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Views;
 
 public partial class TaskBoardView : UserControl
 {
-    public TaskBoardView() => InitializeComponent();
+    public TaskBoardView()
+    {
+        InitializeComponent();
+        // The board's item templates that are built in code. The composer's template is matched by
+        // type, so it does not also take the view's empty (null) contents.
+        DataTemplates.Add(new FuncDataTemplate(typeof(BoardColumnViewModel), (_, _) => BuildInlineComposer()));
+        CommentList.ItemTemplate = new FuncDataTemplate<TaskCommentRow>((_, _) => BuildCommentEntry());
+        SubtaskList.ItemTemplate = SubtaskItemTemplate;
+        RevisionVideoChips.ItemTemplate = RevisionChipTemplate;
+        RevisionVideoChips.ItemsPanel = RevisionChipPanelTemplate;
+    }
 
     /// <summary>
     /// Returns a deferred action rather than acting now, so the caller can run it once the box is

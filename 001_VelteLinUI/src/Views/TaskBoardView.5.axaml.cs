@@ -263,14 +263,6 @@ public partial class TaskBoardView : UserControl
     }
 
     /// <summary>
-    /// The path is prefixed with DataContext and resolved from the element named "Root". This
-    /// reaches the page view model from inside an item-bound card, and it needs an element with
-    /// that name in the view's name scope.
-    /// </summary>
-    private static Binding RootBinding(string viewModelPath) =>
-        new("DataContext." + viewModelPath) { ElementName = "Root" };
-
-    /// <summary>
     /// Binding to the resource observable, instead of reading the resource once, updates the
     /// property whenever the resource changes, for example on a theme switch.
     /// </summary>

@@ -109,22 +109,37 @@ public partial class TaskBoardView : UserControl
         // Only the task list collapses; the group content stays visible whatever IsExpanded is.
         taskList.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
         taskList.ItemTemplate = new FuncDataTemplate<TaskCardViewModel>(
-            (_, scope) => BuildTaskCard(scope));
+            (_, _) => BuildTaskCard());
 
         return root;
     }
 
     /// <summary>
     /// Commands and page-level flags live on the page view model, not on the section, so these
-    /// bindings climb to the element named "Root" and read its DataContext. The name scope is held
-    /// weakly so a binding does not keep the scope alive.
+    /// bindings climb to the view and read its DataContext.
     /// </summary>
     private static Binding SectionRootBinding(string path, INameScope nameScope)
     {
         return new Binding("DataContext." + path)
         {
-            ElementName = "Root",
-            NameScope = new WeakReference<INameScope?>(nameScope)
+            RelativeSource = ViewAncestor
         };
+    }
+
+    /// <summary>
+    /// The section's summary line: its status, how many of its tasks are done, its date range and
+    /// its assignees.
+    /// </summary>
+    private static Control BuildSectionGroup(INameScope nameScope)
+    {
+        var summary = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Margin = new Thickness(12, 4) };
+        foreach (var path in new[] { "StatusLabel", "CompletionLabel", "DateRangeLabel", "AssigneeSummary" })
+        {
+            var text = new TextBlock { FontSize = 12 };
+            text.Bind(TextBlock.TextProperty, new Binding(path));
+            text.Bind(TextBlock.ForegroundProperty, text.GetResourceObservable("App.TextSecondary"));
+            summary.Children.Add(text);
+        }
+        return summary;
     }
 }

@@ -37,27 +37,28 @@ public partial class TaskBoardView : UserControl
             MinHeight = 34,
             PlaceholderText = "New task title...",
         };
-        titleBox[!TextBox.TextProperty] = new Binding("NewTaskTitle");
+        titleBox[!TextBox.TextProperty] = new Binding("ComposerTitle");
         // Each time the card is shown it re-attaches, so the title box regains focus and its text
         // is selected, letting typing replace an old title.
         titleBox.AttachedToVisualTree += InlineComposer_OnAttached;
 
         var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        enterBinding[!KeyBinding.CommandProperty] = RootBinding("AddInlineTaskCommand");
-        // An empty Binding passes the current DataContext as the parameter, so the Enter key,
-        // Escape key and both buttons hand the same item to the root commands.
-        enterBinding[!KeyBinding.CommandParameterProperty] = new Binding();
+        enterBinding[!KeyBinding.CommandProperty] = RootBinding("ConfirmCreateInColumnCommand");
+        // A key binding is not in the tree and has no DataContext, so the parameter is the title
+        // box's DataContext; the Enter key, Escape key and both buttons hand the same item to the
+        // root commands.
+        enterBinding[!KeyBinding.CommandParameterProperty] = new Binding("DataContext") { Source = titleBox };
         titleBox.KeyBindings.Add(enterBinding);
 
         var escapeBinding = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
-        escapeBinding[!KeyBinding.CommandProperty] = RootBinding("CancelInlineTaskCommand");
-        escapeBinding[!KeyBinding.CommandParameterProperty] = new Binding();
+        escapeBinding[!KeyBinding.CommandProperty] = RootBinding("CancelCreateInColumnCommand");
+        escapeBinding[!KeyBinding.CommandParameterProperty] = new Binding("DataContext") { Source = titleBox };
         titleBox.KeyBindings.Add(escapeBinding);
 
         content.Children.Add(titleBox);
 
         var settings = new VideoTaskSettings();
-        settings[!StyledElement.DataContextProperty] = RootBinding("VideoSettings");
+        settings[!StyledElement.DataContextProperty] = RootBinding("NewVideoTask");
         content.Children.Add(settings);
 
         var buttons = new StackPanel
@@ -70,7 +71,7 @@ public partial class TaskBoardView : UserControl
         addButton.Classes.Add("primary");
         addButton.Content = "Add task";
         addButton.Padding = new Thickness(12, 6, 12, 6);
-        addButton[!Button.CommandProperty] = RootBinding("AddInlineTaskCommand");
+        addButton[!Button.CommandProperty] = RootBinding("ConfirmCreateInColumnCommand");
         addButton[!Button.CommandParameterProperty] = new Binding();
         buttons.Children.Add(addButton);
 
@@ -78,7 +79,7 @@ public partial class TaskBoardView : UserControl
         cancelButton.Classes.Add("outline");
         cancelButton.Content = "Cancel";
         cancelButton.Padding = new Thickness(12, 6, 12, 6);
-        cancelButton[!Button.CommandProperty] = RootBinding("CancelInlineTaskCommand");
+        cancelButton[!Button.CommandProperty] = RootBinding("CancelCreateInColumnCommand");
         cancelButton[!Button.CommandParameterProperty] = new Binding();
         buttons.Children.Add(cancelButton);
 
@@ -86,14 +87,6 @@ public partial class TaskBoardView : UserControl
 
         return card;
     }
-
-    /// <summary>
-    /// Commands and video settings live on the view's root DataContext, reached through the element
-    /// named "Root", while the card's own DataContext supplies NewTaskTitle and the command
-    /// parameter.
-    /// </summary>
-    private static Binding RootBinding(string property) =>
-        new Binding("DataContext." + property) { ElementName = "Root" };
 
     private void InlineComposer_OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
     {

@@ -176,7 +176,7 @@ public partial class TaskBoardView : UserControl
         };
         var options = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<TaskAssigneeChipViewModel>((_, _) => BuildAssigneeOptionItem())
+            ItemTemplate = new FuncDataTemplate<TaskAssigneeChipViewModel>((_, _) => BuildListQuickOptionTemplate())
         };
         options.Bind(ItemsControl.ItemsSourceProperty, RootBinding("AssigneeOptions"));
         optionsScroller.Content = options;
@@ -334,10 +334,10 @@ public partial class TaskBoardView : UserControl
 
         var columnOptions = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<MoveColumnItemViewModel>((_, _) => BuildMoveColumnOptionItem())
+            ItemTemplate = new FuncDataTemplate<MoveColumnItemViewModel>((_, _) => BuildQuickOptionTemplate())
         };
         // The status choices come from the page's MoveColumnOptions. Each option is built by
-        // BuildMoveColumnOptionItem with a MoveColumnItemViewModel as its DataContext.
+        // BuildQuickOptionTemplate with a MoveColumnItemViewModel as its DataContext.
         columnOptions.Bind(ItemsControl.ItemsSourceProperty, RootBinding("MoveColumnOptions"));
         editor.Children.Add(columnOptions);
 
@@ -632,6 +632,13 @@ public partial class TaskBoardView : UserControl
     /// page members without walking the visual tree, and the path follows a DataContext change.
     /// </summary>
     private Binding RootBinding(string path) => new($"DataContext.{path}") { Source = this };
+
+    /// <summary>
+    /// The view as the ancestor of a control built for an item template. Avalonia 12 resolves an
+    /// element name when a binding is made, before such a control is in the view's name scope, so
+    /// the static builders reach the page through this instead.
+    /// </summary>
+    private static readonly RelativeSource ViewAncestor = new(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TaskBoardView) };
 
     /// <summary>
     /// Binds to a resource observable instead of reading the resource once. The value updates when

@@ -52,16 +52,6 @@ public partial class TaskBoardView : UserControl
         viewModel.UpdateViewportSize(Bounds.Width, Bounds.Height);
     }
 
-    private void InlineComposer_OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
-    {
-        if (sender is not TextBox box) return;
-        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-        {
-            box.Focus();
-            box.CaretIndex = box.Text?.Length ?? 0;
-        }, Avalonia.Threading.DispatcherPriority.Input);
-    }
-
     private void TaskCard_OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Control control || control.DataContext is not TaskCardViewModel task)

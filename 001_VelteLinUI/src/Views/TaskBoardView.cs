@@ -9,7 +9,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using VelteLin.UI.ViewModels.Controls;
 
 namespace VelteLin.UI.Views
 {
@@ -57,8 +56,8 @@ namespace VelteLin.UI.Views
             removeButton.Classes.Add("settings-icon");
             ToolTip.SetTip(removeButton, "Remove role");
             // The item's own DataContext is the role, so the command is reached through the
-            // element named "Root", whose DataContext is the page.
-            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAllowedRoleCommand") { ElementName = "Root" });
+            // view, whose DataContext is the page.
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAllowedRoleCommand") { RelativeSource = ViewAncestor });
             // An empty path passes the whole role item, not its name, to the remove command.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -100,7 +99,7 @@ namespace VelteLin.UI.Views
 
         /// <summary>
         /// Builds one priority chip; Background, BorderBrush, Foreground, Label and Value are read
-        /// from the priority item, while CanEdit and the command come from the page through "Root".
+        /// from the priority item, while CanEdit and the command come from the page through the view.
         /// </summary>
         private static Control BuildPriorityChip()
         {
@@ -118,8 +117,8 @@ namespace VelteLin.UI.Views
             button.Bind(ContentControl.ContentProperty, new Binding("Label"));
             // Editing rights gate the chip here, so a read-only page shows the chips but no click
             // reaches SetPriorityCommand.
-            button.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.CanEdit") { ElementName = "Root" });
-            button.Bind(Button.CommandProperty, new Binding("DataContext.SetPriorityCommand") { ElementName = "Root" });
+            button.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.CanEdit") { RelativeSource = ViewAncestor });
+            button.Bind(Button.CommandProperty, new Binding("DataContext.SetPriorityCommand") { RelativeSource = ViewAncestor });
             button.Bind(Button.CommandParameterProperty, new Binding("Value"));
             return button;
         }

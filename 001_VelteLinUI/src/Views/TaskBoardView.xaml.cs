@@ -31,26 +31,26 @@ public partial class TaskBoardView
 
         var body = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Comment.Body"),
+            [!TextBlock.TextProperty] = new Binding("Comment.Content"),
             TextWrapping = TextWrapping.Wrap,
         };
 
         var previews = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("AttachmentPreviews"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("MediaAttachments"),
             ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel()),
             ItemTemplate = new FuncDataTemplate<TaskCommentAttachmentPreview>((_, _) => BuildAttachmentPreviewButton()),
         };
 
         var attachments = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Attachments"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("OtherAttachments"),
             ItemTemplate = new FuncDataTemplate<TaskCommentAttachment>((_, _) => BuildCommentAttachment()),
         };
 
         var hint = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Comment.CreatedAtText"),
+            [!TextBlock.TextProperty] = new Binding("Comment.CreatedAt"),
             Classes = { "task-detail-hint" },
         };
 
@@ -86,13 +86,26 @@ public partial class TaskBoardView
             MaxWidth = 220,
             Margin = new Thickness(0, 0, 8, 8),
             Padding = new Thickness(8),
-            [!Button.CommandProperty] = new Binding("DataContext.OpenCommentAttachmentCommand") { ElementName = "Root" },
+            [!Button.CommandProperty] = new Binding("DataContext.OpenCommentAttachmentCommand") { RelativeSource = ViewAncestor },
             [!Button.CommandParameterProperty] = new Binding("Attachment"),
-            [!ToolTip.TipProperty] = new Binding("Attachment.FileName"),
+            [!ToolTip.TipProperty] = new Binding("Attachment.Name"),
             Content = new FilePreviewCard
             {
                 [!StyledElement.DataContextProperty] = new Binding("Preview"),
             },
+        };
+    }
+
+    /// <summary>A comment attachment that has no preview: its name, opening the file.</summary>
+    private Control BuildCommentAttachment()
+    {
+        return new Button
+        {
+            Classes = { "outline" },
+            Margin = new Thickness(0, 0, 0, 4),
+            [!Button.CommandProperty] = new Binding("DataContext.OpenCommentAttachmentCommand") { RelativeSource = ViewAncestor },
+            [!Button.CommandParameterProperty] = new Binding(),
+            [!ContentControl.ContentProperty] = new Binding("Name"),
         };
     }
 }
