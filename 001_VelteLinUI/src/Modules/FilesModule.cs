@@ -1,4 +1,6 @@
+using VelteLin.UI.Controls;
 using VelteLin.UI.ViewModels;
+using VelteLin.UI.ViewModels.Overlays;
 using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Modules;
@@ -17,6 +19,11 @@ public sealed class FilesModule : ShellModule
     [
         new("files", "Files", "FolderOutline", SortOrder: 30)
     ];
+
+    /// <summary>The naming overlay every upload through UploadWithNamingAsync waits on when a folder's rules refuse a name.</summary>
+    public override IReadOnlyList<ShellChrome> Chrome => _host is null
+        ? []
+        : [new(ChromeSlot.Overlay, UploadNamingViewModel.Shared(_host.Services), View: () => new UploadNamingPanel())];
 
     public override void Attach(IShellHost host)
     {

@@ -3,6 +3,7 @@ using System.Collections;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -16,50 +17,8 @@ namespace VelteLin.UI.Views;
 
 public partial class FileExplorerView : UserControl
 {
-    private void OnCardTapped(object? sender, TappedEventArgs e)
-    {
-        // Taps that start on the overflow button, a menu entry or an icon path belong to that
-        // control, so they must not also change the selection.
-        if (e.Source is Button or MenuItem or global::Avalonia.Controls.Shapes.Path) return;
-        if (DataContext is not FileExplorerViewModel vm) return;
-        if (sender is not Control c || c.DataContext is not VelteLin.UI.Models.FileItem item) return;
-        // A syncing item ignores selection and open until it finishes; the card still shows, but
-        // taps pass through unhandled.
-        if (item.IsSyncing) return;
-
-        // Modifiers travel with the item so the view model can tell a plain click from a Ctrl or
-        // Shift extension of the selection.
-        vm.SelectionCommand.Execute(new FileExplorerViewModel.PointerCommandParameter { Item = item, Modifiers = e.KeyModifiers });
-        // Marking the tap handled stops it bubbling on to outer handlers, which would otherwise
-        // see the same tap a second time.
-        e.Handled = true;
-    }
-
-    private void OnItemDoubleTapped(object? sender, TappedEventArgs e)
-    {
-        if (DataContext is not FileExplorerViewModel vm) return;
-        if (sender is not Control c || c.DataContext is not VelteLin.UI.Models.FileItem item) return;
-        if (item.IsSyncing) return;
-
-        vm.OpenCommand.Execute(item);
-        e.Handled = true;
-    }
-
     /// <summary>
-    /// The context menu is created once per card, so the item in its DataContext can differ from
-    /// the card's current item; it is synced just before the menu shows.
-    /// </summary>
-    private void OnCardContextMenuOpening(object? sender, System.ComponentModel.CancelEventArgs e)
-    {
-        if (sender is not Control element || element.ContextMenu is not { } menu) return;
-        // Only a FileItem is copied across, so a card without an item leaves the menu's existing
-        // DataContext as it is.
-        if (!ReferenceEquals(menu.DataContext, element.DataContext) && element.DataContext is VelteLin.UI.Models.FileItem item)
-            menu.DataContext = item;
-    }
-
-    /// <summary>
-    /// Builds one card entirely in code. Item-level bindings resolve against the card's FileItem,
+    /// Builds one card entirely in code. Item-level bindings resolve against the card's ExplorerItemViewModel,
     /// while RootBinding reaches the view's own DataContext for commands and sizes shared by all
     /// cards.
     /// </summary>
@@ -73,14 +32,15 @@ public partial class FileExplorerView : UserControl
             Cursor = new Cursor(StandardCursorType.Hand),
         };
         card.Classes.Add("files-card");
-        card.Bind(Layoutable.WidthProperty, RootBinding("CardWidth"));
+        card.Bind(Layoutable.WidthProperty, RootBinding("CardSize"));
         card.Bind(Layoutable.HeightProperty, RootBinding("CardHeight"));
         // Direct and Bubble are both registered so taps raised on the card itself and taps
         // bubbling up from its children both reach the handler.
         card.AddHandler(InputElement.TappedEvent, OnCardTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         card.AddHandler(InputElement.DoubleTappedEvent, OnItemDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-        var contextMenu = new ContextMenu();
+        // The Opening handler finds the card (and so its item) through PlacementTarget.
+        var contextMenu = new ContextMenu { PlacementTarget = card };
         card.ContextMenu = contextMenu;
         contextMenu.Classes.Add("files-context");
         contextMenu.Opening += OnCardContextMenuOpening;
@@ -107,7 +67,7 @@ public partial class FileExplorerView : UserControl
         // The overflow button first runs SelectItemCommand with its own item, so the item is
         // selected when the flyout opens.
         moreButton.Bind(Button.CommandProperty, RootBinding("SelectItemCommand"));
-        // An empty Binding passes the whole FileItem as the command parameter.
+        // An empty Binding passes the whole ExplorerItemViewModel as the command parameter.
         moreButton.Bind(Button.CommandParameterProperty, new Binding());
         var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
         flyout.FlyoutPresenterClasses.Add("files-context");
@@ -135,12 +95,12 @@ public partial class FileExplorerView : UserControl
         favoriteText.Bind(TextBlock.ForegroundProperty, favoriteText.GetResourceObservable("App.Accent"));
         favoriteBadge.Child = favoriteText;
 
-        // Hidden when HasStatus is false, so a card without a status takes up no extra line.
-        var statusText = CreateDetailText("StatusText", 10);
-        statusText.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+        // Hidden when SectionLabel is empty, so a card without a section takes up no extra line.
+        var statusText = CreateDetailText("SectionLabel", 10);
+        statusText.Bind(Visual.IsVisibleProperty, new Binding("SectionLabel") { Converter = StringConverters.IsNotNullOrEmpty });
         panel.Children.Add(statusText);
 
-        var sizeText = CreateDetailText("SizeText", 11);
+        var sizeText = CreateDetailText("SizeLabel", 11);
         panel.Children.Add(sizeText);
 
         var nameText = new TextBlock
@@ -175,7 +135,7 @@ public partial class FileExplorerView : UserControl
             VerticalAlignment = VerticalAlignment.Top,
         };
         lockIcon.Bind(MaterialIcon.ForegroundProperty, lockIcon.GetResourceObservable("App.Accent"));
-        lockIcon.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
+        lockIcon.Bind(Visual.IsVisibleProperty, new Binding("File.ReferenceLocked") { FallbackValue = false });
         lockIcon.Bind(ToolTip.TipProperty, new Binding("LockedByText"));
         previewPanel.Children.Add(lockIcon);
 
@@ -188,7 +148,7 @@ public partial class FileExplorerView : UserControl
             VerticalAlignment = VerticalAlignment.Bottom,
         };
         sharedIcon.Bind(MaterialIcon.ForegroundProperty, sharedIcon.GetResourceObservable("App.Accent"));
-        sharedIcon.Bind(Visual.IsVisibleProperty, new Binding("IsShared"));
+        sharedIcon.Bind(Visual.IsVisibleProperty, new Binding("Folder.IsShared") { FallbackValue = false });
         sharedIcon.Bind(ToolTip.TipProperty, new Binding("SharedWithText"));
         previewPanel.Children.Add(sharedIcon);
 
@@ -214,8 +174,8 @@ public partial class FileExplorerView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         previewPanel.Children.Add(thumbnailFrame);
-        thumbnailFrame.Bind(Layoutable.WidthProperty, RootBinding("ThumbnailSize"));
-        thumbnailFrame.Bind(Layoutable.HeightProperty, RootBinding("ThumbnailSize"));
+        thumbnailFrame.Bind(Layoutable.WidthProperty, RootBinding("CardIconSize"));
+        thumbnailFrame.Bind(Layoutable.HeightProperty, RootBinding("CardIconSize"));
         thumbnailFrame.Bind(Border.BackgroundProperty, thumbnailFrame.GetResourceObservable("App.SurfaceMuted"));
 
         var thumbnailPanel = new Panel();
@@ -234,11 +194,11 @@ public partial class FileExplorerView : UserControl
 
         // The type flags choose which of the four stacked icons is shown; they share one cell and
         // depend on the item setting only one flag.
-        var folderIcon = CreateTypeIcon(MaterialIconKind.Folder, 36, "IsFolder");
+        var folderIcon = CreateTypeIcon(MaterialIconKind.Folder, 36, "IsFolderLike");
         folderIcon.Bind(MaterialIcon.ForegroundProperty, folderIcon.GetResourceObservable("App.Accent"));
         typeIconPanel.Children.Add(folderIcon);
 
-        var imageIcon = CreateTypeIcon(MaterialIconKind.FileImage, 32, "IsImage");
+        var imageIcon = CreateTypeIcon(MaterialIconKind.FileImage, 32, "ShowImagePlaceholder");
         imageIcon.Foreground = new ImmutableSolidColorBrush(0xFF3B82F6);
         typeIconPanel.Children.Add(imageIcon);
 
@@ -246,7 +206,7 @@ public partial class FileExplorerView : UserControl
         videoIcon.Foreground = new ImmutableSolidColorBrush(0xFF8B5CF6);
         typeIconPanel.Children.Add(videoIcon);
 
-        var fileIcon = CreateTypeIcon(MaterialIconKind.File, 32, "IsGenericFile");
+        var fileIcon = CreateTypeIcon(MaterialIconKind.File, 32, "ShowFilePlaceholder");
         fileIcon.Bind(MaterialIcon.ForegroundProperty, fileIcon.GetResourceObservable("App.TextMuted"));
         typeIconPanel.Children.Add(fileIcon);
 
@@ -255,53 +215,53 @@ public partial class FileExplorerView : UserControl
 
     /// <summary>
     /// Fills a context menu or flyout with the same entries; the item-level bindings resolve
-    /// against whichever FileItem that menu's DataContext holds.
+    /// against whichever ExplorerItemViewModel that menu's DataContext holds.
     /// </summary>
     private void AddItemMenuEntries(IList items, bool includeDepartmentShare)
     {
-        var openFolder = CreateMenuItem("Open", "OpenCommand", MaterialIconKind.FolderOpen);
+        var openFolder = CreateMenuItem("Open", "OpenItemCommand", MaterialIconKind.FolderOpen);
         // Only the folder Open entry passes the item as parameter; the other entries bind a
         // command alone.
         openFolder.Bind(MenuItem.CommandParameterProperty, new Binding());
-        openFolder.Bind(Visual.IsVisibleProperty, new Binding("IsFolder"));
+        openFolder.Bind(Visual.IsVisibleProperty, new Binding("IsFolderLike"));
         items.Add(openFolder);
 
         // Files and folders each get their own Open entry, bound to a different command; the
-        // opposite IsFolder bindings ensure only one is ever visible.
-        var openFile = CreateMenuItem("Open", "OpenFileCommand", MaterialIconKind.FolderOpen);
-        openFile.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        // opposite IsFolderLike bindings ensure only one is ever visible.
+        var openFile = CreateMenuItem("Open", "OpenSelectedAssetCommand", MaterialIconKind.FolderOpen);
+        openFile.Bind(Visual.IsVisibleProperty, new Binding("!IsFolderLike"));
         items.Add(openFile);
 
-        var history = CreateMenuItem("Version history", "ShowVersionHistoryCommand", MaterialIconKind.History);
-        history.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        var history = CreateMenuItem("Version history", "OpenVersionsSelectedCommand", MaterialIconKind.History);
+        history.Bind(Visual.IsVisibleProperty, new Binding("!IsFolderLike"));
         items.Add(history);
 
-        var download = CreateMenuItem("Download", "DownloadCommand", MaterialIconKind.Download);
-        download.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        var download = CreateMenuItem("Download", "DownloadSelectedCommand", MaterialIconKind.Download);
+        download.Bind(Visual.IsVisibleProperty, new Binding("!IsFolderLike"));
         items.Add(download);
 
-        items.Add(CreateMenuItem("Share", "ShareCommand", MaterialIconKind.ShareVariant));
+        items.Add(CreateMenuItem("Share", "ShareSelectedCommand", MaterialIconKind.ShareVariant));
 
         if (includeDepartmentShare)
         {
-            var departmentShare = CreateMenuItem("Departmanlar arasında paylaş", "ShareAcrossDepartmentsCommand", null);
+            var departmentShare = CreateMenuItem("Departmanlar arasında paylaş", "OpenFolderSharingSelectedCommand", null);
             // Visibility comes from the view model rather than the item, so every card shows or
             // hides this entry together.
-            departmentShare.Bind(Visual.IsVisibleProperty, RootBinding("CanShareAcrossDepartments"));
+            departmentShare.Bind(Visual.IsVisibleProperty, RootBinding("CanManageFolderPermissions"));
             items.Add(departmentShare);
         }
 
-        var favorite = CreateMenuItem("Favorite", "ToggleFavoriteCommand", MaterialIconKind.StarOutline);
-        favorite.Bind(Visual.IsVisibleProperty, new Binding("!IsFolder"));
+        var favorite = CreateMenuItem("Favorite", "ToggleFavoriteSelectedCommand", MaterialIconKind.StarOutline);
+        favorite.Bind(Visual.IsVisibleProperty, new Binding("!IsFolderLike"));
         items.Add(favorite);
 
         items.Add(new Separator());
 
-        items.Add(CreateMenuItem("Rename", "RenameCommand", MaterialIconKind.Pencil));
+        items.Add(CreateMenuItem("Rename", "BeginRenameSelectedCommand", MaterialIconKind.Pencil));
 
         // The icon is added by hand after creation instead of through CreateMenuItem, so it can
         // take the App.Danger brush.
-        var delete = CreateMenuItem("Delete", "DeleteCommand", null);
+        var delete = CreateMenuItem("Delete", "BeginDeleteSelectedCommand", null);
         delete.Classes.Add("danger");
         var deleteIcon = new MaterialIcon { Kind = MaterialIconKind.Delete, Width = 16, Height = 16 };
         deleteIcon.Bind(MaterialIcon.ForegroundProperty, deleteIcon.GetResourceObservable("App.Danger"));
@@ -350,13 +310,8 @@ public partial class FileExplorerView : UserControl
     }
 
     /// <summary>
-    /// Resolves against the element named "Root" in this view's name scope, so bindings inside
-    /// generated cards and popup menus still reach the view model. The name scope is held by a weak
-    /// reference so a binding does not keep it alive.
+    /// Resolves against this view (the element named "Root"), so bindings inside generated cards
+    /// and popup menus still reach the view model.
     /// </summary>
-    private Binding RootBinding(string path) => new($"DataContext.{path}")
-    {
-        ElementName = "Root",
-        NameScope = new WeakReference<INameScope?>(Avalonia.Controls.NameScope.GetNameScope(this)),
-    };
+    private Binding RootBinding(string path) => new($"DataContext.{path}") { Source = this };
 }

@@ -31,11 +31,6 @@ namespace VelteLin.UI.Views
         private Point _panningZoomLastPosition;
         private CancellationTokenSource? _imageAnimationCts;
 
-        public FileExplorerView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Each call returns a new template, and each row it builds binds Number, Name, SizeText
         /// and TypeText against the row item.
@@ -130,10 +125,10 @@ namespace VelteLin.UI.Views
                     Content = "×",
                     Padding = new Thickness(4, 0, 4, 0)
                 };
-                // Command binds through the element named "Root" because the badge's own
-                // DataContext is the tag item, which has no RemoveTagCommand; the empty Binding
-                // below passes that tag item as the parameter.
-                removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveTagCommand") { ElementName = "Root" });
+                // Command binds through the enclosing view because the badge's own DataContext is
+                // the tag item, which has no RemoveFileTagCommand; the empty Binding below passes
+                // that tag item as the parameter.
+                removeButton.Bind(Button.CommandProperty, ViewBinding("DataContext.RemoveFileTagCommand"));
                 removeButton.Bind(Button.CommandParameterProperty, new Binding());
 
                 var content = new StackPanel
@@ -167,12 +162,20 @@ namespace VelteLin.UI.Views
                     Padding = new Thickness(10, 4, 10, 4)
                 };
                 suggestionButton.Bind(ContentControl.ContentProperty, new Binding("Name"));
-                // As with tag badges, the command is resolved from the "Root" element's
-                // DataContext, and the suggestion item itself becomes the AddTagCommand parameter.
-                suggestionButton.Bind(Button.CommandProperty, new Binding("DataContext.AddTagCommand") { ElementName = "Root" });
+                // As with tag badges, the command is resolved from the enclosing view's
+                // DataContext, and the suggestion item itself becomes the AddFileTagCommand parameter.
+                suggestionButton.Bind(Button.CommandProperty, ViewBinding("DataContext.AddFileTagCommand"));
                 suggestionButton.Bind(Button.CommandParameterProperty, new Binding());
                 return suggestionButton;
             });
         }
+
+        /// <summary>
+        /// A template's controls are built without a name scope, so they reach the view by its type.
+        /// </summary>
+        private static Binding ViewBinding(string path) => new(path)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(FileExplorerView) }
+        };
     }
 }

@@ -20,7 +20,7 @@ public static class FileExplorerEntryTemplate
     {
         // One template instance is shared by all callers; the second FuncDataTemplate argument
         // enables recycling of card controls across entries.
-        return _cached ??= new FuncDataTemplate<FileExplorerEntryViewModel>((_, _) => CreateEntryView(), true);
+        return _cached ??= new FuncDataTemplate<ShareLinkRowViewModel>((_, _) => CreateEntryView(), true);
     }
 
     private static Control CreateEntryView()
@@ -43,18 +43,18 @@ public static class FileExplorerEntryTemplate
             FontSize = 13d,
             TextWrapping = Avalonia.Media.TextWrapping.Wrap
         };
-        // The title shows the kind label while the tooltip carries the full storage key, which may
+        // The title shows the kind label while the tooltip carries the full public URL, which may
         // be too long to show inline.
-        title.Bind(TextBlock.TextProperty, new Binding(nameof(FileExplorerEntryViewModel.KindLabel)));
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(ShareLinkRowViewModel.KindLabel)));
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("App.TextPrimary"));
-        title.Bind(ToolTip.TipProperty, new Binding(nameof(FileExplorerEntryViewModel.StorageKey)));
+        title.Bind(ToolTip.TipProperty, new Binding(nameof(ShareLinkRowViewModel.PublicUrl)));
 
         var detail = new TextBlock
         {
             FontSize = 11d,
             TextWrapping = Avalonia.Media.TextWrapping.Wrap
         };
-        detail.Bind(TextBlock.TextProperty, new Binding(nameof(FileExplorerEntryViewModel.Detail)));
+        detail.Bind(TextBlock.TextProperty, new Binding(nameof(ShareLinkRowViewModel.Detail)));
         detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("App.TextMuted"));
 
         // The star column lets the text wrap in the remaining width while the Auto column keeps
@@ -79,9 +79,9 @@ public static class FileExplorerEntryTemplate
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             Children =
             {
-                CreateActionButton("Copy link", nameof(FileExplorerViewModel.CopyLinkCommand), MaterialIconKind.ContentCopy),
-                CreateActionButton("Open in browser", nameof(FileExplorerViewModel.OpenInBrowserCommand), MaterialIconKind.OpenInNew),
-                CreateActionButton("Revoke", nameof(FileExplorerViewModel.RevokeCommand), MaterialIconKind.LinkOff)
+                CreateActionButton("Copy link", nameof(FileExplorerViewModel.CopyShareTokenCommand), MaterialIconKind.ContentCopy),
+                CreateActionButton("Open in browser", nameof(FileExplorerViewModel.OpenShareTokenCommand), MaterialIconKind.OpenInNew),
+                CreateActionButton("Revoke", nameof(FileExplorerViewModel.RevokeShareLinkCommand), MaterialIconKind.LinkOff)
             }
         };
         Grid.SetColumn(actions, 1);

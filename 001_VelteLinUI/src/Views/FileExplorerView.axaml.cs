@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -16,6 +17,12 @@ public partial class FileExplorerView : UserControl
     public FileExplorerView()
     {
         InitializeComponent();
+        ItemsList.ItemTemplate = new FuncDataTemplate<ExplorerItemViewModel>((_, _) => BuildFileCard());
+        FileTagsList.ItemsPanel = CreateTagPanelTemplate();
+        FileTagsList.ItemTemplate = CreateTagBadgeTemplate();
+        AvailableTagsList.ItemsPanel = CreateSuggestionPanelTemplate();
+        AvailableTagsList.ItemTemplate = CreateSuggestionButtonTemplate();
+        ShareLinksList.ItemTemplate = FileExplorerEntryTemplate.Build();
 
         // Keep the view-model informed of the viewport width as the view is resized.
         SizeChanged += (_, e) =>

@@ -62,10 +62,11 @@ public partial class ExplorerItemViewModel : ObservableObject
 
     public bool HasThumbnail => Thumbnail is not null;
 
-    /// <summary>An image or video whose thumbnail is not loaded shows the image icon, any other file the file icon.</summary>
-    public bool ShowImagePlaceholder => !HasThumbnail && CanShowThumbnail;
+    /// <summary>Until its thumbnail loads an image shows the image icon and a file that is neither image nor video the
+    /// file icon (a video shows its play badge).</summary>
+    public bool ShowImagePlaceholder => !HasThumbnail && File is not null && AssetDetailViewModel.IsImageFile(File);
 
-    public bool ShowFilePlaceholder => !HasThumbnail && !CanShowThumbnail;
+    public bool ShowFilePlaceholder => !HasThumbnail && File is not null && !CanShowThumbnail;
 
     public bool IsFolderLike => Kind is ExplorerItemKind.Folder or ExplorerItemKind.VirtualMain;
 

@@ -19,6 +19,9 @@ public sealed record BreadcrumbItemViewModel(string? FolderId, string Label, boo
 {
     /// <summary>A crumb whose folder mirrors another folder.</summary>
     public bool IsLinkSegment => Folder?.IsLink == true;
+
+    /// <summary>Every crumb but the root (no folder, not Main) follows a separator.</summary>
+    public bool IsNotFirst => FolderId is not null || IsMain;
 }
 
 /// <summary>One share link of the resource open in the share dialog.</summary>
@@ -26,4 +29,8 @@ public sealed class ShareLinkRowViewModel(ShareLinkItem link, string publicUrl)
 {
     public string Token => link.Token;
     public string PublicUrl => publicUrl;
+
+    public string KindLabel => link.HasPassword ? "Link · password" : "Link";
+
+    public string Detail => link.ExpiresAt is null ? "No expiry" : $"Expires {VersionHistoryItemViewModel.FormatDate(link.ExpiresAt)}";
 }
