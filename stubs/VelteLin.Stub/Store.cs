@@ -318,6 +318,8 @@ public sealed partial class Store
     {
         var f = Add(new Folder { Name = name, ParentId = parent, FolderType = type, OwnerId = Me?.Id });
         if ((dept ?? (parent is null ? null : Dept.GetValueOrDefault(parent))) is { } d) Dept[f.Id] = d;
+        // A department's top-level folder is one of its library folders (permissions and sharing apply to those).
+        f.IsLibraryFolder = parent is null && dept is not null;
         Log(f.Id, "created", name);
         return f;
     }
