@@ -10,8 +10,8 @@ namespace VelteLin.UI.Controls;
 public partial class SyncSetupOverlay : UserControl
 {
     /// <summary>
-    /// Visibility and content come from bindings on MainWindowViewModel, so the host must supply
-    /// that DataContext.
+    /// Visibility and content come from bindings on SyncSetupOverlayViewModel, so the host must
+    /// supply that DataContext (the page's SyncSetup).
     /// </summary>
     public SyncSetupOverlay()
     {
