@@ -30,7 +30,7 @@ public sealed class FileAppSettings : IAppSettings
     public string WanBaseUrl { get; set; } = ConnectionDefaults.WanBaseUrl;
     public bool AutoSelectRoute { get; set; } = ConnectionDefaults.AutoSelectRoute;
     public string LastResolvedRoute { get; set; } = string.Empty;
-    public string ThemeVariant { get; set; } = "System";
+    public string ThemeVariant { get; set; } = "Default";
     public bool RememberEmail { get; set; } = true;
     public string SavedLoginEmail { get; set; } = string.Empty;
     public string DefaultProjectView { get; set; } = "board";

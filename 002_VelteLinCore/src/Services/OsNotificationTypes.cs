@@ -5,7 +5,8 @@ public enum OsNotificationPermissionStatus
     NotDetermined,
     Denied,
     Granted,
-    Authorized,
+    /// <summary>The settings page reads Granted and the start prompt Authorized: one status.</summary>
+    Authorized = Granted,
     Unsupported,
 }
 
