@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using VelteLin.UI.ViewModels;
 using VelteLin.UI.ViewModels.Pages;
+using VelteLin.UI.Views;
 
 namespace VelteLin.UI.Modules;
 
@@ -23,8 +24,16 @@ public sealed class ChatModule : ShellModule
     public override IReadOnlyList<ShellChrome> Chrome =>
         _chat is null ? [] :
         [
-            new(ChromeSlot.NavList, _chat)
+            new(ChromeSlot.NavList, _chat, View: DockedSidebar)
         ];
+
+    /// <summary>The nav list holds the chat's sidebar, flat as in a dock; its page is ChatView.</summary>
+    private static Control DockedSidebar()
+    {
+        var sidebar = new ChatSidebarView();
+        sidebar.SetDockMode(true);
+        return sidebar;
+    }
 
     public override void Attach(IShellHost host)
     {

@@ -238,7 +238,7 @@ public sealed class UserDirectory
         }
     }
 
-    private static IBrush PickBrush(string key)
+    internal static IBrush PickBrush(string key)
     {
         int h = 0;
         // The int may wrap on long keys; that is harmless because only the modulo is used.

@@ -10,7 +10,7 @@ public partial class ChatSidebarView : UserControl
     /// Pressing a channel both selects it and begins a move drag; async void because it is an event
     /// handler, so exceptions from the drag are not observed by a caller.
     /// </summary>
-    private async void Channel_OnPointerPressed(object? sender, PointerPressedEventArgs e)
+    private async void OnChannelPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Control { DataContext: ChannelListItemViewModel item })
             return;

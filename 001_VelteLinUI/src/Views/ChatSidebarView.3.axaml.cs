@@ -22,10 +22,6 @@ namespace VelteLin.UI.Views
         /// </summary>
         private Control BuildChannelItem(object? item, INameScope? scope)
         {
-            // The view's name scope is held weakly so the ElementName bindings below can find
-            // "Root" without the rows keeping the scope alive through a strong reference.
-            var viewScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this));
-
             var button = new Button
             {
                 Margin = new Thickness(0, 1, 0, 1)
@@ -35,7 +31,7 @@ namespace VelteLin.UI.Views
             // The command comes from the DataContext of the element named "Root", while the
             // parameter is the channel item itself, so the page-level command knows which channel
             // was clicked.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.ToggleChannelCommand") { ElementName = "Root", NameScope = viewScope });
+            button.Bind(Button.CommandProperty, new Binding("DataContext.ToggleChannelCommand") { ElementName = "Root" });
             button.Bind(Button.CommandParameterProperty, new Binding());
 
             var grid = new Grid
@@ -128,12 +124,12 @@ namespace VelteLin.UI.Views
             // The mute and favourite buttons sit inside the row button; each binds its own command
             // and the item as parameter, so a click here goes to that command rather than to
             // ToggleChannelCommand.
-            muteButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleMuteCommand") { ElementName = "Root", NameScope = viewScope });
+            muteButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleMuteCommand") { ElementName = "Root" });
             muteButton.Bind(Button.CommandParameterProperty, new Binding());
 
             var unmutedIcon = new MaterialIcon
             {
-                Kind = MaterialIconKind.Volume,
+                Kind = MaterialIconKind.VolumeHigh,
                 Width = 14,
                 Height = 14
             };
@@ -165,7 +161,7 @@ namespace VelteLin.UI.Views
             };
             favoriteButton.Classes.Add("chat-pref");
             ToolTip.SetTip(favoriteButton, "Favorite");
-            favoriteButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleFavoriteCommand") { ElementName = "Root", NameScope = viewScope });
+            favoriteButton.Bind(Button.CommandProperty, new Binding("DataContext.ToggleFavoriteCommand") { ElementName = "Root" });
             favoriteButton.Bind(Button.CommandParameterProperty, new Binding());
 
             var favoriteIcon = new MaterialIcon

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -10,6 +11,9 @@ namespace VelteLin.UI.Views;
 
 public partial class ChatSidebarView : UserControl
 {
+    private static readonly DataFormat<string> ChannelIdFormat =
+        DataFormat.CreateStringApplicationFormat("x-veltelin-channel-id");
+
     public ChatSidebarView()
     {
         InitializeComponent();
@@ -39,10 +43,12 @@ public partial class ChatSidebarView : UserControl
         Dispatcher.UIThread.Post(ScrollToLatestKeepCurrent, DispatcherPriority.Background);
     }
 
+    private ChatViewModel? _viewModel => DataContext as ChatViewModel;
+
     private void ScrollToLatestKeepCurrent()
     {
-        // If the DataContext is not a ChatSidebarViewModel, nothing scrolls.
-        if (DataContext is ChatSidebarViewModel vm)
+        // If the DataContext is not a ChatViewModel, nothing scrolls.
+        if (DataContext is ChatViewModel vm)
             vm.ScrollToLatestKeepCurrent();
     }
 }

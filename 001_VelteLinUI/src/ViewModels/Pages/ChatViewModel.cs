@@ -328,6 +328,9 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
 
     public event Action? ScrollToEndRequested;
 
+    /// <summary>Asks the conversation view to scroll to the latest message; the open room stays.</summary>
+    public void ScrollToLatestKeepCurrent() => ScrollToEndRequested?.Invoke();
+
     public ObservableCollection<MessageItemViewModel> Messages { get; } = [];
     public ObservableCollection<MessageItemViewModel> ThreadMessages { get; } = [];
     public ObservableCollection<MessageItemViewModel> ThreadRootMessages { get; } = [];
