@@ -11,6 +11,7 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using VelteLin.UI.Controls;
 using VelteLin.UI.Services;
+using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Views;
 
@@ -18,16 +19,16 @@ public partial class ChatView : UserControl
 {
     /// <summary>
     /// Builds the visual for one chat message item, with its data context being the message item.
-    /// The order is also the vertical order: the date divider, then the message, then the decision
-    /// card. Each part hides itself through its own bindings, so a message that is neither the
-    /// first of its day nor a decision shows only the middle part.
+    /// The order is also the vertical order: the date divider, then the message. The divider hides
+    /// itself through its own binding, so a message that is not the first of its day shows only
+    /// the message. (The meeting decision card of BuildDecision has no decisions to show here:
+    /// ChatViewModel holds none.)
     /// </summary>
     private Control BuildMessageItem()
     {
         var root = new StackPanel { Spacing = 0 };
         root.Children.Add(BuildDateSeparator());
         root.Children.Add(BuildMessage());
-        root.Children.Add(BuildDecision());
         return root;
     }
 
@@ -41,7 +42,7 @@ public partial class ChatView : UserControl
         {
             Margin = new Thickness(8, 26, 8, 18),
             ColumnDefinitions = new ColumnDefinitions("*,Auto,*"),
-            [!Visual.IsVisibleProperty] = new Binding("ShowDateSeparator"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowDateHeader"),
         };
         grid.Children.Add(new Border
         {
@@ -54,7 +55,7 @@ public partial class ChatView : UserControl
         grid.Children.Add(new TextBlock
         {
             [Grid.ColumnProperty] = 1,
-            [!TextBlock.TextProperty] = new Binding("DateLabel"),
+            [!TextBlock.TextProperty] = new Binding("DateHeaderLabel"),
             FontSize = 14,
             FontWeight = FontWeight.SemiBold,
             [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("Chat.Muted"),
@@ -113,16 +114,16 @@ public partial class ChatView : UserControl
         // HasSenderProfile, so exactly one of them is visible at a time.
         avatarInner.Children.Add(new Panel
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSenderProfile"),
+            [!Visual.IsVisibleProperty] = new Binding("HasSender"),
             Children =
             {
-                new UserAvatar { [!DataContextProperty] = new Binding("SenderProfile") },
+                new UserAvatar { [!DataContextProperty] = new Binding("Sender") },
             },
         });
         avatarInner.Children.Add(new TextBlock
         {
             [!TextBlock.TextProperty] = new Binding("SenderInitial"),
-            [!Visual.IsVisibleProperty] = new Binding("!HasSenderProfile"),
+            [!Visual.IsVisibleProperty] = new Binding("!HasSender"),
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
             FontSize = 20,
             FontWeight = FontWeight.SemiBold,
@@ -141,7 +142,7 @@ public partial class ChatView : UserControl
             [!Border.BackgroundProperty] = new DynamicResourceExtension("App.Accent"),
             VerticalAlignment = VerticalAlignment.Top,
             [!Visual.IsVisibleProperty] = new Binding("ShowSenderHeader"),
-            [!HoverFlyout.EnabledProperty] = new Binding("HasSenderProfile"),
+            [!HoverFlyout.EnabledProperty] = new Binding("HasSender"),
             [FlyoutBase.AttachedFlyoutProperty] = SenderCardFlyout(PlacementMode.Right),
             Child = avatarInner,
         });
@@ -152,7 +153,7 @@ public partial class ChatView : UserControl
         {
             Width = 7,
             Height = 7,
-            [!Shape.FillProperty] = new Binding("PresenceBrush"),
+            [!Shape.FillProperty] = new Binding("Sender.PresenceBrush"),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 5, 0, 0),
@@ -179,7 +180,7 @@ public partial class ChatView : UserControl
         {
             Width = 7,
             Height = 7,
-            [!Shape.FillProperty] = new Binding("PresenceBrush"),
+            [!Shape.FillProperty] = new Binding("Sender.PresenceBrush"),
             VerticalAlignment = VerticalAlignment.Center,
         });
         header.Children.Add(new TextBlock
@@ -187,12 +188,12 @@ public partial class ChatView : UserControl
             [!TextBlock.TextProperty] = new Binding("SenderName"),
             Classes = { "chat-sender" },
             FontWeight = FontWeight.SemiBold,
-            [!HoverFlyout.EnabledProperty] = new Binding("HasSenderProfile"),
+            [!HoverFlyout.EnabledProperty] = new Binding("HasSender"),
             [FlyoutBase.AttachedFlyoutProperty] = SenderCardFlyout(PlacementMode.Bottom),
         });
         header.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("TimeText"),
+            [!TextBlock.TextProperty] = new Binding("TimeOnlyDisplay"),
             FontSize = 13,
             VerticalAlignment = VerticalAlignment.Center,
             [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("App.TextMuted"),
@@ -203,7 +204,7 @@ public partial class ChatView : UserControl
             Width = 14,
             Height = 14,
             [!TemplatedControl.ForegroundProperty] = new DynamicResourceExtension("App.TextMuted"),
-            [!Visual.IsVisibleProperty] = new Binding("HasAttachment"),
+            [!Visual.IsVisibleProperty] = new Binding("HasFile"),
             VerticalAlignment = VerticalAlignment.Center,
         });
         column.Children.Add(header);
@@ -212,12 +213,12 @@ public partial class ChatView : UserControl
         // changing the view's text size rescales every message body.
         column.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Text"),
+            [!TextBlock.TextProperty] = new Binding("Content"),
             TextWrapping = TextWrapping.Wrap,
             [!TextBlock.FontSizeProperty] = new Binding(nameof(FontSize)) { Source = this },
             Classes = { "message-body" },
             [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("App.TextPrimary"),
-            [!Visual.IsVisibleProperty] = new Binding("HasText"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowContentText"),
         });
 
         column.Children.Add(BuildAttachments());
@@ -228,7 +229,7 @@ public partial class ChatView : UserControl
             [!Visual.IsVisibleProperty] = new Binding("HasReactions"),
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("ReactionsText"),
+                [!TextBlock.TextProperty] = new Binding("ReactionsLabel"),
                 FontSize = 12,
                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("App.Accent"),
             },
@@ -244,7 +245,7 @@ public partial class ChatView : UserControl
         });
         threadLabel.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("ThreadLabel"),
+            [!TextBlock.TextProperty] = new Binding("ThreadIndicatorLabel"),
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.SemiBold,
@@ -256,7 +257,7 @@ public partial class ChatView : UserControl
         {
             Classes = { "chat-thread" },
             HorizontalAlignment = HorizontalAlignment.Left,
-            [!Visual.IsVisibleProperty] = new Binding("ShowThreadLink"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowThreadIndicator"),
             [!Button.CommandProperty] = ViewModelBinding("OpenThreadCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             Content = threadLabel,
@@ -272,7 +273,7 @@ public partial class ChatView : UserControl
         var attachments = new StackPanel
         {
             Spacing = 6,
-            [!Visual.IsVisibleProperty] = new Binding("HasAttachment"),
+            [!Visual.IsVisibleProperty] = new Binding("HasFile"),
             Margin = new Thickness(0, 2, 0, 2),
         };
 
@@ -289,10 +290,10 @@ public partial class ChatView : UserControl
         {
             CornerRadius = new CornerRadius(8),
             ClipToBounds = true,
-            [!Visual.IsVisibleProperty] = new Binding("HasPreviewImage"),
+            [!Visual.IsVisibleProperty] = new Binding("HasThumbnail"),
             Child = new Image
             {
-                [!Image.SourceProperty] = new Binding("PreviewImage"),
+                [!Image.SourceProperty] = new Binding("Thumbnail"),
                 Stretch = Stretch.Uniform,
                 Width = 160,
                 Height = 160,
@@ -306,14 +307,14 @@ public partial class ChatView : UserControl
             Foreground = new ImmutableSolidColorBrush(0xFF9CA3AF),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            [!Visual.IsVisibleProperty] = new Binding("!HasPreviewImage"),
+            [!Visual.IsVisibleProperty] = new Binding("!HasThumbnail"),
         });
         attachments.Children.Add(new Button
         {
             Classes = { "chat-media-preview" },
             [!Visual.IsVisibleProperty] = new Binding("IsSticker"),
             HorizontalAlignment = HorizontalAlignment.Left,
-            [!Button.CommandProperty] = ViewModelBinding("OpenMediaCommand"),
+            [!Button.CommandProperty] = ViewModelBinding("OpenMessageMediaPreviewCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             [ToolTip.TipProperty] = "Sticker",
             Content = stickerPanel,
@@ -337,10 +338,10 @@ public partial class ChatView : UserControl
         {
             CornerRadius = new CornerRadius(12),
             ClipToBounds = true,
-            [!Visual.IsVisibleProperty] = new Binding("HasPreviewImage"),
+            [!Visual.IsVisibleProperty] = new Binding("HasThumbnail"),
             Child = new Image
             {
-                [!Image.SourceProperty] = new Binding("PreviewImage"),
+                [!Image.SourceProperty] = new Binding("Thumbnail"),
                 Stretch = Stretch.UniformToFill,
                 MaxWidth = 480,
                 Height = 200,
@@ -354,7 +355,7 @@ public partial class ChatView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 6,
-            [!Visual.IsVisibleProperty] = new Binding("!HasPreviewImage"),
+            [!Visual.IsVisibleProperty] = new Binding("!HasThumbnail"),
         };
         placeholder.Children.Add(new MaterialIcon
         {
@@ -362,7 +363,7 @@ public partial class ChatView : UserControl
             Width = 28,
             Height = 28,
             Foreground = new ImmutableSolidColorBrush(0xFF9CA3AF),
-            [!Visual.IsVisibleProperty] = new Binding("IsImage"),
+            [!Visual.IsVisibleProperty] = new Binding("IsImageAttachment"),
         });
         placeholder.Children.Add(new MaterialIcon
         {
@@ -370,11 +371,11 @@ public partial class ChatView : UserControl
             Width = 36,
             Height = 36,
             Foreground = new ImmutableSolidColorBrush(0xFFE5E7EB),
-            [!Visual.IsVisibleProperty] = new Binding("IsVideo"),
+            [!Visual.IsVisibleProperty] = new Binding("IsVideoAttachment"),
         });
         placeholder.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("AttachmentName"),
+            [!TextBlock.TextProperty] = new Binding("FileDisplayName"),
             FontSize = 11,
             Foreground = new ImmutableSolidColorBrush(0xFFD1D5DB),
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -408,16 +409,16 @@ public partial class ChatView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(10, 0, 0, 10),
-            [!Visual.IsVisibleProperty] = new Binding("IsVideo"),
+            [!Visual.IsVisibleProperty] = new Binding("IsVideoAttachment"),
             Child = badgeContent,
         });
         attachments.Children.Add(new Button
         {
             Classes = { "chat-media-preview" },
-            [!Visual.IsVisibleProperty] = new Binding("IsMedia"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowMediaPreview"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
-            [!Button.CommandProperty] = ViewModelBinding("OpenMediaCommand"),
+            [!Button.CommandProperty] = ViewModelBinding("OpenMessageMediaPreviewCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             [ToolTip.TipProperty] = "Büyütmek için tıkla",
             Content = mediaPanel,
@@ -450,7 +451,7 @@ public partial class ChatView : UserControl
         };
         fileInfo.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("AttachmentName"),
+            [!TextBlock.TextProperty] = new Binding("FileDisplayName"),
             FontWeight = FontWeight.SemiBold,
             FontSize = 13,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -468,7 +469,7 @@ public partial class ChatView : UserControl
             [Grid.ColumnProperty] = 2,
             Classes = { "chat-chip" },
             Margin = new Thickness(8, 0, 0, 0),
-            [!Button.CommandProperty] = ViewModelBinding("DownloadAttachmentCommand"),
+            [!Button.CommandProperty] = ViewModelBinding("DownloadMessageFileCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             [ToolTip.TipProperty] = "Download",
             Content = IconLabel((MaterialIconKind)2521, "İndir", null),
@@ -479,7 +480,7 @@ public partial class ChatView : UserControl
         attachments.Children.Add(new Border
         {
             Classes = { "chat-file-card" },
-            [!Visual.IsVisibleProperty] = new Binding("IsFile"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowGenericFileCard"),
             Child = fileGrid,
         });
 
@@ -488,8 +489,8 @@ public partial class ChatView : UserControl
             Classes = { "chat-chip" },
             HorizontalAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(8, 4, 8, 4),
-            [!Visual.IsVisibleProperty] = new Binding("CanAddToStickers"),
-            [!Button.CommandProperty] = ViewModelBinding("AddToStickersCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowAddToStickers"),
+            [!Button.CommandProperty] = ViewModelBinding("AddMessageToStickersCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             Content = IconLabel((MaterialIconKind)6395, "Add to stickers", 12),
         });
@@ -501,8 +502,8 @@ public partial class ChatView : UserControl
             Classes = { "chat-chip" },
             HorizontalAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(8, 4, 8, 4),
-            [!Visual.IsVisibleProperty] = new Binding("IsMedia"),
-            [!Button.CommandProperty] = ViewModelBinding("DownloadAttachmentCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowMediaPreview"),
+            [!Button.CommandProperty] = ViewModelBinding("DownloadMessageFileCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             Content = IconLabel((MaterialIconKind)2521, "İndir", 12),
         });
@@ -518,19 +519,9 @@ public partial class ChatView : UserControl
         };
         // The actions row gets the "can-show" class only on the last message of a group. Styles
         // keyed on that class control whether it is revealed.
-        actions.BindClass("can-show", new Binding("IsGroupEnd"), null);
+        actions.BindClass("can-show", new Binding("ShowMessageActions"), null);
 
         var wrap = new WrapPanel { Orientation = Orientation.Horizontal };
-        wrap.Children.Add(new Button
-        {
-            Classes = { "meeting-link" },
-            Content = "Karar olarak kaydet",
-            HorizontalAlignment = HorizontalAlignment.Left,
-            Margin = new Thickness(48, 0, 0, 4),
-            [!Visual.IsVisibleProperty] = ViewModelBinding("IsMeetingMode"),
-            [!Button.CommandProperty] = ViewModelBinding("MarkAsDecisionCommand"),
-            [!Button.CommandParameterProperty] = new Binding(),
-        });
         wrap.Children.Add(new Button
         {
             Classes = { "chat-chip" },
@@ -564,24 +555,24 @@ public partial class ChatView : UserControl
             Spacing = 4,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 2, 0, 0),
-            [!Visual.IsVisibleProperty] = new Binding("ShowReceipt"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowReceiptStatus"),
         };
-        row.BindClass("group-end", new Binding("IsGroupEnd"), null);
+        row.BindClass("group-end", new Binding("ShowMessageActions"), null);
 
         // These three icons are switched by IsPending, IsSent and IsRead, and all of them take
         // their colour from ReceiptBrush.
         row.Children.Add(ReceiptIcon((MaterialIconKind)1859, "IsPending"));
-        row.Children.Add(ReceiptIcon((MaterialIconKind)1657, "IsSent"));
+        row.Children.Add(ReceiptIcon((MaterialIconKind)1657, "ShowDeliveredIcon"));
         row.Children.Add(ReceiptIcon((MaterialIconKind)1658, "IsRead"));
         // Clicking the receipt text opens the same message menu as the "more" button in the
         // floating tools.
         row.Children.Add(new Button
         {
             Classes = { "chat-receipt" },
-            [!ContentControl.ContentProperty] = new Binding("ReceiptText"),
-            [!Button.CommandProperty] = ViewModelBinding("ShowMessageMenuCommand"),
+            [!ContentControl.ContentProperty] = new Binding("ReceiptStatusLabel"),
+            [!Button.CommandProperty] = ViewModelBinding("ShowReceiptsCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
-            [!TemplatedControl.ForegroundProperty] = new Binding("ReceiptBrush"),
+            [!TemplatedControl.ForegroundProperty] = new Binding("ReceiptForeground"),
             [ToolTip.TipProperty] = "İletim ayrıntıları",
         });
         return row;
@@ -596,8 +587,8 @@ public partial class ChatView : UserControl
         {
             Classes = { "chat-icon" },
             Margin = new Thickness(0),
-            [!Visual.IsVisibleProperty] = new Binding("CanEdit"),
-            [!Button.CommandProperty] = ViewModelBinding("EditMessageCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("IsOwn"),
+            [!Button.CommandProperty] = ViewModelBinding("BeginEditMessageCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             [ToolTip.TipProperty] = "Düzenle",
             Content = new MaterialIcon { Kind = (MaterialIconKind)5186, Width = 14, Height = 14 },
@@ -606,8 +597,8 @@ public partial class ChatView : UserControl
         {
             Classes = { "chat-icon" },
             Margin = new Thickness(0),
-            [!Visual.IsVisibleProperty] = new Binding("CanEdit"),
-            [!Button.CommandProperty] = ViewModelBinding("DeleteMessageCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("IsOwn"),
+            [!Button.CommandProperty] = ViewModelBinding("BeginDeleteMessageCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             [ToolTip.TipProperty] = "Sil",
             Content = new MaterialIcon { Kind = (MaterialIconKind)2388, Width = 14, Height = 14 },
@@ -616,7 +607,7 @@ public partial class ChatView : UserControl
         {
             Classes = { "chat-icon" },
             Margin = new Thickness(0),
-            [!Button.CommandProperty] = ViewModelBinding("ShowMessageMenuCommand"),
+            [!Button.CommandProperty] = ViewModelBinding("ShowReceiptsCommand"),
             [!Button.CommandParameterProperty] = new Binding(),
             [ToolTip.TipProperty] = "Diğer işlemler",
             Content = new MaterialIcon { Kind = (MaterialIconKind)2518, Width = 14, Height = 14 },
@@ -683,7 +674,7 @@ public partial class ChatView : UserControl
     {
         Placement = placement,
         ShowMode = FlyoutShowMode.TransientWithDismissOnPointerMoveAway,
-        Content = new UserHoverCard { [!DataContextProperty] = new Binding("SenderProfile") },
+        Content = new UserHoverCard { [!DataContextProperty] = new Binding("Sender") },
     };
 
     /// <summary>
@@ -721,7 +712,7 @@ public partial class ChatView : UserControl
         Kind = kind,
         Width = 14,
         Height = 14,
-        [!TemplatedControl.ForegroundProperty] = new Binding("ReceiptBrush"),
+        [!TemplatedControl.ForegroundProperty] = new Binding("ReceiptForeground"),
         [!Visual.IsVisibleProperty] = new Binding(visibleWhen),
         VerticalAlignment = VerticalAlignment.Center,
     };
@@ -745,5 +736,12 @@ public partial class ChatView : UserControl
         };
         button.Click += OnReactionClick;
         return button;
+    }
+
+    /// <summary>Toggles the clicked button's emoji on the message the button belongs to.</summary>
+    private void OnReactionClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: string emoji, DataContext: MessageItemViewModel message } && DataContext is ChatViewModel chat)
+            chat.ToggleReactionCommand.Execute(new ReactionToggleArgs(message, emoji));
     }
 }

@@ -15,6 +15,8 @@ public partial class ChatView : UserControl
     public ChatView()
     {
         InitializeComponent();
+        MessageList.ItemTemplate = CreateMessageItemTemplate();
+        ThreadList.ItemTemplate = CreateMessageItemTemplate();
     }
 
     private static IDataTemplate CreateEmojiButtonTemplate() =>
@@ -26,7 +28,7 @@ public partial class ChatView : UserControl
             // The command lives on the page's view model, not the emoji item, so the path climbs
             // to the element named "Root" and reads its DataContext; renaming that element breaks
             // the command.
-            button.Bind(Button.CommandProperty, new Binding($"DataContext.{nameof(ChatViewModel.InsertEmojiCommand)}")
+            button.Bind(Button.CommandProperty, new Binding($"DataContext.{nameof(ChatViewModel.InsertComposerEmojiCommand)}")
             {
                 ElementName = "Root"
             });

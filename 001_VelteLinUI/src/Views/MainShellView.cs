@@ -58,6 +58,9 @@ public partial class MainShellView : UserControl
         // SizeChanged may not fire before the data context is set, so the width is pushed once on
         // load too.
         UpdateCompact(Bounds.Width);
+        // Right after sign-in nothing has focus, so keys reach only the window; the shell takes
+        // focus to see Ctrl+K.
+        Focus();
     }
 
     private void OnSizeChanged(

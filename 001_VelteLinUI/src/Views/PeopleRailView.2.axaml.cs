@@ -31,12 +31,10 @@ public partial class PeopleRailView : UserControl
         };
         button.Classes.Add("shell-nav");
         // The command lives on the rail's own view model, not on the item, so it is reached
-        // through the "Root" element; the name scope is held weakly so the binding does not keep
-        // the scope alive.
+        // through the "Root" element of the given name scope.
         button.Bind(Button.CommandProperty, new Binding("DataContext.SelectPersonCommand")
         {
-            ElementName = "Root",
-            NameScope = new WeakReference<INameScope?>(nameScope)
+            Source = nameScope.Find("Root")
         });
         // An empty binding passes the whole person item as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
@@ -48,20 +46,56 @@ public partial class PeopleRailView : UserControl
         };
         button.Content = grid;
 
+        var avatarHost = BuildAvatar();
+        Grid.SetColumn(avatarHost, 0);
+        grid.Children.Add(avatarHost);
+
+        var textStack = new StackPanel
+        {
+            Spacing = 2,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(textStack, 1);
+        grid.Children.Add(textStack);
+
+        var nameText = new TextBlock
+        {
+            FontSize = 13,
+            FontWeight = FontWeight.SemiBold,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("App.Shell.Foreground"));
+        textStack.Children.Add(nameText);
+
+        var statusText = new TextBlock
+        {
+            FontSize = 11,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        statusText.Bind(TextBlock.TextProperty, new Binding("PresenceLabel"));
+        statusText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("App.Shell.MutedForeground"));
+        textStack.Children.Add(statusText);
+
+        return button;
+    }
+
+    /// <summary>
+    /// The person's avatar: role-coloured ring, picture or initials, presence dot, and the hover
+    /// card (shown for people one can message).
+    /// </summary>
+    private static Panel BuildAvatar()
+    {
         var avatarHost = new Panel
         {
             Width = 44,
             Height = 44
         };
-        Grid.SetColumn(avatarHost, 0);
-        // The hover card opens from the avatar only, and only while the item's IsHoverCardEnabled
-        // is true.
-        avatarHost.Bind(HoverFlyout.EnabledProperty, new Binding("IsHoverCardEnabled"));
+        avatarHost.Bind(HoverFlyout.EnabledProperty, new Binding("CanSendDirectMessage"));
 
         var hoverCard = new UserHoverCard();
-        // The card gets the item's HoverCard object as its own DataContext, not the person item
-        // itself.
-        hoverCard.Bind(StyledElement.DataContextProperty, new Binding("HoverCard"));
+        // The card shows the person item itself (its profile, presence and the DM action).
+        hoverCard.Bind(StyledElement.DataContextProperty, new Binding());
         var flyout = new Flyout
         {
             Placement = PlacementMode.Right,
@@ -69,7 +103,6 @@ public partial class PeopleRailView : UserControl
             Content = hoverCard
         };
         FlyoutBase.SetAttachedFlyout(avatarHost, flyout);
-        grid.Children.Add(avatarHost);
 
         // The 44-pixel ring sits behind the 36-pixel avatar, leaving a 4-pixel coloured band on
         // each side: (44 - 36) / 2 = 4.
@@ -79,7 +112,7 @@ public partial class PeopleRailView : UserControl
             Height = 44,
             CornerRadius = new CornerRadius(22)
         };
-        ring.Bind(Border.BackgroundProperty, new Binding("RingBrush"));
+        ring.Bind(Border.BackgroundProperty, new Binding("NameBrush"));
         avatarHost.Children.Add(ring);
 
         // ClipToBounds with a radius of half the size (18 of 36) crops the picture to a circle.
@@ -92,7 +125,7 @@ public partial class PeopleRailView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        avatar.Bind(Border.BackgroundProperty, new Binding("AvatarBackground"));
+        avatar.Bind(Border.BackgroundProperty, new Binding("AvatarBrush"));
         avatar.Bind(Visual.OpacityProperty, new Binding("AvatarOpacity"));
         avatarHost.Children.Add(avatar);
 
@@ -103,7 +136,7 @@ public partial class PeopleRailView : UserControl
         {
             Stretch = Stretch.UniformToFill
         };
-        avatarImage.Bind(Image.SourceProperty, new Binding("Avatar"));
+        avatarImage.Bind(Image.SourceProperty, new Binding("AvatarImage"));
         // The image and initials bind to HasAvatar and its negation, so exactly one of them shows.
         avatarImage.Bind(Visual.IsVisibleProperty, new Binding("HasAvatar"));
         avatarContent.Children.Add(avatarImage);
@@ -136,44 +169,34 @@ public partial class PeopleRailView : UserControl
         presenceDot.Bind(Shape.StrokeProperty, new DynamicResourceExtension("App.Shell.Background"));
         avatarHost.Children.Add(presenceDot);
 
-        var textStack = new StackPanel
-        {
-            Spacing = 2,
-            VerticalAlignment = VerticalAlignment.Center
-        };
-        Grid.SetColumn(textStack, 1);
-        grid.Children.Add(textStack);
+        return avatarHost;
+    }
 
-        var nameText = new TextBlock
-        {
-            FontSize = 13,
-            FontWeight = FontWeight.SemiBold,
-            TextTrimming = TextTrimming.CharacterEllipsis
-        };
-        nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
-        nameText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("App.Shell.Foreground"));
-        textStack.Children.Add(nameText);
+    /// <summary>A row of the expanded rail's online list.</summary>
+    private Control BuildPersonRow() => BuildPersonButton(NameScope.GetNameScope(this)!);
 
-        var statusText = new TextBlock
-        {
-            FontSize = 11,
-            TextTrimming = TextTrimming.CharacterEllipsis
-        };
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-        statusText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("App.Shell.MutedForeground"));
-        statusText.Bind(Visual.IsVisibleProperty, new Binding("HasStatusText"));
-        textStack.Children.Add(statusText);
+    /// <summary>Offline people get the same row; AvatarOpacity dims their avatar.</summary>
+    private Control BuildOfflinePersonRow() => BuildPersonRow();
 
-        var timeText = new TextBlock
-        {
-            FontSize = 10,
-            VerticalAlignment = VerticalAlignment.Top
-        };
-        Grid.SetColumn(timeText, 2);
-        timeText.Bind(TextBlock.TextProperty, new Binding("LastActivityText"));
-        timeText.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("App.Shell.MutedForeground"));
-        grid.Children.Add(timeText);
+    /// <summary>The collapsed rail stacks its avatars.</summary>
+    private static Panel BuildCompactItemsPanel() => new StackPanel();
 
+    private static Panel BuildCompactOfflineItemsPanel() => BuildCompactItemsPanel();
+
+    /// <summary>A collapsed-rail entry: the avatar alone, opening the same DM as a row.</summary>
+    private Control BuildCompactPerson()
+    {
+        var button = new Button
+        {
+            Padding = new Thickness(4),
+            Margin = new Thickness(3),
+            Content = BuildAvatar()
+        };
+        button.Classes.Add("shell-nav");
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectPersonCommand") { Source = this });
+        button.Bind(Button.CommandParameterProperty, new Binding());
         return button;
     }
+
+    private Control BuildCompactOfflinePerson() => BuildCompactPerson();
 }

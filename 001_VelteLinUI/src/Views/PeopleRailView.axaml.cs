@@ -8,6 +8,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
+using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels;
 
 namespace VelteLin.UI.Views;
@@ -218,7 +219,7 @@ public partial class PeopleRailView : UserControl
 
         var onlineList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<SidebarPersonItemViewModel>((_, _) => BuildPersonRow())
+            ItemTemplate = new FuncDataTemplate<DirectoryUserViewModel>((_, _) => BuildPersonRow())
         };
         onlineList.Bind(ItemsControl.ItemsSourceProperty, new Binding("OnlinePeople"));
         onlineSection.Children.Add(onlineList);
@@ -238,7 +239,7 @@ public partial class PeopleRailView : UserControl
 
         var offlineList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<SidebarPersonItemViewModel>((_, _) => BuildOfflinePersonRow())
+            ItemTemplate = new FuncDataTemplate<DirectoryUserViewModel>((_, _) => BuildOfflinePersonRow())
         };
         offlineList.Bind(ItemsControl.ItemsSourceProperty, new Binding("OfflinePeople"));
         offlineSection.Children.Add(offlineList);
@@ -247,7 +248,7 @@ public partial class PeopleRailView : UserControl
         {
             Margin = new Thickness(0, 4, 0, 0),
             ItemsPanel = new FuncTemplate<Panel>(BuildCompactItemsPanel),
-            ItemTemplate = new FuncDataTemplate<SidebarPersonItemViewModel>((_, _) => BuildCompactPerson())
+            ItemTemplate = new FuncDataTemplate<DirectoryUserViewModel>((_, _) => BuildCompactPerson())
         };
         compactOnlineList.Bind(ItemsControl.ItemsSourceProperty, new Binding("OnlinePeople"));
         compactOnlineList.Bind(IsVisibleProperty, new Binding("IsRailCollapsed"));
@@ -257,7 +258,7 @@ public partial class PeopleRailView : UserControl
         {
             Margin = new Thickness(0, 8, 0, 0),
             ItemsPanel = new FuncTemplate<Panel>(BuildCompactOfflineItemsPanel),
-            ItemTemplate = new FuncDataTemplate<SidebarPersonItemViewModel>((_, _) => BuildCompactOfflinePerson())
+            ItemTemplate = new FuncDataTemplate<DirectoryUserViewModel>((_, _) => BuildCompactOfflinePerson())
         };
         compactOfflineList.Bind(ItemsControl.ItemsSourceProperty, new Binding("OfflinePeople"));
         compactOfflineList.Bind(IsVisibleProperty, new Binding("IsRailCollapsed"));

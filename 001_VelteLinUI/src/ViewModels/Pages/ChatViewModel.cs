@@ -314,6 +314,7 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
         MediaViewer = new MediaViewerOverlayViewModel(services, openFile, openVideoReview);
 
         Messages.CollectionChanged += (_, _) => OnPropertyChanged(nameof(ShowEmptyMessages));
+        DmPartners.CollectionChanged += (_, _) => OnPropertyChanged(nameof(ShowEmptyDmList));
         _services.UnreadStore.Changed += OnUnreadChanged;
         _services.ChatPreferences.Changed += OnPreferencesChanged;
         _services.DepartmentContext.ActiveDepartmentChanged += OnDepartmentContextChanged;
