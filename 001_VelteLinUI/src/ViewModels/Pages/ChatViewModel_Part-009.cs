@@ -58,7 +58,7 @@ public partial class ChatViewModel
             DmPartners.Insert(0, existing);
             _ = LoadDmAvatarsAsync([existing]);
         }
-        SelectedDmPartner = existing;
+        SelectDmPartner(existing);
         await Task.CompletedTask;
     }
 
