@@ -314,6 +314,7 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
         MediaViewer = new MediaViewerOverlayViewModel(services, openFile, openVideoReview);
 
         Messages.CollectionChanged += (_, _) => OnPropertyChanged(nameof(ShowEmptyMessages));
+        DmPartners.CollectionChanged += (_, _) => OnPropertyChanged(nameof(ShowEmptyDmList));
         _services.UnreadStore.Changed += OnUnreadChanged;
         _services.ChatPreferences.Changed += OnPreferencesChanged;
         _services.DepartmentContext.ActiveDepartmentChanged += OnDepartmentContextChanged;
@@ -327,6 +328,9 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
     public MediaViewerOverlayViewModel MediaViewer { get; }
 
     public event Action? ScrollToEndRequested;
+
+    /// <summary>Asks the conversation view to scroll to the latest message; the open room stays.</summary>
+    public void ScrollToLatestKeepCurrent() => ScrollToEndRequested?.Invoke();
 
     public ObservableCollection<MessageItemViewModel> Messages { get; } = [];
     public ObservableCollection<MessageItemViewModel> ThreadMessages { get; } = [];
