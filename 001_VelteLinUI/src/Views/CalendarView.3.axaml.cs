@@ -7,7 +7,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 
-using VelteLin.UI.ViewModels;
+using VelteLin.UI.ViewModels.Pages;
 
 public partial class CalendarView : UserControl {
     /// <summary>
@@ -16,7 +16,7 @@ public partial class CalendarView : UserControl {
     private static readonly FuncTemplate<Panel?> DayPanelTemplate =
         new(() => new StackPanel { Orientation = Orientation.Horizontal });
 
-    private static readonly FuncDataTemplate<CalendarDayViewModel> DayTemplate =
+    private static readonly FuncDataTemplate<GanttDayHeaderViewModel> DayTemplate =
         new((_, _) => CreateDayCell());
 
     private static Control CreateDayCell() {
@@ -44,8 +44,8 @@ public partial class CalendarView : UserControl {
             FontWeight = FontWeight.Bold,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        label.Bind(TextBlock.TextProperty, new Binding("DayOfWeekText"));
-        label.Bind(TextBlock.ForegroundProperty, new Binding("DayOfWeekForeground"));
+        label.Bind(TextBlock.TextProperty, new Binding("WeekdayLabel"));
+        label.Bind(TextBlock.ForegroundProperty, new Binding("Foreground"));
         content.Children.Add(label);
 
         var number = new TextBlock {
@@ -53,8 +53,8 @@ public partial class CalendarView : UserControl {
             FontWeight = FontWeight.Bold,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        number.Bind(TextBlock.TextProperty, new Binding("DayNumberText"));
-        number.Bind(TextBlock.ForegroundProperty, new Binding("DayNumberForeground"));
+        number.Bind(TextBlock.TextProperty, new Binding("DayNumber"));
+        number.Bind(TextBlock.ForegroundProperty, new Binding("DayForeground"));
         content.Children.Add(number);
 
         return cell;

@@ -26,7 +26,7 @@ public partial class CalendarView : UserControl
             // a compile error.
             border.Bind(Layoutable.WidthProperty, new Binding("Width"));
             border.Height = 72;
-            border.Bind(Border.BackgroundProperty, new Binding("BackgroundColor"));
+            border.Bind(Border.BackgroundProperty, new Binding("Background"));
             // The value is packed as ARGB, so the high byte sets the edge's opacity.
             border.BorderBrush = new ImmutableSolidColorBrush(0x14000000u);
             // Only the right edge is drawn, so neighbouring cells in the row share one divider

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using VelteLin.UI.Controls;
@@ -12,11 +11,6 @@ namespace VelteLin.UI.Views;
 
 public partial class DashboardView : UserControl
 {
-    public DashboardView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds item layouts in code; every binding path resolves against the DataContext of the item
     /// the control is created for, so the item types must expose these property names.
@@ -58,7 +52,7 @@ public partial class DashboardView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            rankText.Bind(TextBlock.TextProperty, new Binding("Entry.Rank"));
+            rankText.Bind(TextBlock.TextProperty, new Binding("Score.Rank"));
             rankBadge.Child = rankText;
             grid.Children.Add(rankBadge);
 
@@ -70,7 +64,7 @@ public partial class DashboardView : UserControl
             Grid.SetColumn(avatar, 1);
             // Replacing the avatar's DataContext makes any bindings inside UserAvatar resolve
             // against the Avatar object, not against the row item.
-            avatar.Bind(StyledElement.DataContextProperty, new Binding("Avatar"));
+            avatar.Bind(StyledElement.DataContextProperty, new Binding("Person"));
             grid.Children.Add(avatar);
 
             var nameText = new TextBlock
@@ -80,7 +74,7 @@ public partial class DashboardView : UserControl
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(nameText, 2);
-            nameText.Bind(TextBlock.TextProperty, new Binding("Entry.DisplayName"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("Score.DisplayName"));
             grid.Children.Add(nameText);
 
             var pointsText = new TextBlock
@@ -89,7 +83,7 @@ public partial class DashboardView : UserControl
             };
             Grid.SetColumn(pointsText, 3);
             // Formats the value into the text shown, for example 1250 becomes "1250 puan".
-            pointsText.Bind(TextBlock.TextProperty, new Binding("Entry.Points") { StringFormat = "{0} puan" });
+            pointsText.Bind(TextBlock.TextProperty, new Binding("Score.Points") { StringFormat = "{0} puan" });
             grid.Children.Add(pointsText);
 
             return grid;
@@ -131,7 +125,7 @@ public partial class DashboardView : UserControl
                 FontWeight = FontWeight.SemiBold,
                 TextWrapping = TextWrapping.Wrap
             };
-            titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+            titleText.Bind(TextBlock.TextProperty, new Binding("Activity.Title"));
             content.Children.Add(titleText);
 
             var descriptionText = new TextBlock
@@ -140,7 +134,7 @@ public partial class DashboardView : UserControl
                 MaxLines = 3,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+            descriptionText.Bind(TextBlock.TextProperty, new Binding("Activity.Body"));
             descriptionText.Classes.Add("overview-muted");
             content.Children.Add(descriptionText);
 

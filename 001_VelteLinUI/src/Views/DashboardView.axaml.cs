@@ -4,13 +4,15 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.VisualTree;
 
 public partial class DashboardView : UserControl
 {
     public DashboardView()
     {
-        InitializeComponent();
+        Styles.Add(new StyleInclude(new Uri("avares://VelteLin.UI/")) { Source = new Uri("/Styles/Dashboard.axaml", UriKind.Relative) });
+        BuildLayout();
         SizeChanged += (_, _) => ArrangeOverview();
         // Task rows that appear after a resize are only reached through this hook, because
         // SizeChanged does not fire for them.

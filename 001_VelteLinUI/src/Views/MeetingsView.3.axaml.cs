@@ -13,15 +13,13 @@ public partial class MeetingsView : UserControl
 {
     /// <summary>
     /// Item templates set their DataContext to the list item, so commands on the screen's view
-    /// model are reached through the element named "Root" instead; the name scope is held weakly so
-    /// the binding does not keep the view alive.
+    /// model are reached through the element named "Root" in the view's name scope instead.
     /// </summary>
     private static Binding RootBinding(string path, INameScope nameScope)
     {
         return new Binding("DataContext." + path)
         {
-            ElementName = "Root",
-            NameScope = new WeakReference<INameScope?>(nameScope)
+            Source = nameScope.Find("Root")
         };
     }
 
@@ -44,23 +42,22 @@ public partial class MeetingsView : UserControl
         border.Child = panel;
 
         var decisionText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        decisionText.Bind(TextBlock.TextProperty, new Binding("Decision.Text"));
+        decisionText.Bind(TextBlock.TextProperty, new Binding("Content"));
         panel.Children.Add(decisionText);
 
         var meetingTitle = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        meetingTitle.Bind(TextBlock.TextProperty, new Binding("MeetingTitle"));
+        meetingTitle.Bind(TextBlock.TextProperty, new Binding("Caption"));
         meetingTitle.Classes.Add("meeting-muted");
         panel.Children.Add(meetingTitle);
 
         var actions = new WrapPanel();
         // Edit, task and withdraw links only appear while the root view model's IsSideMode is
         // true.
-        actions.Bind(Visual.IsVisibleProperty, RootBinding("IsSideMode", nameScope));
-        // Editing passes the item's Meeting, not the decision item itself.
-        actions.Children.Add(CreateLinkButton("Düzenle", "OpenMeetingCommand", new Binding("Meeting"), nameScope));
+        actions.Bind(Visual.IsVisibleProperty, RootBinding("CanEdit", nameScope));
+        actions.Children.Add(CreateLinkButton("Düzenle", "BeginDecisionCommand", new Binding(), nameScope));
         // An empty binding passes the whole decision item, not just Decision, so the command can
         // see both the decision and its meeting.
-        actions.Children.Add(CreateLinkButton("Görev oluştur", "ConvertDecisionToTaskCommand", new Binding(), nameScope));
+        actions.Children.Add(CreateLinkButton("Görev oluştur", "BeginTaskCommand", new Binding(), nameScope));
         actions.Children.Add(CreateLinkButton("Geri çek", "RevokeDecisionCommand", new Binding(), nameScope));
         panel.Children.Add(actions);
 
@@ -71,7 +68,7 @@ public partial class MeetingsView : UserControl
     {
         var button = new Button();
         button.Classes.Add("meeting-room");
-        button.Bind(Button.CommandProperty, RootBinding("OpenSideRoomCommand", nameScope));
+        button.Bind(Button.CommandProperty, RootBinding("OpenMeetingCommand", nameScope));
         // The entire room row is one button, and it passes the room item to OpenSideRoomCommand.
         button.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -91,7 +88,7 @@ public partial class MeetingsView : UserControl
         texts.Children.Add(title);
 
         var entryCount = new TextBlock();
-        entryCount.Bind(TextBlock.TextProperty, new Binding("EntryCountText"));
+        entryCount.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         entryCount.Classes.Add("meeting-muted");
         texts.Children.Add(entryCount);
 

@@ -10,25 +10,15 @@ using Avalonia.Media;
 using Material.Icons;
 using MaterialIconKind = Material.Icons.MaterialIconKind;
 using Material.Icons.Avalonia;
-using VelteLin.UI.ViewModels;
+using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Views;
 
 public partial class MeetingsView : UserControl
 {
-    public MeetingsView()
-    {
-        InitializeComponent();
-        // Tunnel routing lets this view see a press before the element under the pointer can
-        // handle it, so a row can be selected even if a child would consume the press.
-        AddHandler(PointerPressedEvent,
-            OnShortcutRowPointerPressed,
-            RoutingStrategies.Tunnel);
-    }
-
     private void OnAgendaClick(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Control { Tag: AgendaItemViewModel item }) return;
+        if (sender is not Control { Tag: AgendaRow item }) return;
         if (DataContext is MeetingsViewModel vm)
             vm.SelectAgendaItem(item);
     }
@@ -43,7 +33,7 @@ public partial class MeetingsView : UserControl
     {
         // The element that first received the press must itself carry the item in its Tag; a press
         // on a child without that Tag returns false.
-        if (source is not Control { Tag: AgendaItemViewModel item })
+        if (source is not Control { Tag: AgendaRow item })
             return false;
 
         var point = pointerEvent.GetCurrentPoint(item.Control);

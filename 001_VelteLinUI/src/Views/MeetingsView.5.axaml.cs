@@ -46,7 +46,7 @@ public partial class MeetingsView : UserControl
         var avatar = new UserAvatar();
         // The avatar gets the participant's Avatar object as its DataContext, not the participant
         // itself.
-        avatar.Bind(DataContextProperty, new Binding("Avatar"));
+        avatar.Bind(DataContextProperty, new Binding("Person"));
         avatar.Width = 40;
         avatar.Height = 40;
         grid.Children.Add(avatar);
@@ -59,11 +59,11 @@ public partial class MeetingsView : UserControl
         Grid.SetColumn(info, 1);
 
         var name = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         info.Children.Add(name);
 
         var role = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        role.Bind(TextBlock.TextProperty, new Binding("RoleText"));
+        role.Bind(TextBlock.TextProperty, new Binding("Caption"));
         role.Classes.Add("meeting-muted");
         info.Children.Add(role);
 
@@ -74,12 +74,12 @@ public partial class MeetingsView : UserControl
         menuButton.Classes.Add("meeting-link");
         // The menu button is hidden unless the page view model allows managing participants; the
         // row's own data has no say.
-        menuButton.Bind(IsVisibleProperty, RootBinding(nameof(MeetingsViewModel.CanManageParticipants)));
+        menuButton.Bind(IsVisibleProperty, RootBinding(nameof(MeetingsViewModel.CanManage)));
 
         var flyout = new MenuFlyout();
-        flyout.Items.Add(CreateParticipantMenuItem("Yardımcı sahip yap", nameof(MeetingsViewModel.MakeCoHostCommand)));
-        flyout.Items.Add(CreateParticipantMenuItem("Katılımcı yap", nameof(MeetingsViewModel.MakeParticipantCommand)));
-        flyout.Items.Add(CreateParticipantMenuItem("Sahipliği devret", nameof(MeetingsViewModel.TransferOwnershipCommand)));
+        flyout.Items.Add(CreateParticipantMenuItem("Yardımcı sahip yap", nameof(MeetingsViewModel.SetCohostCommand)));
+        flyout.Items.Add(CreateParticipantMenuItem("Katılımcı yap", nameof(MeetingsViewModel.SetParticipantCommand)));
+        flyout.Items.Add(CreateParticipantMenuItem("Sahipliği devret", nameof(MeetingsViewModel.TransferHostCommand)));
         flyout.Items.Add(CreateParticipantMenuItem("Toplantıdan çıkar", nameof(MeetingsViewModel.RemoveParticipantCommand)));
         menuButton.Flyout = flyout;
 
@@ -118,7 +118,7 @@ public partial class MeetingsView : UserControl
     private static Avalonia.Controls.Control BuildCheckItem()
     {
         var check = new CheckBox();
-        check.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        check.Bind(ContentControl.ContentProperty, new Binding("Name"));
         // The default binding mode of IsChecked decides whether ticking the box writes back to
         // IsSelected.
         check.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));

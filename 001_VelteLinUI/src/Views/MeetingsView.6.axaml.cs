@@ -21,7 +21,7 @@ public partial class MeetingsView : UserControl
         {
             PlaceholderText = "Gündem maddesi"
         };
-        text.Bind(TextBox.TextProperty, new Binding("Text"));
+        text.Bind(TextBox.TextProperty, new Binding("Title"));
         panel.Children.Add(text);
 
         var options = new WrapPanel();
@@ -39,7 +39,7 @@ public partial class MeetingsView : UserControl
         {
             Content = "Tamamlandı"
         };
-        completed.Bind(CheckBox.IsCheckedProperty, new Binding("IsCompleted"));
+        completed.Bind(CheckBox.IsCheckedProperty, new Binding("IsDone"));
         options.Children.Add(completed);
 
         var remove = new Button
@@ -49,8 +49,8 @@ public partial class MeetingsView : UserControl
         };
         remove.Classes.Add("meeting-link");
         // The row's data context is the agenda item, so the command is read from the data context
-        // of the element named Root. Without such an element, the button gets no command.
-        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAgendaItemCommand") { ElementName = "Root" });
+        // of the MeetingsView the row sits in. Outside one, the button gets no command.
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAgendaCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MeetingsView) } });
         // "." passes the agenda item itself, so the command knows which entry to remove.
         remove.Bind(Button.CommandParameterProperty, new Binding("."));
         options.Children.Add(remove);

@@ -1,5 +1,8 @@
 using System.ComponentModel;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
+using VelteLin.Core.Models;
 using VelteLin.UI.ViewModels.Pages;
 namespace VelteLin.UI.Views;
 public partial class MeetingsView : UserControl
@@ -9,6 +12,18 @@ public partial class MeetingsView : UserControl
     public MeetingsView()
     {
         InitializeComponent();
+        // Tunnel routing lets this view see a press before the element under the pointer can
+        // handle it, so a row can be selected even if a child would consume the press.
+        AddHandler(PointerPressedEvent, OnShortcutRowPointerPressed, RoutingStrategies.Tunnel);
+        // The markup's lists show their items through the row builders of MeetingsView.3 to .6.
+        var scope = this.FindNameScope()!;
+        DataTemplates.Add(new FuncDataTemplate<MeetingRow>((_, _) => BuildSideRoomTemplate(scope)));
+        DataTemplates.Add(new FuncDataTemplate<DecisionRow>((_, _) => BuildDecisionTemplate(scope)));
+        DataTemplates.Add(new FuncDataTemplate<AgendaRow>((row, _) => row.Control = BuildAgendaRow()));
+        DataTemplates.Add(new FuncDataTemplate<MeetingPerson>((_, _) => BuildParticipantRow()));
+        DataTemplates.Add(new FuncDataTemplate<UserChoice>((_, _) => BuildCheckItem()));
+        DataTemplates.Add(new FuncDataTemplate<AgendaEditRow>(BuildAgendaItem));
+        DataTemplates.Add(new FuncDataTemplate<Project>(BuildNameItem));
         SizeChanged += (_,_) => UpdateLayoutMode();
         // Resetting _breakpoint forces the next update to reapply the breakpoint defaults to the
         // new view model, even when the width band is unchanged.

@@ -63,7 +63,7 @@ namespace VelteLin.UI.Views
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("Subtitle"),
+                        [!TextBlock.TextProperty] = new Binding("OverviewSubtitle"),
                         Classes = { "overview-muted" },
                         TextWrapping = TextWrapping.Wrap,
                     },
@@ -122,24 +122,24 @@ namespace VelteLin.UI.Views
                         // appears between cells and not after the last one.
                         Classes = { "divider" },
                         Label = "Yeni atamalar",
-                        [!MetricButton.ValueProperty] = new Binding("MetricNewAssignments"),
+                        [!MetricButton.ValueProperty] = new Binding("NewAssignmentsCount"),
                         Icon = (MaterialIconKind)105,
-                        [!Button.CommandProperty] = new Binding("ActivateAssignmentUnitCommand"),
+                        [!Button.CommandProperty] = new Binding("OpenPlannerCommand"),
                     },
                     new MetricButton
                     {
                         Classes = { "divider", "blue" },
                         Label = "Okunmamış mesajlar",
-                        [!MetricButton.ValueProperty] = new Binding("MetricUnreadMessages"),
+                        [!MetricButton.ValueProperty] = new Binding("UnreadMessagesCount"),
                         Icon = (MaterialIconKind)2632,
-                        [!Button.CommandProperty] = new Binding("OpenMessagesCommand"),
+                        [!Button.CommandProperty] = new Binding("OpenChatCommand"),
                     },
                     new MetricButton
                     {
                         Label = "Bugün teslim",
-                        [!MetricButton.ValueProperty] = new Binding("MetricTasksToday"),
+                        [!MetricButton.ValueProperty] = new Binding("DueTodayCount"),
                         Icon = (MaterialIconKind)1268,
-                        [!Button.CommandProperty] = new Binding("OpenTasksDueDateCommand"),
+                        [!Button.CommandProperty] = new Binding("SetTaskFilterCommand"),
                         CommandParameter = "today",
                     },
                 },
@@ -199,13 +199,13 @@ namespace VelteLin.UI.Views
             columns.Children.Add(workColumn);
 
             // Assigned tasks
-            var allFilter = CreateFilterButton("Tümü", "all", "IsFilterAll");
+            var allFilter = CreateFilterButton("Tümü", "all", "AllTasksSelected");
             // The right margins space the first two filters apart; the last filter gets none so
             // the row does not end with a trailing gap.
             allFilter.Margin = new Thickness(0, 0, 10, 0);
-            var progressFilter = CreateFilterButton("Devam eden", "progress", "IsFilterInProgress");
+            var progressFilter = CreateFilterButton("Devam eden", "progress", "ProgressSelected");
             progressFilter.Margin = new Thickness(0, 0, 10, 0);
-            var reviewFilter = CreateFilterButton("Onay bekleyen", "review", "IsFilterReview");
+            var reviewFilter = CreateFilterButton("Onay bekleyen", "review", "ReviewSelected");
 
             // The header row uses the same column layout as the task rows, 28, 2*, 1.6*, 150 and
             // 80, so the headings line up with the cells; change both together.
@@ -266,10 +266,10 @@ namespace VelteLin.UI.Views
                             {
                                 new SectionHeading
                                 {
-                                    [!SectionHeading.TitleProperty] = new Binding("TaskSectionTitle"),
+                                    [!SectionHeading.TitleProperty] = new Binding("AssignedTasksTitle"),
                                     Icon = (MaterialIconKind)1270,
                                     ActionText = "Tümünü gör  →",
-                                    [!SectionHeading.CommandProperty] = new Binding("ActivateAssignmentUnitCommand"),
+                                    [!SectionHeading.CommandProperty] = new Binding("OpenPlannerCommand"),
                                 },
                                 new WrapPanel
                                 {
@@ -282,8 +282,8 @@ namespace VelteLin.UI.Views
                                         {
                                             Classes = { "overview-filter", "active" },
                                             Content = "Bugün teslim",
-                                            [!Visual.IsVisibleProperty] = new Binding("IsFilterToday"),
-                                            [!Button.CommandProperty] = new Binding("OpenTasksDueDateCommand"),
+                                            [!Visual.IsVisibleProperty] = new Binding("TodaySelected"),
+                                            [!Button.CommandProperty] = new Binding("SetTaskFilterCommand"),
                                             CommandParameter = "all",
                                             Margin = new Thickness(8, 0, 0, 0),
                                         },
@@ -294,14 +294,14 @@ namespace VelteLin.UI.Views
                         taskHeaderRow,
                         new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("AssignedTasks"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("VisibleTasks"),
                             ItemTemplate = new FuncDataTemplate<AssignedTaskItemViewModel>((_, _) => BuildAssignedTaskTemplate()),
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("TaskEmptyMessage"),
+                            [!TextBlock.TextProperty] = new Binding("EmptyAssignedTasksLabel"),
                             Classes = { "overview-muted" },
-                            [!Visual.IsVisibleProperty] = new Binding("IsTaskListEmpty"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowEmptyAssignedTasks"),
                             Margin = new Thickness(24, 40, 24, 40),
                             TextWrapping = TextWrapping.Wrap,
                         },
@@ -328,13 +328,13 @@ namespace VelteLin.UI.Views
                         {
                             Text = "Henüz yeni bir hareket yok.",
                             Classes = { "overview-muted" },
-                            [!Visual.IsVisibleProperty] = new Binding("!HasRecentActivities"),
+                            [!Visual.IsVisibleProperty] = new Binding("!HasActivity"),
                             Margin = new Thickness(0, 16, 0, 16),
                         },
                         new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("RecentActivities"),
-                            ItemTemplate = new FuncDataTemplate<ActivityPerson>((_, _) => BuildActivityTemplate()),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("RecentActivity"),
+                            ItemTemplate = new FuncDataTemplate<ActivityPerson>((_, _) => ItemTemplates.BuildActivityItem()),
                         },
                     },
                 },
@@ -373,7 +373,7 @@ namespace VelteLin.UI.Views
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8),
                 Padding = new Thickness(18),
-                [!Visual.IsVisibleProperty] = new Binding("HasNextMeeting"),
+                [!Visual.IsVisibleProperty] = new Binding("HasUpcomingMeeting"),
                 Child = new StackPanel
                 {
                     Spacing = 10,
@@ -381,7 +381,7 @@ namespace VelteLin.UI.Views
                     {
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("NextMeeting.Title"),
+                            [!TextBlock.TextProperty] = new Binding("UpcomingMeeting.Title"),
                             FontSize = 18,
                             FontWeight = FontWeight.SemiBold,
                             TextWrapping = TextWrapping.Wrap,
@@ -395,7 +395,7 @@ namespace VelteLin.UI.Views
                                 meetingTimeIcon,
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("NextMeetingTime"),
+                                    [!TextBlock.TextProperty] = new Binding("UpcomingTime"),
                                     Classes = { "overview-muted" },
                                 },
                             },
@@ -409,7 +409,7 @@ namespace VelteLin.UI.Views
                                 meetingParticipantsIcon,
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("NextMeetingParticipantsText"),
+                                    [!TextBlock.TextProperty] = new Binding("UpcomingReminder"),
                                     Classes = { "overview-muted" },
                                     TextWrapping = TextWrapping.Wrap,
                                 },
@@ -425,7 +425,7 @@ namespace VelteLin.UI.Views
                                     // The participant list and the join button share a wrap panel,
                                     // so the button moves to a new line when the avatars fill the
                                     // width.
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("NextMeetingParticipants"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("MeetingAvatars"),
                                     Margin = new Thickness(0, 0, 14, 8),
                                     ItemsPanel = new FuncTemplate<Panel?>(() => BuildParticipantsPanel()),
                                     ItemTemplate = new FuncDataTemplate<DirectoryUserViewModel>((_, _) => BuildParticipantTemplate()),
@@ -433,7 +433,7 @@ namespace VelteLin.UI.Views
                                 new Button
                                 {
                                     Classes = { "overview-button" },
-                                    [!Button.CommandProperty] = new Binding("LaunchMeetingCommand"),
+                                    [!Button.CommandProperty] = new Binding("OpenUpcomingMeetingCommand"),
                                     Content = CreateIconLabel((MaterialIconKind)1646, "Toplantıyı aç"),
                                 },
                             },
@@ -447,7 +447,7 @@ namespace VelteLin.UI.Views
             sideColumn.Children.Add(new Border
             {
                 Classes = { "overview-panel" },
-                [!Visual.IsVisibleProperty] = new Binding("ShowMeetingPanel"),
+                [!Visual.IsVisibleProperty] = new Binding("MeetingsEnabled"),
                 Child = new StackPanel
                 {
                     Children =
@@ -464,7 +464,7 @@ namespace VelteLin.UI.Views
                         {
                             Text = "Yaklaşan toplantı bulunmuyor.",
                             Classes = { "overview-muted" },
-                            [!Visual.IsVisibleProperty] = new Binding("!HasNextMeeting"),
+                            [!Visual.IsVisibleProperty] = new Binding("!HasUpcomingMeeting"),
                             Margin = new Thickness(0, 18, 0, 18),
                         },
                     },
@@ -477,10 +477,10 @@ namespace VelteLin.UI.Views
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(10),
                 Margin = new Thickness(0, 10, 0, 0),
-                [!Visual.IsVisibleProperty] = new Binding("HasMyScore"),
+                [!Visual.IsVisibleProperty] = new Binding("ScoresEnabled"),
                 Child = new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("MyScoreText"),
+                    [!TextBlock.TextProperty] = new Binding("MyScoreLabel"),
                     Classes = { "overview-muted" },
                 },
             };
@@ -495,7 +495,7 @@ namespace VelteLin.UI.Views
                     {
                         new SectionHeading
                         {
-                            [!SectionHeading.TitleProperty] = new Binding("ScoreTitle"),
+                            [!SectionHeading.TitleProperty] = new Binding("RankingTitle"),
                             Icon = (MaterialIconKind)6942,
                             Content = new Button
                             {
@@ -530,21 +530,21 @@ namespace VelteLin.UI.Views
                         },
                         new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("ScoreRanking"),
-                            ItemTemplate = new FuncDataTemplate<ScorePerson>((_, _) => BuildScoreTemplate()),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("TopScores"),
+                            ItemTemplate = new FuncDataTemplate<ScorePerson>((_, _) => ItemTemplates.BuildLeaderboardRow()),
                         },
                         myScoreCard,
                         new TextBlock
                         {
                             Text = "Henüz puan yok.",
                             Classes = { "overview-muted" },
-                            [!Visual.IsVisibleProperty] = new Binding("IsScoreListEmpty"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowEmptyLeaderboard"),
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("MyScoreMissingText"),
+                            [!TextBlock.TextProperty] = new Binding("ScoresDisabledLabel"),
                             Classes = { "overview-muted" },
-                            [!Visual.IsVisibleProperty] = new Binding("!HasMyScore"),
+                            [!Visual.IsVisibleProperty] = new Binding("!ScoresEnabled"),
                         },
                     },
                 },
@@ -565,14 +565,14 @@ namespace VelteLin.UI.Views
                         },
                         new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("RecentAnnouncements"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("Announcements"),
                             ItemTemplate = new FuncDataTemplate<Announcement>((_, _) => BuildAnnouncementTemplate()),
                         },
                         new TextBlock
                         {
                             Text = "Henüz duyuru yok.",
                             Classes = { "overview-muted" },
-                            [!Visual.IsVisibleProperty] = new Binding("HasNoAnnouncements"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowEmptyAnnouncements"),
                         },
                     },
                 },
@@ -625,7 +625,7 @@ namespace VelteLin.UI.Views
             {
                 Classes = { "overview-filter" },
                 Content = text,
-                [!Button.CommandProperty] = new Binding("OpenTasksDueDateCommand"),
+                [!Button.CommandProperty] = new Binding("SetTaskFilterCommand"),
                 CommandParameter = parameter,
             };
             // The "active" class follows the view-model flag at activePath, so the highlighted
@@ -634,6 +634,68 @@ namespace VelteLin.UI.Views
             button.BindClass("active", new Binding(activePath), null);
             return button;
         }
+
+        // The parts ArrangeOverview moves, found by the names BuildLayout registers.
+        private Grid Columns => this.Get<Grid>("Columns");
+        private StackPanel SideColumn => this.Get<StackPanel>("SideColumn");
+        private UniformGrid Metrics => this.Get<UniformGrid>("Metrics");
+        private StackPanel HeaderActions => this.Get<StackPanel>("HeaderActions");
+
+        /// <summary>
+        /// One assigned task: the row opens its board; the grid keeps the header row's columns and
+        /// the status badge that ArrangeTaskColumns reshapes.
+        /// </summary>
+        private static Control BuildAssignedTaskTemplate()
+        {
+            var status = new Border
+            {
+                Classes = { "overview-status" },
+                [Grid.ColumnProperty] = 3,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("StatusLabel") },
+            };
+            status.BindClass("progress", new Binding("IsInProgress"), null);
+            status.BindClass("review", new Binding("IsAwaitingApproval"), null);
+            var due = new TextBlock { [Grid.ColumnProperty] = 4, Classes = { "overview-muted" }, [!TextBlock.TextProperty] = new Binding("DueLabel") };
+            due.BindClass("today", new Binding("IsDueToday"), null);
+            return new Button
+            {
+                Classes = { "overview-row" },
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Padding = new Thickness(20, 12, 20, 12),
+                [!Button.CommandProperty] = new Binding("DataContext.OpenAssignedTaskCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DashboardView) } },
+                [!Button.CommandParameterProperty] = new Binding("."),
+                Content = new Grid
+                {
+                    Classes = { "overview-task-grid" },
+                    ColumnDefinitions = new ColumnDefinitions("28,2*,1.6*,150,80"),
+                    Children =
+                    {
+                        new OutlineIcon { Kind = MaterialIconKind.CircleOutline, Width = 18, Height = 18 },
+                        new TextBlock { [Grid.ColumnProperty] = 1, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("Title") },
+                        new TextBlock { [Grid.ColumnProperty] = 2, Classes = { "overview-muted" }, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("ProjectName") },
+                        status,
+                        due,
+                    },
+                },
+            };
+        }
+
+        private static Panel BuildParticipantsPanel() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+
+        private static Control BuildParticipantTemplate() => new UserAvatar { Width = 28, Height = 28 };
+
+        private static Control BuildAnnouncementTemplate() => new StackPanel
+        {
+            Spacing = 4,
+            Margin = new Thickness(0, 8, 0, 8),
+            Children =
+            {
+                new TextBlock { FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("Title") },
+                new TextBlock { Classes = { "overview-muted" }, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("Body") },
+            },
+        };
 
         private static void BindResource(Control control, AvaloniaProperty property, string key)
         {

@@ -52,9 +52,12 @@ public sealed class MeetingPerson
 }
 
 /// <summary>Gündem sekmesindeki tek gündem maddesi satırı — bkz. <see cref="MeetingRow"/> ile aynı desen.</summary>
-public sealed class AgendaRow
+public sealed partial class AgendaRow : ObservableObject
 {
     public AgendaRow(MeetingAgendaItem data) { Data = data; }
+    /// <summary>The row the meetings page shows this item in (see MeetingsView).</summary>
+    public Avalonia.Controls.Control? Control { get; set; }
+    [ObservableProperty] private bool _isSelected;
     public MeetingAgendaItem Data { get; }
     public string Title => Data.Title;
     /// <summary>

@@ -499,6 +499,11 @@ public partial class MeetingsViewModel : ViewModelBase, IAsyncDisposable
         if (!CanManage) return;
         _lifecycleAction = action; EditorMode = "lifecycle";
     }
+    /// <summary>Marks one agenda row as the selected one and clears the others.</summary>
+    public void SelectAgendaItem(AgendaRow item)
+    {
+        foreach (var row in Agenda) row.IsSelected = row == item;
+    }
     [RelayCommand] private void AddAgenda() => AgendaEditor.Add(new AgendaEditRow(new MeetingAgendaItem()));
     [RelayCommand]
     private void RemoveAgenda(AgendaEditRow? row) { if (row is not null) AgendaEditor.Remove(row); }
