@@ -57,7 +57,16 @@ public partial class ExplorerItemViewModel : ObservableObject
     private bool _isFavorite;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(HasThumbnail), nameof(ShowImagePlaceholder), nameof(ShowFilePlaceholder))]
     private Bitmap? _thumbnail;
+
+    public bool HasThumbnail => Thumbnail is not null;
+
+    /// <summary>Until its thumbnail loads an image shows the image icon and a file that is neither image nor video the
+    /// file icon (a video shows its play badge).</summary>
+    public bool ShowImagePlaceholder => !HasThumbnail && File is not null && AssetDetailViewModel.IsImageFile(File);
+
+    public bool ShowFilePlaceholder => !HasThumbnail && File is not null && !CanShowThumbnail;
 
     public bool IsFolderLike => Kind is ExplorerItemKind.Folder or ExplorerItemKind.VirtualMain;
 
