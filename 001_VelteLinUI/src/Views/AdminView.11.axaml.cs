@@ -21,15 +21,9 @@ public partial class AdminView : UserControl
             Padding = new Thickness(6)
         };
 
-        var nameScope = NameScope.GetNameScope(this);
         // The command comes from the element named "Root" because this button's DataContext is the
-        // folder item. A missing name scope leaves the binding with no scope, and the weak
-        // reference keeps it from holding the scope alive.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.DeleteCommand")
-        {
-            ElementName = "Root",
-            NameScope = nameScope is null ? null : new WeakReference<INameScope?>(nameScope)
-        });
+        // folder item; the binding finds "Root" in the button's name scope.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.DeleteCommand") { ElementName = "Root" });
         // A path-less binding passes the button's own DataContext to the command.
         button.Bind(Button.CommandParameterProperty, new Binding());
 

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using VelteLin.UI.Controls;
@@ -93,7 +94,4 @@ public partial class AdminView : UserControl
         checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
         return checkBox;
     }
-
-    public AdminView()
-        => InitializeComponent();
 }

@@ -10,7 +10,7 @@ public partial class AdminView : UserControl
     /// <summary>
     /// Each builder returns a fresh control tree, so every generated item gets its own instances.
     /// </summary>
-    private static class ItemTemplates
+    private static partial class ItemTemplates
     {
         public static Control BuildPendingDeletionItem()
         {

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using VelteLin.UI.ViewModels.Pages;
@@ -12,12 +11,7 @@ namespace VelteLin.UI.Views;
 
 public partial class AdminView : UserControl
 {
-    public AdminView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    private static class ItemTemplates
+    private static partial class ItemTemplates
     {
         public static Control BuildRemovableItem()
         {

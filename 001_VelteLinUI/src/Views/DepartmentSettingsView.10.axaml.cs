@@ -10,11 +10,6 @@ namespace VelteLin.UI.Views;
 
 public partial class DepartmentSettingsView : UserControl
 {
-	public DepartmentSettingsView()
-	{
-		AvaloniaXamlLoader.Load(this);
-	}
-
 	/// <summary>
 	/// A new template instance is built on each access; every row gets its own controls from
 	/// BuildColumnRow.

@@ -7,23 +7,12 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
-using VelteLin.Core.Settings;
 using VelteLin.UI.ViewModels;
 
 namespace VelteLin.UI.Views
 {
     public partial class DepartmentSettingsView : UserControl
     {
-        public DepartmentSettingsView()
-        {
-            InitializeComponent();
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         private static Control BuildMemberRow()
         {
             // Trimming matters because the star column gives long names only the leftover width.
@@ -84,11 +73,11 @@ namespace VelteLin.UI.Views
             return row;
         }
 
-        private static IDataTemplate CreateFolderLayoutRowTemplate()
+        private IDataTemplate CreateFolderLayoutRowTemplate()
         {
             // The data argument is ignored; every row binds to its item through the DataContext
             // instead.
-            return new FuncDataTemplate(typeof(FolderLayoutRow), (_, _) => BuildFolderLayoutRow());
+            return new FuncDataTemplate(typeof(FolderLayoutRow), (_, _) => BuildFolderNode());
         }
 
         /// <summary>

@@ -220,15 +220,6 @@ namespace VelteLin.UI.Views
             return button;
         }
 
-        // Commands live on the settings view model, reached through the view.
-        private static Binding ViewModelBinding(string path) => new Binding("DataContext." + path)
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-            {
-                AncestorType = typeof(DepartmentSettingsView)
-            }
-        };
-
         private static void BindResource(Control target, AvaloniaProperty property, string key)
         {
             // Binding to the resource observable keeps the value in step if the resource changes

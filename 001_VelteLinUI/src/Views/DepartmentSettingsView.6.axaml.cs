@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
 using Avalonia.Media;
 using VelteLin.UI.ViewModels;
 
@@ -10,15 +12,10 @@ namespace VelteLin.UI.Views;
 
 /// <summary>
 /// Per-department settings view. Renders cascading role toggles via
-/// <see cref="RoleToggle"/> view-model items.
+/// <see cref="RoleControlOption"/> view-model items.
 /// </summary>
 public partial class DepartmentSettingsView : UserControl
 {
-    public DepartmentSettingsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Check box for a setting whose state may cascade from a parent setting.
     /// </summary>
@@ -100,7 +97,7 @@ public partial class DepartmentSettingsView : UserControl
         // A wrap panel lets role check boxes flow onto new lines instead of growing the row
         // sideways.
         roles.ItemsPanel = new FuncTemplate<Panel>(() => new WrapPanel());
-        roles.ItemTemplate = new FuncDataTemplate<RoleToggle>((_, _) => BuildRoleToggle());
+        roles.ItemTemplate = new FuncDataTemplate<RoleControlOption>((_, _) => BuildRoleToggle());
         panel.Children.Add(roles);
 
         return row;
@@ -109,8 +106,8 @@ public partial class DepartmentSettingsView : UserControl
     private static Control BuildRoleToggle()
     {
         var checkBox = new CheckBox();
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
-        checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        checkBox.Bind(ContentControl.ContentProperty, new Binding("Name"));
         // Right margin only, giving spacing between wrapped neighbours with no leading gap.
         checkBox.Margin = new Thickness(0, 0, 14, 0);
         return checkBox;

@@ -10,11 +10,6 @@ namespace VelteLin.UI.Views;
 
 public partial class DepartmentSettingsView : UserControl
 {
-    public DepartmentSettingsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one rule row: a fixed 220-wide label column with the title and description, and a
     /// folder picker that stretches over the rest.

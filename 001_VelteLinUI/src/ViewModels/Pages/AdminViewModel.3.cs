@@ -61,6 +61,7 @@ public partial class AdminViewModel : ViewModelBase
                     await LoadOverviewAsync();
                     break;
                 case AdminSection.Users:
+                case AdminSection.Invitations:
                 case AdminSection.Branding:
                     // Branding is merged into the Users node; fall back to users when reached.
                     await LoadUsersAsync();
@@ -77,6 +78,11 @@ public partial class AdminViewModel : ViewModelBase
                     else await LoadStorageAsync();
                     break;
                 case AdminSection.Workers:
+                    await LoadWorkersAsync();
+                    break;
+                case AdminSection.S3:
+                    // S3 opens the Storage page; its backup settings come with the workers' status.
+                    await LoadStorageAsync();
                     await LoadWorkersAsync();
                     break;
                 case AdminSection.Reports:

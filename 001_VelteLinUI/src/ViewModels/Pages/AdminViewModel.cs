@@ -143,11 +143,11 @@ public partial class AdminViewModel : ViewModelBase
     /// </summary>
     public bool ShowUsers => SelectedSection is AdminSection.Users or AdminSection.Invitations;
     /// <summary>
-    /// Departments and S3 share the storage page with Storage and Trash; which tab is visible
-    /// inside it is decided separately by StorageTab.
+    /// S3 shares the storage page with Storage and Trash; which tab is visible inside it is
+    /// decided separately by StorageTab.
     /// </summary>
     public bool ShowStorage => SelectedSection is AdminSection.Storage or AdminSection.Trash
-        or AdminSection.Departments or AdminSection.S3;
+        or AdminSection.S3;
     /// <summary>
     /// Plain string comparison, so any StorageTab value other than "storage" or "trash" hides both
     /// tabs.
