@@ -12,6 +12,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Markup.Xaml;
 using Material.Icons;
 using VelteLin.UI.Controls;
 using VelteLin.UI.ViewModels.Pages;
@@ -32,6 +33,8 @@ public partial class DirectorPanelView : UserControl
     /// </summary>
     private void InitializeComponent()
     {
+        // The markup holds the page's styles and the director row template; the page is built below.
+        AvaloniaXamlLoader.Load(this);
         var nameScope = new NameScope();
 
         PageScroll = new ScrollViewer
@@ -58,8 +61,8 @@ public partial class DirectorPanelView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left
         };
         backButton.Classes.Add("overview-button");
-        backButton.Bind(Button.CommandProperty, new Binding("ShowOverviewCommand"));
-        backButton.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementView"));
+        backButton.Bind(Button.CommandProperty, new Binding("CloseMeasurementsCommand"));
+        backButton.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementsOpen"));
         page.Children.Add(backButton);
 
         // Title and subtitle
@@ -93,16 +96,16 @@ public partial class DirectorPanelView : UserControl
             MinWidth = 140,
             Margin = new Thickness(0, 0, 10, 8)
         };
-        deliveryRange.Bind(ItemsControl.ItemsSourceProperty, new Binding("DeliveryRanges"));
-        deliveryRange.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDeliveryRange"));
-        deliveryRange.Bind(Visual.IsVisibleProperty, new Binding("!IsMeasurementView"));
+        deliveryRange.Bind(ItemsControl.ItemsSourceProperty, new Binding("Periods"));
+        deliveryRange.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPeriod"));
+        deliveryRange.Bind(Visual.IsVisibleProperty, new Binding("!IsMeasurementsOpen"));
         AutomationProperties.SetName(deliveryRange, "Teslim aralığı");
         filters.Children.Add(deliveryRange);
 
         var previousMonth = new Button { Content = "‹", CommandParameter = "previous" };
         previousMonth.Classes.Add("overview-button");
         previousMonth.Bind(Button.CommandProperty, new Binding("ShiftMonthCommand"));
-        previousMonth.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementView"));
+        previousMonth.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementsOpen"));
         AutomationProperties.SetName(previousMonth, "Önceki ay");
         filters.Children.Add(previousMonth);
 
@@ -111,16 +114,16 @@ public partial class DirectorPanelView : UserControl
             MinWidth = 180,
             Margin = new Thickness(6, 0, 6, 8)
         };
-        measurementMonth.Bind(ItemsControl.ItemsSourceProperty, new Binding("MeasurementMonths"));
-        measurementMonth.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMeasurementMonth"));
-        measurementMonth.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementView"));
+        measurementMonth.Bind(ItemsControl.ItemsSourceProperty, new Binding("Months"));
+        measurementMonth.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMonth"));
+        measurementMonth.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementsOpen"));
         AutomationProperties.SetName(measurementMonth, "Ölçüm ayı");
         filters.Children.Add(measurementMonth);
 
         var nextMonth = new Button { Content = "›", CommandParameter = "next" };
         nextMonth.Classes.Add("overview-button");
         nextMonth.Bind(Button.CommandProperty, new Binding("ShiftMonthCommand"));
-        nextMonth.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementView"));
+        nextMonth.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementsOpen"));
         AutomationProperties.SetName(nextMonth, "Sonraki ay");
         filters.Children.Add(nextMonth);
 
@@ -137,33 +140,33 @@ public partial class DirectorPanelView : UserControl
 
         // Loading and errors
         var loading = new ProgressBar { IsIndeterminate = true, Height = 3 };
-        loading.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
+        loading.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
         page.Children.Add(loading);
 
         page.Children.Add(CreateErrorText("ErrorMessage"));
-        page.Children.Add(CreateErrorText("ActionError"));
+        page.Children.Add(CreateErrorText("MeasurementError"));
 
         // Overview
         var overview = new StackPanel { Spacing = 4 };
-        overview.Bind(Visual.IsVisibleProperty, new Binding("!IsMeasurementView"));
+        overview.Bind(Visual.IsVisibleProperty, new Binding("!IsMeasurementsOpen"));
 
         var metrics = new UniformGrid();
         metrics.Bind(UniformGrid.ColumnsProperty, new Binding("MetricColumns"));
-        metrics.Children.Add(CreateMetric("Onay kuyruğu", null, "Metrics.ApprovalQueue.Count", MaterialIconKind.ClipboardCheckOutline, "approvals"));
-        metrics.Children.Add(CreateMetric("Karar bekleyenler", "blue", "Metrics.PendingDecisions.Count", MaterialIconKind.CommentQuestionOutline, "decisions"));
-        metrics.Children.Add(CreateMetric("Yaklaşan teslimler", "warning", "Metrics.UpcomingDeliveries.Count", MaterialIconKind.CalendarClock, "upcoming"));
-        metrics.Children.Add(CreateMetric("Aktif riskler", "danger", "Metrics.ActiveRisks.Count", MaterialIconKind.AlertOctagonOutline, "risks"));
+        metrics.Children.Add(CreateMetric("Onay kuyruğu", null, "Overview.Approvals.Count", MaterialIconKind.ClipboardCheckOutline, "approvals"));
+        metrics.Children.Add(CreateMetric("Karar bekleyenler", "blue", "Overview.Decisions.Count", MaterialIconKind.CommentQuestionOutline, "decisions"));
+        metrics.Children.Add(CreateMetric("Yaklaşan teslimler", "warning", "Overview.Upcoming.Count", MaterialIconKind.CalendarClock, "upcoming"));
+        metrics.Children.Add(CreateMetric("Aktif riskler", "danger", "Overview.Risks.Count", MaterialIconKind.AlertOctagonOutline, "risks"));
         overview.Children.Add(metrics);
 
         var calendar = new EpisodeCalendarPanel();
-        calendar.Bind(EpisodeCalendarPanel.CalendarProperty, new Binding("Calendar"));
+        calendar.Bind(EpisodeCalendarPanel.CalendarProperty, new Binding("EpisodeCalendar"));
         calendar.Bind(EpisodeCalendarPanel.ErrorProperty, new Binding("CalendarError"));
         overview.Children.Add(calendar);
 
         var groups = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateGroupsPanel),
-            ItemTemplate = new FuncDataTemplate<DirectorGroup>((group, scope) => CreateDirectorGroupView())
+            ItemsPanel = CreateCardsPanelTemplate(),
+            ItemTemplate = new FuncDataTemplate<DirectorGroup>((group, scope) => BuildPanelCard())
         };
         groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("Groups"));
         overview.Children.Add(groups);
@@ -176,7 +179,7 @@ public partial class DirectorPanelView : UserControl
         MeasurementCardButton = new Button { Name = "MeasurementCardButton" };
         nameScope.Register("MeasurementCardButton", MeasurementCardButton);
         MeasurementCardButton.Classes.Add("panel-monthly");
-        MeasurementCardButton.Bind(Button.CommandProperty, new Binding("OpenMeasurementCommand"));
+        MeasurementCardButton.Bind(Button.CommandProperty, new Binding("OpenMeasurementsCommand"));
         AutomationProperties.SetName(MeasurementCardButton, "Ölçüm — Aylık raporu aç");
 
         var card = new StackPanel { Spacing = 14 };
@@ -188,13 +191,13 @@ public partial class DirectorPanelView : UserControl
 
         var summary = new TextBlock();
         summary.Classes.Add("panel-muted");
-        summary.Bind(TextBlock.TextProperty, new Binding("MeasurementSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("MonthlyCaption"));
         card.Children.Add(summary);
 
         var stats = new WrapPanel();
-        stats.Children.Add(CreateStat("Zamanında teslim", "OnTimeDeliveryText", new Thickness(0, 0, 20, 12)));
-        stats.Children.Add(CreateStat("İlk geçiş", "FirstPassText", new Thickness(0, 0, 20, 12)));
-        stats.Children.Add(CreateStat("Onay bekleme", "ApprovalWaitText", new Thickness(0, 0, 0, 12)));
+        stats.Children.Add(CreateStat("Zamanında teslim", "DeliveryLabel", new Thickness(0, 0, 20, 12)));
+        stats.Children.Add(CreateStat("İlk geçiş", "FirstPassLabel", new Thickness(0, 0, 20, 12)));
+        stats.Children.Add(CreateStat("Onay bekleme", "WaitLabel", new Thickness(0, 0, 0, 12)));
         card.Children.Add(stats);
 
         var cardCaption = new TextBlock { Text = "6 ölçüm · Duraklar, revizyonlar ve sezon karşılaştırması" };
@@ -217,7 +220,7 @@ public partial class DirectorPanelView : UserControl
 
         // Measurement report
         var measurement = new StackPanel { Spacing = 16 };
-        measurement.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementView"));
+        measurement.Bind(Visual.IsVisibleProperty, new Binding("IsMeasurementsOpen"));
 
         var seasons = new WrapPanel();
         var seasonsLabel = new TextBlock
@@ -228,14 +231,14 @@ public partial class DirectorPanelView : UserControl
         };
         seasonsLabel.Classes.Add("panel-muted");
         seasons.Children.Add(seasonsLabel);
-        seasons.Children.Add(CreateSeasonPicker("SelectedFirstSeason", "Önceki sezon", "Birinci sezon"));
-        seasons.Children.Add(CreateSeasonPicker("SelectedSecondSeason", "Son sezon", "İkinci sezon"));
+        seasons.Children.Add(CreateSeasonPicker("SeasonA", "Önceki sezon", "Birinci sezon"));
+        seasons.Children.Add(CreateSeasonPicker("SeasonB", "Son sezon", "İkinci sezon"));
         measurement.Children.Add(seasons);
 
         var measurementCards = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(CreateMeasurementCardsPanel),
-            ItemTemplate = new FuncDataTemplate<MeasurementCard>((item, scope) => CreateMeasurementCardView())
+            ItemsPanel = CreateCardsPanelTemplate(),
+            ItemTemplate = new FuncDataTemplate<MeasurementCard>((item, scope) => BuildPeriodCard())
         };
         measurementCards.Bind(ItemsControl.ItemsSourceProperty, new Binding("MeasurementCards"));
         measurement.Children.Add(measurementCards);
@@ -244,7 +247,7 @@ public partial class DirectorPanelView : UserControl
         notePanel.Classes.Add("overview-panel");
         var note = new TextBlock();
         note.Classes.Add("panel-muted");
-        note.Bind(TextBlock.TextProperty, new Binding("Measurement.Note"));
+        note.Bind(TextBlock.TextProperty, new Binding("Measurements.Coverage"));
         notePanel.Child = note;
         measurement.Children.Add(notePanel);
 
@@ -252,7 +255,7 @@ public partial class DirectorPanelView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<RevisionEditRow>((row, scope) => CreateRevisionEditRowView())
         };
-        revisionEdits.Bind(ItemsControl.ItemsSourceProperty, new Binding("RevisionEdits"));
+        revisionEdits.Bind(ItemsControl.ItemsSourceProperty, new Binding("RevisionRows"));
         measurement.Children.Add(new Expander
         {
             Header = "Revizyon kaynağını ve kaynak departmanını belirt",
@@ -325,9 +328,41 @@ public partial class DirectorPanelView : UserControl
         };
         // Both season pickers read the same season list, so the two selections can point at the
         // same season.
-        picker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Measurement.Seasons"));
+        picker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Measurements.Seasons"));
         picker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selectedPath));
         AutomationProperties.SetName(picker, automationName);
         return picker;
+    }
+
+    /// <summary>
+    /// One revision: its title, who asked for it and the department it came from, saved with the
+    /// row's own command.
+    /// </summary>
+    private static Control CreateRevisionEditRowView()
+    {
+        var content = new StackPanel { Spacing = 8 };
+        var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        content.Children.Add(title);
+
+        var pickers = new WrapPanel();
+        foreach (var (items, selected, name) in new[] { ("Sources", "Source", "Revizyonu isteyen"), ("Departments", "Origin", "Kaynak departman") })
+        {
+            var picker = new ComboBox { MinWidth = 160, Margin = new Thickness(0, 0, 8, 8) };
+            picker.Bind(ItemsControl.ItemsSourceProperty, new Binding(items));
+            picker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(selected));
+            AutomationProperties.SetName(picker, name);
+            pickers.Children.Add(picker);
+        }
+        var save = new Button { Content = "Kaydet" };
+        save.Classes.Add("overview-button");
+        save.Bind(Button.CommandProperty, new Binding("SaveCommand"));
+        pickers.Children.Add(save);
+        content.Children.Add(pickers);
+        content.Children.Add(CreateErrorText("Error"));
+
+        var row = new Border { Child = content, Margin = new Thickness(0, 0, 0, 8) };
+        row.Classes.Add("overview-panel");
+        return row;
     }
 }

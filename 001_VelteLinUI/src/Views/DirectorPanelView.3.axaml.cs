@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Markup.Xaml;
 using VelteLin.UI.Controls;
 using VelteLin.UI.ViewModels.Pages;
 
@@ -10,15 +9,10 @@ namespace VelteLin.UI.Views;
 
 public partial class DirectorPanelView : UserControl
 {
-    public DirectorPanelView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static ITemplate<Panel?> CreateCardsPanelTemplate() =>
         new FuncTemplate<Panel?>(() => new WrapPanel
         {
-            [!WrapPanel.ItemWidthProperty] = new Binding("CardWidth"),
+            [!WrapPanel.ItemWidthProperty] = new Binding("PanelWidth"),
         });
 
     private static Control BuildPanelCard()
@@ -28,7 +22,7 @@ public partial class DirectorPanelView : UserControl
             [!SectionHeading.TitleProperty] = new Binding("Title"),
             [!SectionHeading.IconProperty] = new Binding("Icon"),
             [!SectionHeading.ActionTextProperty] = new Binding("ActionText"),
-            [!SectionHeading.CommandProperty] = new Binding("Command"),
+            [!SectionHeading.CommandProperty] = new Binding("ToggleCommand"),
         };
 
         var hint = new TextBlock
@@ -40,8 +34,8 @@ public partial class DirectorPanelView : UserControl
 
         var rows = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
-            ItemTemplate = new FuncDataTemplate<DirectorRow>((_, _) => BuildDirectorRow()),
+            // The rows take the director row template of the markup.
+            [!ItemsControl.ItemsSourceProperty] = new Binding("VisibleItems"),
         };
 
         // The hint goes in first so it sits above the rows.

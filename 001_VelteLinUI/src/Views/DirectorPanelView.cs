@@ -21,8 +21,8 @@ namespace VelteLin.UI.Views
             var card = new PanelCard();
             // SectionHeading's attached title, description and icon properties are set on the card
             // itself, so the card's own header template can pick them up.
-            card.Bind(SectionHeading.TitleProperty, new Binding("CurrentPeriodTitle"));
-            card.Bind(SectionHeading.DescriptionProperty, new Binding("CurrentPeriodRangeText"));
+            card.Bind(SectionHeading.TitleProperty, new Binding("Title"));
+            card.Bind(SectionHeading.DescriptionProperty, new Binding("Description"));
             card.Bind(SectionHeading.IconProperty, new Binding("Icon"));
 
             var content = new StackPanel { Spacing = 12 };
@@ -31,11 +31,11 @@ namespace VelteLin.UI.Views
             var distanceText = new TextBlock();
             content.Children.Add(distanceText);
             distanceText.Classes.Add("panel-value");
-            distanceText.Bind(TextBlock.TextProperty, new Binding("CurrentDistanceText"));
+            distanceText.Bind(TextBlock.TextProperty, new Binding("Value"));
             // The distance line is hidden when its text is null or empty, so an unmeasured period
             // leaves no blank row. The empty-data note is switched by its own flag, separate from
             // this one.
-            distanceText.Bind(Visual.IsVisibleProperty, new Binding("CurrentDistanceText")
+            distanceText.Bind(Visual.IsVisibleProperty, new Binding("Value")
             {
                 Converter = StringConverters.IsNotNullOrEmpty
             });
@@ -45,11 +45,11 @@ namespace VelteLin.UI.Views
             content.Children.Add(emptyText);
             emptyText.Classes.Add("panel-muted");
             emptyText.Text = "Bu dönem için yeterli kayıt yok.";
-            emptyText.Bind(Visual.IsVisibleProperty, new Binding("HasNoCurrentMeasurements"));
+            emptyText.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
 
             var bars = new ItemsControl();
             content.Children.Add(bars);
-            bars.Bind(ItemsControl.ItemsSourceProperty, new Binding("Bars"));
+            bars.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
             bars.ItemTemplate = new FuncDataTemplate<MeasurementBar>((_, _) => BuildMeasurementBarItem());
 
             var comparison = new StackPanel();
@@ -71,18 +71,18 @@ namespace VelteLin.UI.Views
             var currentHeader = new TextBlock();
             header.Children.Add(currentHeader);
             Grid.SetColumn(currentHeader, 1);
-            currentHeader.Bind(TextBlock.TextProperty, new Binding("CurrentColumnTitle"));
+            currentHeader.Bind(TextBlock.TextProperty, new Binding("LeftTitle"));
             currentHeader.FontWeight = FontWeight.SemiBold;
 
             var previousHeader = new TextBlock();
             header.Children.Add(previousHeader);
             Grid.SetColumn(previousHeader, 2);
-            previousHeader.Bind(TextBlock.TextProperty, new Binding("PreviousColumnTitle"));
+            previousHeader.Bind(TextBlock.TextProperty, new Binding("RightTitle"));
             previousHeader.FontWeight = FontWeight.SemiBold;
 
             var rows = new ItemsControl();
             comparison.Children.Add(rows);
-            rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ComparisonRows"));
+            rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Comparisons"));
             rows.ItemTemplate = new FuncDataTemplate<ComparisonRow>((_, _) => BuildComparisonRowItem());
 
             // The note is added to the outer content, not the comparison panel, so it stays
@@ -90,9 +90,47 @@ namespace VelteLin.UI.Views
             var note = new TextBlock();
             content.Children.Add(note);
             note.Classes.Add("panel-caption");
-            note.Bind(TextBlock.TextProperty, new Binding("PeriodNote"));
+            note.Bind(TextBlock.TextProperty, new Binding("Footer"));
 
             return card;
+        }
+
+        /// <summary>One measurement: its label and value over a bar filled to Progress (0 to 1).</summary>
+        private static Control BuildMeasurementBarItem()
+        {
+            var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            var label = new TextBlock { TextWrapping = TextWrapping.Wrap };
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            header.Children.Add(label);
+            var value = new TextBlock { FontWeight = FontWeight.SemiBold };
+            value.Bind(TextBlock.TextProperty, new Binding("Display"));
+            Grid.SetColumn(value, 1);
+            header.Children.Add(value);
+
+            var bar = new ProgressBar { Maximum = 1 };
+            bar.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
+            bar.Bind(Visual.IsVisibleProperty, new Binding("HasValue"));
+            bar.Bind(ToolTip.TipProperty, new Binding("Count") { StringFormat = "Örnek sayısı: {0}" });
+
+            var item = new StackPanel { Spacing = 4, Margin = new Thickness(0, 0, 0, 8) };
+            item.Children.Add(header);
+            item.Children.Add(bar);
+            return item;
+        }
+
+        /// <summary>One comparison line: its label, then the left and the right season's value.</summary>
+        private static Control BuildComparisonRowItem()
+        {
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*") };
+            row.Classes.Add("panel-comparison");
+            foreach (var (path, column) in new[] { ("Label", 0), ("Left", 1), ("Right", 2) })
+            {
+                var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+                text.Bind(TextBlock.TextProperty, new Binding(path));
+                Grid.SetColumn(text, column);
+                row.Children.Add(text);
+            }
+            return row;
         }
     }
 }
