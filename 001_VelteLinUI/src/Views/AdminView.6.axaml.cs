@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace VelteLin.UI.Views;
-
-public partial class AdminView : UserControl
-{
-}
