@@ -13,9 +13,9 @@ public sealed class ManagementPageTests(StubFixture stub)
 {
     /// <summary>The admin in a new department holding one project with an overdue, a due-today
     /// and an unassigned task.</summary>
-    private async Task<(AppServices Admin, Project Project, ProjectTask Overdue)> StoredProjectAsync()
+    internal static async Task<(AppServices Admin, Project Project, ProjectTask Overdue)> StoredProjectAsync(StubServerHost server)
     {
-        var admin = await stub.Server.AdminAsync();
+        var admin = await server.AdminAsync();
         var tag = PageTestKit.Tag();
         var department = (await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = $"Animasyon {tag}", Code = tag }))!;
         await admin.DepartmentContext.RefreshAsync();
@@ -32,7 +32,7 @@ public sealed class ManagementPageTests(StubFixture stub)
     [Fact]
     public Task The_manager_dashboard_counts_a_stored_projects_tasks_and_opens_the_overdue_one() => HeadlessUi.RunAsync(async () =>
     {
-        var (admin, project, overdue) = await StoredProjectAsync();
+        var (admin, project, overdue) = await StoredProjectAsync(stub.Server);
         var opened = new List<OpenTaskBoardIntent>();
         var dashboard = new ManagerDashboardViewModel(admin, opened.Add, _ => { }, () => { }, embedded: true);
         await PageTestKit.Until(() => dashboard.Projects.Any(p => p.Id == project.Id) && !dashboard.IsLoading);
@@ -55,7 +55,7 @@ public sealed class ManagementPageTests(StubFixture stub)
     [Fact]
     public Task The_director_panel_lists_a_stored_projects_risks_and_deliveries_and_opens_the_risky_task() => HeadlessUi.RunAsync(async () =>
     {
-        var (admin, project, overdue) = await StoredProjectAsync();
+        var (admin, project, overdue) = await StoredProjectAsync(stub.Server);
         var dispatched = new List<(string Intent, object? Argument)>();
         var panel = new DirectorPanelViewModel(admin, (intent, argument) => dispatched.Add((intent, argument)));
         await panel.InitialLoad;
