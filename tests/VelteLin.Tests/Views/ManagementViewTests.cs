@@ -35,11 +35,14 @@ public sealed class ManagementViewTests(StubFixture stub)
     [Fact]
     public Task The_dashboards_show_a_stored_projects_figures_and_rows_in_their_templates() => HeadlessUi.RunAsync(async () =>
     {
-        var (admin, _, _) = await ManagementPageTests.StoredProjectAsync(stub.Server);
+        var (admin, project, _) = await ManagementPageTests.StoredProjectAsync(stub.Server);
         var dashboard = new ManagerDashboardViewModel(admin, _ => { }, _ => { }, () => { }, embedded: true);
         var managerView = new ManagerDashboardView();
         var window = Show(managerView, dashboard);
-        await Until(() => { Dispatcher.UIThread.RunJobs(); return Texts(managerView).Contains("Layout"); });
+        await Until(() => dashboard.Projects.Any(p => p.Id == project.Id) && !dashboard.IsLoading);
+        dashboard.SelectedProject = dashboard.Projects.Single(p => p.Id == project.Id);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("Layout", Texts(managerView));
         var risk = managerView.GetVisualDescendants().OfType<MetricButton>().Single(m => m.Label == "Riskte");
         Assert.Equal(["2", "Riskte", "Gecikmiş, duran veya sahipsiz"], Texts(risk));
         window.Close();
