@@ -18,7 +18,7 @@ public partial class SceneBoardView : UserControl
     private CanvasItemFrame BuildItemFrame()
     {
         var frame = new CanvasItemFrame();
-        frame.Bind(CanvasItemFrame.ImageSourceProperty, new Binding("Asset.Image"));
+        frame.Bind(CanvasItemFrame.ImageSourceProperty, new Binding("Scene.BackgroundImage"));
 
         var menu = new ContextMenu();
         frame.ContextMenu = menu;
@@ -27,14 +27,14 @@ public partial class SceneBoardView : UserControl
         // The item's DataContext is the scene item, so the command is taken from the element named
         // "Root" instead; without that name in scope the binding finds nothing.
         replaceItem.Bind(MenuItem.CommandProperty,
-            new Binding("DataContext.ReplaceFinishedPngCommand") { ElementName = "Root" });
+            new Binding("DataContext.UploadBackgroundCommand") { ElementName = "Root" });
         menu.Items.Add(replaceItem);
 
         menu.Items.Add(new Separator());
 
         var deleteItem = new MenuItem { Header = "Bitmiş PNG’yi sil" };
         deleteItem.Bind(MenuItem.CommandProperty,
-            new Binding("DataContext.DeleteFinishedPngCommand") { ElementName = "Root" });
+            new Binding("DataContext.RequestDeleteSelectedCommand") { ElementName = "Root" });
         menu.Items.Add(deleteItem);
 
         // Children of a Panel stack in insertion order, so the label and grip added later draw
@@ -48,11 +48,11 @@ public partial class SceneBoardView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
-        image.Bind(AnimatedBoardImage.FallbackProperty, new Binding("Asset.Image"));
-        image.Bind(AnimatedBoardImage.AnimationProperty, new Binding("Asset.Animation"));
+        image.Bind(AnimatedBoardImage.FallbackProperty, new Binding("Scene.BackgroundImage"));
+        image.Bind(AnimatedBoardImage.AnimationProperty, new Binding("Scene.BackgroundAnimationBytes"));
         // Image and placeholder bind to HasImage and its negation, so exactly one of them shows at
         // a time.
-        image.Bind(Visual.IsVisibleProperty, new Binding("Asset.HasImage"));
+        image.Bind(Visual.IsVisibleProperty, new Binding("Scene.HasBackgroundImage"));
         body.Children.Add(image);
 
         var placeholder = new TextBlock
@@ -65,8 +65,8 @@ public partial class SceneBoardView : UserControl
             TextAlignment = TextAlignment.Center,
             Margin = new Thickness(8)
         };
-        placeholder.Bind(TextBlock.TextProperty, new Binding("Title"));
-        placeholder.Bind(Visual.IsVisibleProperty, new Binding("!Asset.HasImage"));
+        placeholder.Bind(TextBlock.TextProperty, new Binding("Name"));
+        placeholder.Bind(Visual.IsVisibleProperty, new Binding("!Scene.HasBackgroundImage"));
         body.Children.Add(placeholder);
 
         var label = new TextBlock
@@ -77,11 +77,11 @@ public partial class SceneBoardView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("LockBadge"));
         // A resource observable rather than a fixed brush, so the label follows theme changes to
         // App.Accent.
         label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("App.Accent"));
-        label.Bind(Visual.IsVisibleProperty, new Binding("HasLabel"));
+        label.Bind(Visual.IsVisibleProperty, new Binding("IsLocked"));
         body.Children.Add(label);
 
         var grip = new CanvasResizeGrip();

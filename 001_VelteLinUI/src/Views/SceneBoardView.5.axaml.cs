@@ -13,11 +13,6 @@ namespace VelteLin.UI.Views;
 
 public partial class SceneBoardView : UserControl
 {
-    public SceneBoardView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one board card with no data context of its own; every Binding here resolves against
     /// the item the frame is later attached to.
@@ -29,14 +24,14 @@ public partial class SceneBoardView : UserControl
         frame.Body = body;
 
         var note = new Border();
-        note.Bind(Visual.IsVisibleProperty, new Binding("IsNote"));
-        note.Bind(Border.BackgroundProperty, new Binding("NoteBrush"));
+        note.Bind(Visual.IsVisibleProperty, new Binding("IsSticky"));
+        note.Bind(Border.BackgroundProperty, new Binding("Color"));
         BindResource(note, Border.PaddingProperty, "Canva.NotePadding");
         var noteContent = new Panel();
         note.Child = noteContent;
 
         var noteText = new TextBlock();
-        noteText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        noteText.Bind(TextBlock.TextProperty, new Binding("Content"));
         noteText.TextWrapping = TextWrapping.Wrap;
         noteText.ClipToBounds = true;
         BindResource(noteText, TextBlock.ForegroundProperty, "Canva.NoteText");
@@ -49,7 +44,7 @@ public partial class SceneBoardView : UserControl
         noteContent.Children.Add(noteText);
 
         var noteCaption = new TextBlock();
-        noteCaption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+        noteCaption.Bind(TextBlock.TextProperty, new Binding("AuthorName"));
         noteCaption.FontSize = 11;
         noteCaption.Opacity = 0.65;
         BindResource(noteCaption, TextBlock.ForegroundProperty, "Canva.NoteText");
@@ -64,10 +59,10 @@ public partial class SceneBoardView : UserControl
         body.Children.Add(drawing);
 
         var image = new AnimatedBoardImage();
-        image.Bind(AnimatedBoardImage.FallbackProperty, new Binding("Image"));
-        image.Bind(AnimatedBoardImage.AnimationProperty, new Binding("AnimationData"));
+        image.Bind(AnimatedBoardImage.FallbackProperty, new Binding("Thumbnail"));
+        image.Bind(AnimatedBoardImage.AnimationProperty, new Binding("AnimationBytes"));
         image.Stretch = Stretch.Uniform;
-        image.Bind(Visual.IsVisibleProperty, new Binding("IsImage"));
+        image.Bind(Visual.IsVisibleProperty, new Binding("IsSticker"));
         body.Children.Add(image);
 
         var progress = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 8 };
@@ -79,7 +74,7 @@ public partial class SceneBoardView : UserControl
         BindResource(progressLabel, TextBlock.ForegroundProperty, "App.TextPrimary");
         progress.Children.Add(progressLabel);
         var progressBar = new ProgressBar();
-        progressBar.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
+        progressBar.Bind(ProgressBar.ValueProperty, new Binding("Progress"));
         progressBar.Minimum = 0;
         progressBar.Maximum = 100;
         progressBar.Height = 38;
@@ -90,7 +85,7 @@ public partial class SceneBoardView : UserControl
 
         var completion = new Border();
         BindResource(completion, Border.BackgroundProperty, "App.SurfaceMuted");
-        completion.Bind(Visual.IsVisibleProperty, new Binding("IsCompleteTile"));
+        completion.Bind(Visual.IsVisibleProperty, new Binding("IsLabel"));
         var completionContent = new StackPanel
         {
             HorizontalAlignment = HorizontalAlignment.Center,
@@ -101,12 +96,12 @@ public partial class SceneBoardView : UserControl
         completion.Child = completionContent;
         var checkMark = new TextBlock { Text = "✓" };
         BindResource(checkMark, TextBlock.ForegroundProperty, "Canva.Complete");
-        checkMark.Bind(Visual.IsVisibleProperty, new Binding("IsComplete"));
+        checkMark.Bind(Visual.IsVisibleProperty, new Binding("Completed"));
         checkMark.FontSize = 26;
         checkMark.FontWeight = FontWeight.Bold;
         completionContent.Children.Add(checkMark);
         var completionTitle = new TextBlock();
-        completionTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+        completionTitle.Bind(TextBlock.TextProperty, new Binding("Content"));
         BindResource(completionTitle, TextBlock.ForegroundProperty, "App.TextPrimary");
         completionTitle.FontSize = 22;
         completionTitle.FontWeight = FontWeight.Bold;
@@ -114,7 +109,7 @@ public partial class SceneBoardView : UserControl
         body.Children.Add(completion);
 
         var grip = new CanvasResizeGrip();
-        grip.Bind(Visual.IsVisibleProperty, new Binding("IsResizable"));
+        grip.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
         grip.PointerPressed += OnResizeGripPointerPressed;
         grip.PointerMoved += OnResizeGripPointerMoved;
         grip.PointerReleased += OnResizeGripPointerReleased;
@@ -132,53 +127,4 @@ public partial class SceneBoardView : UserControl
     /// </summary>
     private static void BindResource(Control control, AvaloniaProperty property, string key)
         => control.Bind(property, control.GetResourceObservable(key));
-
-    private void OnResizeGripPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is not CanvasResizeGrip grip || FindNoteBoard(grip) is not CanvasItemFrame board) return;
-        // Capturing the pointer keeps move and release events coming to the grip even after the
-        // drag leaves its small bounds.
-        grip.Capture(e.Pointer);
-        // Positions are taken relative to the frame, not the grip, so later moves measure against
-        // the same origin while the grip itself shifts.
-        var origin = e.GetCurrentPoint(board).Position;
-        // Bounds can still be zero or tiny before the first layout pass; 20 is the cutoff below
-        // which the frame's Width property is used instead.
-        var width = board.Bounds.Width > 20 ? board.Bounds.Width : board.Width;
-        var height = board.Bounds.Height > 20 ? board.Bounds.Height : board.Height;
-        board.NoteResizeStart(origin.X, origin.Y, width, height);
-        e.Handled = true;
-    }
-
-    private void OnResizeGripPointerMoved(object? sender, PointerEventArgs e)
-    {
-        // A move without a prior press still reaches the frame; the frame decides whether a resize
-        // is in progress.
-        if (sender is not CanvasResizeGrip grip || FindNoteBoard(grip) is not CanvasItemFrame board) return;
-        var current = e.GetCurrentPoint(board).Position;
-        board.NoteResizeMove(current.X, current.Y);
-        e.Handled = true;
-    }
-
-    /// <summary>
-    /// Releasing capture here raises PointerCaptureLost, and the resize is finished there instead
-    /// of in this handler.
-    /// </summary>
-    private void OnResizeGripPointerReleased(object? sender, PointerReleasedEventArgs e)
-    {
-        if (sender is CanvasResizeGrip grip)
-            grip.ReleasePointerCapture(e.Pointer);
-        e.Handled = true;
-    }
-
-    /// <summary>
-    /// Ends the resize on any capture loss, covering both a normal release and capture taken away
-    /// mid-drag, so the frame never stays in a resizing state.
-    /// </summary>
-    private void OnResizeGripPointerCaptureLost(object? sender, PointerCaptureLostEventArgs e)
-    {
-        if (sender is CanvasResizeGrip grip && FindNoteBoard(grip) is CanvasItemFrame board)
-            board.NoteResizeEnd();
-        e.Handled = true;
-    }
 }

@@ -10,7 +10,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using VelteLin.Core.Models;
-using VelteLin.Core.Pptx;
 using VelteLin.UI.ViewModels;
 using System;
 using System.Text.Json;
@@ -41,7 +40,7 @@ public partial class SceneBoardView : UserControl
             FontSize = 22
         };
         // Arrow and badge share one Brush, so a marker's colour stays consistent between them.
-        arrow.Bind(TextBlock.ForegroundProperty, new Binding("Brush"));
+        arrow.Bind(TextBlock.ForegroundProperty, new Binding("Color"));
         panel.Children.Add(arrow);
 
         var badge = new Border
@@ -50,7 +49,7 @@ public partial class SceneBoardView : UserControl
             Padding = new Thickness(6, 3, 6, 3),
             Margin = new Thickness(12, 0, 0, 0)
         };
-        badge.Bind(Border.BackgroundProperty, new Binding("Brush"));
+        badge.Bind(Border.BackgroundProperty, new Binding("Color"));
 
         var label = new TextBlock
         {

@@ -72,11 +72,11 @@ public partial class SceneBoardView : UserControl
     private void OnScrollOffsetChanged(object? sender, EventArgs e) => ObserveBoard();
 
     /// <summary>
-    /// Coordinates of zero clear the shared cursor for other participants; the task is discarded
-    /// rather than awaited.
+    /// A hidden cursor at zero clears the shared cursor for other participants; the task is
+    /// discarded rather than awaited.
     /// </summary>
     private void OnBoardPointerExited(object? sender, PointerEventArgs e)
-        => _ = Vm?.SendCursorAsync(0, 0);
+        => _ = Vm?.SendCursorAsync(0, 0, null, visible: false);
 
     private async void OnResizeGripPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
