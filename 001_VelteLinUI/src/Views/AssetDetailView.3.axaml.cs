@@ -11,11 +11,6 @@ namespace VelteLin.UI.Views;
 
 public partial class AssetDetailView : UserControl
 {
-    public AssetDetailView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildCommentCard()
     {
         var card = new Border
@@ -52,11 +47,11 @@ public partial class AssetDetailView : UserControl
         BindResource(taskTag, TextBlock.ForegroundProperty, "App.Accent");
         // The tag is always created and only its visibility follows IsTask, so the header layout
         // stays the same for every comment.
-        taskTag.Bind(Visual.IsVisibleProperty, new Binding("IsTask"));
+        taskTag.Bind(Visual.IsVisibleProperty, new Binding("HasLinkedTask"));
         header.Children.Add(taskTag);
 
         var body = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        body.Bind(TextBlock.TextProperty, new Binding("Text"));
+        body.Bind(TextBlock.TextProperty, new Binding("Content"));
         BindResource(body, TextBlock.ForegroundProperty, "App.TextPrimary");
         content.Children.Add(body);
 

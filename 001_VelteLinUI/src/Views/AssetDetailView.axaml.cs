@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Views;
 
@@ -12,5 +14,6 @@ public partial class AssetDetailView : UserControl
     {
         // Must run first; named controls stay null until it loads the markup.
         InitializeComponent();
+        CommentList.ItemTemplate = new FuncDataTemplate<VideoCommentItemViewModel>((_, _) => BuildCommentCard());
     }
 }
