@@ -34,6 +34,8 @@ public sealed class EpisodesViewTests(StubFixture stub)
         var row = title.FindAncestorOfType<Border>()!;
         Assert.Contains(row.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Sezon 3 · Bölüm 4");
         var sceneBoard = row.GetVisualDescendants().OfType<Button>().Single(b => Equals(ToolTip.GetTip(b), "Canva"));
+        sceneBoard.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
         var center = sceneBoard.TranslatePoint(new Point(sceneBoard.Bounds.Width / 2, sceneBoard.Bounds.Height / 2), window)!.Value;
         window.MouseDown(center, MouseButton.Left);
         window.MouseUp(center, MouseButton.Left);
