@@ -1,10 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Material.Icons;
@@ -115,20 +115,8 @@ public partial class EpisodesView : UserControl
         {
             Setters = { new Setter(Border.BackgroundProperty, new DynamicResourceExtension("App.AccentSoft")) }
         },
-        new Style(x => x.OfType<MetricButton>())
-        {
-            Setters = { new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<MetricButton>((button, _) => new StackPanel
-            {
-                Margin = new Thickness(16, 12),
-                Spacing = 4,
-                Children =
-                {
-                    new MaterialIcon { [!MaterialIcon.KindProperty] = new Binding(nameof(MetricButton.Icon)) { Source = button } },
-                    new TextBlock { FontSize = 22, FontWeight = FontWeight.Bold, [!TextBlock.TextProperty] = new Binding(nameof(MetricButton.Value)) { Source = button } },
-                    new TextBlock { Opacity = 0.7, [!TextBlock.TextProperty] = new Binding(nameof(MetricButton.Label)) { Source = button } },
-                }
-            })) }
-        },
+        // The metric buttons' template is the dashboards' one.
+        new StyleInclude((Uri?)null) { Source = new Uri("avares://VelteLin.UI/Styles/Dashboard.axaml") },
     };
 
     /// <summary>
