@@ -50,7 +50,7 @@ public partial class TaskBoardView
 
         var hint = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Comment.CreatedAt"),
+            [!TextBlock.TextProperty] = new Binding("Comment.CreatedAtText"),
             Classes = { "task-detail-hint" },
         };
 

@@ -69,6 +69,9 @@ public sealed class TaskComment
     public string Content { get; set; } = string.Empty;
     public string CreatedAt { get; set; } = string.Empty;
     public List<TaskCommentAttachment> Attachments { get; set; } = [];
+
+    /// <summary>The posting time as the task board's comment rows show it.</summary>
+    public string CreatedAtText => DateTimeOffset.TryParse(CreatedAt, out var at) ? at.ToLocalTime().ToString("dd MMM yyyy HH:mm") : CreatedAt;
 }
 
 public sealed class TaskReminder
