@@ -297,10 +297,11 @@ public sealed class ChannelWebSocketService : IAsyncDisposable
 
     private async Task SendRawAsync(string payload, CancellationToken cancellationToken)
     {
-        // Sends while disconnected are dropped silently, not queued.
-        if (_socket?.State != WebSocketState.Open)
+        // Sends while disconnected are dropped silently, not queued. A cancelled send is dropped
+        // before it starts: cancelling a socket send under way aborts the whole socket.
+        if (_socket?.State != WebSocketState.Open || cancellationToken.IsCancellationRequested)
             return;
         var bytes = Encoding.UTF8.GetBytes(payload);
-        await _socket.SendAsync(bytes, WebSocketMessageType.Text, true, cancellationToken);
+        await _socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None);
     }
 }

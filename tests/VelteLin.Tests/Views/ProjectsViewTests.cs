@@ -107,7 +107,7 @@ public sealed class ProjectsViewTests(StubFixture stub)
         window.MouseUp(from + new Point(board.TimelineDayWidth * 3, 0), MouseButton.Left);
 
         var id = board.TimelineGroups.Single().Tasks.Single().Card.Task.Id;
-        await Until(() => board.TimelineGroups.Single().Tasks.Single().BarWidth == 6 * board.TimelineDayWidth - 8);
+        await Until(() => !board.IsSavingDetail && board.TimelineGroups.Single().Tasks.Single().BarWidth == 6 * board.TimelineDayWidth - 8);
         Assert.Equal($"{monday.AddDays(5):yyyy-MM-dd}", (await admin.ApiClient.GetTaskAsync(id)).DueDate);
         window.Close();
     });
