@@ -17,15 +17,15 @@ public partial class TaskBoardView : UserControl
     private static Control BuildAssigneeChip()
     {
         // Builds one assignee chip; its data context is expected to supply IsSelected,
-        // ShowPlaceholder, HasInitials, Initials and DisplayName.
+        // IsUnassigned, Initials and DisplayName.
         var chip = new Button();
         chip.Classes.Add("detail-assignee-chip");
         chip.BindClass("selected", new Binding("IsSelected"), null);
         chip.Margin = new Thickness(0, 0, 6, 6);
         // The command lives on the view's data context, not on the item, so it is reached through
         // the view among the chip's ancestors.
-        chip.Bind(Button.CommandProperty, new Binding("DataContext.ToggleAssigneeCommand") { RelativeSource = ViewAncestor });
-        // An empty binding passes the item itself, so the toggle command receives the assignee the
+        chip.Bind(Button.CommandProperty, new Binding("DataContext.SetTaskAssigneeCommand") { RelativeSource = ViewAncestor });
+        // An empty binding passes the item itself, so the assign command receives the assignee the
         // chip stands for.
         chip.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -36,8 +36,8 @@ public partial class TaskBoardView : UserControl
         };
         chip.Content = content;
 
-        // The placeholder and the initials badge share one 20x20 slot, each shown by its own flag,
-        // so both can appear at once if both flags are true.
+        // The placeholder and the initials badge share one 20x20 slot; the unassigned chip shows the
+        // placeholder, every other chip its initials.
         var placeholder = new Border
         {
             Width = 20,
@@ -45,7 +45,7 @@ public partial class TaskBoardView : UserControl
             CornerRadius = new CornerRadius(ClickMoveTolerance)
         };
         placeholder.Bind(Border.BackgroundProperty, placeholder.GetResourceObservable("App.SurfaceMuted"));
-        placeholder.Bind(Visual.IsVisibleProperty, new Binding("ShowPlaceholder"));
+        placeholder.Bind(Visual.IsVisibleProperty, new Binding("IsUnassigned"));
         var placeholderIcon = new MaterialIcon
         {
             Kind = MaterialIconKind.Account,
@@ -65,7 +65,7 @@ public partial class TaskBoardView : UserControl
             CornerRadius = new CornerRadius(ClickMoveTolerance)
         };
         initialsBadge.Bind(Border.BackgroundProperty, initialsBadge.GetResourceObservable("App.AccentSoft"));
-        initialsBadge.Bind(Visual.IsVisibleProperty, new Binding("HasInitials"));
+        initialsBadge.Bind(Visual.IsVisibleProperty, new Binding("!IsUnassigned"));
         var initialsText = new TextBlock();
         initialsBadge.Child = initialsText;
         initialsText.Bind(TextBlock.TextProperty, new Binding("Initials"));
@@ -87,7 +87,7 @@ public partial class TaskBoardView : UserControl
 
     private static Control BuildAttachmentRow()
     {
-        // Builds one attachment row for an item exposing FileName.
+        // Builds one attachment row for an item exposing Name.
         var row = new DockPanel();
 
         var removeButton = new Button();
@@ -107,7 +107,7 @@ public partial class TaskBoardView : UserControl
         row.Children.Add(removeButton);
 
         var fileNameText = new TextBlock();
-        fileNameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        fileNameText.Bind(TextBlock.TextProperty, new Binding("Name"));
         // Long names are cut with an ellipsis instead of pushing the remove button out of view.
         fileNameText.TextTrimming = TextTrimming.CharacterEllipsis;
         fileNameText.VerticalAlignment = VerticalAlignment.Center;

@@ -28,6 +28,12 @@ public partial class TaskBoardView : UserControl
         SubtaskList.ItemTemplate = SubtaskItemTemplate;
         RevisionVideoChips.ItemTemplate = RevisionChipTemplate;
         RevisionVideoChips.ItemsPanel = RevisionChipPanelTemplate;
+        // The task detail's assignee and priority chips, attachment rows and done approval.
+        AssigneeChipList.ItemTemplate = new FuncDataTemplate<TaskAssigneeChipViewModel>((_, _) => BuildAssigneeChip());
+        PriorityChipList.ItemsPanel = new FuncTemplate<Panel?>(BuildPriorityPanel);
+        PriorityChipList.ItemTemplate = new FuncDataTemplate<TaskPriorityOptionViewModel>((_, _) => BuildPriorityChip());
+        AttachmentList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAttachmentRow());
+        DoneApprovalHost.Child = BuildDoneApprovalSection();
     }
 
     /// <summary>

@@ -473,9 +473,9 @@ public partial class TaskBoardView : UserControl
     }
 
     /// <summary>
-    /// The approval section is hidden as a whole unless ShowDoneApproval is true. Inside it, the
-    /// badge is always shown, review actions need CanReviewDoneApproval, and revert needs
-    /// CanRevertDoneApproval.
+    /// The approval section is hidden as a whole unless ShowApprovalBadge is true. Inside it, the
+    /// badge is always shown, review actions need ShowApproveButtons, and revert needs
+    /// ShowRevertButton.
     /// </summary>
     private Control BuildDoneApprovalSection()
     {
@@ -484,7 +484,7 @@ public partial class TaskBoardView : UserControl
             Spacing = 4,
             Margin = new Thickness(36, 0, 0, 0)
         };
-        section.Bind(Visual.IsVisibleProperty, new Binding("ShowDoneApproval"));
+        section.Bind(Visual.IsVisibleProperty, new Binding("ShowApprovalBadge"));
 
         var actionsLine = new StackPanel
         {
@@ -497,21 +497,21 @@ public partial class TaskBoardView : UserControl
         badge.Classes.Add("done-approval-badge");
         // The badge can carry the pending, rejected and locked classes at once. Styles decide how
         // they combine, and the bound background is set directly on top of them.
-        badge.BindClass("pending", new Binding("IsDoneApprovalPending"), null);
-        badge.BindClass("rejected", new Binding("IsDoneApprovalRejected"), null);
-        badge.BindClass("locked", new Binding("IsLocked"), null);
-        badge.Bind(Border.BackgroundProperty, new Binding("DoneApprovalBackground"));
+        badge.BindClass("pending", new Binding("IsDonePending"), null);
+        badge.BindClass("rejected", new Binding("IsDoneRejected"), null);
+        badge.BindClass("locked", new Binding("IsDoneLocked"), null);
+        badge.Bind(Border.BackgroundProperty, new Binding("ApprovalBadgeBackground"));
         // DoneApprovalDetail is used twice: as the badge tooltip and as the wrapped text below the
         // actions.
-        badge.Bind(ToolTip.TipProperty, new Binding("DoneApprovalDetail"));
+        badge.Bind(ToolTip.TipProperty, new Binding("ApprovalInfoMessage"));
 
         var badgeText = new TextBlock
         {
             FontSize = ClickMoveTolerance,
             FontWeight = FontWeight.SemiBold
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("DoneApprovalText"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("DoneApprovalForeground"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("ApprovalBadgeLabel"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("ApprovalBadgeForeground"));
         badge.Child = badgeText;
         actionsLine.Children.Add(badge);
 
@@ -520,31 +520,31 @@ public partial class TaskBoardView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 6
         };
-        reviewActions.Bind(Visual.IsVisibleProperty, new Binding("CanReviewDoneApproval"));
+        reviewActions.Bind(Visual.IsVisibleProperty, new Binding("ShowApproveButtons"));
 
         var approveButton = new Button();
         approveButton.Classes.Add("done-approve");
-        approveButton.Bind(ContentControl.ContentProperty, new Binding("ApproveButtonText"));
-        approveButton.Bind(ToolTip.TipProperty, new Binding("ApproveButtonTooltip"));
+        approveButton.Bind(ContentControl.ContentProperty, new Binding("ApproveButtonLabel"));
+        approveButton.Bind(ToolTip.TipProperty, new Binding("ApproveButtonTip"));
         // Approve, reject and revert each pass the row item as the parameter of a page-level
         // command. The page must work out which task is meant from that parameter.
-        approveButton.Bind(Button.CommandProperty, RootBinding("ApproveDoneCommand"));
+        approveButton.Bind(Button.CommandProperty, RootBinding("ApproveTaskDoneCommand"));
         approveButton.Bind(Button.CommandParameterProperty, new Binding());
         reviewActions.Children.Add(approveButton);
 
         var rejectButton = new Button { Content = "Reddet" };
         rejectButton.Classes.Add("done-reject");
         ToolTip.SetTip(rejectButton, "Done onayını reddet; task in progress’e döner");
-        rejectButton.Bind(Button.CommandProperty, RootBinding("RejectDoneCommand"));
+        rejectButton.Bind(Button.CommandProperty, RootBinding("RejectTaskDoneCommand"));
         rejectButton.Bind(Button.CommandParameterProperty, new Binding());
         reviewActions.Children.Add(rejectButton);
         actionsLine.Children.Add(reviewActions);
 
         var revertButton = new Button { Content = "Geri al" };
         revertButton.Classes.Add("done-revert");
-        revertButton.Bind(Visual.IsVisibleProperty, new Binding("CanRevertDoneApproval"));
+        revertButton.Bind(Visual.IsVisibleProperty, new Binding("ShowRevertButton"));
         ToolTip.SetTip(revertButton, "Final done onayını geri al");
-        revertButton.Bind(Button.CommandProperty, RootBinding("RevertDoneApprovalCommand"));
+        revertButton.Bind(Button.CommandProperty, RootBinding("RevertTaskDoneCommand"));
         revertButton.Bind(Button.CommandParameterProperty, new Binding());
         actionsLine.Children.Add(revertButton);
 
@@ -553,7 +553,7 @@ public partial class TaskBoardView : UserControl
             FontSize = 11,
             TextWrapping = TextWrapping.Wrap
         };
-        detailText.Bind(TextBlock.TextProperty, new Binding("DoneApprovalDetail"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("ApprovalInfoMessage"));
         BindResource(detailText, TextBlock.ForegroundProperty, "App.TextMuted");
         section.Children.Add(detailText);
 

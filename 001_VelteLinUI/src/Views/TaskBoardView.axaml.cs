@@ -502,8 +502,7 @@ public partial class TaskBoardView : UserControl
     {
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            TaskCommentInput.Focus();
-            TaskCommentInput.CaretIndex = TaskCommentInput.Text?.Length ?? 0;
+            FocusCommentInput();
         }, Avalonia.Threading.DispatcherPriority.Input);
     }
 

@@ -99,7 +99,7 @@ namespace VelteLin.UI.Views
 
         /// <summary>
         /// Builds one priority chip; Background, BorderBrush, Foreground, Label and Value are read
-        /// from the priority item, while CanEdit and the command come from the page through the view.
+        /// from the priority item, while CanEditTask and the command come from the page through the view.
         /// </summary>
         private static Control BuildPriorityChip()
         {
@@ -111,14 +111,15 @@ namespace VelteLin.UI.Views
                 HorizontalContentAlignment = HorizontalAlignment.Center
             };
             button.Classes.Add("detail-priority-chip");
+            button.BindClass("selected", new Binding("IsSelected"), null);
             button.Bind(TemplatedControl.BackgroundProperty, new Binding("Background"));
             button.Bind(TemplatedControl.BorderBrushProperty, new Binding("BorderBrush"));
             button.Bind(TemplatedControl.ForegroundProperty, new Binding("Foreground"));
             button.Bind(ContentControl.ContentProperty, new Binding("Label"));
             // Editing rights gate the chip here, so a read-only page shows the chips but no click
-            // reaches SetPriorityCommand.
-            button.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.CanEdit") { RelativeSource = ViewAncestor });
-            button.Bind(Button.CommandProperty, new Binding("DataContext.SetPriorityCommand") { RelativeSource = ViewAncestor });
+            // reaches SetTaskPriorityCommand.
+            button.Bind(InputElement.IsEnabledProperty, new Binding("DataContext.CanEditTask") { RelativeSource = ViewAncestor });
+            button.Bind(Button.CommandProperty, new Binding("DataContext.SetTaskPriorityCommand") { RelativeSource = ViewAncestor });
             button.Bind(Button.CommandParameterProperty, new Binding("Value"));
             return button;
         }

@@ -585,6 +585,8 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         try
         {
             await _services.ApiClient.DeleteTaskAsync(taskId);
+            // The cached list goes too, or the next board rebuild from it brings the card back.
+            _allTasks.RemoveAll(t => t.Id == taskId);
             // The card is searched for in every column and removed wherever it is found.
             foreach (var col in Columns)
             {
