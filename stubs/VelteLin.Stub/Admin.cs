@@ -82,8 +82,8 @@ public static class AdminApi
         {
             Enabled = s.Settings.UserScoringEnabled, MinSessionHours = s.Settings.UserScoringMinSessionHours,
             CurrentFloor = s.L<AdminLeaderboardReset>().LastOrDefault()?.ResetDate,
-            Rules = [new() { Key = "session_daily_goal", Points = s.Settings.UserScoringPointsSessionDailyGoal }, new() { Key = "task_approved", Points = s.Settings.UserScoringPointsTaskApproved },
-                     new() { Key = "task_rejected", Points = s.Settings.UserScoringPointsTaskRejected }, new() { Key = "task_overdue_daily", Points = s.Settings.UserScoringPointsTaskOverdueDaily }],
+            Rules = [new() { Key = "session_daily_goal", Points = s.Settings.UserScoringPointsSessionDailyGoal }, new() { Key = "task_done_approved", Points = s.Settings.UserScoringPointsTaskApproved },
+                     new() { Key = "task_done_rejected", Points = s.Settings.UserScoringPointsTaskRejected }, new() { Key = "task_overdue_daily", Points = s.Settings.UserScoringPointsTaskOverdueDaily }],
         });
         g.MapPost("/user-scores/adjust", (AdminScoreAdjustRequest r) => R.Ok(s.Get<User>(r.UserId) is null ? null : s.Score(r.UserId, "admin_adjustment", r.Points, r.Note)));
         g.MapGet("/user-scores/events", (string? user_id, bool? adjustments_only, int? limit) => s.L<AdminScoreEvent>()
@@ -132,7 +132,7 @@ public static class AdminApi
         g.MapGet("/error-logs/{id}", (string id) => R.Ok(s.Get<AdminErrorLog>(id)));
         g.MapDelete("/error-logs", (string? category) => new AdminErrorLogClearResult
         {
-            Deleted = s.L<AdminErrorLog>().RemoveAll(e => category is null || e.Category == category), Category = category ?? "all",
+            Deleted = s.L<AdminErrorLog>().RemoveAll(e => category is null or "all" || e.Category == category), Category = category ?? "all",
         });
         g.MapGet("/activity", (int? limit, string? user_id, string? from_date, string? to_date, string? department_ids) => s.L<AdminEvent>()
             .Where(e => (user_id is null || e.ActorIdentifier == s.Get<User>(user_id)?.Email) && (from_date is null || string.CompareOrdinal(Store.Day(e.OccurredAt), from_date) >= 0)
@@ -188,7 +188,25 @@ public static class AdminApi
                 DiskUsedBytes = used, DiskTotalBytes = disk.TotalSize, DiskPercent = Math.Round(100.0 * used / disk.TotalSize, 1),
             };
         });
-        g.MapGet("/workers/status", () => new WorkersStatus());
+        // The stand-in's background jobs as their workers: the S3 backup, the health check and the
+        // trash purge (its queue: trashed items past the retention days), each with its store state.
+        g.MapGet("/workers/status", () =>
+        {
+            var expired = s.Trashed.Values.Count(at => Store.Dt(at).AddDays(s.Settings.TrashRetentionDays) < DateTimeOffset.UtcNow);
+            Dictionary<string, JsonElement> Metrics(params (string Key, object? Value)[] m) => m.ToDictionary(x => x.Key, x => JsonSerializer.SerializeToElement(x.Value));
+            return new WorkersStatus
+            {
+                Workers =
+                [
+                    new() { Id = "s3_backup", Label = "S3 backup", Status = s.BackupStatus.Status, ProgressPercent = s.BackupStatus.ProgressPercent, CurrentStep = s.BackupStatus.CurrentStep,
+                            Error = s.BackupStatus.Error, LastRunAt = s.BackupStatus.LastRunAt, Metrics = Metrics(("backups", s.L<S3BackupItem>().Count)) },
+                    new() { Id = "system_health", Label = "System health check", Status = s.Health.Status, CurrentStep = s.Health.CurrentStep, LastRunAt = s.Health.LastRunAt,
+                            Metrics = Metrics(("passed", s.Health.Passed), ("failed", s.Health.Failed)) },
+                    new() { Id = "trash_purge", Label = "Trash purge", Status = expired > 0 ? "pending" : "idle", QueueDepth = expired,
+                            Metrics = Metrics(("trashed_items", s.Trashed.Count), ("retention_days", s.Settings.TrashRetentionDays)) },
+                ],
+            };
+        });
 
         g.MapGet("/s3-backup/config", () => s.S3);
         g.MapPut("/s3-backup/config", (S3BackupConfigUpdate r) =>
@@ -243,7 +261,7 @@ public static class AdminApi
         g.MapGet("/reports/daily", (string date, string? department_ids) => s.DailyReport(date, department_ids));
         g.MapGet("/sessions", (string? date, string? user_id, string? department_ids) => s.AdminSessions(date, user_id, department_ids));
         g.MapGet("/contact-messages", (string? status, string? q, int? limit) => s.L<ContactMessage>()
-            .Where(m => (status switch { "unread" => !m.IsRead, "read" => m.IsRead, _ => true }) && (q is null || m.Message.Contains(q, StringComparison.OrdinalIgnoreCase)))
+            .Where(m => (status switch { "unread" => !m.IsRead, "read" => m.IsRead, _ => true }) && (q is null || new[] { m.Name, m.Email, m.Subject ?? "", m.Message }.Any(x => x.Contains(q, StringComparison.OrdinalIgnoreCase))))
             .Reverse().Take(limit ?? 100).ToList());
         g.MapPatch("/contact-messages/{id}/read", (string id) => s.Edit<ContactMessage>(id, m => (m.IsRead, m.ReadAt) = (true, m.ReadAt ?? Store.Now)));
 

@@ -66,11 +66,13 @@ public static class AuthApi
             s.L<Sess>().RemoveAll(x => x.UserId == s.Me.Id);
             return R.Done;
         });
+        // The website's contact form (no sign-in): the admin panel's Contact section lists what it stores.
+        g.MapPost("/contact", (ContactMessage r) => s.Add(new ContactMessage { Name = r.Name, Email = r.Email, Subject = r.Subject, Message = r.Message }));
         g.MapPost("/client-crashes", (ClientCrashReport r) =>
         {
             s.Add(new AdminErrorLog
             {
-                Level = r.IsTerminating ? "critical" : "error", Category = "client_crash", Message = r.Message, Traceback = r.Traceback,
+                Level = r.IsTerminating ? "critical" : "error", Category = "client", Message = r.Message, Traceback = r.Traceback,
                 Context = $"{r.Source} {r.AppVersion} {r.Os} {r.MachineName}".Trim(), UserId = s.Me.Id, UserDisplayName = s.Me.DisplayName,
             });
             return R.Done;

@@ -40,7 +40,7 @@ public partial class AdminView : UserControl
         var roleText = new TextBlock();
         columns.Children.Add(roleText);
         Grid.SetColumn(roleText, 1);
-        roleText.Bind(TextBlock.TextProperty, new Binding("RoleText"));
+        roleText.Bind(TextBlock.TextProperty, new Binding("RolesLabel"));
         roleText.VerticalAlignment = VerticalAlignment.Center;
         roleText.Bind(TextBlock.ForegroundProperty, roleText.GetResourceObservable("Admin.Muted"));
 
@@ -51,13 +51,13 @@ public partial class AdminView : UserControl
         // Adds the "active" class only while IsActive is true, which lets the "admin-user-state"
         // styles highlight active users without changing the text.
         stateText.BindClass("active", new Binding("IsActive"), null!);
-        stateText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        stateText.Bind(TextBlock.TextProperty, new Binding("ActiveLabel"));
         stateText.VerticalAlignment = VerticalAlignment.Center;
 
         var lastSeenText = new TextBlock();
         columns.Children.Add(lastSeenText);
         Grid.SetColumn(lastSeenText, 3);
-        lastSeenText.Bind(TextBlock.TextProperty, new Binding("LastLoginText"));
+        lastSeenText.Bind(TextBlock.TextProperty, new Binding("StorageLabel"));
         lastSeenText.VerticalAlignment = VerticalAlignment.Center;
         lastSeenText.Bind(TextBlock.ForegroundProperty, lastSeenText.GetResourceObservable("Admin.Muted"));
 
@@ -67,8 +67,8 @@ public partial class AdminView : UserControl
     private static Control CreateAdminToggle()
     {
         var checkBox = new CheckBox { Content = "Admin yap" };
-        // Hidden rather than disabled for rows where CanToggleAdmin is false.
-        checkBox.Bind(Visual.IsVisibleProperty, new Binding("CanToggleAdmin"));
+        // Hidden rather than disabled for rows where IsSystemAdmin is false.
+        checkBox.Bind(Visual.IsVisibleProperty, new Binding("IsSystemAdmin"));
         checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
         // The binding walks up to the nearest UserControl and reads IsBusy from its DataContext,
         // so the checkbox is disabled while that view model reports busy, independent of the row's
@@ -90,7 +90,7 @@ public partial class AdminView : UserControl
         // The right and bottom margins space the checkboxes apart when the wrap panel breaks them
         // onto new lines.
         var checkBox = new CheckBox { Margin = new Thickness(0.0, 0.0, 12.0, 6.0) };
-        checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        checkBox.Bind(ContentControl.ContentProperty, new Binding("Name"));
         checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
         return checkBox;
     }

@@ -54,10 +54,9 @@ public partial class AdminView : UserControl
 			Padding = new Thickness(12.0, 10.0, 12.0, 10.0),
 			Cursor = new Cursor(StandardCursorType.Hand)
 		};
-		// ElementName looks up a control named "Root" in the row's name scope, so the command
-		// comes from that element's DataContext rather than the row item. Row items need no
-		// command of their own.
-		button.Bind(Button.CommandProperty, new Binding("DataContext.OpenEntryCommand") { ElementName = "Root" });
+		// The command comes from the enclosing AdminView's DataContext rather than the row item.
+		// Row items need no command of their own.
+		button.Bind(Button.CommandProperty, PageBinding("DataContext.OpenWorkerDetailCommand"));
 		// An empty binding passes the row's own DataContext, so the command receives the clicked
 		// entry.
 		button.Bind(Button.CommandParameterProperty, new Binding());
@@ -78,13 +77,13 @@ public partial class AdminView : UserControl
 		var name = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
 		grid.Children.Add(name);
 		Grid.SetColumn(name, 0);
-		name.Bind(TextBlock.TextProperty, new Binding("Name"));
+		name.Bind(TextBlock.TextProperty, new Binding("Label"));
 		name.Bind(TextBlock.ForegroundProperty, name.GetResourceObservable("Admin.Text"));
 
 		var description = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
 		grid.Children.Add(description);
 		Grid.SetColumn(description, 1);
-		description.Bind(TextBlock.TextProperty, new Binding("Description"));
+		description.Bind(TextBlock.TextProperty, new Binding("Status"));
 		description.Bind(TextBlock.ForegroundProperty, description.GetResourceObservable("Admin.Muted"));
 
 		var trailing = new StackPanel

@@ -37,7 +37,7 @@ public partial class AdminView : UserControl
                 FontWeight = FontWeight.SemiBold
             };
             labels.Children.Add(label);
-            label.Bind(TextBlock.TextProperty, new Binding("LabelName"));
+            label.Bind(TextBlock.TextProperty, new Binding("UserDisplayName"));
             // GetResourceObservable keeps the brush live, so the text follows theme or resource
             // changes without rebuilding the row.
             label.Bind(TextBlock.ForegroundProperty, label.GetResourceObservable("Admin.Text"));
@@ -47,7 +47,7 @@ public partial class AdminView : UserControl
                 FontSize = 11
             };
             labels.Children.Add(subLabel);
-            subLabel.Bind(TextBlock.TextProperty, new Binding("SubLabel"));
+            subLabel.Bind(TextBlock.TextProperty, new Binding("Points"));
             subLabel.Bind(TextBlock.ForegroundProperty, subLabel.GetResourceObservable("Admin.Muted"));
 
             var deleteButton = new Button
@@ -58,12 +58,11 @@ public partial class AdminView : UserControl
             };
             Grid.SetColumn(deleteButton, 1);
             grid.Children.Add(deleteButton);
-            // The command is looked up on the DataContext of the element named "Root", not on the
-            // row's own DataContext, so an ancestor with x:Name="Root" must exist in the namescope
-            // or the button stays without a command.
-            deleteButton.Bind(Button.CommandProperty, new Binding("DataContext.SidebarMainCommand") { ElementName = "Root" });
+            // The command is looked up on the DataContext of the enclosing AdminView, not on the
+            // row's own DataContext.
+            deleteButton.Bind(Button.CommandProperty, PageBinding("DataContext.DeleteScoringAdjustmentCommand"));
             // An empty Binding passes the row's own data item as the parameter, so the command
-            // learns which pending item to delete.
+            // learns which adjustment to delete.
             deleteButton.Bind(Button.CommandParameterProperty, new Binding());
 
             return grid;
@@ -109,7 +108,7 @@ public partial class AdminView : UserControl
             };
             Grid.SetColumn(name, 0);
             grid.Children.Add(name);
-            name.Bind(TextBlock.TextProperty, new Binding("SearchResultName"));
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
             name.Bind(TextBlock.ForegroundProperty, name.GetResourceObservable("Admin.Text"));
 
             var path = new TextBlock
@@ -118,7 +117,7 @@ public partial class AdminView : UserControl
             };
             Grid.SetColumn(path, 1);
             grid.Children.Add(path);
-            path.Bind(TextBlock.TextProperty, new Binding("SearchResultPath"));
+            path.Bind(TextBlock.TextProperty, new Binding("Meta"));
             path.Bind(TextBlock.ForegroundProperty, path.GetResourceObservable("Admin.Muted"));
 
             return grid;

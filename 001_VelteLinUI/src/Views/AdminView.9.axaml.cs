@@ -27,12 +27,12 @@ public partial class AdminView : UserControl
             grid.Children.Add(texts);
 
             var title = new TextBlock { FontWeight = FontWeight.SemiBold };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("IpAddress"));
             BindResource(title, TextBlock.ForegroundProperty, "Admin.Text");
             texts.Children.Add(title);
 
             var subtitle = new TextBlock { FontSize = 11 };
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Reason"));
             BindResource(subtitle, TextBlock.ForegroundProperty, "Admin.Muted");
             texts.Children.Add(subtitle);
 
@@ -44,8 +44,8 @@ public partial class AdminView : UserControl
             Grid.SetColumn(removeButton, 1);
             removeButton.Classes.Add("outline");
             // The command lives on the page's data, not on the row, so it is looked up through the
-            // element named Root. If no such element is in scope, the button gets no command.
-            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveCommand") { ElementName = "Root" });
+            // enclosing AdminView.
+            removeButton.Bind(Button.CommandProperty, PageBinding("DataContext.RemoveIpBanCommand"));
             // A path-less binding passes the row's own data item as the parameter.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
             grid.Children.Add(removeButton);
@@ -96,7 +96,7 @@ public partial class AdminView : UserControl
                 FontWeight = FontWeight.SemiBold,
                 TextWrapping = TextWrapping.Wrap
             };
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
             BindResource(title, TextBlock.ForegroundProperty, "Admin.Text");
             panel.Children.Add(title);
 
@@ -106,7 +106,7 @@ public partial class AdminView : UserControl
                 MaxHeight = 48,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.Bind(TextBlock.TextProperty, new Binding("Value"));
             BindResource(description, TextBlock.ForegroundProperty, "Admin.Muted");
             panel.Children.Add(description);
 
@@ -117,8 +117,8 @@ public partial class AdminView : UserControl
         {
             var checkBox = new CheckBox();
             checkBox.Bind(ContentControl.ContentProperty, new Binding("Label"));
-            // Ticking the box writes back to IsSelected.
-            checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
+            // Ticking the box writes back to IsAdminOnly.
+            checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsAdminOnly"));
             checkBox.Margin = new Thickness(0, 2, 0, 2);
             return checkBox;
         }

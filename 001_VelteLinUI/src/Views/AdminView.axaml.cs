@@ -1,7 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.VisualTree;
 using System.Linq;
+using VelteLin.Core.Models;
+using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Views;
 
@@ -14,7 +18,31 @@ public partial class AdminView : UserControl
         // Layout decisions use the header's width, which can change after the view's own size
         // does, so both events re-run the update.
         PageHeader.SizeChanged += (_, _) => UpdateLayoutForWidth();
+        // The markup's lists show their items through the row builders of AdminView.cs, .2, .4, .5
+        // and .9; the section bar shows when the side nav can't (below the wide layout).
+        DataTemplates.Add(new FuncDataTemplate<AdminSectionItem>((_, _) => NavTemplates.CreateNavGroupItem()));
+        SectionBar.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)NavTemplates.CreateNavItemsPanel());
+        SectionBar.ItemTemplate = new FuncDataTemplate<AdminSectionItem>((_, _) => NavTemplates.CreateNavButton());
+        DataTemplates.Add(new FuncDataTemplate<AdminUserRowViewModel>((_, _) => CreateUserRow()));
+        RoleOptions.ItemsPanel = new FuncTemplate<Panel?>(CreateOptionsPanel);
+        DataTemplates.Add(new FuncDataTemplate<UserRoleOptionViewModel>((option, _) => option?.IsSystemAdmin == true ? CreateAdminToggle() : CreateOptionCheckBox()));
+        DataTemplates.Add(new FuncDataTemplate<AdminIdToggleViewModel>((_, _) => ItemTemplates.BuildOption()));
+        DataTemplates.Add(new FuncDataTemplate<AdminIpBan>((_, _) => ItemTemplates.BuildRemovableItem()));
+        DataTemplates.Add(new FuncDataTemplate<AdminScoreEvent>((_, _) => ItemTemplates.BuildPendingDeletionItem()));
+        DataTemplates.Add(new FuncDataTemplate<TrashItemViewModel>((_, _) => (DataContext as AdminViewModel)?.IsWideLayout == true
+            ? ItemTemplates.BuildWideSearchResultItem() : ItemTemplates.BuildSearchResultItem()));
+        WorkerList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildItemsPanel());
+        DataTemplates.Add(new FuncDataTemplate<WorkerStatusItem>((_, _) => BuildEntryRow()));
+        DataTemplates.Add(new FuncDataTemplate<WorkerDetailFieldRow>((_, _) => ItemTemplates.BuildTitledDescription()));
+        ReportDepartments.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemTemplates.BuildItemsPanel());
     }
+
+    /// <summary>
+    /// A binding from a row builder's control to the enclosing AdminView (its DataContext holds the
+    /// page's commands): an ElementName binding made in code has no name scope to look in.
+    /// </summary>
+    private static Binding PageBinding(string path) =>
+        new(path) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(AdminView) } };
 
     /// <summary>
     /// Worked example: a header width of 800 gives 2 metric columns and 2 action columns, and the

@@ -23,9 +23,9 @@ namespace VelteLin.UI.Views
             {
                 var button = new Button();
                 button.Classes.Add("admin-nav");
-                // The "active" class follows IsActive, so styles on admin-nav.active highlight the
+                // The "active" class follows IsSelected, so styles on admin-nav.active highlight the
                 // current section.
-                button.BindClass("active", new Binding("IsActive"), null);
+                button.BindClass("active", new Binding("IsSelected"), null);
                 button.Bind(Button.CommandProperty, CreateNavigateCommandBinding());
                 // An empty binding passes the entry itself, so the navigate command receives the
                 // clicked section.
@@ -50,15 +50,15 @@ namespace VelteLin.UI.Views
 
                 var groupTitle = new TextBlock();
                 groupTitle.Classes.Add("admin-group");
-                groupTitle.Bind(TextBlock.TextProperty, new Binding("GroupTitle"));
-                // The heading is shown only where ShowGroupTitle is true, so a group title can
+                groupTitle.Bind(TextBlock.TextProperty, new Binding("GroupLabel"));
+                // The heading is shown only where HasGroupLabel is true, so a group title can
                 // appear once above its first entry.
-                groupTitle.Bind(Visual.IsVisibleProperty, new Binding("ShowGroupTitle"));
+                groupTitle.Bind(Visual.IsVisibleProperty, new Binding("HasGroupLabel"));
                 root.Children.Add(groupTitle);
 
                 var button = new Button();
                 button.Classes.Add("admin-nav");
-                button.BindClass("active", new Binding("IsActive"), null);
+                button.BindClass("active", new Binding("IsSelected"), null);
                 // Stretching fills the list's width, and left-aligned content keeps icons lined
                 // up.
                 button.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -93,7 +93,7 @@ namespace VelteLin.UI.Views
             {
                 // Each button's DataContext is its nav entry, so the command is looked up on the
                 // DataContext of the enclosing AdminView, which is the page's view model.
-                return new Binding("DataContext.NavigateCommand")
+                return new Binding("DataContext.SelectSectionCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {

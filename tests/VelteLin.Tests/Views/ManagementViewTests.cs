@@ -88,6 +88,47 @@ public sealed class ManagementViewTests(StubFixture stub)
     });
 
     [Fact]
+    public Task The_admin_rows_drawn_in_code_start_the_page_commands() => HeadlessUi.RunAsync(async () =>
+    {
+        var artist = await stub.Server.NewUserAsync("Satır " + Tag());
+        var admin = await stub.Server.AdminAsync();
+        var artistId = artist.AuthService.CurrentUser!.Id;
+        await admin.ApiClient.AdjustAdminScoreAsync(new AdminScoreAdjustRequest { UserId = artistId, Points = 4, Note = "Teslim" });
+        var panel = new AdminViewModel(admin, AdminSection.Scoring, _ => { });
+        var view = new AdminView();
+        var window = Show(view, panel);
+        await Until(() => !panel.IsLoading);
+        panel.SetScoringTabCommand.Execute("adjust");
+        await Until(() => panel.ScoringAdjustments.Any(e => e.UserId == artistId));
+        void Click(Button button)
+        {
+            button.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
+            var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(at, MouseButton.Left, RawInputModifiers.None);
+            window.MouseUp(at, MouseButton.Left, RawInputModifiers.None);
+        }
+        Button Row(Func<object?, bool> item, string? content = null)
+        {
+            Dispatcher.UIThread.RunJobs();
+            return view.GetVisualDescendants().OfType<Button>().Single(b => item(b.DataContext) && b.IsEffectivelyVisible && (content is null || Equals(b.Content, content)));
+        }
+
+        Click(Row(d => d is AdminScoreEvent e && e.UserId == artistId, "Sil"));
+        await Until(() => panel.ScoringAdjustments.All(e => e.UserId != artistId));
+        Assert.Empty(await admin.ApiClient.ListAdminScoreEventsAsync(artistId));
+
+        panel.GoToSectionCommand.Execute("Workers");
+        await Until(() => !panel.IsLoading && panel.Workers.Count > 0);
+        Click(Row(d => d is WorkerStatusItem { Id: "trash_purge" }));
+        Assert.True(panel.ShowWorkerDetail);
+        Assert.Contains("Trash purge", Texts(view));
+        Click(Row(_ => true, "Kapat"));
+        Assert.True(panel.ShowWorkerList);
+        window.Close();
+    });
+
+    [Fact]
     public Task Enter_in_the_new_folder_editor_adds_the_template_folder() => HeadlessUi.RunAsync(async () =>
     {
         var admin = await stub.Server.AdminAsync();

@@ -274,9 +274,9 @@ public partial class AdminViewModel : ViewModelBase
                 AdminSection.Presence => "presence",
                 _ => "notifications",
             };
-        // StoragePath and StorageCleanup have no tab of their own and open on the "storage" tab.
+        // StoragePath, StorageCleanup and S3 have no tab of their own and open on the "storage" tab.
         if (target is AdminSection.Storage or AdminSection.Trash or AdminSection.StoragePath
-            or AdminSection.StorageCleanup)
+            or AdminSection.StorageCleanup or AdminSection.S3)
             StorageTab = target switch
             {
                 AdminSection.Trash => "trash",
