@@ -23,9 +23,19 @@ public static class AdminApi
         g.MapPost("/departments/{id}/logo", async (string id, HttpRequest q) =>
         {
             var part = (await q.ReadFormAsync()).Files.FirstOrDefault();
-            return part is null ? R.Err(422, "file is required") : s.Edit<Department>(id, d => d.LogoUrl = $"/api/files/{s.SaveFile(part, null).Id}/download", s.DeptView);
+            if (part is null) return R.Err(422, "file is required");
+            var logo = s.SaveFile(part, null);
+            s.Flags.Add("logo:" + logo.Id);
+            return s.Edit<Department>(id, d => d.LogoUrl = $"/api/logos/{logo.Id}", s.DeptView);
         });
-        g.MapDelete("/departments/{id}/logo", (string id) => s.Edit<Department>(id, d => d.LogoUrl = null, s.DeptView));
+        // The client fetches a department's logo without signing in, so a logo is read on a path
+        // of its own that only serves the files uploaded as logos.
+        api.MapGet("/logos/{id}", (string id) => s.Flags.Contains("logo:" + id) ? s.Content(s.Get<AppFile>(id), null) : R.NotFound());
+        g.MapDelete("/departments/{id}/logo", (string id) => s.Edit<Department>(id, d =>
+        {
+            s.Flags.Remove("logo:" + d.LogoUrl?.Split('/')[^1]);
+            d.LogoUrl = null;
+        }, s.DeptView));
         g.MapPut("/departments/{id}/features", (string id, SetDepartmentFeaturesRequest r) => s.Edit<Department>(id, d => d.StoredFeatures = r.EnabledFeatures, s.DeptView));
         g.MapGet("/departments/{id}/members", (string id) => s.Members(id));
         g.MapPut("/departments/{id}/members", (string id, SetDepartmentMembersRequest r) => s.Sets["members:" + id] = s.L<User>()
@@ -261,9 +271,15 @@ public static class AdminApi
             R.Ok(s.Get<AdminDefaultProjectTemplateSection>(id) is { } sec ? Store.With(Store.Stamp(Store.Copy(r, new AdminDefaultProjectTemplateTask
             {
                 SectionId = id, SortOrder = sec.Tasks.Count, AssigneeName = s.Get<User>(r.AssigneeId)?.DisplayName,
+                TaskType = r.EnableVideoUpload == true ? "video_upload" : null,
             })), sec.Tasks.Add) : null));
         g.MapPatch("/default-project-template/tasks/{id}", (string id, AdminDefaultProjectTemplateTaskUpdateRequest r) =>
-            R.Ok(s.TemplateTask(id) is { } t ? Store.With(Store.Copy(r, t), t => t.AssigneeName = s.Get<User>(t.AssigneeId)?.DisplayName) : null));
+            R.Ok(s.TemplateTask(id) is { } t ? Store.With(Store.Copy(r, t), t =>
+            {
+                t.AssigneeName = s.Get<User>(t.AssigneeId)?.DisplayName;
+                // A video task is one whose uploads are videos; the client sends the switch, not the type.
+                if (r.EnableVideoUpload is { } video) t.TaskType = video ? "video_upload" : null;
+            }) : null));
         g.MapDelete("/default-project-template/tasks/{id}", (string id) =>
             s.L<AdminDefaultProjectTemplateSection>().Sum(x => x.Tasks.RemoveAll(t => t.Id == id)) > 0 ? R.Done : R.NotFound());
         g.MapGet("/default-project-template/board-columns", (string? department_id) => s.Under<AdminDefaultBoardColumn>(department_id).OrderBy(c => c.SortOrder).ToList());
@@ -408,11 +424,15 @@ public sealed partial class Store
         var parts = Path.GetFileNameWithoutExtension(r.FileName).Split('_', '-', '.', ' ');
         var stage = Under<NamingStage>(r.DepartmentId).Where(x => x.IsEnabled).FirstOrDefault(x => parts.Contains(x.Code, StringComparer.OrdinalIgnoreCase));
         var ok = stage != null && r.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+        // A name built the department's way: its prefix, an enabled stage's code and a version.
+        var example = Under<NamingStage>(r.DepartmentId).Where(x => x.IsEnabled).OrderBy(x => x.SortOrder).FirstOrDefault()?.Code;
         return new NamingCheckResult
         {
             FileName = r.FileName, IsValid = ok, Stage = stage?.Code, Level = stage is null ? null : stage.IsPlanLevel ? "plan" : "scene",
             Scene = parts.Select(p => int.TryParse(p, out var n) ? n : (int?)null).FirstOrDefault(n => n != null),
+            Version = parts.FirstOrDefault(p => p.Length > 1 && p[0] is 'v' or 'V' && p[1..].All(char.IsDigit)),
             Reason = ok ? null : stage is null ? "No naming stage code in the name" : $"The name must start with {prefix}",
+            ExpectedExample = ok ? null : example is null ? "no stage is enabled" : $"{prefix}01_{example}_010_v01{Path.GetExtension(r.FileName)}",
         };
     }
 

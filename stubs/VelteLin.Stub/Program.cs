@@ -69,8 +69,8 @@ public static class StubServer
         return app;
     }
 
-    /// <summary>Calls that need no signed-in user: sign-in itself, site config and share-link reads.</summary>
+    /// <summary>Calls that need no signed-in user: sign-in itself, site config, share-link and logo reads.</summary>
     static bool IsPublic(string p) =>
         p is "/api/auth/login" or "/api/auth/register" or "/api/auth/refresh" or "/api/auth/registration-enabled" or "/api/auth/site-config"
-        || p.StartsWith("/api/share/") && !p.StartsWith("/api/share/links");
+        || p.StartsWith("/api/share/") && !p.StartsWith("/api/share/links") || p.StartsWith("/api/logos/");
 }
