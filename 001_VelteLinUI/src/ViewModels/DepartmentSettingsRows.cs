@@ -78,6 +78,8 @@ public sealed partial class NavLabelRow : ObservableObject
 public sealed class FolderWriteRoleRow(AdminFolderWriteRoleItem item, IEnumerable<RoleSimple> roles)
 {
     public string NodeId { get; } = item.NodeId;
+    /// <summary>The folder's path in the layout, shown as the row's caption.</summary>
+    public string Title { get; init; } = item.NodeId;
 
     public ObservableCollection<RoleControlOption> Roles { get; } =
         new(roles.Select(r => new RoleControlOption(r.Id, r.Name, item.RoleIds.Contains(r.Id))));
@@ -90,6 +92,8 @@ public sealed partial class ArchiveMappingRow(AdminArchiveMappingItem item, IRea
     : ObservableObject
 {
     public string SectionId { get; } = item.SectionId;
+    /// <summary>The template section's name.</summary>
+    public string Label { get; init; } = item.SectionId;
     public IReadOnlyList<FolderNodeOption> Folders { get; } = folders;
 
     /// <summary>Starts on the mapped folder, or on the "none" entry when it is unmapped or gone.</summary>

@@ -25,8 +25,8 @@ public sealed partial class DepartmentSettingsViewModel : ViewModelBase
         RunFolderAsync(LoadFolderLayoutAsync, "Klasör düzeni yenilendi.");
 
     /// <summary>
-    /// The role, write-role, mapping and template lists are all fetched before any collection is
-    /// cleared, so a failed fetch leaves the previous rows on screen.
+    /// The role, write-role, mapping, folder and section lists are all fetched before any collection
+    /// is cleared, so a failed fetch leaves the previous rows on screen.
     /// </summary>
     private async Task LoadFolderRulesAsync()
     {
@@ -34,25 +34,33 @@ public sealed partial class DepartmentSettingsViewModel : ViewModelBase
         var writeRoles = await _services.ApiClient.ListFolderWriteRolesAsync(DepartmentId);
         var mappings = await _services.ApiClient.ListArchiveMappingsAsync(DepartmentId);
         var tree = await _services.ApiClient.GetDefaultFolderTemplateAsync(DepartmentId);
+        var sections = await _services.ApiClient.GetDefaultProjectTemplateAsync(DepartmentId);
 
-        WriteRoleRows.Clear();
-        foreach (var item in writeRoles)
-        {
-            WriteRoleRows.Add(new FolderWriteRoleRow(item, roles));
-        }
-
-        OnPropertyChanged(nameof(HasWriteRoleRows));
-
-        // The options must be rebuilt before ArchiveRows, because each ArchiveMappingRow is built
-        // against this collection. The null entry at the top is the choice for "no mapping".
+        // The options must be rebuilt before the rows, because each ArchiveMappingRow is built
+        // against this collection and each write-role row takes its folder's path from it. The null
+        // entry at the top is the choice for "no mapping".
         ArchiveFolderOptions.Clear();
         ArchiveFolderOptions.Add(new FolderNodeOption(null, "— eşleme yok —"));
         CollectOptions(tree, string.Empty);
 
+        WriteRoleRows.Clear();
+        foreach (var item in writeRoles)
+        {
+            WriteRoleRows.Add(new FolderWriteRoleRow(item, roles)
+            {
+                Title = ArchiveFolderOptions.FirstOrDefault(o => o.Id == item.NodeId)?.Path ?? item.NodeId,
+            });
+        }
+
+        OnPropertyChanged(nameof(HasWriteRoleRows));
+
         ArchiveRows.Clear();
         foreach (var item in mappings)
         {
-            ArchiveRows.Add(new ArchiveMappingRow(item, ArchiveFolderOptions));
+            ArchiveRows.Add(new ArchiveMappingRow(item, ArchiveFolderOptions)
+            {
+                Label = sections.FirstOrDefault(x => x.Id == item.SectionId)?.Name ?? item.SectionId,
+            });
         }
 
         OnPropertyChanged(nameof(HasArchiveRows));

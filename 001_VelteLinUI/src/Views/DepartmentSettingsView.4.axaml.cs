@@ -49,7 +49,7 @@ namespace VelteLin.UI.Views
             var toggle = new Button { Padding = new Thickness(2) };
             toggle.Classes.Add("shell-nav");
             toggle.Bind(Visual.IsVisibleProperty, new Binding("HasChildren"));
-            toggle.Bind(Button.CommandProperty, new Binding("ToggleExpandCommand"));
+            toggle.Bind(Button.CommandProperty, new Binding("ToggleExpandedCommand"));
             ToolTip.SetTip(toggle, "Aç / kapat");
             toggleHost.Children.Add(toggle);
 
@@ -75,7 +75,7 @@ namespace VelteLin.UI.Views
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(marker, 1);
-            marker.Bind(Visual.IsVisibleProperty, new Binding("IsCurrent"));
+            marker.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
             BindResource(marker, TemplatedControl.ForegroundProperty, "App.Accent");
             grid.Children.Add(marker);
 
@@ -102,14 +102,14 @@ namespace VelteLin.UI.Views
             if (this.TryFindResource("Settings.CaptionSize", out var captionSize) && captionSize is double size)
                 caption.FontSize = size;
             BindResource(caption, TextBlock.ForegroundProperty, "App.Shell.MutedForeground");
-            caption.Bind(Visual.IsVisibleProperty, new Binding("HasAssignment"));
+            caption.Bind(Visual.IsVisibleProperty, new Binding("IsSystemNode"));
             nameLine.Children.Add(caption);
 
             // The Tag tells the shared inline editor handlers which editor raised the event.
             var renameBox = new TextBox { MinHeight = 28, Tag = "rename" };
             renameBox.Classes.Add("quiet");
             renameBox.Bind(Visual.IsVisibleProperty, new Binding("IsRenaming"));
-            renameBox.Bind(TextBox.TextProperty, new Binding("EditName"));
+            renameBox.Bind(TextBox.TextProperty, new Binding("RenameText"));
             renameBox.Loaded += InlineEditor_OnLoaded;
             renameBox.Unloaded += InlineEditor_OnUnloaded;
             renameBox.KeyDown += InlineEditor_OnKeyDown;
@@ -118,24 +118,24 @@ namespace VelteLin.UI.Views
             // Row actions
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
             Grid.SetColumn(actions, 3);
-            // All row buttons are hidden together whenever ShowActions is false.
-            actions.Bind(Visual.IsVisibleProperty, new Binding("ShowActions"));
+            // All row buttons are hidden together whenever CanEdit is false.
+            actions.Bind(Visual.IsVisibleProperty, new Binding("CanEdit"));
             grid.Children.Add(actions);
 
-            actions.Children.Add(BuildFolderAction("Alt klasör ekle", "StartAddChildCommand", MaterialIconKind.FolderPlus));
-            actions.Children.Add(BuildFolderAction("Yeniden adlandır", "StartRenameCommand", MaterialIconKind.Pencil));
+            actions.Children.Add(BuildFolderAction("Alt klasör ekle", "BeginAddChildFolderCommand", MaterialIconKind.FolderPlus));
+            actions.Children.Add(BuildFolderAction("Yeniden adlandır", "BeginRenameFolderCommand", MaterialIconKind.Pencil));
 
-            var moveUp = BuildFolderAction("Yukarı", "MoveUpCommand", MaterialIconKind.ArrowUp);
+            var moveUp = BuildFolderAction("Yukarı", "MoveFolderUpCommand", MaterialIconKind.ArrowUp);
             // Enabled state follows CanMoveUp as well as the command's own availability.
             moveUp.Bind(InputElement.IsEnabledProperty, new Binding("CanMoveUp"));
             actions.Children.Add(moveUp);
 
-            var moveDown = BuildFolderAction("Aşağı", "MoveDownCommand", MaterialIconKind.ArrowDown);
+            var moveDown = BuildFolderAction("Aşağı", "MoveFolderDownCommand", MaterialIconKind.ArrowDown);
             // Enabled state follows CanMoveDown as well as the command's own availability.
             moveDown.Bind(InputElement.IsEnabledProperty, new Binding("CanMoveDown"));
             actions.Children.Add(moveDown);
 
-            actions.Children.Add(BuildFolderAction("Sil", "DeleteFolderCommand", MaterialIconKind.TrashCan));
+            actions.Children.Add(BuildFolderAction("Sil", "RequestDeleteFolderCommand", MaterialIconKind.TrashCan));
 
             // Drop highlight over the row
             var dropHighlight = new Border
@@ -175,13 +175,15 @@ namespace VelteLin.UI.Views
             };
             childName.Classes.Add("quiet");
             childName.Bind(TextBox.TextProperty, new Binding("NewChildName"));
+            // Its own visibility follows the editor's, so the inline-editor handler focuses it when shown.
+            childName.Bind(Visual.IsVisibleProperty, new Binding("IsAddingChild"));
             childName.Loaded += InlineEditor_OnLoaded;
             childName.Unloaded += InlineEditor_OnUnloaded;
             childName.KeyDown += InlineEditor_OnKeyDown;
             addLine.Children.Add(childName);
 
-            addLine.Children.Add(BuildOutlineAction("Ekle", "ConfirmAddChildCommand"));
-            addLine.Children.Add(BuildOutlineAction("Vazgeç", "CancelAddChildCommand"));
+            addLine.Children.Add(BuildOutlineAction("Ekle", "CommitAddChildFolderCommand"));
+            addLine.Children.Add(BuildOutlineAction("Vazgeç", "CancelAddChildFolderCommand"));
 
             // Nested children
             var children = new ItemsControl();

@@ -22,7 +22,7 @@ public partial class DepartmentSettingsView : UserControl
     private Control BuildCascadingToggle()
     {
         var checkBox = new CheckBox();
-        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
+        checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("Effect"));
         // Enabled state and opacity are bound separately, so an inherited row can be greyed out
         // and locked at the same time.
         checkBox.Bind(InputElement.IsEnabledProperty, new Binding("IsEditable"));
@@ -40,7 +40,7 @@ public partial class DepartmentSettingsView : UserControl
         checkBox.Content = panel;
 
         var title = new TextBlock();
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         // Foreground follows the theme resource through an observable, so switching themes
         // recolours the text without rebuilding the row.
         title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("App.Shell.Foreground"));

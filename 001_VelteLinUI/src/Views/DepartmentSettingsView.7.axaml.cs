@@ -56,7 +56,7 @@ public partial class DepartmentSettingsView : UserControl
             // ItemsSource comes from the view's DataContext via the "Root" control, because each
             // row's own DataContext is the rule item, which holds only the selected folder, not
             // the list of options.
-            folderPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.FolderOptions") { Source = root });
+            folderPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.ArchiveFolderOptions") { Source = root });
             folderPicker.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedFolder"));
             grid.Children.Add(folderPicker);
 
@@ -69,7 +69,7 @@ public partial class DepartmentSettingsView : UserControl
         return new FuncDataTemplate<FolderNodeOption>((_, _) =>
         {
             var text = new TextBlock();
-            text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            text.Bind(TextBlock.TextProperty, new Binding("Path"));
             return text;
         });
     }

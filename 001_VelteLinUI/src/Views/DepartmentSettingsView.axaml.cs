@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -46,6 +47,12 @@ public partial class DepartmentSettingsView : UserControl
     public DepartmentSettingsView()
     {
         InitializeComponent();
+        Resources["FolderNodeTemplate"] = CreateFolderLayoutRowTemplate();
+        RolePermissionList.ItemTemplate = new FuncDataTemplate<RolePermissionRow>((_, _) => BuildCascadingToggle());
+        WriteRoleList.ItemTemplate = new FuncDataTemplate<FolderWriteRoleRow>((_, _) => BuildRoleGroupRow());
+        ArchiveList.ItemTemplate = CreateFolderRuleTemplate();
+        // A press armed on a folder row starts its drag wherever in the settings the pointer moves.
+        PointerMoved += (_, e) => SettingsDragMonitorAsync(e);
         SizeChanged += (_, _) =>
         {
             // Below 1000 units wide, the view switches to the compact class and every ProjectTab
