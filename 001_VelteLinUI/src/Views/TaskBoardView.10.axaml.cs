@@ -21,7 +21,7 @@ public partial class TaskBoardView : UserControl
     /// </summary>
     private static readonly MaterialIconKind ListQuickOptionIcon = (MaterialIconKind)102;
 
-    private static Control BuildListQuickOptionTemplate()
+    private Control BuildListQuickOptionTemplate()
     {
         var button = new Button
         {
@@ -31,9 +31,10 @@ public partial class TaskBoardView : UserControl
         button.Classes.Add("list-quick-option");
         // Passing null for the third argument means no explicit anchor for the class binding.
         button.BindClass("selected", new Binding("IsSelected"), null);
-        // The view, found as the item's ancestor, gives its own DataContext,
-        // where the command lives; a plain path would resolve against the item and find nothing.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectListCommand") { RelativeSource = ViewAncestor });
+        // The view gives its own DataContext, where the command lives; a plain path would resolve
+        // against the item and find nothing. The option sits in a flyout, outside the view's visual
+        // tree, so the view is named as the source rather than looked up as an ancestor.
+        button.Bind(Button.CommandProperty, RootBinding("AssignListTaskCommand"));
         // An empty binding passes the item itself as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -44,12 +45,12 @@ public partial class TaskBoardView : UserControl
             CornerRadius = new CornerRadius(11d)
         };
         BindResource(badge, Border.BackgroundProperty, "App.AccentSoft");
-        // Only one of the badge and the icon holder should show, so HasBadge and HasNoBadge are
-        // expected to stay opposite.
-        badge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+        // Only one of the badge and the icon holder shows: the initials for a person, the icon for
+        // the unassigned choice.
+        badge.Bind(Visual.IsVisibleProperty, new Binding("!IsUnassigned"));
 
         var badgeText = new TextBlock();
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Initials"));
         // The font size reuses ClickMoveTolerance, so changing that tolerance also resizes the
         // badge text.
         badgeText.FontSize = ClickMoveTolerance;
@@ -66,7 +67,7 @@ public partial class TaskBoardView : UserControl
             CornerRadius = new CornerRadius(11d)
         };
         BindResource(iconHolder, Border.BackgroundProperty, "App.SurfaceMuted");
-        iconHolder.Bind(Visual.IsVisibleProperty, new Binding("HasNoBadge"));
+        iconHolder.Bind(Visual.IsVisibleProperty, new Binding("IsUnassigned"));
 
         var icon = new MaterialIcon
         {
@@ -80,7 +81,7 @@ public partial class TaskBoardView : UserControl
         iconHolder.Child = icon;
 
         var label = new TextBlock();
-        label.Bind(TextBlock.TextProperty, new Binding("Name"));
+        label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         label.FontSize = 12d;
         label.VerticalAlignment = VerticalAlignment.Center;
         BindResource(label, TextBlock.ForegroundProperty, "App.TextPrimary");
@@ -98,18 +99,18 @@ public partial class TaskBoardView : UserControl
         return button;
     }
 
-    private static Control BuildQuickOptionTemplate()
+    private Control BuildQuickOptionTemplate()
     {
         var button = new Button();
         button.Classes.Add("list-quick-option");
-        button.BindClass("selected", new Binding("IsSelected"), null);
+        button.BindClass("selected", new Binding("IsActive"), null);
         // A disabled option still keeps its tooltip binding, so the hint can explain why it is
         // unavailable.
-        button.Bind(InputElement.IsEnabledProperty, new Binding("IsAvailable"));
-        button.Bind(ToolTip.TipProperty, new Binding("Hint"));
+        button.Bind(InputElement.IsEnabledProperty, new Binding("IsAllowed"));
+        button.Bind(ToolTip.TipProperty, new Binding("BlockedReason"));
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.HorizontalContentAlignment = HorizontalAlignment.Left;
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectQuickOptionCommand") { RelativeSource = ViewAncestor });
+        button.Bind(Button.CommandProperty, RootBinding("SetListTaskStatusCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding());
 
         var label = new TextBlock();

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using ListBox = Avalonia.Controls.ListBox;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -19,8 +20,8 @@ public partial class TaskBoardView : UserControl
     private const MaterialIconKind OpenFileIconKind = (MaterialIconKind)2863;
 
     /// <summary>
-    /// Builds one file row whose bindings resolve against a file item supplying IconKind, FileName
-    /// and Detail.
+    /// Builds one file row whose bindings resolve against a file item supplying IconKind, Name
+    /// and Subtitle.
     /// </summary>
     private static Control BuildFileRow()
     {
@@ -45,9 +46,17 @@ public partial class TaskBoardView : UserControl
         openButton.Classes.Add("settings-ghost");
         // The row's DataContext is the file item, so the command is reached through the view, whose
         // DataContext is the page view model.
-        openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenFileCommand") { RelativeSource = ViewAncestor });
+        openButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenProjectFileMediaCommand") { RelativeSource = ViewAncestor });
         // An empty binding passes the row's own data item, the file, as the command parameter.
         openButton.Bind(Button.CommandParameterProperty, new Binding());
+
+        // A task's file also opens its task, next to the file button.
+        var taskButton = new Button { Content = "Görevi aç", Margin = new Thickness(ClickMoveTolerance, 0, 0, 0) };
+        DockPanel.SetDock(taskButton, Dock.Right);
+        taskButton.Classes.Add("settings-ghost");
+        taskButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenTaskFromFileCommand") { RelativeSource = ViewAncestor });
+        taskButton.Bind(Button.CommandParameterProperty, new Binding());
+        taskButton.Bind(Visual.IsVisibleProperty, new Binding("TaskId") { Converter = ObjectConverters.IsNotNull });
 
         var icon = new MaterialIcon
         {
@@ -79,14 +88,14 @@ public partial class TaskBoardView : UserControl
             FontSize = 13,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var detailText = new TextBlock
         {
             FontSize = 11,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
         detailText.Bind(TextBlock.ForegroundProperty, detailText.GetResourceObservable("App.TextMuted"));
 
         var texts = new StackPanel
@@ -101,7 +110,7 @@ public partial class TaskBoardView : UserControl
         var dock = new DockPanel
         {
             LastChildFill = true,
-            Children = { openButton, chip, texts }
+            Children = { openButton, taskButton, chip, texts }
         };
 
         var row = new Border { Child = dock };
@@ -110,7 +119,7 @@ public partial class TaskBoardView : UserControl
     }
 
     /// <summary>
-    /// Builds one day group bound to an item with Title and Events.
+    /// Builds one day group bound to an item with DayLabel and Events.
     /// </summary>
     private static Control BuildCalendarDayGroup()
     {
@@ -120,7 +129,7 @@ public partial class TaskBoardView : UserControl
             FontSize = 13,
             Margin = new Thickness(0, 0, 0, 8)
         };
-        header.Bind(TextBlock.TextProperty, new Binding("Title"));
+        header.Bind(TextBlock.TextProperty, new Binding("DayLabel"));
         header.Bind(TextBlock.ForegroundProperty, header.GetResourceObservable("App.TextSecondary"));
 
         var events = new ItemsControl
@@ -148,8 +157,8 @@ public partial class TaskBoardView : UserControl
         delete.Bind(Button.CommandProperty, new Binding("DataContext.DeleteCalendarEventCommand") { RelativeSource = ViewAncestor });
         delete.Bind(Button.CommandParameterProperty, new Binding());
 
-        var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        var title = (TextBlock)BuildTitleTemplate();
+        title.FontWeight = FontWeight.SemiBold;
         var range = new TextBlock { FontSize = 11 };
         range.Bind(TextBlock.TextProperty, new Binding("RangeDisplay"));
         range.Bind(TextBlock.ForegroundProperty, range.GetResourceObservable("App.TextMuted"));

@@ -32,7 +32,7 @@ public partial class TaskBoardView : UserControl
             removeButton.Content = "Remove";
             // The row's DataContext is the member, so the command is taken from the DataContext of
             // the view instead.
-            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveMemberCommand") { RelativeSource = ViewAncestor });
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveProjectMemberCommand") { RelativeSource = ViewAncestor });
             // An empty Binding passes the row's own DataContext, the member, as the command
             // parameter.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());

@@ -21,6 +21,7 @@ public partial class TaskBoardView : UserControl
     public TaskBoardView()
     {
         InitializeComponent();
+        BuildViewTemplates();
         // The board's item templates that are built in code. The composer's template is matched by
         // type, so it does not also take the view's empty (null) contents.
         DataTemplates.Add(new FuncDataTemplate(typeof(BoardColumnViewModel), (_, _) => BuildInlineComposer()));

@@ -4,9 +4,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
+using VelteLin.Core.Models;
 using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.Views;
@@ -28,8 +31,8 @@ public partial class TaskBoardView : UserControl
         var header = new Border();
         root.Children.Add(header);
         header.Classes.Add("list-section-row");
-        header.Bind(Border.BackgroundProperty, new Binding("HeaderBackground"));
-        header.Bind(Border.BorderBrushProperty, new Binding("HeaderBorderBrush"));
+        header.Bind(Border.BackgroundProperty, new Binding("RowBackground"));
+        header.Bind(Border.BorderBrushProperty, new Binding("RowBorderBrush"));
 
         var headerDock = new DockPanel();
         header.Child = headerDock;
@@ -40,13 +43,13 @@ public partial class TaskBoardView : UserControl
         // child fills whatever space is left.
         DockPanel.SetDock(addButton, Dock.Right);
         addButton.Classes.Add("board-add-task");
-        addButton.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentBrush"));
-        addButton.Bind(Button.CommandProperty, SectionRootBinding("AddTaskCommand", nameScope));
+        addButton.Bind(TemplatedControl.ForegroundProperty, new Binding("StatusAccentBrush"));
+        addButton.Bind(Button.CommandProperty, SectionRootBinding("BeginCreateInSectionCommand", nameScope));
         // An empty binding passes the section item itself, so the page command knows which section
         // to act on.
         addButton.Bind(Button.CommandParameterProperty, new Binding());
         // Visibility comes from the page, so every section shows or hides the add button together.
-        addButton.Bind(Visual.IsVisibleProperty, SectionRootBinding("CanAddTasks", nameScope));
+        addButton.Bind(Visual.IsVisibleProperty, SectionRootBinding("CanCreateInListGroup", nameScope));
 
         var addContent = new StackPanel
         {
@@ -67,15 +70,15 @@ public partial class TaskBoardView : UserControl
         DockPanel.SetDock(toggleButton, Dock.Left);
         toggleButton.Classes.Add("list-icon-btn");
         toggleButton.Margin = new Thickness(0, 0, ClickMoveTolerance, 0);
-        toggleButton.Bind(Button.CommandProperty, SectionRootBinding("ToggleSectionCommand", nameScope));
+        toggleButton.Bind(Button.CommandProperty, SectionRootBinding("ToggleSectionCollapsedCommand", nameScope));
         toggleButton.Bind(Button.CommandParameterProperty, new Binding());
 
         var toggleIcon = new MaterialIcon();
         toggleButton.Content = toggleIcon;
-        toggleIcon.Bind(MaterialIcon.KindProperty, new Binding("ExpandIconKind"));
+        toggleIcon.Bind(MaterialIcon.KindProperty, new Binding("ChevronKind"));
         toggleIcon.Width = 18;
         toggleIcon.Height = 18;
-        toggleIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentBrush"));
+        toggleIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("StatusAccentBrush"));
 
         var titlePanel = new StackPanel();
         // Added last so it takes the remaining width between the toggle and add buttons.
@@ -86,30 +89,37 @@ public partial class TaskBoardView : UserControl
 
         var titleText = new TextBlock();
         titlePanel.Children.Add(titleText);
-        titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
+        titleText.Bind(TextBlock.TextProperty, new Binding("SectionName"));
         titleText.Classes.Add("board-task-title");
-        titleText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+        titleText.Bind(TextBlock.ForegroundProperty, new Binding("StatusAccentBrush"));
 
         var countText = new TextBlock();
         titlePanel.Children.Add(countText);
-        countText.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        countText.Bind(TextBlock.TextProperty, new Binding("CompletionLabel"));
         countText.Classes.Add("board-section-label");
         countText.VerticalAlignment = VerticalAlignment.Center;
-        countText.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+        countText.Bind(TextBlock.ForegroundProperty, new Binding("StatusAccentBrush"));
 
         var groupContent = new ContentControl();
         root.Children.Add(groupContent);
-        groupContent.Bind(ContentControl.ContentProperty, new Binding("Group"));
+        groupContent.Bind(ContentControl.ContentProperty, new Binding());
         groupContent.ContentTemplate = new FuncDataTemplate<SectionTaskGroupViewModel>(
             (_, scope) => BuildSectionGroup(scope));
 
         var taskList = new ItemsControl();
         root.Children.Add(taskList);
         taskList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tasks"));
-        // Only the task list collapses; the group content stays visible whatever IsExpanded is.
-        taskList.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
+        // Only the task list collapses; the group content stays visible whatever ShowTasks is.
+        taskList.Bind(Visual.IsVisibleProperty, new Binding("ShowTasks"));
         taskList.ItemTemplate = new FuncDataTemplate<TaskCardViewModel>(
-            (_, _) => BuildTaskCard());
+            (_, _) => BuildListTaskRow());
+
+        // The section's inline composer, shown while it is open, under its tasks. Its template is
+        // matched by type, so a closed composer (null) shows nothing.
+        var composer = new ContentControl();
+        composer.DataTemplates.Add(new FuncDataTemplate<SectionTaskGroupViewModel>((_, _) => BuildInlineComposer("ConfirmCreateInSectionCommand", "CancelCreateInSectionCommand")));
+        composer.Bind(ContentControl.ContentProperty, new Binding("Composer"));
+        root.Children.Add(composer);
 
         return root;
     }
@@ -142,4 +152,28 @@ public partial class TaskBoardView : UserControl
         }
         return summary;
     }
+
+    /// <summary>
+    /// The item templates and panels of the list, files, calendar and settings views, the board
+    /// filters, the board's columns and the timeline's week headers.
+    /// </summary>
+    private void BuildViewTemplates()
+    {
+        ListSections.ItemTemplate = new FuncDataTemplate<SectionTaskGroupViewModel>((_, scope) => BuildSectionRow(scope));
+        TaskFileList.ItemTemplate = ChatFileList.ItemTemplate = new FuncDataTemplate<ProjectFileItemViewModel>((_, _) => BuildFileRow());
+        CalendarDayList.ItemTemplate = new FuncDataTemplate<CalendarDayGroupViewModel>((_, _) => BuildCalendarDayGroup());
+        MemberList.ItemTemplate = new FuncDataTemplate<ProjectMember>((_, _) => (Control)MemberTemplates.BuildMemberRow(null!));
+        AllowedRoleList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)MemberTemplates.BuildWrapPanel(null!));
+        AllowedRoleList.ItemTemplate = new FuncDataTemplate<RoleSimple>((_, _) => BuildAllowedRoleChip());
+        UserToAddBox.ItemTemplate = new FuncDataTemplate<UserSummary>((_, _) => BuildDisplayNameText());
+        RoleToAddBox.ItemTemplate = new FuncDataTemplate<RoleSimple>((_, _) => BuildRoleNameText());
+        StatusFilterBox.ItemTemplate = new FuncDataTemplate<BoardFilterOptionViewModel>((_, _) => BuildLabelTemplate());
+        AssigneeFilterBox.ItemTemplate = new FuncDataTemplate<BoardFilterOptionViewModel>((_, _) => (Control)MemberTemplates.BuildLabel(null!));
+        BoardColumnList.ItemsPanel = new FuncTemplate<Panel?>(BuildColumnsPanel);
+        TimelineWeekHeaderList.ItemsPanel = new FuncTemplate<Panel?>(BuildCanvasItemsPanel);
+    }
+
+    /// <summary>A section's add button on the timeline hands the title box the focus once it can take it.</summary>
+    private void OnTimelineCreateClick(object? sender, RoutedEventArgs e) =>
+        Dispatcher.UIThread.Post(FocusAtEnd(TimelineTaskTitle), DispatcherPriority.Input);
 }

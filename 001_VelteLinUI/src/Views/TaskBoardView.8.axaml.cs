@@ -13,9 +13,10 @@ public partial class TaskBoardView : UserControl
 {
     /// <summary>
     /// Builds the inline "add a task" card: a title box with Enter/Escape shortcuts,
-    /// the video task settings and the Add/Cancel buttons.
+    /// the video task settings and the Add/Cancel buttons. The page's commands it runs are a board
+    /// column's unless a list section's are named.
     /// </summary>
-    private Control BuildInlineComposer()
+    private Control BuildInlineComposer(string confirm = "ConfirmCreateInColumnCommand", string cancel = "CancelCreateInColumnCommand")
     {
         var card = new Border
         {
@@ -43,7 +44,7 @@ public partial class TaskBoardView : UserControl
         titleBox.AttachedToVisualTree += InlineComposer_OnAttached;
 
         var enterBinding = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        enterBinding[!KeyBinding.CommandProperty] = RootBinding("ConfirmCreateInColumnCommand");
+        enterBinding[!KeyBinding.CommandProperty] = RootBinding(confirm);
         // A key binding is not in the tree and has no DataContext, so the parameter is the title
         // box's DataContext; the Enter key, Escape key and both buttons hand the same item to the
         // root commands.
@@ -51,7 +52,7 @@ public partial class TaskBoardView : UserControl
         titleBox.KeyBindings.Add(enterBinding);
 
         var escapeBinding = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
-        escapeBinding[!KeyBinding.CommandProperty] = RootBinding("CancelCreateInColumnCommand");
+        escapeBinding[!KeyBinding.CommandProperty] = RootBinding(cancel);
         escapeBinding[!KeyBinding.CommandParameterProperty] = new Binding("DataContext") { Source = titleBox };
         titleBox.KeyBindings.Add(escapeBinding);
 
@@ -71,7 +72,7 @@ public partial class TaskBoardView : UserControl
         addButton.Classes.Add("primary");
         addButton.Content = "Add task";
         addButton.Padding = new Thickness(12, 6, 12, 6);
-        addButton[!Button.CommandProperty] = RootBinding("ConfirmCreateInColumnCommand");
+        addButton[!Button.CommandProperty] = RootBinding(confirm);
         addButton[!Button.CommandParameterProperty] = new Binding();
         buttons.Children.Add(addButton);
 
@@ -79,7 +80,7 @@ public partial class TaskBoardView : UserControl
         cancelButton.Classes.Add("outline");
         cancelButton.Content = "Cancel";
         cancelButton.Padding = new Thickness(12, 6, 12, 6);
-        cancelButton[!Button.CommandProperty] = RootBinding("CancelCreateInColumnCommand");
+        cancelButton[!Button.CommandProperty] = RootBinding(cancel);
         cancelButton[!Button.CommandParameterProperty] = new Binding();
         buttons.Children.Add(cancelButton);
 

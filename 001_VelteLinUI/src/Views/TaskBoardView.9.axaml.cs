@@ -36,8 +36,8 @@ public partial class TaskBoardView : UserControl
         // The "selected" class follows IsSelected, so styles can key on it alongside the bound
         // background and border brushes.
         row.BindClass("selected", new Binding("IsSelected"), null);
-        row.Bind(Border.BackgroundProperty, new Binding("RowBackground"));
-        row.Bind(Border.BorderBrushProperty, new Binding("RowBorderBrush"));
+        row.Bind(Border.BackgroundProperty, new Binding("ListRowBackground"));
+        row.Bind(Border.BorderBrushProperty, new Binding("DisplayBorderBrush"));
         row.Cursor = new Cursor(StandardCursorType.Hand);
         // Registered for both Direct and Bubble, so a tap on any child that doesn't handle it
         // still reaches the row handler, as well as a tap on the border itself.
@@ -62,10 +62,10 @@ public partial class TaskBoardView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         // The row icon and the dependency indicator share column 0. Their visibility is bound to
-        // opposite values of HasBlockingDependencies, so exactly one of them shows at a time.
+        // opposite values of IsDependencyBlocked, so exactly one of them shows at a time.
         Grid.SetColumn(rowIcon, 0);
         BindResource(rowIcon, TemplatedControl.ForegroundProperty, "App.TextMuted");
-        rowIcon.Bind(Visual.IsVisibleProperty, new Binding("!HasBlockingDependencies"));
+        rowIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsDependencyBlocked"));
         columns.Children.Add(rowIcon);
 
         var dependencyIndicator = new TaskDependencyIndicator
@@ -74,8 +74,8 @@ public partial class TaskBoardView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(dependencyIndicator, 0);
-        dependencyIndicator.Bind(Visual.IsVisibleProperty, new Binding("HasBlockingDependencies"));
-        dependencyIndicator.Bind(TaskDependencyIndicator.DescriptionProperty, new Binding("DependencyDescription"));
+        dependencyIndicator.Bind(Visual.IsVisibleProperty, new Binding("IsDependencyBlocked"));
+        dependencyIndicator.Bind(TaskDependencyIndicator.DescriptionProperty, new Binding("DependencyBlockedReason"));
         columns.Children.Add(dependencyIndicator);
 
         // The add order below matches the grid columns: title is column 1, assignee 2, dates 3 and
@@ -122,7 +122,7 @@ public partial class TaskBoardView : UserControl
         var parentLink = new TaskParentLink();
         parentLink.Bind(Visual.IsVisibleProperty, new Binding("IsSubtask"));
         // The parent link gets the page-level command, not a row property.
-        parentLink.Bind(TaskParentLink.OpenParentCommandProperty, RootBinding("OpenParentTaskCommand"));
+        parentLink.Bind(TaskParentLink.OpenParentCommandProperty, RootBinding("OpenCardParentTaskCommand"));
         titlePanel.Children.Add(parentLink);
 
         var titleText = new TextBlock
@@ -139,7 +139,7 @@ public partial class TaskBoardView : UserControl
     }
 
     /// <summary>
-    /// Assignee cell in column 2. The button runs BeginAssigneeEditCommand with the row item as its
+    /// Assignee cell in column 2. The button runs BeginListAssigneeEditCommand with the row item as its
     /// parameter, because an empty Binding yields the current DataContext. The same click also
     /// opens the attached flyout.
     /// </summary>
@@ -147,7 +147,7 @@ public partial class TaskBoardView : UserControl
     {
         var button = CreateQuickFieldButton(2, HorizontalAlignment.Stretch);
         button.HorizontalContentAlignment = HorizontalAlignment.Left;
-        button.Bind(Button.CommandProperty, RootBinding("BeginAssigneeEditCommand"));
+        button.Bind(Button.CommandProperty, RootBinding("BeginListAssigneeEditCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(button, "Atanan kişiyi değiştir");
 
@@ -165,8 +165,8 @@ public partial class TaskBoardView : UserControl
             PlaceholderText = "Kişi ara…"
         };
         // Search text and options are bound to the page, not the row. Every row's flyout therefore
-        // reads and writes the same AssigneeSearchText and AssigneeOptions.
-        searchBox.Bind(TextBox.TextProperty, RootBinding("AssigneeSearchText"));
+        // reads and writes the same ListAssigneeQuery and ListAssigneeOptions.
+        searchBox.Bind(TextBox.TextProperty, RootBinding("ListAssigneeQuery"));
         editor.Children.Add(searchBox);
 
         var optionsScroller = new ScrollViewer
@@ -178,7 +178,7 @@ public partial class TaskBoardView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<TaskAssigneeChipViewModel>((_, _) => BuildListQuickOptionTemplate())
         };
-        options.Bind(ItemsControl.ItemsSourceProperty, RootBinding("AssigneeOptions"));
+        options.Bind(ItemsControl.ItemsSourceProperty, RootBinding("ListAssigneeOptions"));
         optionsScroller.Content = options;
         editor.Children.Add(optionsScroller);
 
@@ -210,7 +210,7 @@ public partial class TaskBoardView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        initials.Bind(TextBlock.TextProperty, new Binding("AssigneeInitials"));
+        initials.Bind(TextBlock.TextProperty, new Binding("AssigneeInitial"));
         BindResource(initials, TextBlock.ForegroundProperty, "App.Accent");
         avatar.Child = initials;
         assigned.Children.Add(avatar);
@@ -243,13 +243,13 @@ public partial class TaskBoardView : UserControl
 
     /// <summary>
     /// Dates cell in column 3. Its flyout holds start and due pickers bound to the page-level
-    /// EditStartDate and EditDueDate, not to the row.
+    /// ListEditStartDate and ListEditDueDate, not to the row.
     /// </summary>
     private Control BuildDatesField()
     {
         var button = CreateQuickFieldButton(3, HorizontalAlignment.Stretch);
         button.HorizontalContentAlignment = HorizontalAlignment.Left;
-        button.Bind(Button.CommandProperty, RootBinding("BeginDatesEditCommand"));
+        button.Bind(Button.CommandProperty, RootBinding("BeginListDateEditCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(button, "Tarihleri değiştir");
 
@@ -260,8 +260,8 @@ public partial class TaskBoardView : UserControl
             FontWeight = FontWeight.SemiBold,
             FontSize = 13
         });
-        editor.Children.Add(CreateDateEditor("Başlangıç", "EditStartDate"));
-        editor.Children.Add(CreateDateEditor("Bitiş", "EditDueDate"));
+        editor.Children.Add(CreateDateEditor("Başlangıç", "ListEditStartDate"));
+        editor.Children.Add(CreateDateEditor("Bitiş", "ListEditDueDate"));
 
         button.Flyout = CreateFlyout(280, new Thickness(12), editor);
 
@@ -292,7 +292,7 @@ public partial class TaskBoardView : UserControl
             FontSize = 11,
             FontWeight = FontWeight.SemiBold
         };
-        dueText.Bind(TextBlock.TextProperty, new Binding("DueDateText"));
+        dueText.Bind(TextBlock.TextProperty, new Binding("DeadlineLabel"));
         dueText.Bind(TextBlock.ForegroundProperty, new Binding("DueDateBrush"));
         dueLine.Children.Add(dueText);
         dates.Children.Add(dueLine);
@@ -316,11 +316,11 @@ public partial class TaskBoardView : UserControl
     private Control BuildStatusField()
     {
         var button = CreateQuickFieldButton(4, HorizontalAlignment.Left);
-        button.Bind(Button.CommandProperty, RootBinding("BeginStatusEditCommand"));
+        button.Bind(Button.CommandProperty, RootBinding("BeginListStatusEditCommand"));
         button.Bind(Button.CommandParameterProperty, new Binding());
-        // IsEnabled comes from the page-level CanChangeStatus. It turns the status button on or
+        // IsEnabled comes from the page-level CanMoveTask. It turns the status button on or
         // off for every row together, not per task.
-        button.Bind(InputElement.IsEnabledProperty, RootBinding("CanChangeStatus"));
+        button.Bind(InputElement.IsEnabledProperty, RootBinding("CanMoveTask"));
         ToolTip.SetTip(button, "Durumu değiştir");
 
         var editor = new StackPanel { Spacing = 6 };
@@ -336,9 +336,9 @@ public partial class TaskBoardView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<MoveColumnItemViewModel>((_, _) => BuildQuickOptionTemplate())
         };
-        // The status choices come from the page's MoveColumnOptions. Each option is built by
+        // The status choices come from the page's MoveTargets. Each option is built by
         // BuildQuickOptionTemplate with a MoveColumnItemViewModel as its DataContext.
-        columnOptions.Bind(ItemsControl.ItemsSourceProperty, RootBinding("MoveColumnOptions"));
+        columnOptions.Bind(ItemsControl.ItemsSourceProperty, RootBinding("MoveTargets"));
         editor.Children.Add(columnOptions);
 
         button.Flyout = CreateFlyout(220, new Thickness(ClickMoveTolerance), editor);
@@ -359,11 +359,11 @@ public partial class TaskBoardView : UserControl
             CornerRadius = new CornerRadius(5),
             VerticalAlignment = VerticalAlignment.Center
         };
-        statusDot.Bind(Border.BackgroundProperty, new Binding("StatusBrush"));
+        statusDot.Bind(Border.BackgroundProperty, new Binding("StatusAccentBrush"));
         pillContent.Children.Add(statusDot);
 
         var statusName = new TextBlock { FontSize = 12 };
-        statusName.Bind(TextBlock.TextProperty, new Binding("StatusName"));
+        statusName.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
         BindResource(statusName, TextBlock.ForegroundProperty, "App.TextSecondary");
         pillContent.Children.Add(statusName);
 
@@ -388,10 +388,10 @@ public partial class TaskBoardView : UserControl
 
         var recipients = new TaskNotificationRecipients { Margin = new Thickness(0, 0, 16, 4) };
         recipients.Classes.Add("list-notification-recipients");
-        // The visibility path goes through Task, unlike the sibling bindings. It resolves only if
-        // the row item exposes a Task with HasNotificationRecipients.
-        recipients.Bind(Visual.IsVisibleProperty, new Binding("Task.HasNotificationRecipients"));
-        recipients.Bind(TaskNotificationRecipients.OpenTaskCommandProperty, RootBinding("OpenTaskCommand"));
+        // The visibility path goes through the row's NotificationRecipients group, unlike the
+        // sibling bindings.
+        recipients.Bind(Visual.IsVisibleProperty, new Binding("NotificationRecipients.HasUsers"));
+        recipients.Bind(TaskNotificationRecipients.OpenTaskCommandProperty, RootBinding("SelectTaskCommand"));
         details.Children.Add(recipients);
 
         var dependencies = new StackPanel
@@ -435,8 +435,8 @@ public partial class TaskBoardView : UserControl
             Margin = new Thickness(16, 0, 0, 4),
             VerticalAlignment = VerticalAlignment.Center
         };
-        checklist.Bind(Visual.IsVisibleProperty, new Binding("HasChecklist"));
-        checklist.Bind(ToolTip.TipProperty, new Binding("ChecklistTooltip"));
+        checklist.Bind(Visual.IsVisibleProperty, new Binding("HasSubtasks"));
+        checklist.Bind(ToolTip.TipProperty, new Binding("SubtaskTooltip"));
 
         var checklistIcon = new MaterialIcon
         {
@@ -452,7 +452,7 @@ public partial class TaskBoardView : UserControl
             FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center
         };
-        checklistText.Bind(TextBlock.TextProperty, new Binding("ChecklistProgressText"));
+        checklistText.Bind(TextBlock.TextProperty, new Binding("SubtaskProgressLabel"));
         BindResource(checklistText, TextBlock.ForegroundProperty, "App.TextSecondary");
         checklist.Children.Add(checklistText);
 
@@ -462,9 +462,9 @@ public partial class TaskBoardView : UserControl
             Width = 13,
             Height = 13
         };
-        // The done icon appears only when HasOpenChecklistItems is false. The progress text shows
+        // The done icon appears only when IsSubtaskBlocked is false. The progress text shows
         // either way.
-        checklistDoneIcon.Bind(Visual.IsVisibleProperty, new Binding("!HasOpenChecklistItems"));
+        checklistDoneIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsSubtaskBlocked"));
         BindResource(checklistDoneIcon, TemplatedControl.ForegroundProperty, "App.Success");
         checklist.Children.Add(checklistDoneIcon);
         details.Children.Add(checklist);
@@ -473,9 +473,9 @@ public partial class TaskBoardView : UserControl
     }
 
     /// <summary>
-    /// The approval section is hidden as a whole unless ShowDoneApproval is true. Inside it, the
-    /// badge is always shown, review actions need CanReviewDoneApproval, and revert needs
-    /// CanRevertDoneApproval.
+    /// The approval section is hidden as a whole unless ShowApprovalBadge is true. Inside it, the
+    /// badge is always shown, review actions need ShowApproveButtons, and revert needs
+    /// ShowRevertButton.
     /// </summary>
     private Control BuildDoneApprovalSection()
     {
@@ -484,7 +484,7 @@ public partial class TaskBoardView : UserControl
             Spacing = 4,
             Margin = new Thickness(36, 0, 0, 0)
         };
-        section.Bind(Visual.IsVisibleProperty, new Binding("ShowDoneApproval"));
+        section.Bind(Visual.IsVisibleProperty, new Binding("ShowApprovalBadge"));
 
         var actionsLine = new StackPanel
         {
@@ -497,21 +497,21 @@ public partial class TaskBoardView : UserControl
         badge.Classes.Add("done-approval-badge");
         // The badge can carry the pending, rejected and locked classes at once. Styles decide how
         // they combine, and the bound background is set directly on top of them.
-        badge.BindClass("pending", new Binding("IsDoneApprovalPending"), null);
-        badge.BindClass("rejected", new Binding("IsDoneApprovalRejected"), null);
-        badge.BindClass("locked", new Binding("IsLocked"), null);
-        badge.Bind(Border.BackgroundProperty, new Binding("DoneApprovalBackground"));
+        badge.BindClass("pending", new Binding("IsDonePending"), null);
+        badge.BindClass("rejected", new Binding("IsDoneRejected"), null);
+        badge.BindClass("locked", new Binding("IsDoneLocked"), null);
+        badge.Bind(Border.BackgroundProperty, new Binding("ApprovalBadgeBackground"));
         // DoneApprovalDetail is used twice: as the badge tooltip and as the wrapped text below the
         // actions.
-        badge.Bind(ToolTip.TipProperty, new Binding("DoneApprovalDetail"));
+        badge.Bind(ToolTip.TipProperty, new Binding("ApprovalInfoMessage"));
 
         var badgeText = new TextBlock
         {
             FontSize = ClickMoveTolerance,
             FontWeight = FontWeight.SemiBold
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("DoneApprovalText"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("DoneApprovalForeground"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("ApprovalBadgeLabel"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("ApprovalBadgeForeground"));
         badge.Child = badgeText;
         actionsLine.Children.Add(badge);
 
@@ -520,31 +520,31 @@ public partial class TaskBoardView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 6
         };
-        reviewActions.Bind(Visual.IsVisibleProperty, new Binding("CanReviewDoneApproval"));
+        reviewActions.Bind(Visual.IsVisibleProperty, new Binding("ShowApproveButtons"));
 
         var approveButton = new Button();
         approveButton.Classes.Add("done-approve");
-        approveButton.Bind(ContentControl.ContentProperty, new Binding("ApproveButtonText"));
-        approveButton.Bind(ToolTip.TipProperty, new Binding("ApproveButtonTooltip"));
+        approveButton.Bind(ContentControl.ContentProperty, new Binding("ApproveButtonLabel"));
+        approveButton.Bind(ToolTip.TipProperty, new Binding("ApproveButtonTip"));
         // Approve, reject and revert each pass the row item as the parameter of a page-level
         // command. The page must work out which task is meant from that parameter.
-        approveButton.Bind(Button.CommandProperty, RootBinding("ApproveDoneCommand"));
+        approveButton.Bind(Button.CommandProperty, RootBinding("ApproveTaskDoneCommand"));
         approveButton.Bind(Button.CommandParameterProperty, new Binding());
         reviewActions.Children.Add(approveButton);
 
         var rejectButton = new Button { Content = "Reddet" };
         rejectButton.Classes.Add("done-reject");
         ToolTip.SetTip(rejectButton, "Done onayını reddet; task in progress’e döner");
-        rejectButton.Bind(Button.CommandProperty, RootBinding("RejectDoneCommand"));
+        rejectButton.Bind(Button.CommandProperty, RootBinding("RejectTaskDoneCommand"));
         rejectButton.Bind(Button.CommandParameterProperty, new Binding());
         reviewActions.Children.Add(rejectButton);
         actionsLine.Children.Add(reviewActions);
 
         var revertButton = new Button { Content = "Geri al" };
         revertButton.Classes.Add("done-revert");
-        revertButton.Bind(Visual.IsVisibleProperty, new Binding("CanRevertDoneApproval"));
+        revertButton.Bind(Visual.IsVisibleProperty, new Binding("ShowRevertButton"));
         ToolTip.SetTip(revertButton, "Final done onayını geri al");
-        revertButton.Bind(Button.CommandProperty, RootBinding("RevertDoneApprovalCommand"));
+        revertButton.Bind(Button.CommandProperty, RootBinding("RevertTaskDoneCommand"));
         revertButton.Bind(Button.CommandParameterProperty, new Binding());
         actionsLine.Children.Add(revertButton);
 
@@ -553,7 +553,7 @@ public partial class TaskBoardView : UserControl
             FontSize = 11,
             TextWrapping = TextWrapping.Wrap
         };
-        detailText.Bind(TextBlock.TextProperty, new Binding("DoneApprovalDetail"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("ApprovalInfoMessage"));
         BindResource(detailText, TextBlock.ForegroundProperty, "App.TextMuted");
         section.Children.Add(detailText);
 

@@ -57,7 +57,7 @@ namespace VelteLin.UI.Views
             ToolTip.SetTip(removeButton, "Remove role");
             // The item's own DataContext is the role, so the command is reached through the
             // view, whose DataContext is the page.
-            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAllowedRoleCommand") { RelativeSource = ViewAncestor });
+            removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveProjectAllowedRoleCommand") { RelativeSource = ViewAncestor });
             // An empty path passes the whole role item, not its name, to the remove command.
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
 

@@ -76,6 +76,47 @@ public sealed class ProjectsViewTests(StubFixture stub)
         window.Close();
     });
 
+    /// <summary>Clicks the centre of a control in its own top level (the window, or a flyout's popup).</summary>
+    private static void Click(Control control)
+    {
+        var top = TopLevel.GetTopLevel(control)!;
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
+        top.MouseDown(point, MouseButton.Left);
+        top.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The row's quick field in the given column of its grid, and the controls of the flyout it opens.</summary>
+    private static IEnumerable<Control> OpenField(Window window, string taskId, int column)
+    {
+        var field = window.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Classes.Contains("list-quick-field") && Grid.GetColumn(b) == column && b.DataContext is TaskCardViewModel t && t.Task.Id == taskId);
+        Click(field);
+        return ((Control)((Flyout)field.Flyout!).Content!).GetVisualDescendants().OfType<Control>();
+    }
+
+    [Fact]
+    public Task A_list_rows_fields_change_that_tasks_status_assignee_and_due_date() => HeadlessUi.RunAsync(async () =>
+    {
+        var (admin, board, window) = await BoardAsync("list", ("Layout", null, null));
+        var id = board.SectionGroups.Single().Tasks.Single().Task.Id;
+        var target = board.Columns[1].Column.ColumnId;
+        var member = board.ProjectMembers.First().Id;
+
+        ProjectTask Shown() => board.SectionGroups.SelectMany(g => g.Tasks).Single(t => t.Task.Id == id).Task;
+
+        Click(OpenField(window, id, 4).OfType<Button>().Single(b => b.DataContext is MoveColumnItemViewModel m && m.ColumnId == target));
+        await Until(() => Shown().Status == target);
+        Click(OpenField(window, id, 2).OfType<Button>().Single(b => b.DataContext is TaskAssigneeChipViewModel c && c.UserId == member));
+        await Until(() => Shown().AssigneeId == member);
+        OpenField(window, id, 3).OfType<CalendarDatePicker>().Last().SelectedDate = new DateTime(2026, 3, 20);
+        await Until(() => Shown().DueDate == "2026-03-20");
+
+        var stored = await admin.ApiClient.GetTaskAsync(id);
+        Assert.Equal((target, member, "2026-03-20"), (stored.Status, stored.AssigneeId, stored.DueDate));
+        window.Close();
+    });
+
     [Fact]
     public Task Enter_in_a_columns_composer_adds_the_task_to_that_column() => HeadlessUi.RunAsync(async () =>
     {
