@@ -23,9 +23,19 @@ public static class AdminApi
         g.MapPost("/departments/{id}/logo", async (string id, HttpRequest q) =>
         {
             var part = (await q.ReadFormAsync()).Files.FirstOrDefault();
-            return part is null ? R.Err(422, "file is required") : s.Edit<Department>(id, d => d.LogoUrl = $"/api/files/{s.SaveFile(part, null).Id}/download", s.DeptView);
+            if (part is null) return R.Err(422, "file is required");
+            var logo = s.SaveFile(part, null);
+            s.Flags.Add("logo:" + logo.Id);
+            return s.Edit<Department>(id, d => d.LogoUrl = $"/api/logos/{logo.Id}", s.DeptView);
         });
-        g.MapDelete("/departments/{id}/logo", (string id) => s.Edit<Department>(id, d => d.LogoUrl = null, s.DeptView));
+        // The client fetches a department's logo without signing in, so a logo is read on a path
+        // of its own that only serves the files uploaded as logos.
+        api.MapGet("/logos/{id}", (string id) => s.Flags.Contains("logo:" + id) ? s.Content(s.Get<AppFile>(id), null) : R.NotFound());
+        g.MapDelete("/departments/{id}/logo", (string id) => s.Edit<Department>(id, d =>
+        {
+            s.Flags.Remove("logo:" + d.LogoUrl?.Split('/')[^1]);
+            d.LogoUrl = null;
+        }, s.DeptView));
         g.MapPut("/departments/{id}/features", (string id, SetDepartmentFeaturesRequest r) => s.Edit<Department>(id, d => d.StoredFeatures = r.EnabledFeatures, s.DeptView));
         g.MapGet("/departments/{id}/members", (string id) => s.Members(id));
         g.MapPut("/departments/{id}/members", (string id, SetDepartmentMembersRequest r) => s.Sets["members:" + id] = s.L<User>()
@@ -82,8 +92,8 @@ public static class AdminApi
         {
             Enabled = s.Settings.UserScoringEnabled, MinSessionHours = s.Settings.UserScoringMinSessionHours,
             CurrentFloor = s.L<AdminLeaderboardReset>().LastOrDefault()?.ResetDate,
-            Rules = [new() { Key = "session_daily_goal", Points = s.Settings.UserScoringPointsSessionDailyGoal }, new() { Key = "task_approved", Points = s.Settings.UserScoringPointsTaskApproved },
-                     new() { Key = "task_rejected", Points = s.Settings.UserScoringPointsTaskRejected }, new() { Key = "task_overdue_daily", Points = s.Settings.UserScoringPointsTaskOverdueDaily }],
+            Rules = [new() { Key = "session_daily_goal", Points = s.Settings.UserScoringPointsSessionDailyGoal }, new() { Key = "task_done_approved", Points = s.Settings.UserScoringPointsTaskApproved },
+                     new() { Key = "task_done_rejected", Points = s.Settings.UserScoringPointsTaskRejected }, new() { Key = "task_overdue_daily", Points = s.Settings.UserScoringPointsTaskOverdueDaily }],
         });
         g.MapPost("/user-scores/adjust", (AdminScoreAdjustRequest r) => R.Ok(s.Get<User>(r.UserId) is null ? null : s.Score(r.UserId, "admin_adjustment", r.Points, r.Note)));
         g.MapGet("/user-scores/events", (string? user_id, bool? adjustments_only, int? limit) => s.L<AdminScoreEvent>()
@@ -132,7 +142,7 @@ public static class AdminApi
         g.MapGet("/error-logs/{id}", (string id) => R.Ok(s.Get<AdminErrorLog>(id)));
         g.MapDelete("/error-logs", (string? category) => new AdminErrorLogClearResult
         {
-            Deleted = s.L<AdminErrorLog>().RemoveAll(e => category is null || e.Category == category), Category = category ?? "all",
+            Deleted = s.L<AdminErrorLog>().RemoveAll(e => category is null or "all" || e.Category == category), Category = category ?? "all",
         });
         g.MapGet("/activity", (int? limit, string? user_id, string? from_date, string? to_date, string? department_ids) => s.L<AdminEvent>()
             .Where(e => (user_id is null || e.ActorIdentifier == s.Get<User>(user_id)?.Email) && (from_date is null || string.CompareOrdinal(Store.Day(e.OccurredAt), from_date) >= 0)
@@ -188,7 +198,25 @@ public static class AdminApi
                 DiskUsedBytes = used, DiskTotalBytes = disk.TotalSize, DiskPercent = Math.Round(100.0 * used / disk.TotalSize, 1),
             };
         });
-        g.MapGet("/workers/status", () => new WorkersStatus());
+        // The stand-in's background jobs as their workers: the S3 backup, the health check and the
+        // trash purge (its queue: trashed items past the retention days), each with its store state.
+        g.MapGet("/workers/status", () =>
+        {
+            var expired = s.Trashed.Values.Count(at => Store.Dt(at).AddDays(s.Settings.TrashRetentionDays) < DateTimeOffset.UtcNow);
+            Dictionary<string, JsonElement> Metrics(params (string Key, object? Value)[] m) => m.ToDictionary(x => x.Key, x => JsonSerializer.SerializeToElement(x.Value));
+            return new WorkersStatus
+            {
+                Workers =
+                [
+                    new() { Id = "s3_backup", Label = "S3 backup", Status = s.BackupStatus.Status, ProgressPercent = s.BackupStatus.ProgressPercent, CurrentStep = s.BackupStatus.CurrentStep,
+                            Error = s.BackupStatus.Error, LastRunAt = s.BackupStatus.LastRunAt, Metrics = Metrics(("backups", s.L<S3BackupItem>().Count)) },
+                    new() { Id = "system_health", Label = "System health check", Status = s.Health.Status, CurrentStep = s.Health.CurrentStep, LastRunAt = s.Health.LastRunAt,
+                            Metrics = Metrics(("passed", s.Health.Passed), ("failed", s.Health.Failed)) },
+                    new() { Id = "trash_purge", Label = "Trash purge", Status = expired > 0 ? "pending" : "idle", QueueDepth = expired,
+                            Metrics = Metrics(("trashed_items", s.Trashed.Count), ("retention_days", s.Settings.TrashRetentionDays)) },
+                ],
+            };
+        });
 
         g.MapGet("/s3-backup/config", () => s.S3);
         g.MapPut("/s3-backup/config", (S3BackupConfigUpdate r) =>
@@ -243,7 +271,7 @@ public static class AdminApi
         g.MapGet("/reports/daily", (string date, string? department_ids) => s.DailyReport(date, department_ids));
         g.MapGet("/sessions", (string? date, string? user_id, string? department_ids) => s.AdminSessions(date, user_id, department_ids));
         g.MapGet("/contact-messages", (string? status, string? q, int? limit) => s.L<ContactMessage>()
-            .Where(m => (status switch { "unread" => !m.IsRead, "read" => m.IsRead, _ => true }) && (q is null || m.Message.Contains(q, StringComparison.OrdinalIgnoreCase)))
+            .Where(m => (status switch { "unread" => !m.IsRead, "read" => m.IsRead, _ => true }) && (q is null || new[] { m.Name, m.Email, m.Subject ?? "", m.Message }.Any(x => x.Contains(q, StringComparison.OrdinalIgnoreCase))))
             .Reverse().Take(limit ?? 100).ToList());
         g.MapPatch("/contact-messages/{id}/read", (string id) => s.Edit<ContactMessage>(id, m => (m.IsRead, m.ReadAt) = (true, m.ReadAt ?? Store.Now)));
 
@@ -261,9 +289,15 @@ public static class AdminApi
             R.Ok(s.Get<AdminDefaultProjectTemplateSection>(id) is { } sec ? Store.With(Store.Stamp(Store.Copy(r, new AdminDefaultProjectTemplateTask
             {
                 SectionId = id, SortOrder = sec.Tasks.Count, AssigneeName = s.Get<User>(r.AssigneeId)?.DisplayName,
+                TaskType = r.EnableVideoUpload == true ? "video_upload" : null,
             })), sec.Tasks.Add) : null));
         g.MapPatch("/default-project-template/tasks/{id}", (string id, AdminDefaultProjectTemplateTaskUpdateRequest r) =>
-            R.Ok(s.TemplateTask(id) is { } t ? Store.With(Store.Copy(r, t), t => t.AssigneeName = s.Get<User>(t.AssigneeId)?.DisplayName) : null));
+            R.Ok(s.TemplateTask(id) is { } t ? Store.With(Store.Copy(r, t), t =>
+            {
+                t.AssigneeName = s.Get<User>(t.AssigneeId)?.DisplayName;
+                // A video task is one whose uploads are videos; the client sends the switch, not the type.
+                if (r.EnableVideoUpload is { } video) t.TaskType = video ? "video_upload" : null;
+            }) : null));
         g.MapDelete("/default-project-template/tasks/{id}", (string id) =>
             s.L<AdminDefaultProjectTemplateSection>().Sum(x => x.Tasks.RemoveAll(t => t.Id == id)) > 0 ? R.Done : R.NotFound());
         g.MapGet("/default-project-template/board-columns", (string? department_id) => s.Under<AdminDefaultBoardColumn>(department_id).OrderBy(c => c.SortOrder).ToList());
@@ -408,11 +442,15 @@ public sealed partial class Store
         var parts = Path.GetFileNameWithoutExtension(r.FileName).Split('_', '-', '.', ' ');
         var stage = Under<NamingStage>(r.DepartmentId).Where(x => x.IsEnabled).FirstOrDefault(x => parts.Contains(x.Code, StringComparer.OrdinalIgnoreCase));
         var ok = stage != null && r.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+        // A name built the department's way: its prefix, an enabled stage's code and a version.
+        var example = Under<NamingStage>(r.DepartmentId).Where(x => x.IsEnabled).OrderBy(x => x.SortOrder).FirstOrDefault()?.Code;
         return new NamingCheckResult
         {
             FileName = r.FileName, IsValid = ok, Stage = stage?.Code, Level = stage is null ? null : stage.IsPlanLevel ? "plan" : "scene",
             Scene = parts.Select(p => int.TryParse(p, out var n) ? n : (int?)null).FirstOrDefault(n => n != null),
+            Version = parts.FirstOrDefault(p => p.Length > 1 && p[0] is 'v' or 'V' && p[1..].All(char.IsDigit)),
             Reason = ok ? null : stage is null ? "No naming stage code in the name" : $"The name must start with {prefix}",
+            ExpectedExample = ok ? null : example is null ? "no stage is enabled" : $"{prefix}01_{example}_010_v01{Path.GetExtension(r.FileName)}",
         };
     }
 
