@@ -38,7 +38,7 @@ public partial class CalendarView : UserControl
         public static object BuildDayNumber(IServiceProvider services)
         {
             var text = new TextBlock();
-            text.Bind(TextBlock.TextProperty, new Binding("DayOfMonth"));
+            text.Bind(TextBlock.TextProperty, new Binding("DayNumber"));
             return text;
         }
 
