@@ -115,11 +115,11 @@ public partial class MeetingsView : UserControl
         Grid.SetColumn(text, 1);
 
         var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("StartedLabel"));
         text.Children.Add(title);
 
         var detail = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("LifecycleDescription"));
         detail.Classes.Add("meeting-muted");
         text.Children.Add(detail);
 

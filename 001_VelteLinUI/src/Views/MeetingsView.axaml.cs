@@ -24,6 +24,7 @@ public partial class MeetingsView : UserControl
         DataTemplates.Add(new FuncDataTemplate<UserChoice>((_, _) => BuildCheckItem()));
         DataTemplates.Add(new FuncDataTemplate<AgendaEditRow>(BuildAgendaItem));
         DataTemplates.Add(new FuncDataTemplate<Project>(BuildNameItem));
+        LifecycleWarning.Content = BuildWarningRow();
         SizeChanged += (_,_) => UpdateLayoutMode();
         // Resetting _breakpoint forces the next update to reapply the breakpoint defaults to the
         // new view model, even when the width band is unchanged.

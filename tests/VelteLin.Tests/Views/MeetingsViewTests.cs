@@ -1,5 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using VelteLin.Core.Models;
 using VelteLin.Tests.Stub;
 using VelteLin.Tests.UI;
@@ -41,6 +45,47 @@ public sealed class MeetingsViewTests(StubFixture stub)
         Assert.Equal("1*,0,0 MainPane", Layout(700));
         Assert.Equal("260,1*,0 RoomPane+MainPane", Layout(1000));
         Assert.Equal("260,1*,290 RoomPane+MainPane+SummaryPane", Layout(1400));
+        window.Close();
+        await meetings.DisposeAsync();
+    });
+
+    [Fact]
+    public Task The_host_starts_and_ends_a_meeting_from_its_page_after_a_warning() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var department = (await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = "Ses " + Tag(), Code = Tag(), EnabledFeatures = ["meetings"] }))!;
+        await admin.DepartmentContext.RefreshAsync();
+        await admin.DepartmentContext.SelectAsync(department.Id);
+        var meetings = new MeetingsViewModel(admin, openFile: _ => { }, initialize: true);
+        await Until(() => meetings.Groups.Count == 3 && !meetings.IsBusy);
+        await meetings.BeginEditorCommand.ExecuteAsync("create");
+        meetings.EditorTitle = "Bölüm 5 kayıt";
+        await meetings.SaveEditorCommand.ExecuteAsync(null);
+        var window = new Window { Width = 1400, Height = 900, Content = new MeetingsView { DataContext = meetings } };
+        window.Show();
+
+        bool Shows(string text) => window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text && t.IsEffectivelyVisible);
+        async Task Click(string content)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var button = window.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, content) && b.IsEffectivelyVisible);
+            var center = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(center, MouseButton.Left);
+            window.MouseUp(center, MouseButton.Left);
+            await Until(() => !meetings.IsBusy);
+        }
+
+        await Click("Başlat");
+        Assert.True(Shows("Toplantı aktif olacak ve katılımcılar mesaj gönderebilecek."));
+        await Click("Kaydet");
+        Assert.Equal("active", (await admin.ApiClient.GetMeetingAsync(meetings.Selected!.Id))!.Status);
+
+        await Click("Bitir");
+        Assert.True(Shows("Oda geçmişe taşınacak. Mesajlar, kararlar ve dosyalar korunacak; sohbet salt okunur olacak."));
+        await Click("Kaydet");
+        Assert.Equal("ended", (await admin.ApiClient.GetMeetingAsync(meetings.Selected!.Id))!.Status);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Shows("Tamamlandı"));
         window.Close();
         await meetings.DisposeAsync();
     });
