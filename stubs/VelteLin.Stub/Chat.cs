@@ -204,7 +204,7 @@ public sealed partial class Store
             if (m.RecipientId != null) m.IsRead = IsReadBy(m.RecipientId, m);
         }
         var cut = before != null && _seq.TryGetValue(before, out var b) ? b : long.MaxValue;
-        return all.Where(m => (parentId is null ? !rootsOnly || m.ParentId is null : m.ParentId == parentId) && _seq[m.Id] < cut)
+        return all.Where(m => (parentId is null ? m.ParentId is null && (!rootsOnly || m.ReplyCount > 0) : m.ParentId == parentId) && _seq[m.Id] < cut)
             .TakeLast(limit ?? 50).ToList();
     }
 

@@ -17,6 +17,7 @@ public partial class ChatView : UserControl
         InitializeComponent();
         MessageList.ItemTemplate = CreateMessageItemTemplate();
         ThreadList.ItemTemplate = CreateMessageItemTemplate();
+        ComposerEmojiList.ItemTemplate = CreateEmojiButtonTemplate();
     }
 
     private static IDataTemplate CreateEmojiButtonTemplate() =>
@@ -26,11 +27,11 @@ public partial class ChatView : UserControl
             button.Classes.Add("chat-emoji");
             button.Bind(ContentControl.ContentProperty, new Binding());
             // The command lives on the page's view model, not the emoji item, so the path climbs
-            // to the element named "Root" and reads its DataContext; renaming that element breaks
-            // the command.
+            // to the enclosing ChatView and reads its DataContext (a code-built template has no
+            // name scope to find an element by name in).
             button.Bind(Button.CommandProperty, new Binding($"DataContext.{nameof(ChatViewModel.InsertComposerEmojiCommand)}")
             {
-                ElementName = "Root"
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ChatView) }
             });
             // An empty Binding passes the item itself, so the clicked emoji is the command
             // parameter.

@@ -592,6 +592,7 @@ public partial class ChatViewModel : ViewModelBase, IAsyncDisposable, IPersisten
                 Messages.Add(item);
             }
             ApplyMessageGrouping();
+            RebuildThreadRootMessages();
             _ = HydrateMessageFilePreviewsAsync(Messages);
             _ = EnsureStickersLoadedAsync();
             // The page size is 50, and a full page means older messages may exist. The count is

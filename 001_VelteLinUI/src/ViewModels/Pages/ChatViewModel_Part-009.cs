@@ -161,10 +161,9 @@ public partial class ChatViewModel
         ThreadMessages.Add(pending);
         try
         {
-            // ReplyCount is incremented only after the send succeeds. On failure the optimistic
-            // pending reply is removed again.
+            // ReplyCount rises when the room echoes the reply back (OnMessageReceived). On failure
+            // the optimistic pending reply is removed again.
             await _webSocket.SendMessageAsync(content, null, ThreadRoot.Id, SelectedImportance);
-            ThreadRoot.ReplyCount++;
         }
         catch (Exception ex)
         {
