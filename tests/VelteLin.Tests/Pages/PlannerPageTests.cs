@@ -1,3 +1,4 @@
+using VelteLin.Core.Models;
 using VelteLin.Tests.Stub;
 using VelteLin.Tests.UI;
 using VelteLin.UI.ViewModels.Pages;
@@ -31,5 +32,24 @@ public sealed class PlannerPageTests(StubFixture stub)
         Assert.Equal((true, 1), (planner.ShowFlatList, planner.VisibleProjectCount));
         planner.OpenEpisodeScenesCommand.Execute(planner.FlatEpisodes[0]);
         Assert.Equal((card.ProjectId, card.Name), Assert.Single(scenes));
+    });
+
+    [Fact]
+    public Task A_project_made_in_the_planner_belongs_to_the_active_department() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var tag = PageTestKit.Tag();
+        var department = (await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = $"Planlama {tag}", Code = tag }))!;
+        await admin.DepartmentContext.RefreshAsync();
+        await admin.DepartmentContext.SelectAsync(department.Id);
+        var planner = new EpisodesViewModel(admin, openBoard: (_, _) => { }, openScenarios: (_, _) => { }, onOpenScenario: _ => { });
+        await PageTestKit.Until(() => !planner.IsLoading);
+
+        planner.BeginCreateCommand.Execute(null);
+        planner.CreateName = $"Bölüm {tag}";
+        await planner.ConfirmCreateCommand.ExecuteAsync(null);
+
+        var project = (await admin.ApiClient.ListProjectsAsync(department.Id)).Single(p => p.Name == $"Bölüm {tag}");
+        Assert.Equal(department.Id, project.DepartmentId);
     });
 }

@@ -293,6 +293,7 @@ public partial class EpisodesViewModel : ViewModelBase
             {
                 Name = CreateName.Trim(),
                 Description = string.IsNullOrWhiteSpace(CreateDescription) ? null : CreateDescription.Trim(),
+                DepartmentId = _services.DepartmentContext.ActiveDepartmentId,
                 SeasonNumber = season,
                 EpisodeNumber = episode,
             });
@@ -359,6 +360,7 @@ public partial class EpisodesViewModel : ViewModelBase
                 await _services.ApiClient.CreateProjectAsync(new CreateProjectRequest
                 {
                     Name = $"{prefix} {ep}",
+                    DepartmentId = _services.DepartmentContext.ActiveDepartmentId,
                     SeasonNumber = season,
                     EpisodeNumber = ep,
                 });
