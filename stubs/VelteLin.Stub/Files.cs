@@ -29,7 +29,7 @@ public static class FilesApi
         g.MapGet("/folders/{id}/references", (string id) => s.L<FileReference>().Where(r => r.FolderId == id)
             .Select(r => Store.With(r, r => r.CurrentVersionId = s.Get<AppFile>(r.FileId)?.VersionId)).ToList());
         g.MapPost("/folders/{id}/references", (string id, FileReference r) => R.Ok(s.Get<AppFile>(r.FileId) is { } f
-            ? s.Add(new FileReference { FolderId = id, FileId = f.Id, TaskId = r.TaskId, Locked = r.Locked, VersionId = r.Locked ? r.VersionId ?? f.VersionId : r.VersionId, FileName = f.Name })
+            ? s.Add(new FileReference { FolderId = id, FileId = f.Id, TaskId = r.TaskId, Locked = r.Locked, VersionId = r.VersionId ?? f.VersionId, FileName = f.Name })
             : null));
 
         g.MapGet("/files", (string? folder_id, bool? no_folder, bool? favorites_only, int? limit, string? search, string? tag_ids, string? tag_match, string? department_id) =>
@@ -147,7 +147,7 @@ public static class FilesApi
 public sealed partial class Store
 {
     public IResult Content(AppFile? f, string? versionId) =>
-        f != null && Blob.TryGetValue(versionId ?? f.VersionId ?? "", out var b) ? Results.File(b, f.MimeType, f.Name) : R.NotFound();
+        f != null && Blob.TryGetValue(versionId ?? f.VersionId ?? "", out var b) ? Results.File(b, f.MimeType, f.Name, enableRangeProcessing: true) : R.NotFound();
     public IResult Image(string id) => Get<AppFile>(id) is { MimeType: { } m } f && m.StartsWith("image/") ? Content(f, null) : R.NotFound();
 
     /// <summary>A reference shown as a file: the source's data under a "reference:" identity.</summary>
