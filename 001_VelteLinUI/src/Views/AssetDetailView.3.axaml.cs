@@ -50,6 +50,14 @@ public partial class AssetDetailView : UserControl
         taskTag.Bind(Visual.IsVisibleProperty, new Binding("HasLinkedTask"));
         header.Children.Add(taskTag);
 
+        // A comment made with a task opens that task's board.
+        var openTask = new Button { Content = "Görevi aç", FontSize = 11, Padding = new Thickness(6, 0), MinHeight = 22 };
+        openTask.Classes.Add("outline");
+        openTask.Bind(Button.CommandProperty, new Binding("DataContext.OpenLinkedTaskCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(AssetDetailView) } });
+        openTask.Bind(Button.CommandParameterProperty, new Binding());
+        openTask.Bind(Visual.IsVisibleProperty, new Binding("HasLinkedTask"));
+        header.Children.Add(openTask);
+
         var body = new TextBlock { TextWrapping = TextWrapping.Wrap };
         body.Bind(TextBlock.TextProperty, new Binding("Content"));
         BindResource(body, TextBlock.ForegroundProperty, "App.TextPrimary");
@@ -78,9 +86,10 @@ public partial class AssetDetailView : UserControl
         };
         button.Classes.Add("outline");
         // The ItemTemplate's data context is the attachment, so the command is read from the
-        // element named "Root", whose DataContext is the screen's view model; without ElementName
-        // the lookup would run against the attachment.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenAttachmentCommand") { ElementName = "Root" });
+        // enclosing AssetDetailView, whose DataContext is the screen's view model (a template's
+        // controls have no name scope to find "Root" by); otherwise the lookup would run against
+        // the attachment.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenAttachmentCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(AssetDetailView) } });
         // An empty Binding passes the attachment itself as the parameter, so the command receives
         // the whole attachment rather than only its file name.
         button.Bind(Button.CommandParameterProperty, new Binding());
@@ -91,7 +100,7 @@ public partial class AssetDetailView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 240
         };
-        label.Bind(TextBlock.TextProperty, new Binding("FileName"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
         button.Content = label;
 
         return button;

@@ -255,6 +255,36 @@ public partial class FileExplorerView : UserControl
         favorite.Bind(Visual.IsVisibleProperty, new Binding("!IsFolderLike"));
         items.Add(favorite);
 
+        // The selected item's other views and settings, each shown where the view model's flags
+        // (or the item's kind) allow it.
+        var mediaViewer = CreateMenuItem("View", "OpenMediaViewerSelectedCommand", MaterialIconKind.Eye);
+        mediaViewer.Bind(Visual.IsVisibleProperty, new Binding("CanShowThumbnail"));
+        items.Add(mediaViewer);
+
+        var review = CreateMenuItem("Review", "ReviewSelectedCommand", MaterialIconKind.MovieEditOutline);
+        review.Bind(Visual.IsVisibleProperty, new Binding("IsVideo"));
+        items.Add(review);
+
+        var reference = CreateMenuItem("Add reference", "CreateReferenceCommand", MaterialIconKind.LinkVariant);
+        reference.Bind(Visual.IsVisibleProperty, new Binding("!IsFolderLike"));
+        items.Add(reference);
+
+        var updateReference = CreateMenuItem("Update reference", "UpdateReferenceCommand", MaterialIconKind.Update);
+        updateReference.Bind(Visual.IsVisibleProperty, RootBinding("CanUpdateReference"));
+        items.Add(updateReference);
+
+        var activity = CreateMenuItem("Activity", "OpenActivityLogsSelectedCommand", MaterialIconKind.TimelineClockOutline);
+        activity.Bind(Visual.IsVisibleProperty, RootBinding("SelectedHasActivity"));
+        items.Add(activity);
+
+        var permissions = CreateMenuItem("Permissions", "OpenFolderPermissionsSelectedCommand", MaterialIconKind.ShieldAccount);
+        permissions.Bind(Visual.IsVisibleProperty, RootBinding("CanManageFolderPermissions"));
+        items.Add(permissions);
+
+        var sync = CreateMenuItem("Sync setup", "OpenSyncSetupSelectedCommand", MaterialIconKind.FolderSync);
+        sync.Bind(Visual.IsVisibleProperty, new Binding("Folder") { Converter = ObjectConverters.IsNotNull });
+        items.Add(sync);
+
         items.Add(new Separator());
 
         items.Add(CreateMenuItem("Rename", "BeginRenameSelectedCommand", MaterialIconKind.Pencil));
