@@ -116,7 +116,12 @@ public static class ScenesApi
         });
         g.MapPatch("/scene-notes/{nid}", (string pid, string nid, SceneNoteRequest r) =>
             R.Ok(s.Ws(pid)?.Notes.FirstOrDefault(n => n.Id == nid) is { } n
-                ? s.ToBoard(pid, "note_updated", Store.Copy(r, Store.With(n, n => (n.UpdatedAt, n.UpdatedByName) = (Store.Now, s.Me.DisplayName))), x => new { Note = x }) : null));
+                ? s.ToBoard(pid, "note_updated", Store.Copy(r, Store.With(n, n =>
+                {
+                    // Users newly mentioned in the note are told, as for scene comments.
+                    foreach (var uid in r.MentionedUserIds.Except(n.MentionedUserIds)) s.Notify(uid, "mention", $"{s.Me.DisplayName} mentioned you", r.Content, x => x.ProjectId = pid);
+                    (n.UpdatedAt, n.UpdatedByName) = (Store.Now, s.Me.DisplayName);
+                })), x => new { Note = x }) : null));
         g.MapDelete("/scene-notes/{nid}", (string pid, string nid) => s.Ws(pid)?.Notes.RemoveAll(n => n.Id == nid) > 0
             ? R.Ok(s.ToBoard(pid, "note_deleted", new OkResponse { Ok = true }, _ => new { NoteId = nid })) : R.NotFound());
     }
