@@ -295,7 +295,7 @@ public partial class DirectorPanelView : UserControl
         metric.Bind(MetricButton.ValueProperty, new Binding(valuePath));
         // Every metric shares one command; the parameter string set above tells the view model
         // which card was clicked.
-        metric.Bind(Button.CommandProperty, new Binding("OpenMetricCommand"));
+        metric.Bind(Button.CommandProperty, new Binding("FocusGroupCommand"));
         return metric;
     }
 

@@ -292,6 +292,16 @@ public partial class EpisodesView : UserControl
     {
         var content = new StackPanel();
 
+        // The seasons at a glance: each season's title and episode count, side by side.
+        var seasonsPanel = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel?>(() => { var panel = CreateSeasonsPanel(); panel.ItemSpacing = 24; return panel; }),
+            ItemTemplate = new FuncDataTemplate<SeasonGroupViewModel>((_, _) => CreateSeasonSummary()),
+            Margin = new Thickness(12, 8, 12, 12)
+        };
+        seasonsPanel.Bind(ItemsControl.ItemsSourceProperty, new Binding("SeasonGroups"));
+        content.Children.Add(seasonsPanel);
+
         var headingGrid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("3*,*,148"),
