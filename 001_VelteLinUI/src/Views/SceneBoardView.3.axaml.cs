@@ -24,17 +24,17 @@ public partial class SceneBoardView : UserControl
         frame.ContextMenu = menu;
 
         var replaceItem = new MenuItem { Header = "Bitmiş PNG değiştir" };
-        // The item's DataContext is the scene item, so the command is taken from the element named
-        // "Root" instead; without that name in scope the binding finds nothing.
+        // The item's DataContext is the scene item, so the command is taken from this view instead
+        // (a binding made in code has no name scope, so "Root" can't be looked up by name).
         replaceItem.Bind(MenuItem.CommandProperty,
-            new Binding("DataContext.UploadBackgroundCommand") { ElementName = "Root" });
+            new Binding("DataContext.UploadBackgroundCommand") { Source = this });
         menu.Items.Add(replaceItem);
 
         menu.Items.Add(new Separator());
 
         var deleteItem = new MenuItem { Header = "Bitmiş PNG’yi sil" };
         deleteItem.Bind(MenuItem.CommandProperty,
-            new Binding("DataContext.RequestDeleteSelectedCommand") { ElementName = "Root" });
+            new Binding("DataContext.RequestDeleteSelectedCommand") { Source = this });
         menu.Items.Add(deleteItem);
 
         // Children of a Panel stack in insertion order, so the label and grip added later draw

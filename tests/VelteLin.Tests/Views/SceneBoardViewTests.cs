@@ -55,4 +55,26 @@ public sealed class SceneBoardViewTests(StubFixture stub)
         window.Close();
         await board.DisposeAsync();
     });
+
+    [Fact]
+    public Task A_scene_with_a_background_shows_it_on_the_board() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var project = (await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = $"Pilot {Tag()}" }))!;
+        var group = await admin.ApiClient.CreateSceneGroupAsync(project.Id, "Orman");
+        var png = Path.Combine(Path.GetTempPath(), $"bg-{Tag()}.png");
+        File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        var scene = (await admin.ApiClient.UploadSceneLayoutsAsync(project.Id, group.Id, [png])).SceneOrder.Single();
+        await admin.ApiClient.AssignSceneBackgroundAsync(project.Id, scene, png);
+        var board = new SceneBoardViewModel(admin, project.Id, project.Name, onBack: () => { });
+        await Until(() => board.IsConnected);
+        var window = new Window { Width = 1200, Height = 800, Content = new SceneBoardView { DataContext = board } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var background = window.GetVisualDescendants().OfType<CanvasItemFrame>().Single(f => f.DataContext is SceneBackgroundItemViewModel);
+        Assert.Same(board.UploadBackgroundCommand, ((MenuItem)background.ContextMenu!.Items[0]!).Command);
+        window.Close();
+        await board.DisposeAsync();
+    });
 }
