@@ -87,10 +87,13 @@ public sealed class ProjectsViewTests(StubFixture stub)
     }
 
     /// <summary>The row's quick field in the given column of its grid, and the controls of the flyout it opens.</summary>
-    private static IEnumerable<Control> OpenField(Window window, string taskId, int column)
+    private static async Task<IEnumerable<Control>> OpenField(Window window, string taskId, int column)
     {
-        var field = window.GetVisualDescendants().OfType<Button>()
-            .Single(b => b.Classes.Contains("list-quick-field") && Grid.GetColumn(b) == column && b.DataContext is TaskCardViewModel t && t.Task.Id == taskId);
+        // A change reloads the list, so the row is looked up again once the new one is drawn.
+        Button? Field() => window.GetVisualDescendants().OfType<Button>()
+            .SingleOrDefault(b => b.Classes.Contains("list-quick-field") && Grid.GetColumn(b) == column && b.DataContext is TaskCardViewModel t && t.Task.Id == taskId);
+        await Until(() => Field() is not null);
+        var field = Field()!;
         Click(field);
         return ((Control)((Flyout)field.Flyout!).Content!).GetVisualDescendants().OfType<Control>();
     }
@@ -105,11 +108,11 @@ public sealed class ProjectsViewTests(StubFixture stub)
 
         ProjectTask Shown() => board.SectionGroups.SelectMany(g => g.Tasks).Single(t => t.Task.Id == id).Task;
 
-        Click(OpenField(window, id, 4).OfType<Button>().Single(b => b.DataContext is MoveColumnItemViewModel m && m.ColumnId == target));
+        Click((await OpenField(window, id, 4)).OfType<Button>().Single(b => b.DataContext is MoveColumnItemViewModel m && m.ColumnId == target));
         await Until(() => Shown().Status == target);
-        Click(OpenField(window, id, 2).OfType<Button>().Single(b => b.DataContext is TaskAssigneeChipViewModel c && c.UserId == member));
+        Click((await OpenField(window, id, 2)).OfType<Button>().Single(b => b.DataContext is TaskAssigneeChipViewModel c && c.UserId == member));
         await Until(() => Shown().AssigneeId == member);
-        OpenField(window, id, 3).OfType<CalendarDatePicker>().Last().SelectedDate = new DateTime(2026, 3, 20);
+        (await OpenField(window, id, 3)).OfType<CalendarDatePicker>().Last().SelectedDate = new DateTime(2026, 3, 20);
         await Until(() => Shown().DueDate == "2026-03-20");
 
         var stored = await admin.ApiClient.GetTaskAsync(id);
