@@ -29,4 +29,12 @@ public partial class ChatSidebarView : UserControl
         e.Handled = true;
         await DragDrop.DoDragDropAsync(e, data, DragDropEffects.Move);
     }
+
+    /// <summary>A channel dropped on a folder group moves into that folder (the ungrouped group has none).</summary>
+    private async void OnFolderDrop(object? sender, DragEventArgs e)
+    {
+        if (sender is Control { DataContext: ChannelFolderGroupViewModel group } && _viewModel is { } vm
+            && e.DataTransfer.TryGetValue(ChannelIdFormat) is { } channelId)
+            await vm.MoveChannelToFolderAsync(channelId, group.FolderId);
+    }
 }

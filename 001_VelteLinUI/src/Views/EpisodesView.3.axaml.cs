@@ -141,10 +141,10 @@ public partial class EpisodesView : UserControl
             activate.Bind(Button.CommandParameterProperty, new Binding());
             actions.Children.Add(activate);
 
-            // The button is labelled as a favourite toggle but runs SetTakenCommand. Both stars
+            // Toggles the row's project as a favourite (ToggleFavoriteCommand). Both stars
             // are layered in one Panel, and only one shows at a time through IsFavorite and its
             // negation.
-            var favorite = CreateRowAction("Favori durumunu değiştir", "SetTakenCommand");
+            var favorite = CreateRowAction("Favori durumunu değiştir", "ToggleFavoriteCommand");
             var favoriteIcons = new Panel();
             var favoriteOn = new MaterialIcon { Kind = MaterialIconKind.Star };
             favoriteOn.Bind(Visual.IsVisibleProperty, new Binding("IsFavorite"));
