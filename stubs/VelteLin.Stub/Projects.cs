@@ -222,7 +222,7 @@ public sealed partial class Store
         var p = Proj(r.ProjectId)!;
         var t = Add(Copy(r, new ProjectTask
         {
-            Status = p.BoardColumns.OrderBy(c => c.SortOrder).FirstOrDefault()?.ColumnId ?? "todo", CanUploadFiles = r.EnableVideoUpload,
+            Status = p.BoardColumns.OrderBy(c => c.SortOrder).FirstOrDefault()?.ColumnId ?? "todo",
             TaskType = r.EnableVideoUpload ? "video_upload" : null,
             SortOrder = L<ProjectTask>().Count(x => x.ProjectId == p.Id), StatusChangedAt = Now, AttachmentIds = r.AttachmentFileIds ?? [],
         }));
@@ -246,7 +246,7 @@ public sealed partial class Store
         if (Get<ProjectTask>(id) is not { } t) return R.NotFound();
         var (status, assignee, title, section) = (t.Status, t.AssigneeId, t.Title, t.SectionId);
         Copy(r, t);
-        if (r.EnableVideoUpload is { } upload) (t.CanUploadFiles, t.TaskType) = (upload, upload ? "video_upload" : null);
+        if (r.EnableVideoUpload is { } upload) t.TaskType = upload ? "video_upload" : null;
         if (t.AssigneeId == "") t.AssigneeId = null;
         if (t.ParentTaskId == "") t.ParentTaskId = null;
         var done = DoneOf(t);

@@ -384,6 +384,8 @@ public sealed partial class Store
     {
         var subs = L<ProjectTask>().Where(x => x.ParentTaskId == t.Id).ToList();
         (t.SubtaskIds, t.SubtaskCount, t.CompletedSubtaskCount) = (subs.Select(x => x.Id).ToList(), subs.Count, subs.Count(Completed));
+        // Files can be added until the task waits for approval or is approved (the client's "incelemede veya onaylı").
+        t.CanUploadFiles = t.DoneApprovalStatus is not ("pending_supervisor" or "pending_director" or "approved");
         return t;
     }
 }

@@ -47,7 +47,7 @@ public partial class SceneBoardView : UserControl
 
     /// <summary>
     /// Space held pans, V/H/P/E/L/N pick a tool and Esc drops the running gesture and returns to the
-    /// select tool; keys typed into a text box are left to it.
+    /// select tool (and leaves full screen, which F11 toggles); keys typed into a text box are left to it.
     /// </summary>
     protected override void OnKeyDown(KeyEventArgs e)
     {
@@ -62,6 +62,11 @@ public partial class SceneBoardView : UserControl
         {
             CancelSelectionGesture();
             vm.SelectToolCommand.Execute("select");
+            if (vm.IsCanvasFullScreen) vm.ToggleCanvasFullScreenCommand.Execute(null);
+        }
+        else if (e.Key == Key.F11)
+        {
+            vm.ToggleCanvasFullScreenCommand.Execute(null);
         }
         else if (e.KeyModifiers == KeyModifiers.None && ToolKeys.TryGetValue(e.Key, out var tool))
         {
