@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -152,6 +153,11 @@ public partial class EpisodesView : UserControl
         var activate = CreateRowAction("Etkinleştir", "ActivateProjectCommand");
         activate.Bind(IsVisibleProperty, new Binding(nameof(EpisodeCardViewModel.ShowActivate)));
         actions.Children.Add(activate);
+        // The favourite star of the first row builder (EpisodesView.3): both stars in one Panel, one shown.
+        var favoriteOn = new MaterialIcon { Kind = MaterialIconKind.Star, [!IsVisibleProperty] = new Binding(nameof(EpisodeCardViewModel.IsFavorite)) };
+        favoriteOn.Bind(TemplatedControl.ForegroundProperty, favoriteOn.GetResourceObservable("App.Warning"));
+        var favoriteOff = new MaterialIcon { Kind = MaterialIconKind.StarOutline, [!IsVisibleProperty] = new Binding("!" + nameof(EpisodeCardViewModel.IsFavorite)) };
+        actions.Children.Add(CreateRowAction(new Panel { Children = { favoriteOn, favoriteOff } }, "ToggleFavoriteCommand", "Favori durumunu değiştir"));
         actions.Children.Add(CreateRowAction(new MaterialIcon { Kind = MaterialIconKind.ViewColumnOutline }, "OpenEpisodeBoardCommand", "Görev panosu"));
         actions.Children.Add(CreateRowAction(new MaterialIcon { Kind = MaterialIconKind.Draw }, "OpenEpisodeScenesCommand", "Canva"));
         Grid.SetColumn(actions, 2);
