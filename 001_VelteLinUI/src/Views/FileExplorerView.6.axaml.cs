@@ -81,6 +81,7 @@ public static class FileExplorerEntryTemplate
             {
                 CreateActionButton("Copy link", nameof(FileExplorerViewModel.CopyShareTokenCommand), MaterialIconKind.ContentCopy),
                 CreateActionButton("Open in browser", nameof(FileExplorerViewModel.OpenShareTokenCommand), MaterialIconKind.OpenInNew),
+                CreateActionButton("Extend by 24 hours", nameof(FileExplorerViewModel.ExtendShareLinkCommand), MaterialIconKind.ClockPlusOutline),
                 CreateActionButton("Revoke", nameof(FileExplorerViewModel.RevokeShareLinkCommand), MaterialIconKind.LinkOff)
             }
         };
