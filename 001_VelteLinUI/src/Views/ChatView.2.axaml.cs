@@ -221,6 +221,23 @@ public partial class ChatView : UserControl
             [!Visual.IsVisibleProperty] = new Binding("ShowContentText"),
         });
 
+        // A meeting decision recorded from this message (AnnotateMessageCommand) shows under it.
+        var annotation = new StackPanel { Spacing = 2, [!Visual.IsVisibleProperty] = new Binding("HasAnnotation") };
+        annotation.Children.Add(new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("AnnotationCaption"),
+            FontSize = 11,
+            [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("App.TextMuted"),
+        });
+        annotation.Children.Add(new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("AnnotationText"),
+            FontSize = 12,
+            TextWrapping = TextWrapping.Wrap,
+            [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("App.Accent"),
+        });
+        column.Children.Add(annotation);
+
         column.Children.Add(BuildAttachments());
 
         column.Children.Add(new Border
@@ -602,6 +619,17 @@ public partial class ChatView : UserControl
             [!Button.CommandParameterProperty] = new Binding(),
             [ToolTip.TipProperty] = "Sil",
             Content = new MaterialIcon { Kind = (MaterialIconKind)2388, Width = 14, Height = 14 },
+        });
+        // Only a meeting's chat sets AnnotateMessageCommand and CanAnnotateMessage.
+        tools.Children.Add(new Button
+        {
+            Classes = { "chat-icon" },
+            Margin = new Thickness(0),
+            [!Visual.IsVisibleProperty] = ViewModelBinding("CanAnnotateMessage"),
+            [!Button.CommandProperty] = ViewModelBinding("AnnotateMessageCommand"),
+            [!Button.CommandParameterProperty] = new Binding(),
+            [ToolTip.TipProperty] = "Karar olarak kaydet",
+            Content = new MaterialIcon { Kind = MaterialIconKind.Gavel, Width = 14, Height = 14 },
         });
         tools.Children.Add(new Button
         {

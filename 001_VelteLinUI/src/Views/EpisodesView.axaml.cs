@@ -379,7 +379,16 @@ public partial class EpisodesView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         title.Bind(TextBlock.TextProperty, new Binding("Name"));
-        content.Children.Add(title);
+        var closeButton = new Button
+        {
+            Classes = { "quiet" },
+            Content = new MaterialIcon { Kind = MaterialIconKind.Close, Width = 16, Height = 16 },
+            VerticalAlignment = VerticalAlignment.Top
+        };
+        closeButton.Bind(Button.CommandProperty, CreatePageCommandBinding("ClearSelectionCommand"));
+        ToolTip.SetTip(closeButton, "Kapat");
+        DockPanel.SetDock(closeButton, Dock.Right);
+        content.Children.Add(new DockPanel { Children = { closeButton, title } });
 
         var status = new TextBlock { Opacity = 0.7 };
         status.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
