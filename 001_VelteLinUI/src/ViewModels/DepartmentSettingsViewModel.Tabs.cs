@@ -5,7 +5,7 @@ using VelteLin.UI.Services;
 
 namespace VelteLin.UI.ViewModels;
 
-/// <summary>Lazy tab loading, and the loading of the tags, roles and stops tabs.</summary>
+/// <summary>Lazy tab loading, and the tags, roles and stops tabs.</summary>
 public sealed partial class DepartmentSettingsViewModel
 {
     /// <summary>Loads a tab's data the first time it is shown for the open department; a failed
@@ -52,6 +52,25 @@ public sealed partial class DepartmentSettingsViewModel
 
     [RelayCommand]
     private Task RefreshTagsAsync() => RunAsync(LoadTagsAsync, "Etiketler yenilendi.");
+
+    [RelayCommand]
+    private Task AddTagAsync() => RunAsync(async () =>
+    {
+        if (string.IsNullOrWhiteSpace(NewTagName))
+            return;
+        await _services.ApiClient.CreateAdminTagAsync(NewTagName.Trim(), DepartmentId);
+        NewTagName = string.Empty;
+        await LoadTagsAsync();
+    }, "Etiket eklendi.");
+
+    [RelayCommand]
+    private Task DeleteTagAsync(AdminTag? tag) => RunAsync(async () =>
+    {
+        if (tag is null)
+            return;
+        await _services.ApiClient.DeleteAdminTagAsync(tag.Id, DepartmentId);
+        await LoadTagsAsync();
+    }, "Etiket silindi.");
 
     // ---- Roles ----
 
@@ -146,6 +165,56 @@ public sealed partial class DepartmentSettingsViewModel
             HasRoleControlChanges = RoleControlOptions.Any(o => o.IsDirty);
     }
 
+    [RelayCommand]
+    private Task AddRoleAsync() => RunAsync(async () =>
+    {
+        if (string.IsNullOrWhiteSpace(NewRoleName))
+            return;
+        var created = await _services.ApiClient.CreateAdminRoleAsync(new AdminRoleCreateRequest
+        {
+            Name = NewRoleName.Trim(),
+            Description = string.IsNullOrWhiteSpace(NewRoleDescription) ? null : NewRoleDescription.Trim(),
+            DepartmentId = DepartmentId,
+        });
+        NewRoleName = string.Empty;
+        NewRoleDescription = string.Empty;
+        await LoadRolesAsync();
+        SelectedRole = Roles.FirstOrDefault(r => r.Id == created.Id) ?? SelectedRole;
+    }, "Rol eklendi.");
+
+    [RelayCommand]
+    private Task SaveRoleControlsAsync() => RunAsync(async () =>
+    {
+        if (SelectedRole is null || SelectedRole.IsSystemAdmin)
+            return;
+        await _services.ApiClient.UpdateAdminRoleAsync(SelectedRole.Id, new AdminRoleUpdateRequest
+        {
+            ControlledRoleIds = RoleControlOptions.Where(o => o.IsSelected).Select(o => o.RoleId).ToList(),
+        });
+        await LoadRolesAsync();
+    }, "Rol yönetimi kaydedildi.");
+
+    [RelayCommand]
+    private Task MoveRoleUpAsync() => MoveRoleAsync(-1);
+
+    [RelayCommand]
+    private Task MoveRoleDownAsync() => MoveRoleAsync(1);
+
+    /// <summary>Swaps the selected role with its neighbour and sends the whole department order.</summary>
+    private Task MoveRoleAsync(int delta) => RunAsync(async () =>
+    {
+        if (SelectedRole is not { IsSystemAdmin: false } role)
+            return;
+        var order = Roles.Select(r => r.Id).ToList();
+        var index = order.IndexOf(role.Id);
+        var target = index + delta;
+        if (index < 0 || target < 0 || target >= order.Count)
+            return;
+        (order[index], order[target]) = (order[target], order[index]);
+        await _services.ApiClient.ReorderAdminRolesAsync(order, DepartmentId);
+        await LoadRolesAsync();
+    }, "Rol sırası güncellendi.");
+
     // ---- Stops ----
 
     /// <summary>Stops in order, and every template task (as "section · task") for the stop's
@@ -168,4 +237,35 @@ public sealed partial class DepartmentSettingsViewModel
 
     [RelayCommand]
     private Task RefreshDepartmentStopsAsync() => RunAsync(LoadDepartmentStopsAsync, "Duraklar yenilendi.");
+
+    /// <summary>Clears the selection so the editor makes a new stop.</summary>
+    [RelayCommand]
+    private void NewDepartmentStop() => SelectedDepartmentStop = null;
+
+    /// <summary>Saves the editor as the selected stop, or as a new one when none is selected.</summary>
+    [RelayCommand]
+    private Task SaveDepartmentStopAsync() => RunAsync(async () =>
+    {
+        if (string.IsNullOrWhiteSpace(DepartmentStopName))
+            return;
+        var saved = await _services.ApiClient.SaveDepartmentStopAsync(DepartmentId, SelectedDepartmentStop?.Id,
+            new SaveDepartmentStopRequest
+            {
+                Name = DepartmentStopName.Trim(),
+                TemplateTaskIds = StopTemplateTasks.Where(t => t.IsSelected).Select(t => t.Id).ToList(),
+            });
+        await LoadDepartmentStopsAsync();
+        SelectedDepartmentStop = DepartmentStops.FirstOrDefault(s => s.Id == saved?.Id);
+    }, "Durak kaydedildi.");
+
+    [RelayCommand]
+    private Task DeleteDepartmentStopAsync(DepartmentStop? stop) => RunAsync(async () =>
+    {
+        if ((stop ?? SelectedDepartmentStop) is not { } target)
+            return;
+        await _services.ApiClient.DeleteDepartmentStopAsync(DepartmentId, target.Id);
+        if (SelectedDepartmentStop?.Id == target.Id)
+            SelectedDepartmentStop = null;
+        await LoadDepartmentStopsAsync();
+    }, "Durak silindi.");
 }

@@ -51,6 +51,8 @@ public partial class DepartmentSettingsView : UserControl
         RolePermissionList.ItemTemplate = new FuncDataTemplate<RolePermissionRow>((_, _) => BuildCascadingToggle());
         WriteRoleList.ItemTemplate = new FuncDataTemplate<FolderWriteRoleRow>((_, _) => BuildRoleGroupRow());
         ArchiveList.ItemTemplate = CreateFolderRuleTemplate();
+        RoleControlList.ItemTemplate = new FuncDataTemplate<RoleControlOption>((_, _) => BuildRoleToggle());
+        RoleControlList.ItemsPanel = new FuncTemplate<Panel>(() => new WrapPanel());
         // A press armed on a folder row starts its drag wherever in the settings the pointer moves.
         PointerMoved += (_, e) => SettingsDragMonitorAsync(e);
         SizeChanged += (_, _) =>
