@@ -7,6 +7,7 @@ using VelteLin.Core.Models;
 using VelteLin.Core.Services;
 using VelteLin.UI.Modules;
 using VelteLin.UI.Services;
+using VelteLin.UI.ViewModels.Overlays;
 using VelteLin.UI.ViewModels.Pages;
 
 namespace VelteLin.UI.ViewModels;
@@ -53,6 +54,9 @@ public partial class MainShellViewModel : ViewModelBase, IShellHost, IAsyncDispo
         services.UserEvents.NotificationReceived += OnNotificationReceived;
         services.OsNotifications.NotificationClicked += OnOsNotificationClicked;
         UserDirectory.Shared(services).OpenDirectMessage = id => Dispatch(ShellIntents.DmOpen, id);
+        SupervisionProfile = new SupervisionProfileViewModel(services);
+        UserDirectory.Shared(services).OpenSupervisionProfile = SupervisionProfile.OpenAsync;
+        UserDirectory.Shared(services).OpenScopedSupervisionProfile = SupervisionProfile.OpenScopedAsync;
         _sessionTracker = new SessionTracker(services);
         _sessionTracker.Start();
         _ = StartAsync();
@@ -61,6 +65,8 @@ public partial class MainShellViewModel : ViewModelBase, IShellHost, IAsyncDispo
     public AppServices Services { get; }
 
     public DepartmentSettingsViewModel DepartmentSettings { get; }
+
+    public SupervisionProfileViewModel SupervisionProfile { get; }
 
     public string UserName => Services.AuthService.CurrentUser?.DisplayName ?? string.Empty;
 
