@@ -288,7 +288,7 @@ public partial class AdminViewModel : ViewModelBase
         var normalized = target switch
         {
             AdminSection.LoginSecurity => AdminSection.Security,
-            AdminSection.Trash or AdminSection.StoragePath or AdminSection.StorageCleanup => AdminSection.Storage,
+            AdminSection.Trash or AdminSection.StoragePath or AdminSection.StorageCleanup or AdminSection.S3 => AdminSection.Storage,
             AdminSection.SidebarNav => AdminSection.ProjectViews,
             AdminSection.ErrorLogs or AdminSection.Activity or AdminSection.Server => AdminSection.Reports,
             AdminSection.Announcements or AdminSection.Presence => AdminSection.Notifications,

@@ -73,9 +73,10 @@ public partial class AdminViewModel : ViewModelBase
                 case AdminSection.Trash:
                 case AdminSection.StoragePath:
                 case AdminSection.StorageCleanup:
-                    // Those legacy nodes now open the Storage page's own tabs.
+                    // Those legacy nodes now open the Storage page's own tabs; its S3 card comes
+                    // with the workers' status.
                     if (StorageTab == "trash") await LoadTrashAsync();
-                    else await LoadStorageAsync();
+                    else { await LoadStorageAsync(); await LoadWorkersAsync(); }
                     break;
                 case AdminSection.Workers:
                     await LoadWorkersAsync();
