@@ -194,8 +194,15 @@ public sealed partial class Store
         SupervisionTask T(ProjectTask t) => new()
         {
             Id = t.Id, Title = t.Title, ProjectName = Proj(t.ProjectId)?.Name, StatusLabel = t.Status, ApprovalStatus = t.DoneApprovalStatus,
-            DueDate = t.DueDate is null ? null : Dt(t.DueDate), ChangedAt = Dt(t.StatusChangedAt),
+            DueDate = t.DueDate is null ? null : Dt(t.DueDate), ChangedAt = Dt(t.StatusChangedAt), ScheduleState = Schedule(t),
         };
+        // Against the due day: an open task is late once the day has passed; a done one is ahead
+        // when it was finished before the day, late when after it.
+        string? Schedule(ProjectTask t) => t.DueDate is null ? null
+            : (Completed(t) ? Dt(t.StatusChangedAt).UtcDateTime.Date : DateTime.UtcNow.Date).CompareTo(Dt(t.DueDate).UtcDateTime.Date) switch
+            {
+                > 0 => "late", < 0 when Completed(t) => "ahead", _ => "on_time",
+            };
         bool Within(ProjectTask t, int days) => Dt(t.StatusChangedAt) > DateTimeOffset.UtcNow.AddDays(-days);
         return new SupervisionProfile
         {

@@ -96,6 +96,35 @@ public sealed class AdminPageTests(StubFixture stub)
     });
 
     [Fact]
+    public Task A_tag_added_in_department_settings_is_offered_to_the_files_and_an_empty_name_is_refused() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var department = await DepartmentAsync(admin, Features.FilesFolderTemplate);
+        var settings = Settings(admin);
+        settings.Open(department);
+        settings.SelectTabCommand.Execute(DepartmentSettingsViewModel.TabTags);
+        Assert.True(settings.ShowTags);
+
+        settings.NewTagName = "  ";
+        Assert.False(settings.CanAddTag);
+        await settings.AddTagCommand.ExecuteAsync(null);
+        Assert.Empty(await admin.ApiClient.ListTagsAsync(department.Id));
+
+        var name = "Onaylı " + Tag();
+        settings.NewTagName = " " + name + " ";
+        await settings.AddTagCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, settings.ErrorMessage);
+        Assert.Equal(string.Empty, settings.NewTagName);
+        var tag = Assert.Single(settings.Tags);
+        Assert.Equal(name, tag.Name);
+        Assert.Equal([name], (await admin.ApiClient.ListTagsAsync(department.Id)).Select(t => t.Name));
+
+        await settings.DeleteTagCommand.ExecuteAsync(tag);
+        Assert.Empty(settings.Tags);
+        Assert.Empty(await admin.ApiClient.ListTagsAsync(department.Id));
+    });
+
+    [Fact]
     public Task An_announcement_is_posted_for_everyone() => HeadlessUi.RunAsync(async () =>
     {
         var admin = await stub.Server.AdminAsync();

@@ -3,6 +3,7 @@ using VelteLin.Core.Models;
 using VelteLin.Tests.Stub;
 using VelteLin.Tests.UI;
 using VelteLin.UI.Modules;
+using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels;
 using VelteLin.UI.ViewModels.Pages;
 using static VelteLin.Tests.Pages.PageTestKit;
@@ -109,6 +110,41 @@ public sealed class ShellHostTests(StubFixture stub)
         shell.Dispatch(ShellIntents.SessionLogout);
         await Until(() => !admin.AuthService.IsAuthenticated);
         Assert.Null(admin.AuthService.CurrentUser);
+    });
+
+    [Fact]
+    public Task A_supervision_profile_opened_from_the_directory_shows_in_the_shell_with_the_persons_late_task() => HeadlessUi.RunAsync(async () =>
+    {
+        var ece = await stub.Server.NewUserAsync("Ece " + Tag());
+        var eceId = ece.AuthService.CurrentUser!.Id;
+        var admin = await stub.Server.AdminAsync();
+        var department = await DepartmentAsync(admin, "projects");
+        await admin.ApiClient.AdminSetDepartmentMembersAsync(department.Id, new SetDepartmentMembersRequest
+        {
+            UserIds = [admin.AuthService.CurrentUser!.Id, eceId],
+        });
+        var project = await admin.ApiClient.CreateProjectAsync(new CreateProjectRequest { Name = "Pilot " + Tag(), DepartmentId = department.Id });
+        await admin.ApiClient.CreateTaskAsync(new CreateTaskRequest
+        {
+            ProjectId = project.Id, Title = "Layout", AssigneeId = eceId, DueDate = DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd"),
+        });
+        await using var shell = await ShellAsync(admin, department.Id);
+
+        var directory = UserDirectory.Shared(admin);
+        await directory.EnsureLoadedAsync();
+        var person = directory.Resolve(eceId, null);
+        Assert.True(person.CanViewSupervision);
+        await person.OpenSupervisionProfileCommand.ExecuteAsync(null);
+
+        var profile = shell.SupervisionProfile;
+        Assert.True(profile.IsVisible);
+        Assert.Same(person, profile.Person);
+        await Until(() => profile.HasProfile);
+        Assert.Null(profile.ErrorMessage);
+        Assert.Equal("1 Gecikmiş", profile.LateLabel);
+        Assert.Equal(["Layout"], profile.OpenTasks.Select(t => t.Title));
+        profile.CloseCommand.Execute(null);
+        Assert.False(profile.IsVisible);
     });
 
     private static ShellNavItem Nav(ShellNavItemViewModel item) =>
