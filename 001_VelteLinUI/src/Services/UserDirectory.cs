@@ -141,6 +141,13 @@ public sealed class UserDirectory
                 foreach (UserSummary u in users.OrderBy(u => u.DisplayName, StringComparer.CurrentCultureIgnoreCase))
                 {
                     if (string.IsNullOrWhiteSpace(u.Id)) continue;
+                    // A person still listed from before a Reset keeps that entry instead of a second one.
+                    if (Users.FirstOrDefault(x => x.UserId == u.Id) is { } kept)
+                    {
+                        kept.SetPresence(presence.GetValueOrDefault(u.Id) ?? u.ManualStatus);
+                        _byId[u.Id] = kept;
+                        continue;
+                    }
                     DirectoryUserViewModel vm = new(u.Id,
                         string.IsNullOrWhiteSpace(u.DisplayName) ? u.Email : u.DisplayName,
                         u.AvatarPath, PickBrush(u.Id), RolePalette.Resolve(u), this);

@@ -200,20 +200,25 @@ public sealed partial class DepartmentSettingsViewModel
     [RelayCommand]
     private Task MoveRoleDownAsync() => MoveRoleAsync(1);
 
-    /// <summary>Swaps the selected role with its neighbour and sends the whole department order.</summary>
-    private Task MoveRoleAsync(int delta) => RunAsync(async () =>
+    /// <summary>Swaps the selected role with its neighbour and sends the whole department order; a
+    /// move past either end is refused before RunAsync, so no success is shown for it.</summary>
+    private Task MoveRoleAsync(int delta)
     {
-        if (SelectedRole is not { IsSystemAdmin: false } role)
-            return;
         var order = Roles.Select(r => r.Id).ToList();
-        var index = order.IndexOf(role.Id);
+        var index = SelectedRole is { IsSystemAdmin: false } role ? order.IndexOf(role.Id) : -1;
         var target = index + delta;
         if (index < 0 || target < 0 || target >= order.Count)
-            return;
+        {
+            StatusMessage = string.Empty;
+            return Task.CompletedTask;
+        }
         (order[index], order[target]) = (order[target], order[index]);
-        await _services.ApiClient.ReorderAdminRolesAsync(order, DepartmentId);
-        await LoadRolesAsync();
-    }, "Rol sırası güncellendi.");
+        return RunAsync(async () =>
+        {
+            await _services.ApiClient.ReorderAdminRolesAsync(order, DepartmentId);
+            await LoadRolesAsync();
+        }, "Rol sırası güncellendi.");
+    }
 
     // ---- Stops ----
 
@@ -242,21 +247,28 @@ public sealed partial class DepartmentSettingsViewModel
     [RelayCommand]
     private void NewDepartmentStop() => SelectedDepartmentStop = null;
 
-    /// <summary>Saves the editor as the selected stop, or as a new one when none is selected.</summary>
+    /// <summary>Saves the editor as the selected stop, or as a new one when none is selected; an
+    /// empty name is refused before RunAsync, so no success is shown for it.</summary>
     [RelayCommand]
-    private Task SaveDepartmentStopAsync() => RunAsync(async () =>
+    private Task SaveDepartmentStopAsync()
     {
         if (string.IsNullOrWhiteSpace(DepartmentStopName))
-            return;
-        var saved = await _services.ApiClient.SaveDepartmentStopAsync(DepartmentId, SelectedDepartmentStop?.Id,
-            new SaveDepartmentStopRequest
-            {
-                Name = DepartmentStopName.Trim(),
-                TemplateTaskIds = StopTemplateTasks.Where(t => t.IsSelected).Select(t => t.Id).ToList(),
-            });
-        await LoadDepartmentStopsAsync();
-        SelectedDepartmentStop = DepartmentStops.FirstOrDefault(s => s.Id == saved?.Id);
-    }, "Durak kaydedildi.");
+        {
+            StatusMessage = string.Empty;
+            return Task.CompletedTask;
+        }
+        return RunAsync(async () =>
+        {
+            var saved = await _services.ApiClient.SaveDepartmentStopAsync(DepartmentId, SelectedDepartmentStop?.Id,
+                new SaveDepartmentStopRequest
+                {
+                    Name = DepartmentStopName.Trim(),
+                    TemplateTaskIds = StopTemplateTasks.Where(t => t.IsSelected).Select(t => t.Id).ToList(),
+                });
+            await LoadDepartmentStopsAsync();
+            SelectedDepartmentStop = DepartmentStops.FirstOrDefault(s => s.Id == saved?.Id);
+        }, "Durak kaydedildi.");
+    }
 
     [RelayCommand]
     private Task DeleteDepartmentStopAsync(DepartmentStop? stop) => RunAsync(async () =>

@@ -214,6 +214,75 @@ public partial class FileExplorerView : UserControl
     }
 
     /// <summary>
+    /// Builds one row of the list layout: the item's type icon, name, kind and size on one line,
+    /// with the same tap, double tap, context menu and overflow menu as a card.
+    /// </summary>
+    private Control BuildFileRow()
+    {
+        var row = new Border
+        {
+            Margin = new Thickness(0, 0, 0, 6),
+            Cursor = new Cursor(StandardCursorType.Hand),
+        };
+        row.Classes.Add("files-card");
+        row.AddHandler(InputElement.TappedEvent, OnCardTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        row.AddHandler(InputElement.DoubleTappedEvent, OnItemDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+
+        var contextMenu = new ContextMenu { PlacementTarget = row };
+        row.ContextMenu = contextMenu;
+        contextMenu.Classes.Add("files-context");
+        contextMenu.Opening += OnCardContextMenuOpening;
+        AddItemMenuEntries(contextMenu.Items, includeDepartmentShare: true);
+
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,120,90,Auto"), ColumnSpacing = 12 };
+        row.Child = grid;
+
+        var iconPanel = new Panel { VerticalAlignment = VerticalAlignment.Center };
+        var folderIcon = CreateTypeIcon(MaterialIconKind.Folder, 20, "IsFolderLike");
+        folderIcon.Bind(MaterialIcon.ForegroundProperty, folderIcon.GetResourceObservable("App.Accent"));
+        iconPanel.Children.Add(folderIcon);
+        var fileIcon = CreateTypeIcon(MaterialIconKind.File, 20, "!IsFolderLike");
+        fileIcon.Bind(MaterialIcon.ForegroundProperty, fileIcon.GetResourceObservable("App.TextMuted"));
+        iconPanel.Children.Add(fileIcon);
+        grid.Children.Add(iconPanel);
+
+        var nameText = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.ForegroundProperty, nameText.GetResourceObservable("App.TextPrimary"));
+        Grid.SetColumn(nameText, 1);
+        grid.Children.Add(nameText);
+
+        var kindText = CreateDetailText("KindLabel", 12);
+        kindText.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(kindText, 2);
+        grid.Children.Add(kindText);
+
+        var sizeText = CreateDetailText("SizeLabel", 12);
+        sizeText.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(sizeText, 3);
+        grid.Children.Add(sizeText);
+
+        var moreButton = new Button { Width = 28, Height = 28 };
+        moreButton.Classes.Add("files-icon");
+        moreButton.Bind(Button.CommandProperty, RootBinding("SelectItemCommand"));
+        moreButton.Bind(Button.CommandParameterProperty, new Binding());
+        var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
+        flyout.FlyoutPresenterClasses.Add("files-context");
+        AddItemMenuEntries(flyout.Items, includeDepartmentShare: false);
+        moreButton.Flyout = flyout;
+        moreButton.Content = new MaterialIcon { Kind = MaterialIconKind.DotsVertical, Width = 16, Height = 16 };
+        Grid.SetColumn(moreButton, 4);
+        grid.Children.Add(moreButton);
+
+        return row;
+    }
+
+    /// <summary>
     /// Fills a context menu or flyout with the same entries; the item-level bindings resolve
     /// against whichever ExplorerItemViewModel that menu's DataContext holds.
     /// </summary>

@@ -18,6 +18,7 @@ public partial class FileExplorerView : UserControl
     {
         InitializeComponent();
         ItemsList.ItemTemplate = new FuncDataTemplate<ExplorerItemViewModel>((_, _) => BuildFileCard());
+        ListRows.ItemTemplate = new FuncDataTemplate<ExplorerItemViewModel>((_, _) => BuildFileRow());
         FileTagsList.ItemsPanel = CreateTagPanelTemplate();
         FileTagsList.ItemTemplate = CreateTagBadgeTemplate();
         AvailableTagsList.ItemsPanel = CreateSuggestionPanelTemplate();

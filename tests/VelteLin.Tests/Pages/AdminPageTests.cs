@@ -125,6 +125,29 @@ public sealed class AdminPageTests(StubFixture stub)
     });
 
     [Fact]
+    public Task A_stop_without_a_name_and_the_last_role_moved_down_are_refused_without_a_success_message() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var department = await DepartmentAsync(admin, "project.stops");
+        var settings = Settings(admin);
+        settings.Open(department);
+        settings.SelectTabCommand.Execute(DepartmentSettingsViewModel.TabRoles);
+        settings.NewRoleName = "Animatör";
+        await settings.AddRoleCommand.ExecuteAsync(null);
+        Assert.Equal("Rol eklendi.", settings.StatusMessage);
+        settings.SelectedRole = settings.Roles.Last();
+        await settings.MoveRoleDownCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, settings.StatusMessage);
+
+        settings.SelectTabCommand.Execute(DepartmentSettingsViewModel.TabStops);
+        await Until(() => settings.StopsLoaded);
+        settings.DepartmentStopName = " ";
+        await settings.SaveDepartmentStopCommand.ExecuteAsync(null);
+        Assert.Equal(string.Empty, settings.StatusMessage);
+        Assert.Empty(await admin.ApiClient.ListDepartmentStopsAsync(department.Id));
+    });
+
+    [Fact]
     public Task An_announcement_is_posted_for_everyone() => HeadlessUi.RunAsync(async () =>
     {
         var admin = await stub.Server.AdminAsync();

@@ -43,6 +43,23 @@ public sealed class FileReviewPageTests(StubFixture stub)
     });
 
     [Fact]
+    public Task Files_staged_on_a_comment_are_stored_under_their_own_names() => HeadlessUi.RunAsync(async () =>
+    {
+        var user = await stub.Server.NewUserAsync("Deniz");
+        var fileId = await UploadAsync(user, "layout.png", "not really a picture");
+        var asset = OpenAsset(user, fileId, []);
+        await PageTestKit.Until(() => !asset.IsLoading);
+        foreach (var name in new[] { "l_grid_c.png", "notlar.txt" })
+            asset.PendingAttachments.Add(new(new() { Name = name, OpenReadAsync = _ => Task.FromResult<Stream>(new MemoryStream([1, 2])) }));
+
+        await asset.AddCommentCommand.ExecuteAsync(null);
+
+        var again = OpenAsset(user, fileId, []);
+        await PageTestKit.Until(() => !again.IsLoading);
+        Assert.Equal(["l_grid_c.png", "notlar.txt"], Assert.Single(again.Comments).Attachments.Select(a => a.Name));
+    });
+
+    [Fact]
     public Task A_comment_added_at_a_timecode_in_video_review_reaches_another_reviewer_in_timecode_order() => HeadlessUi.RunAsync(async () =>
     {
         var director = await stub.Server.NewUserAsync("Yönetmen");

@@ -47,6 +47,21 @@ public sealed class SharedLayerStubTests(StubFixture stub)
     });
 
     [Fact]
+    public Task After_a_reset_the_directory_reloads_each_person_once_in_the_same_entry() => HeadlessUi.RunAsync(async () =>
+    {
+        var amy = await stub.Server.NewUserAsync($"Amy {Guid.NewGuid():N}");
+        var directory = UserDirectory.Shared(amy);
+        await directory.EnsureLoadedAsync();
+        var shown = directory.Users.ToList();
+
+        directory.Reset();
+        await directory.EnsureLoadedAsync();
+
+        Assert.Equal(shown, directory.Users);
+        Assert.Same(shown[0], directory.Resolve(shown[0].UserId, null));
+    });
+
+    [Fact]
     public Task A_comment_posts_through_its_source_with_the_mentioned_user_who_is_notified() => HeadlessUi.RunAsync(async () =>
     {
         var tag = Guid.NewGuid().ToString("N")[..6];

@@ -35,7 +35,7 @@ public sealed class FilesViewTests(StubFixture stub)
     private static Point PointOnCard(Window window, string name)
     {
         var card = window.GetVisualDescendants().OfType<Border>()
-            .First(b => b.Classes.Contains("files-card") && b.DataContext is ExplorerItemViewModel item && item.Name == name);
+            .First(b => b.IsEffectivelyVisible && b.Classes.Contains("files-card") && b.DataContext is ExplorerItemViewModel item && item.Name == name);
         return card.TranslatePoint(new Point(card.Bounds.Width / 2, card.Bounds.Height - 4), window)!.Value;
     }
 
@@ -66,6 +66,25 @@ public sealed class FilesViewTests(StubFixture stub)
         Click(window, image);
 
         await Until(() => explorer.MediaViewer.IsVisible);
+        window.Close();
+    });
+
+    [Fact]
+    public Task In_the_list_layout_items_are_rows_one_under_another_and_a_click_on_a_folder_row_enters_it() => HeadlessUi.RunAsync(async () =>
+    {
+        var admin = await stub.Server.AdminAsync();
+        var parent = await admin.ApiClient.CreateFolderAsync(new() { Name = $"Shots {Tag()}" });
+        var child = await admin.ApiClient.CreateFolderAsync(new() { Name = "Layouts", ParentId = parent.Id });
+        await admin.ApiClient.CreateFolderAsync(new() { Name = "Renders", ParentId = parent.Id });
+        var (window, explorer) = await ShowInFolderAsync(admin, parent.Id);
+
+        explorer.SetViewLayoutCommand.Execute("list");
+        Dispatcher.UIThread.RunJobs();
+        var (layouts, renders) = (PointOnCard(window, "Layouts"), PointOnCard(window, "Renders"));
+        Assert.True(layouts.Y < renders.Y && layouts.X == renders.X);
+        Click(window, layouts);
+
+        await Until(() => explorer.CurrentFolderId == child.Id);
         window.Close();
     });
 

@@ -781,7 +781,7 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
 
                 // Attachments are uploaded to the same folder as the reviewed asset; the folder is
                 // null if the asset loaded without one.
-                var uploaded = await _services.ApiClient.UploadFileAsync(tempPath, _assetFolderId);
+                var uploaded = await _services.ApiClient.UploadFileAsync(tempPath, _assetFolderId, fileName: pending.Name);
                 ids.Add(uploaded.Id);
             }
             finally
