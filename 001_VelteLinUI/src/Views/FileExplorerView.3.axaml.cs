@@ -39,14 +39,7 @@ public partial class FileExplorerView : UserControl
         card.AddHandler(InputElement.TappedEvent, OnCardTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         card.AddHandler(InputElement.DoubleTappedEvent, OnItemDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-        // The Opening handler finds the card (and so its item) through PlacementTarget.
-        var contextMenu = new ContextMenu { PlacementTarget = card };
-        card.ContextMenu = contextMenu;
-        contextMenu.Classes.Add("files-context");
-        contextMenu.Opening += OnCardContextMenuOpening;
-        // Only the context menu gets the cross-department entry; the overflow flyout is built
-        // without it.
-        AddItemMenuEntries(contextMenu.Items, includeDepartmentShare: true);
+        AttachItemContextMenu(card);
 
         // DockPanel children are docked in the order they are added, so the sequence below sets
         // the layout. The button takes the top, the text lines stack up from the bottom, and the
@@ -54,26 +47,11 @@ public partial class FileExplorerView : UserControl
         var panel = new DockPanel { LastChildFill = true };
         card.Child = panel;
 
-        var moreButton = new Button
-        {
-            Width = 28,
-            Height = 28,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 0, 0, 2),
-        };
+        var moreButton = CreateMoreButton();
+        moreButton.HorizontalAlignment = HorizontalAlignment.Right;
+        moreButton.Margin = new Thickness(0, 0, 0, 2);
         panel.Children.Add(moreButton);
         DockPanel.SetDock(moreButton, Dock.Top);
-        moreButton.Classes.Add("files-icon");
-        // The overflow button first runs SelectItemCommand with its own item, so the item is
-        // selected when the flyout opens.
-        moreButton.Bind(Button.CommandProperty, RootBinding("SelectItemCommand"));
-        // An empty Binding passes the whole ExplorerItemViewModel as the command parameter.
-        moreButton.Bind(Button.CommandParameterProperty, new Binding());
-        var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
-        flyout.FlyoutPresenterClasses.Add("files-context");
-        AddItemMenuEntries(flyout.Items, includeDepartmentShare: false);
-        moreButton.Flyout = flyout;
-        moreButton.Content = new MaterialIcon { Kind = MaterialIconKind.DotsVertical, Width = 16, Height = 16 };
 
         // Added first among the bottom-docked children, so the modified text sits lowest;
         // favourite badge, status, size and name stack above it in that order.
@@ -228,11 +206,7 @@ public partial class FileExplorerView : UserControl
         row.AddHandler(InputElement.TappedEvent, OnCardTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         row.AddHandler(InputElement.DoubleTappedEvent, OnItemDoubleTapped, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
-        var contextMenu = new ContextMenu { PlacementTarget = row };
-        row.ContextMenu = contextMenu;
-        contextMenu.Classes.Add("files-context");
-        contextMenu.Opening += OnCardContextMenuOpening;
-        AddItemMenuEntries(contextMenu.Items, includeDepartmentShare: true);
+        AttachItemContextMenu(row);
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,120,90,Auto"), ColumnSpacing = 12 };
         row.Child = grid;
@@ -267,19 +241,42 @@ public partial class FileExplorerView : UserControl
         Grid.SetColumn(sizeText, 3);
         grid.Children.Add(sizeText);
 
+        var moreButton = CreateMoreButton();
+        Grid.SetColumn(moreButton, 4);
+        grid.Children.Add(moreButton);
+
+        return row;
+    }
+
+    /// <summary>The item's context menu, shared by a card and a list row.</summary>
+    private void AttachItemContextMenu(Control target)
+    {
+        // The Opening handler finds the card (and so its item) through PlacementTarget.
+        var contextMenu = new ContextMenu { PlacementTarget = target };
+        target.ContextMenu = contextMenu;
+        contextMenu.Classes.Add("files-context");
+        contextMenu.Opening += OnCardContextMenuOpening;
+        // Only the context menu gets the cross-department entry; the overflow flyout is built
+        // without it.
+        AddItemMenuEntries(contextMenu.Items, includeDepartmentShare: true);
+    }
+
+    /// <summary>The item's overflow button with its flyout, shared by a card and a list row.</summary>
+    private Button CreateMoreButton()
+    {
         var moreButton = new Button { Width = 28, Height = 28 };
         moreButton.Classes.Add("files-icon");
+        // The overflow button first runs SelectItemCommand with its own item, so the item is
+        // selected when the flyout opens.
         moreButton.Bind(Button.CommandProperty, RootBinding("SelectItemCommand"));
+        // An empty Binding passes the whole ExplorerItemViewModel as the command parameter.
         moreButton.Bind(Button.CommandParameterProperty, new Binding());
         var flyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
         flyout.FlyoutPresenterClasses.Add("files-context");
         AddItemMenuEntries(flyout.Items, includeDepartmentShare: false);
         moreButton.Flyout = flyout;
         moreButton.Content = new MaterialIcon { Kind = MaterialIconKind.DotsVertical, Width = 16, Height = 16 };
-        Grid.SetColumn(moreButton, 4);
-        grid.Children.Add(moreButton);
-
-        return row;
+        return moreButton;
     }
 
     /// <summary>
