@@ -396,9 +396,12 @@ public static class DailyReportMarkdownHelper
 
             // People without activity get no file. Their count still appears in the scope file's
             // "of N" total.
+            var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var user in report.Users.Where(UserHasDailyActivity))
             {
                 var fileName = DailyReportFileName(report.Date, user.UserName);
+                for (var n = 2; !usedNames.Add(fileName); n++)
+                    fileName = DailyReportFileName(report.Date, $"{user.UserName} {n}");
                 var userEntry = archive.CreateEntry(fileName);
                 // The writer is disposed at the end of each iteration, which flushes and closes
                 // this entry before the next CreateEntry. In Create mode only one entry stream may
