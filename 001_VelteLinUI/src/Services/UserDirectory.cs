@@ -155,6 +155,9 @@ public sealed class UserDirectory
                     _byId[u.Id] = vm;
                     Users.Add(vm);
                 }
+                // People the reload no longer lists, such as the previous department's, leave Users.
+                foreach (DirectoryUserViewModel gone in Users.Where(x => !users.Any(u => u.Id == x.UserId)).ToList())
+                    Users.Remove(gone);
             });
 
             // Set only after the UI-thread fill finishes, so IsLoaded never reports true while
