@@ -88,7 +88,7 @@ internal static class WindowsToastNotifications
             // The handler captures this toast's payload but reads _activated when the click
             // happens, so it uses whichever callback is registered at that time. Exceptions from
             // the callback are swallowed so they cannot escape the WinRT event.
-            var handler = new EventHandler((_, _) =>
+            var handler = new Action<object, object>((_, _) =>
             {
                 try
                 {
@@ -98,7 +98,8 @@ internal static class WindowsToastNotifications
                 {
                 }
             });
-            activatedEvent.AddEventHandler(notification, handler);
+            activatedEvent.AddEventHandler(notification,
+                Delegate.CreateDelegate(activatedEvent.EventHandlerType!, handler.Target, handler.Method));
         }
 
         // The overload that takes an app id is preferred. A parameterless overload is the
