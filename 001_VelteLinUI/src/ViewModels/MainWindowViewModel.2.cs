@@ -96,12 +96,13 @@ namespace VelteLin.UI.ViewModels
             // The login sync gets at most 15 seconds; after that startup continues without waiting
             // for it.
             var loginTimeoutTask = Task.Delay(TimeSpan.FromSeconds(15));
-            var loginOk = await Task.WhenAny(activeResponsesTask, loginTimeoutTask) == activeResponsesTask;
+            var loginOk = await Task.WhenAny(activeResponsesTask, loginTimeoutTask) == activeResponsesTask
+                && activeResponsesTask.Status == TaskStatus.RanToCompletion;
             if (!loginOk)
             {
                 // The abandoned task can still fail later; reading its Exception marks it observed
                 // so it does not raise an unobserved task exception.
-                _ = activeResponsesTask.ContinueWith(t => { _ = t.Exception; },
+                _ = activeResponsesTask.ContinueWith(t => { LogService.Log($"[SetUp] Errore LoginSync: {t.Exception?.GetBaseException().Message}"); },
                     TaskContinuationOptions.OnlyOnFaulted);
                 LogService.Log("[SetUp] TIMEOUT LoginSync - navigazione a Login");
             }
