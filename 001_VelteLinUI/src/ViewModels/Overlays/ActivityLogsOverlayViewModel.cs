@@ -12,6 +12,8 @@ public partial class ActivityLogsOverlayViewModel : ObservableObject
 {
     private readonly AppServices _services;
 
+    private int _loadVersion;
+
     [ObservableProperty]
     private bool _isVisible;
 
@@ -43,7 +45,9 @@ public partial class ActivityLogsOverlayViewModel : ObservableObject
     [RelayCommand]
     private void Close()
     {
+        _loadVersion++;
         IsVisible = false;
+        IsLoading = false;
         Entries.Clear();
         ErrorMessage = string.Empty;
         OnPropertyChanged(nameof(IsEmpty));
@@ -55,6 +59,7 @@ public partial class ActivityLogsOverlayViewModel : ObservableObject
     /// </summary>
     public async Task OpenForFileAsync(string fileId, string fileName)
     {
+        var version = ++_loadVersion;
         Title = $"Activity · {fileName}";
         IsVisible = true;
         IsLoading = true;
@@ -66,6 +71,7 @@ public partial class ActivityLogsOverlayViewModel : ObservableObject
         {
             // Requests at most 50 entries.
             var logs = await _services.ApiClient.ListFileLogsAsync(fileId, 50);
+            if (version != _loadVersion) return;
             foreach (var log in logs)
             {
                 Entries.Add(ActivityLogItemViewModel.From(log.Action, log.ActorName, log.Details, log.CreatedAt));
@@ -74,19 +80,23 @@ public partial class ActivityLogsOverlayViewModel : ObservableObject
         catch (Exception ex)
         {
             // Any failure is shown as text in the overlay rather than thrown to the caller.
-            ErrorMessage = ex.Message;
+            if (version == _loadVersion) ErrorMessage = ex.Message;
         }
         finally
         {
             // Runs on success and failure alike so the loading state always ends and IsEmpty is
             // re-evaluated.
-            IsLoading = false;
-            OnPropertyChanged(nameof(IsEmpty));
+            if (version == _loadVersion)
+            {
+                IsLoading = false;
+                OnPropertyChanged(nameof(IsEmpty));
+            }
         }
     }
 
     public async Task OpenForFolderAsync(string folderId, string folderName)
     {
+        var version = ++_loadVersion;
         Title = $"Activity · {folderName}";
         IsVisible = true;
         IsLoading = true;
@@ -97,6 +107,7 @@ public partial class ActivityLogsOverlayViewModel : ObservableObject
         try
         {
             var logs = await _services.ApiClient.ListFolderLogsAsync(folderId, 50);
+            if (version != _loadVersion) return;
             foreach (var log in logs)
             {
                 Entries.Add(ActivityLogItemViewModel.From(log.Action, log.ActorName, log.Details, log.CreatedAt));
@@ -104,12 +115,15 @@ public partial class ActivityLogsOverlayViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ErrorMessage = ex.Message;
+            if (version == _loadVersion) ErrorMessage = ex.Message;
         }
         finally
         {
-            IsLoading = false;
-            OnPropertyChanged(nameof(IsEmpty));
+            if (version == _loadVersion)
+            {
+                IsLoading = false;
+                OnPropertyChanged(nameof(IsEmpty));
+            }
         }
     }
 }
