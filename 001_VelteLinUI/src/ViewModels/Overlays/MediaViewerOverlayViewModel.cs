@@ -87,6 +87,8 @@ public partial class MediaViewerOverlayViewModel : ObservableObject
         CurrentIndex = index >= 0 ? index : 0;
         ErrorMessage = string.Empty;
         IsVisible = true;
+        OnPropertyChanged(nameof(HasPrevious));
+        OnPropertyChanged(nameof(HasNext));
         // If CurrentIndex already held this value, OnCurrentIndexChanged does not fire, so the
         // load is started explicitly. When the index does change, the second load cancels the
         // first.
