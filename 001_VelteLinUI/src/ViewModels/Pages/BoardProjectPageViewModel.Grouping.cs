@@ -135,8 +135,8 @@ public partial class SectionTaskGroupViewModel : ObservableObject
         HasDateRange = true;
         // Labels are compared after formatting, so two times on the same calendar day collapse to
         // one label.
-        var first = dates[0].ToLocalTime().ToString("dd MMM");
-        var last = dates[^1].ToLocalTime().ToString("dd MMM");
+        var first = (dates[0].Kind == DateTimeKind.Unspecified ? dates[0] : dates[0].ToLocalTime()).ToString("dd MMM");
+        var last = (dates[^1].Kind == DateTimeKind.Unspecified ? dates[^1] : dates[^1].ToLocalTime()).ToString("dd MMM");
         DateRangeLabel = first == last ? first : first + " – " + last;
     }
 
