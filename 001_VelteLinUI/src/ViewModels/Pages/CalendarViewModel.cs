@@ -1157,6 +1157,7 @@ namespace VelteLin.UI.ViewModels.Pages
         {
             ZoomLevel = "day";
             VisibleDate = SelectedDate;
+            _ = LoadAsync();
         }
 
         private (DateTime Start, DateTime End) GetVisibleRange()
