@@ -173,6 +173,11 @@ public partial class ChannelStreamViewModel : ViewModelBase, IAsyncDisposable
 
     private async Task LoadAsync()
     {
+        if (IsLoading)
+        {
+            return;
+        }
+
         IsLoading = true;
         ErrorMessage = string.Empty;
         try
