@@ -319,6 +319,7 @@ public partial class ChatViewModel
             {
                 // Each attachment has its own try, so one failed upload or send reports its error
                 // and the loop moves on to the remaining files.
+                MessageItemViewModel? addedPending = null;
                 try
                 {
                     var file = await _services.ApiClient.UploadFileAsync(
@@ -338,6 +339,7 @@ public partial class ChatViewModel
                         caption, senderName, fileId: file.Id, fileName: file.Name, importance: importance,
                         kind: "text");
                     Messages.Add(pending);
+                    addedPending = pending;
                     ApplyMessageGrouping();
                     _ = HydrateMessageFilePreviewsAsync([pending]);
                     ScrollToEndRequested?.Invoke();
@@ -346,6 +348,11 @@ public partial class ChatViewModel
                 }
                 catch (Exception ex)
                 {
+                    if (addedPending is not null)
+                    {
+                        Messages.Remove(addedPending);
+                        ApplyMessageGrouping();
+                    }
                     ErrorMessage = ex.Message;
                 }
                 finally
