@@ -2020,9 +2020,9 @@ public partial class FileExplorerViewModel : ViewModelBase
 
     private void NoteTruncation(int count)
     {
-        // The notice shows only when a filter is active and the server returned the full cap of
-        // 200. Exactly 200 matches also counts as truncated.
-        IsResultTruncated = HasActiveFilter && count >= SearchLimit;
+        // The notice shows whenever the server returned the full cap of 200. Exactly 200 matches
+        // also counts as truncated.
+        IsResultTruncated = count >= SearchLimit;
     }
 
     /// <summary>Refills <see cref="Items"/> from <see cref="_allItems"/> through the
