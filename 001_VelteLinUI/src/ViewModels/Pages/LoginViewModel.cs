@@ -141,6 +141,7 @@ public partial class LoginViewModel : ViewModelBase
             if (reachable)
             {
                 _services.AuthService.StartupError = null;
+                OnPropertyChanged(nameof(HasBackendError));
                 // Only a connectivity message is cleared here; a sign-in error shown meanwhile,
                 // such as a wrong password, stays visible.
                 if (_errorIsConnectivity)
