@@ -76,6 +76,9 @@ namespace VelteLin.UI.ViewModels.Pages
             OnPropertyChanged(nameof(IsUnassigned));
             OnPropertyChanged(nameof(IsOverdue));
             OnPropertyChanged(nameof(IsStalled));
+            OnPropertyChanged(nameof(OverdueLabel));
+            OnPropertyChanged(nameof(StalledLabel));
+            OnPropertyChanged(nameof(UnassignedLabel));
             OnPropertyChanged(nameof(AttentionTitle));
         }
     }
