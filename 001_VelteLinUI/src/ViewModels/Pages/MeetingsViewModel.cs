@@ -216,7 +216,17 @@ public partial class MeetingsViewModel : ViewModelBase, IAsyncDisposable
         if (IsBusy || _disposed) return;
         await Run(async () =>
         {
+            // Every page the user already loaded is fetched again, so the poll keeps those rooms.
+            var count = Groups.Sum(g => g.Rooms.Count);
             await LoadRoomsAsync(false);
+            var rows = Groups.Sum(g => g.Rooms.Count);
+            while (HasMoreRooms && rows < count)
+            {
+                await LoadRoomsAsync(true);
+                var now = Groups.Sum(g => g.Rooms.Count);
+                if (now == rows) break;
+                rows = now;
+            }
             await LoadSelectedAsync(false);
         });
     }
