@@ -69,7 +69,7 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
         // Negative coordinates are clamped to 0, so an item dragged past the top-left edge stays
         // at the board origin.
         item.SetCanvasPosition(Math.Max(0, x), Math.Max(0, y));
-        if (item is SceneCardViewModel)
+        if (item is SceneCardViewModel moved && SelectedScene?.Id == moved.Id)
         {
             EditX = item.CanvasX;
             EditY = item.CanvasY;
