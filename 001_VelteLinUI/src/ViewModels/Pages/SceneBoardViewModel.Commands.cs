@@ -48,6 +48,7 @@ public partial class SceneBoardViewModel
                 if (!string.IsNullOrEmpty(ErrorMessage))
                 {
                     failures.Add(ErrorMessage);
+                    ErrorMessage = null;
                     // Revert
                     item.SetCanvasPosition(before.X, before.Y);
                 }
