@@ -469,6 +469,12 @@ public partial class SettingsViewModel : ViewModelBase
 
         try
         {
+            if (!AutoSelectRoute && string.IsNullOrWhiteSpace(BackendBaseUrl))
+            {
+                ErrorMessage = "Backend URL is required when auto LAN/WAN is off.";
+                return;
+            }
+
             // The connection fields go into settings before the theme save below, so the one
             // SaveAsync stores both.
             PersistConnectionFields();
@@ -499,12 +505,6 @@ public partial class SettingsViewModel : ViewModelBase
 
                 // The manual-URL check is skipped when auto route is on. Both outcomes still count
                 // as saved, with the resolver's message shown.
-                return;
-            }
-
-            if (string.IsNullOrWhiteSpace(BackendBaseUrl))
-            {
-                ErrorMessage = "Backend URL is required when auto LAN/WAN is off.";
                 return;
             }
 
