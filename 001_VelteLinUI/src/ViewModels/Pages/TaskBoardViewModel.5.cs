@@ -497,5 +497,5 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
     /// Compares against the display label "Unassigned", the same fallback SelectedAssigneeLabel
     /// uses.
     /// </summary>
-    public bool SelectedIsUnassigned => SelectedTask is null || string.Equals(SelectedTask.AssigneeName, "Unassigned", StringComparison.OrdinalIgnoreCase);
+    public bool SelectedIsUnassigned => SelectedTask is null || string.Equals(SelectedAssigneeLabel, "Unassigned", StringComparison.OrdinalIgnoreCase);
 }
