@@ -355,14 +355,15 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         if (SelectedTask == null || string.IsNullOrWhiteSpace(EditTitleDraft))
             return;
 
+        var editTask = SelectedTask;
         IsDetailBusy = true;
         ErrorMessage = string.Empty;
         try
         {
             var updated = await _services.ApiClient.UpdateTaskAsync(
-                SelectedTask.Task.Id,
+                editTask.Task.Id,
                 new UpdateTaskRequest { Title = EditTitleDraft.Trim() });
-            ApplyTaskUpdate(SelectedTask, updated);
+            ApplyTaskUpdate(editTask, updated);
             OnPropertyChanged(nameof(SelectedAssigneeLabel));
             ShowEditTitleDialog = false;
             StatusMessage = "Title updated.";
