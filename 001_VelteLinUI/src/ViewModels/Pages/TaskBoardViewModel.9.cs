@@ -57,7 +57,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         // subtasks are not counted twice.
         DashboardTotalTasks = _allTasks.Count;
         DashboardCompletedCount = tasks.Count(t => ProjectDashboard.Completed(t, done));
-        DashboardIncompleteCount = main.Count;
+        DashboardIncompleteCount = main.Count(t => !ProjectDashboard.Completed(t, done));
         DashboardOverdueCount = main.Count(t => ProjectDashboard.Overdue(t, done, today));
         DashboardUnassignedCount = main.Count(ProjectDashboard.Unassigned);
         DashboardPendingCount = tasks.Count(t => ProjectDashboard.Pending(t, done));
