@@ -444,7 +444,7 @@ public partial class TaskCardViewModel : ObservableObject
             return null;
         }
 
-        return parsed.ToLocalTime().ToString("dd MMM");
+        return (parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime()).ToString("dd MMM");
     }
 
     /// <summary>
