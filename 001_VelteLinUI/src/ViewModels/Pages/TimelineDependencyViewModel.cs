@@ -114,6 +114,7 @@ public sealed class TimelineDependencyViewModel
                 .SelectMany(bar => new[] { bar.Left - 8, bar.Right + 8 })
                 .Append(exitX).Append(approachX).Append(minimumX)
                 .Where(CandidateClear)
+                .DefaultIfEmpty()
                 .MinBy(x => Math.Abs(x - exitX) + Math.Abs(x - approachX));
             points.AddRange(new[]
             {
