@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Media;
 
 namespace VelteLin.UI.Views;
@@ -37,7 +38,7 @@ public partial class AdminView : UserControl
             var remove = new Button();
             Grid.SetColumn(remove, 1);
             remove.Classes.Add("link");
-            remove.Bind(ContentControl.ContentProperty, new Binding("IsSelf"));
+            remove.Content = "Remove";
             // The command comes from the element named Root, not from the row item. Without that
             // name in scope, the button has no command.
             remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveUserCommand") { ElementName = "Root" });
@@ -59,7 +60,7 @@ public partial class AdminView : UserControl
             // Caps the log at 160, so a long log scrolls inside the box instead of stretching the
             // row.
             audit.MaxHeight = 160.0;
-            audit.Bind(Visual.IsVisibleProperty, new Binding("RecentAudit"));
+            audit.Bind(Visual.IsVisibleProperty, new Binding("RecentAudit") { Converter = StringConverters.IsNotNullOrEmpty });
 
             var content = new StackPanel { Spacing = 6.0 };
             content.Children.Add(header);
