@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Data.Core;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -175,9 +176,11 @@ public partial class TaskBoardView : global::Avalonia.Controls.UserControl
             details.Children.Add(metaBadge);
             context.PushParent(metaBadge);
             metaBadge.Classes.Add("revision-meta-badge");
-            // IsVisible is bound to the MetaLine text itself. The badge depends on the binding
-            // converting that value to a bool, so an empty or missing line hides it.
-            BindValue(context, metaBadge, Visual.IsVisibleProperty, ItemBinding("MetaLine", item => item.MetaLine));
+            // IsVisible is bound to the MetaLine text itself. A string converter turns that value
+            // into a bool, so an empty or missing line hides it.
+            var metaVisible = ItemBinding("MetaLine", item => item.MetaLine);
+            metaVisible.Converter = StringConverters.IsNotNullOrEmpty;
+            BindValue(context, metaBadge, Visual.IsVisibleProperty, metaVisible);
             metaBadge.HorizontalAlignment = HorizontalAlignment.Left;
 
             var metaText = new TextBlock();
