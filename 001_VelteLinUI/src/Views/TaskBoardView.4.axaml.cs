@@ -247,9 +247,10 @@ public partial class TaskBoardView : UserControl
             return;
         }
 
-        if (DraggedState is not null)
+        if (DraggedState is { } dragged)
         {
-            EndCustomDrag();
+            CleanupCustomDrag();
+            dragged.Card.CancelPress();
             e.Handled = true;
             return;
         }
@@ -257,6 +258,7 @@ public partial class TaskBoardView : UserControl
         if (ActivePressedCard is not null)
         {
             // Escape before the drag starts cancels the press, so no click is reported.
+            ActivePressedCard.DisposeHoldTimer();
             ActivePressedCard.Card.CancelPress();
             ActivePressedCard = null;
             e.Handled = true;
