@@ -209,9 +209,9 @@ public sealed partial class ApiClient : IApiClient
             ? $"{ApiBase}/share/{Uri.EscapeDataString(token)}/download"
             : $"{ApiBase}/share/{Uri.EscapeDataString(token)}/files/{Uri.EscapeDataString(fileId)}/download";
 
-        if (string.IsNullOrWhiteSpace(shareAccessToken))
+        if (!string.IsNullOrWhiteSpace(shareAccessToken))
         {
-            return $"{baseUri}?access={Uri.EscapeDataString(token)}";
+            return $"{baseUri}?access={Uri.EscapeDataString(shareAccessToken)}";
         }
 
         return baseUri;
