@@ -181,8 +181,8 @@ public sealed class ActivityPendingQueue
     }
 
     /// <summary>
-    /// Any missing, unreadable or malformed file reads as an empty state, with Sequence 0 and no
-    /// pending rows.
+    /// Any missing or malformed file reads as an empty state, with Sequence 0 and no
+    /// pending rows. A file that exists but cannot be read throws instead.
     /// </summary>
     private QueueState ReadStateUnlocked()
     {
@@ -196,7 +196,7 @@ public sealed class ActivityPendingQueue
             var json = File.ReadAllText(_path);
             return JsonSerializer.Deserialize<QueueState>(json, ApiJsonOptions.Default) ?? new QueueState();
         }
-        catch
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             return new QueueState();
         }
