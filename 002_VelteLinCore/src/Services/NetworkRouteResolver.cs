@@ -95,9 +95,15 @@ public sealed class NetworkRouteResolver
     {
         if (TryParseLanEndpoint(lanHostOrUrl, out var address, out var port))
         {
-            if (port != DefaultLanHttpsPort)
-                return $"https://{address}:{port}";
-            return $"https://{address}";
+            var scheme = lanHostOrUrl.Trim().StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+                ? "http"
+                : "https";
+            var host = address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6
+                ? $"[{address}]"
+                : address.ToString();
+            if (port != (scheme == "http" ? 80 : DefaultLanHttpsPort))
+                return $"{scheme}://{host}:{port}";
+            return $"{scheme}://{host}";
         }
 
         // Input that is not an IP endpoint passes through with only https prepended when no scheme
