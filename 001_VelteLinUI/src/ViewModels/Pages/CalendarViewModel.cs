@@ -1326,7 +1326,7 @@ namespace VelteLin.UI.ViewModels.Pages
         private static DateTime? ParseLocalDate(string? iso)
         {
             if (!DateTime.TryParse(iso, out var parsed)) return null;
-            return parsed.ToLocalTime().Date;
+            return (parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime()).Date;
         }
 
         partial void OnShowEditPanelChanged(bool value)

@@ -214,9 +214,9 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
 
     private static DateTime? TryParseTaskDate(string? value)
     {
-        // A parse failure returns null. A value parsed as local time is passed through ToLocalTime
-        // as well.
-        return DateTime.TryParse(value, out var parsed) ? parsed.ToLocalTime() : null;
+        // A parse failure returns null. A value with an offset is converted to local time; a
+        // date-only value has no offset and stays on its calendar day.
+        return DateTime.TryParse(value, out var parsed) ? (parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime()) : null;
     }
 
     private string? InitialColumnId => Columns.FirstOrDefault()?.Column.ColumnId ?? "todo";
