@@ -2,6 +2,7 @@ using VelteLin.Core;
 using VelteLin.Core.Models;
 using VelteLin.Tests.Stub;
 using VelteLin.Tests.UI;
+using VelteLin.UI.Services;
 using VelteLin.UI.ViewModels;
 using VelteLin.UI.ViewModels.Pages;
 using static VelteLin.Tests.Pages.PageTestKit;
@@ -365,6 +366,17 @@ public sealed class AdminPageTests(StubFixture stub)
         Assert.Equal("'bitti' kolon kimliği bu departmanda zaten var.", settings.ErrorMessage);
         Assert.Equal(2, (await admin.ApiClient.GetDefaultBoardColumnsAsync(settings.DepartmentId)).Count);
     });
+
+    [Fact]
+    public void The_daily_report_zip_holds_a_file_for_each_of_two_people_with_one_name()
+    {
+        DailyReportUser Person(string id) => new() { UserId = id, UserName = "Ali Veli", MessagesSent = [new() { ChannelId = "genel", Content = id }] };
+
+        var zip = DailyReportMarkdownHelper.BuildDailyReportZip(new DailyReport { Date = "2026-12-14", Users = [Person("u1"), Person("u2")] });
+
+        using var archive = new System.IO.Compression.ZipArchive(new MemoryStream(zip));
+        Assert.Equal(3, archive.Entries.Select(e => e.FullName).Distinct().Count());
+    }
 
     [Fact]
     public void A_feature_whose_requirement_is_off_is_unavailable_down_the_chain()

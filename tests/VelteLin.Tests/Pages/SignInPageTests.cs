@@ -64,4 +64,16 @@ public sealed class SignInPageTests(StubFixture stub)
         var again = await stub.Server.ClientAsync(home);
         Assert.Equal(("Yeni Ad", "timeline"), (again.AuthService.CurrentUser?.DisplayName, again.AppSettings.DefaultProjectView));
     });
+
+    [Fact]
+    public Task An_empty_backend_url_with_auto_route_off_is_refused_and_not_saved() => HeadlessUi.RunAsync(async () =>
+    {
+        var client = await stub.Server.ClientAsync();
+        var backend = client.AppSettings.BackendBaseUrl;
+        var settings = new SettingsViewModel(client) { AutoSelectRoute = false, BackendBaseUrl = " " };
+
+        await settings.SaveCommand.ExecuteAsync(null);
+
+        Assert.Equal(("Backend URL is required when auto LAN/WAN is off.", backend), (settings.ErrorMessage, client.AppSettings.BackendBaseUrl));
+    });
 }

@@ -62,6 +62,29 @@ public sealed class SharedLayerStubTests(StubFixture stub)
     });
 
     [Fact]
+    public Task After_a_department_change_the_directory_lists_only_that_departments_people() => HeadlessUi.RunAsync(async () =>
+    {
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var admin = await stub.Server.AdminAsync();
+        var me = admin.AuthService.CurrentUser!.Id;
+        var ece = (await stub.Server.NewUserAsync($"Ece {tag}")).AuthService.CurrentUser!.Id;
+        var edit = await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = $"Kurgu {tag}", Code = tag + "K" });
+        var sound = await admin.ApiClient.AdminCreateDepartmentAsync(new CreateDepartmentRequest { Name = $"Ses {tag}", Code = tag + "S" });
+        await admin.ApiClient.AdminSetDepartmentMembersAsync(edit!.Id, new SetDepartmentMembersRequest { UserIds = [me, ece] });
+        await admin.ApiClient.AdminSetDepartmentMembersAsync(sound!.Id, new SetDepartmentMembersRequest { UserIds = [me] });
+        await admin.DepartmentContext.RefreshAsync();
+        await admin.DepartmentContext.SelectAsync(edit.Id);
+        var directory = UserDirectory.Shared(admin);
+        await directory.EnsureLoadedAsync();
+        Assert.Contains(directory.Users, u => u.UserId == ece);
+
+        await admin.DepartmentContext.SelectAsync(sound.Id);
+        await directory.EnsureLoadedAsync();
+
+        Assert.Equal([me], directory.Users.Select(u => u.UserId));
+    });
+
+    [Fact]
     public Task A_comment_posts_through_its_source_with_the_mentioned_user_who_is_notified() => HeadlessUi.RunAsync(async () =>
     {
         var tag = Guid.NewGuid().ToString("N")[..6];
