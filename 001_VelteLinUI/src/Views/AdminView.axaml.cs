@@ -18,8 +18,8 @@ public partial class AdminView : UserControl
         // Layout decisions use the header's width, which can change after the view's own size
         // does, so both events re-run the update.
         PageHeader.SizeChanged += (_, _) => UpdateLayoutForWidth();
-        // The markup's lists show their items through the row builders of AdminView.cs, .2, .4, .5
-        // and .9; the section bar shows when the side nav can't (below the wide layout).
+        // The markup's lists show their items through the row builders of AdminView.cs, .Users, .Workers,
+        // .ItemTemplates and .IpBans; the section bar shows when the side nav can't (below the wide layout).
         DataTemplates.Add(new FuncDataTemplate<AdminSectionItem>((_, _) => NavTemplates.CreateNavGroupItem()));
         SectionBar.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)NavTemplates.CreateNavItemsPanel());
         SectionBar.ItemTemplate = new FuncDataTemplate<AdminSectionItem>((_, _) => NavTemplates.CreateNavButton());

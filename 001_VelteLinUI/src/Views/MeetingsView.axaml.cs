@@ -15,7 +15,8 @@ public partial class MeetingsView : UserControl
         // Tunnel routing lets this view see a press before the element under the pointer can
         // handle it, so a row can be selected even if a child would consume the press.
         AddHandler(PointerPressedEvent, OnShortcutRowPointerPressed, RoutingStrategies.Tunnel);
-        // The markup's lists show their items through the row builders of MeetingsView.3 to .6.
+        // The markup's lists show their items through the row builders of
+        // MeetingsView.Decisions, .Agenda, .Participants and .AgendaEditor.
         var scope = this.FindNameScope()!;
         DataTemplates.Add(new FuncDataTemplate<MeetingRow>((_, _) => BuildSideRoomTemplate(scope)));
         DataTemplates.Add(new FuncDataTemplate<DecisionRow>((_, _) => BuildDecisionTemplate(scope)));
