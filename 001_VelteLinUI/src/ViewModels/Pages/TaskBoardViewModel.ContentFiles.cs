@@ -513,8 +513,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
                 column.ActiveFileId = updated.ActiveFileId ?? file.FileId;
                 // The subtitle endpoint returns only the language, so the project is fetched again
                 // to refresh the cache.
-                Project project = await _services.ApiClient.GetProjectAsync(ProjectId);
-                _contentProject = project;
+                _contentProject = await _services.ApiClient.GetProjectAsync(ProjectId);
             }
             else
             {
@@ -581,8 +580,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
                         Approved = false
                     });
 
-                Project project = await _services.ApiClient.GetProjectAsync(ProjectId);
-                _contentProject = project;
+                _contentProject = await _services.ApiClient.GetProjectAsync(ProjectId);
             }
             else
             {

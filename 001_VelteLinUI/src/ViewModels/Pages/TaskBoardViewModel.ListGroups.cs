@@ -41,8 +41,7 @@ public partial class TaskBoardViewModel
             linked.UnionWith(tasks.Select(t => t.Id));
             // Stop cards are built as unsectioned, so creating a task from one falls back to the
             // first section.
-            var card = CreateSectionGroup($"__stop__{stop.Id}", stop.Name, "blue", OrderTaskHierarchy(tasks), isUnsectioned: true);
-            StopGroups.Add(card);
+            StopGroups.Add(CreateSectionGroup($"__stop__{stop.Id}", stop.Name, "blue", OrderTaskHierarchy(tasks), isUnsectioned: true));
         }
 
         // Tasks not named by any stop get a trailing card, which is added only when at least one
@@ -50,8 +49,7 @@ public partial class TaskBoardViewModel
         var extra = ordered.Where(t => !linked.Contains(t.Id)).ToList();
         if (extra.Count > 0)
         {
-            var extraCard = CreateSectionGroup("__no_stop__", "Durak dışı", "slate", OrderTaskHierarchy(extra), isUnsectioned: true);
-            StopGroups.Add(extraCard);
+            StopGroups.Add(CreateSectionGroup("__no_stop__", "Durak dışı", "slate", OrderTaskHierarchy(extra), isUnsectioned: true));
         }
     }
 
@@ -267,9 +265,8 @@ public partial class TaskBoardViewModel
         {
             return;
         }
-        var card = ListQuickEditTask;
         await PatchTaskAsync(
-            card,
+            ListQuickEditTask,
             new UpdateTaskRequest
             {
                 StartDate = ListEditStartDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,

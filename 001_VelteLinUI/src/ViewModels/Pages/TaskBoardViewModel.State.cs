@@ -246,7 +246,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
     /// <summary>
     /// At most this many revision tasks are shown at first.
     /// </summary>
-    private int _revisionVisibleLimit = 10;
+    private int _revisionVisibleLimit = RevisionPageSize;
 
     [ObservableProperty]
     private string _revisionUploadStatus = string.Empty;
@@ -341,10 +341,10 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
     /// With 168 pixels per week, the default 14-week scale spans 14 × 168 = 2352 pixels.
     /// </summary>
     [ObservableProperty]
-    private int _timelineScaleWeeks = 14;
+    private int _timelineScaleWeeks = DefaultTimelineWeeks;
 
     [ObservableProperty]
-    private double _timelineWeekWidth = 168;
+    private double _timelineWeekWidth = TimelineWeekColumnWidth;
     public VideoTaskSettingsViewModel NewVideoTask { get; } = new();
 
     public VideoTaskSettingsViewModel DetailVideoTask { get; } = new();

@@ -234,7 +234,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
     // the principal source; SubtaskCount covers partial or stale lists. Only
     // approved done sub-tasks count as finished. Unresolvable (inaccessible) ids
     // stay counted and surface in SubtaskBlockedReason.
-    private (int Total, int Completed, List<string> BlockedTitles, int Hidden) SubtaskState(ProjectTask task)
+    private (int Total, int Open, List<string> BlockedTitles, int Hidden) SubtaskState(ProjectTask task)
     {
         // Blank and duplicate ids are dropped so one sub-task listed twice is not counted twice.
         var ids = task.SubtaskIds
@@ -255,25 +255,25 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         // the loaded blocked titles and the server's open count (SubtaskCount minus
         // CompletedSubtaskCount), capped at total. For example, 4 sub-tasks with 2 loaded and
         // unfinished and a server count of 3 still open gives 3 open, and 4 - 3 = 1 done.
-        var completed = Math.Min(total, Math.Max(blockedTitles.Count, unresolvedCount));
+        var open = Math.Min(total, Math.Max(blockedTitles.Count, unresolvedCount));
         // Hidden counts sub-task slots that no loaded task matches, so 4 sub-tasks with 3 loaded
         // gives 1 hidden.
-        return (total, completed, blockedTitles, total - resolved.Count);
+        return (total, open, blockedTitles, total - resolved.Count);
     }
 
     private string SubtaskBlockReason(ProjectTask task)
     {
-        var (total, completed, blockedTitles, hidden) = SubtaskState(task);
-        // The name "completed" here holds the open count, so zero means nothing blocks the parent.
-        if (completed == 0) return string.Empty;
+        var (total, open, blockedTitles, hidden) = SubtaskState(task);
+        // Zero open sub-tasks means nothing blocks the parent.
+        if (open == 0) return string.Empty;
 
         var names = new List<string>(blockedTitles);
         // Open sub-tasks that have no loaded title are shown as one unnamed count. For example, 3
         // open with 2 titles adds "1 inaccessible".
-        var unresolved = completed - names.Count;
+        var unresolved = open - names.Count;
         if (unresolved > 0) names.Add($"erişilemeyen {unresolved} alt görev");
-        // total - completed is the number finished. For example, 4 total with 3 open shows "1/4".
-        return $"Önce alt görevler tamamlanıp onaylanmalı ({total - completed}/{total} tamamlandı): " + string.Join(", ", names);
+        // total - open is the number finished. For example, 4 total with 3 open shows "1/4".
+        return $"Önce alt görevler tamamlanıp onaylanmalı ({total - open}/{total} tamamlandı): " + string.Join(", ", names);
     }
 
     private string HierarchyBlockReason(ProjectTask task, string columnId)
@@ -288,10 +288,10 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
 
     private void ApplyTaskSubtaskMeta(TaskCardViewModel card)
     {
-        var (total, completed, _, _) = SubtaskState(card.Task);
+        var (total, open, _, _) = SubtaskState(card.Task);
         // The label shows finished out of total, using the same open count as the block reason so
         // the two always match.
-        card.SubtaskProgressLabel = total == 0 ? string.Empty : $"Alt görevler {total - completed}/{total}";
+        card.SubtaskProgressLabel = total == 0 ? string.Empty : $"Alt görevler {total - open}/{total}";
         card.SubtaskBlockedReason = SubtaskBlockReason(card.Task);
 
         var parentId = card.Task.ParentTaskId;

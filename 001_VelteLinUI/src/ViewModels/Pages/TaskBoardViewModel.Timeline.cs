@@ -27,16 +27,15 @@ namespace VelteLin.UI.ViewModels.Pages
             }
 
             // Today marker (rendered once, above all sections, going through the headers).
-            var rangeStartForToday = start;
             // The end of the range is the last day of the last week, inclusive. Example: with 4
             // weeks it is start + 27 days.
-            var rangeEndForToday = start.AddDays(totalWeeks * 7 - 1);
+            var rangeEnd = start.AddDays(totalWeeks * 7 - 1);
             var today = DateTime.Today;
             // DateTime.Today carries no time of day, and the range bounds are whole dates, so the
             // inclusive comparison matches whole days.
-            ShowTimelineTodayLine = today >= rangeStartForToday && today <= rangeEndForToday;
+            ShowTimelineTodayLine = today >= start && today <= rangeEnd;
             TimelineTodayOffsetInGrid = ShowTimelineTodayLine
-                ? (today - rangeStartForToday).TotalDays * TimelineDayWidth
+                ? (today - start).TotalDays * TimelineDayWidth
                 : 0;
 
             var filtered = GetFilteredTasks().ToList();
@@ -57,8 +56,8 @@ namespace VelteLin.UI.ViewModels.Pages
                     section.Name,
                     section.Color,
                     sectionTasks,
-                    rangeStartForToday,
-                    rangeEndForToday));
+                    start,
+                    rangeEnd));
             }
 
             // Tasks whose SectionId is set but matches no section fall into neither the section
@@ -78,8 +77,8 @@ namespace VelteLin.UI.ViewModels.Pages
                     "Bölümsüz",
                     "slate",
                     unsectioned,
-                    rangeStartForToday,
-                    rangeEndForToday,
+                    start,
+                    rangeEnd,
                     isUnsectioned: true));
             }
 
@@ -131,14 +130,14 @@ namespace VelteLin.UI.ViewModels.Pages
                 card.IsSelected = SelectedTask?.Task.Id == task.Id;
                 ApplyTaskListMeta(card);
 
-                var (left, width, has) = ComputeBar(task, rangeStart, rangeEnd);
+                var (left, width, hasBar) = ComputeBar(task, rangeStart, rangeEnd);
 
                 var palette = SectionColorPalette.Resolve(color);
                 group.Tasks.Add(new TimelineTaskRowViewModel(
                     card,
                     left,
                     width,
-                    has,
+                    hasBar,
                     palette.Border,
                     palette.SoftBackground,
                     Columns.Any(c => c.IsDoneColumn
@@ -148,7 +147,7 @@ namespace VelteLin.UI.ViewModels.Pages
             return group;
         }
 
-        private (double left, double width, bool has) ComputeBar(ProjectTask task, DateTime rangeStart, DateTime rangeEnd)
+        private (double left, double width, bool hasBar) ComputeBar(ProjectTask task, DateTime rangeStart, DateTime rangeEnd)
         {
             var bounds = GetTimelineBounds(task);
             if (bounds is null)
@@ -157,7 +156,7 @@ namespace VelteLin.UI.ViewModels.Pages
             return ComputeBar(bounds.Value.Start, bounds.Value.End, rangeStart, rangeEnd);
         }
 
-        private (double left, double width, bool has) ComputeBar(DateTime start, DateTime end, DateTime rangeStart, DateTime rangeEnd)
+        private (double left, double width, bool hasBar) ComputeBar(DateTime start, DateTime end, DateTime rangeStart, DateTime rangeEnd)
         {
             // The task's dates are clipped to the visible range first, so a task that runs past
             // either edge draws only its visible part.
@@ -219,7 +218,7 @@ namespace VelteLin.UI.ViewModels.Pages
             var weekEnd = weekStart.AddDays(6);
             return $"{weekStart:d MMM} – {weekEnd:d MMM}";
         }
-        #region Video görev ayarları (V3.1)
+        #region Video görev ayarları
 
         [RelayCommand]
         private async Task SaveVideoTaskSettingsAsync()
