@@ -459,8 +459,7 @@ public sealed partial class ApiClient : IApiClient
     {
         using var response = await _httpClient.GetAsync(ApiBase + "/director-panel" + path, ct);
         await this.EnsureSuccessOrThrowAsync(response, ct);
-        T? result = await response.Content.ReadFromJsonAsync<T>(ApiJsonOptions.Default, ct);
-        return result ?? throw new InvalidOperationException("Panel yanıtı boş.");
+        return await response.Content.ReadFromJsonAsync<T>(ApiJsonOptions.Default, ct) ?? throw new InvalidOperationException("Panel yanıtı boş.");
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ public sealed partial class ApiClient : IApiClient
     /// Short alias used by the meeting calls below; every caller-supplied id or action passes
     /// through it before entering a path or query.
     /// </summary>
-    private static string E(string value) => Uri.EscapeDataString(value);
+    private static string Escape(string value) => Uri.EscapeDataString(value);
     /// <summary>
     /// All meeting calls route through here. A path that is empty or starts with '?' is appended
     /// directly to "/meetings", and anything else gets a leading slash, so "?q=x" stays a query and
@@ -67,43 +67,43 @@ public sealed partial class ApiClient : IApiClient
     /// operator hides the null that a 204 response would return.
     /// </summary>
     public Task<List<Meeting>> ListMeetingsAsync(string departmentId, string query = "", int offset = 0, CancellationToken ct = default) =>
-        MeetingRequestAsync<List<Meeting>>(HttpMethod.Get, $"?department_id={E(departmentId)}&q={E(query)}&offset={offset}&limit=100", null, ct)!;
-    public Task<Meeting?> GetMeetingAsync(string id, CancellationToken ct = default) => MeetingRequestAsync<Meeting>(HttpMethod.Get, E(id), null, ct);
-    public Task<List<MeetingParticipant>?> GetMeetingParticipantsAsync(string id, CancellationToken ct = default) => MeetingRequestAsync<List<MeetingParticipant>>(HttpMethod.Get, E(id)+"/participants", null, ct);
+        MeetingRequestAsync<List<Meeting>>(HttpMethod.Get, $"?department_id={Escape(departmentId)}&q={Escape(query)}&offset={offset}&limit=100", null, ct)!;
+    public Task<Meeting?> GetMeetingAsync(string id, CancellationToken ct = default) => MeetingRequestAsync<Meeting>(HttpMethod.Get, Escape(id), null, ct);
+    public Task<List<MeetingParticipant>?> GetMeetingParticipantsAsync(string id, CancellationToken ct = default) => MeetingRequestAsync<List<MeetingParticipant>>(HttpMethod.Get, Escape(id)+"/participants", null, ct);
     /// <summary>
     /// A null id creates the meeting with POST on "/meetings", and any other id updates it with PUT
     /// on "/meetings/{id}".
     /// </summary>
     public Task<Meeting?> SaveMeetingAsync(string? id, MeetingSaveRequest body, CancellationToken ct = default) =>
-        MeetingRequestAsync<Meeting>(id is null ? HttpMethod.Post : HttpMethod.Put, id is null ? "" : E(id), body, ct);
-    public Task<Meeting?> ChangeMeetingStateAsync(string id, string action, CancellationToken ct = default) => MeetingRequestAsync<Meeting>(HttpMethod.Post, E(id)+"/lifecycle/"+E(action), null, ct);
+        MeetingRequestAsync<Meeting>(id is null ? HttpMethod.Post : HttpMethod.Put, id is null ? "" : Escape(id), body, ct);
+    public Task<Meeting?> ChangeMeetingStateAsync(string id, string action, CancellationToken ct = default) => MeetingRequestAsync<Meeting>(HttpMethod.Post, Escape(id)+"/lifecycle/"+Escape(action), null, ct);
     /// <summary>
     /// Calls that return no value still deserialize into JsonElement, so any JSON body is accepted
     /// and then discarded.
     /// </summary>
-    public Task RespondToMeetingAsync(string id, string response, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, E(id)+"/invitation-response", new { response }, ct);
-    public Task InviteToMeetingAsync(string id, List<string> userIds, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, E(id)+"/invitations", new { user_ids = userIds }, ct);
-    public Task SetMeetingRoleAsync(string id, string userId, string role, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Patch, E(id)+"/participants/"+E(userId), new { role }, ct);
-    public Task RemoveMeetingParticipantAsync(string id, string userId, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Delete, E(id)+"/participants/"+E(userId), null, ct);
-    public Task SaveMeetingNotesAsync(string id, string content, int version, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Put, E(id)+"/notes", new { content, version }, ct);
-    public Task SaveMeetingAgendaAsync(string id, List<MeetingAgendaItem> items, int version, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Put, E(id)+"/agenda", new { version, items = items.Select(i => new { id = i.Id, title = i.Title, status = i.Status }) }, ct);
+    public Task RespondToMeetingAsync(string id, string response, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, Escape(id)+"/invitation-response", new { response }, ct);
+    public Task InviteToMeetingAsync(string id, List<string> userIds, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, Escape(id)+"/invitations", new { user_ids = userIds }, ct);
+    public Task SetMeetingRoleAsync(string id, string userId, string role, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Patch, Escape(id)+"/participants/"+Escape(userId), new { role }, ct);
+    public Task RemoveMeetingParticipantAsync(string id, string userId, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Delete, Escape(id)+"/participants/"+Escape(userId), null, ct);
+    public Task SaveMeetingNotesAsync(string id, string content, int version, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Put, Escape(id)+"/notes", new { content, version }, ct);
+    public Task SaveMeetingAgendaAsync(string id, List<MeetingAgendaItem> items, int version, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Put, Escape(id)+"/agenda", new { version, items = items.Select(i => new { id = i.Id, title = i.Title, status = i.Status }) }, ct);
     /// <summary>
     /// An empty or null decision id means create (POST on /decisions), and otherwise it means
     /// update (PUT on /decisions/{id}).
     /// </summary>
     public Task SaveMeetingDecisionAsync(string id, MeetingDecision decision, int version, CancellationToken ct = default) =>
-        MeetingRequestAsync<JsonElement>(string.IsNullOrEmpty(decision.Id) ? HttpMethod.Post : HttpMethod.Put, E(id)+"/decisions"+(string.IsNullOrEmpty(decision.Id)?"":"/"+E(decision.Id)), DecisionBody(decision, version), ct);
-    public Task RevokeMeetingDecisionAsync(string id, string decisionId, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, E(id)+"/decisions/"+E(decisionId)+"/revoke", null, ct);
-    public Task<MeetingTaskResult?> CreateMeetingTaskAsync(string id, string decisionId, string sectionId, CancellationToken ct = default) => MeetingRequestAsync<MeetingTaskResult>(HttpMethod.Post, E(id)+"/decisions/"+E(decisionId)+"/task", new { section_id = sectionId }, ct);
-    public Task PinMeetingMessageAsync(string id, string messageId, bool pinned, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, E(id)+"/pins", new { message_id = messageId, pinned }, ct);
-    public Task<List<MeetingFile>?> GetMeetingFilesAsync(string id, int offset = 0, CancellationToken ct = default) => MeetingRequestAsync<List<MeetingFile>>(HttpMethod.Get, $"{E(id)}/files?offset={offset}&limit=100", null, ct);
-    public Task<MeetingAttendance?> JoinMeetingAsync(string id, CancellationToken ct = default) => MeetingRequestAsync<MeetingAttendance>(HttpMethod.Post, E(id)+"/attendance", null, ct);
+        MeetingRequestAsync<JsonElement>(string.IsNullOrEmpty(decision.Id) ? HttpMethod.Post : HttpMethod.Put, Escape(id)+"/decisions"+(string.IsNullOrEmpty(decision.Id)?"":"/"+Escape(decision.Id)), DecisionBody(decision, version), ct);
+    public Task RevokeMeetingDecisionAsync(string id, string decisionId, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, Escape(id)+"/decisions/"+Escape(decisionId)+"/revoke", null, ct);
+    public Task<MeetingTaskResult?> CreateMeetingTaskAsync(string id, string decisionId, string sectionId, CancellationToken ct = default) => MeetingRequestAsync<MeetingTaskResult>(HttpMethod.Post, Escape(id)+"/decisions/"+Escape(decisionId)+"/task", new { section_id = sectionId }, ct);
+    public Task PinMeetingMessageAsync(string id, string messageId, bool pinned, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Post, Escape(id)+"/pins", new { message_id = messageId, pinned }, ct);
+    public Task<List<MeetingFile>?> GetMeetingFilesAsync(string id, int offset = 0, CancellationToken ct = default) => MeetingRequestAsync<List<MeetingFile>>(HttpMethod.Get, $"{Escape(id)}/files?offset={offset}&limit=100", null, ct);
+    public Task<MeetingAttendance?> JoinMeetingAsync(string id, CancellationToken ct = default) => MeetingRequestAsync<MeetingAttendance>(HttpMethod.Post, Escape(id)+"/attendance", null, ct);
     /// <summary>
     /// The heartbeat reuses the session id returned by JoinMeetingAsync, and LeaveMeetingAsync ends
     /// that same session.
     /// </summary>
-    public Task<MeetingAttendance?> HeartbeatMeetingAsync(string id, string sessionId, CancellationToken ct = default) => MeetingRequestAsync<MeetingAttendance>(HttpMethod.Put, E(id)+"/attendance/"+E(sessionId), null, ct);
-    public Task LeaveMeetingAsync(string id, string sessionId, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Delete, E(id)+"/attendance/"+E(sessionId), null, ct);
+    public Task<MeetingAttendance?> HeartbeatMeetingAsync(string id, string sessionId, CancellationToken ct = default) => MeetingRequestAsync<MeetingAttendance>(HttpMethod.Put, Escape(id)+"/attendance/"+Escape(sessionId), null, ct);
+    public Task LeaveMeetingAsync(string id, string sessionId, CancellationToken ct = default) => MeetingRequestAsync<JsonElement>(HttpMethod.Delete, Escape(id)+"/attendance/"+Escape(sessionId), null, ct);
 
     /// <summary>
     /// Returns at most 20 entries, and a null body becomes an empty list.

@@ -372,16 +372,14 @@ public sealed partial class ApiClient : IApiClient
     {
         using var response = await _httpClient.GetAsync(WithDepartment($"{ApiBase}/projects", departmentId), cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        var projects = await response.Content.ReadFromJsonAsync<List<Project>>(ApiJsonOptions.Default, cancellationToken);
-        return projects ?? new List<Project>();
+        return await response.Content.ReadFromJsonAsync<List<Project>>(ApiJsonOptions.Default, cancellationToken) ?? new List<Project>();
     }
 
     public async Task<List<Department>> ListDepartmentsAsync(CancellationToken cancellationToken = default)
     {
         using var response = await _httpClient.GetAsync($"{ApiBase}/departments", cancellationToken);
         await EnsureSuccessOrThrowAsync(response, cancellationToken);
-        var departments = await response.Content.ReadFromJsonAsync<List<Department>>(ApiJsonOptions.Default, cancellationToken);
-        return departments ?? new List<Department>();
+        return await response.Content.ReadFromJsonAsync<List<Department>>(ApiJsonOptions.Default, cancellationToken) ?? new List<Department>();
     }
 
     public async Task<Department?> GetDepartmentAsync(string departmentId, CancellationToken cancellationToken = default)
