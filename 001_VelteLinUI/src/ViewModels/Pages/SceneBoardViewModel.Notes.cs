@@ -63,10 +63,8 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
         // Stickers are never recorded in history, either when created or when deleted.
         if (note.Kind == "sticker") return;
         var notes = new[] { NoteSnapshot.Of(note) };
-        string group = note.GroupId;
-        string kind = note.Kind;
-        Record(group, new CanvasEdit(
-            kind is "pen" or "arrow" ? "Çizim" : "Ekleme",
+        Record(note.GroupId, new CanvasEdit(
+            note.Kind is "pen" or "arrow" ? "Çizim" : "Ekleme",
             () => DeleteNotesAsync(notes),
             () => RestoreNotesAsync(notes)));
     }

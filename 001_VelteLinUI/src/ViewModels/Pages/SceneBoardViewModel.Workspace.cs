@@ -84,9 +84,9 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
 
     private void SetCanvasZoom(double zoom)
     {
-        // Zoom is kept between CanvasZoomMin and 3.0; for example, a factor of 1.5 at zoom 2.5
-        // gives 3.0, not 3.75.
-        CanvasZoom = Math.Clamp(zoom, CanvasZoomMin, 3.0);
+        // Zoom is kept between CanvasZoomMin and CanvasZoomMax; for example, a factor of 1.5 at
+        // zoom 2.5 gives 3.0, not 3.75.
+        CanvasZoom = Math.Clamp(zoom, CanvasZoomMin, CanvasZoomMax);
     }
 
     /// <summary>Seçili kartın canvas üzerindeki konum düzenlenmiş değerlerini ve ölçeklemeyi yazar.</summary>
@@ -121,7 +121,7 @@ public partial class SceneBoardViewModel : ViewModelBase, IAsyncDisposable
                 Persist = true
             });
             scene.ApplyLayoutState(state);
-            RecordPlacements("Layout konumu", [((CanvasItemViewModel)scene, before)]);
+            RecordPlacements("Layout konumu", [(scene, before)]);
             RecalculateBoardSize();
             StatusMessage = "Layout kaydedildi.";
             UpdateLockLabel();
