@@ -40,7 +40,7 @@ public partial class AdminView : UserControl
         var folderLabel = new TextBlock();
         header.Children.Add(folderLabel);
         folderLabel.Bind(TextBlock.TextProperty, new Binding("CurrentFolderLabel"));
-        folderLabel.FontWeight = (FontWeight)600;
+        folderLabel.FontWeight = FontWeight.SemiBold;
         // Re-evaluates the brush whenever the resource changes.
         folderLabel.Bind(TextBlock.ForegroundProperty, folderLabel.GetResourceObservable("Admin.Text"));
 

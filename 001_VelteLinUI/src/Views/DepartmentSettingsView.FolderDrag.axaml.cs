@@ -13,22 +13,22 @@ public partial class DepartmentSettingsView : UserControl
     private async void SettingsDragMonitorAsync(PointerEventArgs e)
     {
         if (_pressedRow is not { } row || _pressArgs is not { } press) return;
-        var start = e.GetCurrentPoint(this);
+        var point = e.GetCurrentPoint(this);
 
         // A released button means no drag is coming, so the armed press is dropped.
-        if (!start.Properties.IsLeftButtonPressed)
+        if (!point.Properties.IsLeftButtonPressed)
         {
             ClearPress();
             return;
         }
 
         // Below threshold on both axes — keep polling.
-        var offset = start.Position - _pressOrigin;
+        var offset = point.Position - _pressOrigin;
         var dx = System.Math.Abs(offset.X);
         var dy = System.Math.Abs(offset.Y);
-        // A move under 6 pixels on both axes is treated as a click, not a drag; either axis
-        // reaching 6 starts the drag.
-        if (dx < 6 && dy < 6) return;
+        // A move under DragThreshold pixels on both axes is treated as a click, not a drag;
+        // either axis reaching it starts the drag.
+        if (dx < DragThreshold && dy < DragThreshold) return;
 
         // Disarm before awaiting the drag so later pointer moves during it cannot start a second
         // one.

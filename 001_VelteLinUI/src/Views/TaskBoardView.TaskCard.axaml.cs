@@ -121,7 +121,7 @@ public partial class TaskBoardView : UserControl
         var emptyAvatar = new Border();
         emptyAvatar.Classes.Add("board-assignee-avatar");
         emptyAvatar.Bind(Visual.IsVisibleProperty, new Binding("!HasAssignee"));
-        var emptyAvatarIcon = CreateIcon((MaterialIconKind)14, 16, "App.TextSecondary");
+        var emptyAvatarIcon = CreateIcon(UnassignedIconKind, 16, "App.TextSecondary");
         emptyAvatarIcon.HorizontalAlignment = HorizontalAlignment.Center;
         emptyAvatarIcon.VerticalAlignment = VerticalAlignment.Center;
         emptyAvatar.Child = emptyAvatarIcon;
@@ -169,9 +169,9 @@ public partial class TaskBoardView : UserControl
         // only once no subtask is open.
         subtaskRow.Bind(Visual.IsVisibleProperty, new Binding("HasSubtasks"));
         subtaskRow.Bind(ToolTip.TipProperty, new Binding("SubtaskTooltip"));
-        subtaskRow.Children.Add(CreateIcon((MaterialIconKind)3308, 14, "App.TextMuted"));
+        subtaskRow.Children.Add(CreateIcon(ChecklistIconKind, 14, "App.TextMuted"));
         subtaskRow.Children.Add(CreateText("SubtaskProgressText", 11, "App.TextSecondary"));
-        var subtasksDoneIcon = CreateIcon((MaterialIconKind)1690, 13, "App.Success");
+        var subtasksDoneIcon = CreateIcon(ChecklistDoneIconKind, 13, "App.Success");
         subtasksDoneIcon.Bind(Visual.IsVisibleProperty, new Binding("!HasOpenSubtasks"));
         subtaskRow.Children.Add(subtasksDoneIcon);
         body.Children.Add(subtaskRow);

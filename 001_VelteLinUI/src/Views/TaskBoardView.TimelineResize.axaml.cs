@@ -30,11 +30,11 @@ public partial class TaskBoardView : UserControl
 
     private void TimelineResizePressed(object? sender, PointerPressedEventArgs e)
     {
-        if (sender is not Border { DataContext: TimelineTaskRowViewModel row }
+        if (sender is not Border { DataContext: TimelineTaskRowViewModel row } handle
             || DataContext is not TaskBoardViewModel viewModel
             || !viewModel.CanEditTask
             || viewModel.IsSavingDetail
-            || !e.GetCurrentPoint(sender as Visual).Properties.IsLeftButtonPressed)
+            || !e.GetCurrentPoint(handle).Properties.IsLeftButtonPressed)
             return;
 
         // Dates missing or unparsable on one side fall back to the other, and a reversed pair is
@@ -55,14 +55,14 @@ public partial class TaskBoardView : UserControl
         _resizeStart = _previewStart = start.Date;
         _resizeEnd = _previewEnd = end.Date;
         // Only a Tag equal to "start" moves the start edge; any other Tag moves the end edge.
-        _resizeLeft = Equals(((Border)sender).Tag, "start");
+        _resizeLeft = Equals(handle.Tag, "start");
         // The day width is held for the whole drag so the day count stays consistent even if the
         // timeline zoom changes mid-drag.
         _resizeDayWidth = viewModel.TimelineDayWidth;
         _resizeOrigin = e.GetPosition(this);
         _resizePointer = e.Pointer;
-        ((InputElement)sender).Focus();
-        e.Pointer.Capture((InputElement)sender);
+        handle.Focus();
+        e.Pointer.Capture(handle);
         e.Handled = true;
     }
 
