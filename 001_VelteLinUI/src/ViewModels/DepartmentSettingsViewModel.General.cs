@@ -471,9 +471,8 @@ public sealed partial class DepartmentSettingsViewModel : ViewModelBase
 
     private async Task LoadMembersAsync()
     {
-        var id = Department.Id;
         var roster = await _services.ApiClient
-            .AdminListDepartmentMembersAsync(id);
+            .AdminListDepartmentMembersAsync(Department.Id);
         // The roster is keyed by UserId with ordinal comparison. A repeated UserId in the roster
         // would make ToDictionary throw.
         var members = roster.ToDictionary(m => m.UserId, StringComparer.Ordinal);

@@ -375,8 +375,7 @@ public partial class AdminViewModel : ViewModelBase
         S3ScheduleEnabled = config.ScheduleEnabled;
         S3ScheduleIntervalHours = config.ScheduleIntervalHours;
         var status = await statusTask;
-        var progress = status.ProgressPercent;
-        S3JobStatusLabel = $"{status.Status} · {progress}% · {status.CurrentStep ?? "-"}" +
+        S3JobStatusLabel = $"{status.Status} · {status.ProgressPercent}% · {status.CurrentStep ?? "-"}" +
                            (string.IsNullOrWhiteSpace(status.Error) ? string.Empty : " · " + status.Error);
         S3Backups.Clear();
         foreach (var b in await backupsTask)
