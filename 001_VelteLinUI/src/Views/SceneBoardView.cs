@@ -307,14 +307,14 @@ public partial class SceneBoardView : UserControl
             var delta = current - _dragPointerStart;
             // Pointer delta is taken relative to this view, not the canvas, so dividing by zoom
             // converts screen pixels to canvas units; at zoom 2 a 10-pixel drag moves items by 5.
-            var temp = new Point(delta.X / vm.CanvasZoom, delta.Y / vm.CanvasZoom);
-            // The 4-pixel threshold is measured in screen pixels (temp times zoom), so a click
-            // without real motion never moves the selection; once passed, _dragMoved keeps every
-            // later move applying even if the pointer returns near the start.
-            if (_dragMoved || Math.Abs(temp.X) * vm.CanvasZoom >= (4) || Math.Abs(temp.Y) * vm.CanvasZoom >= (4))
+            var canvasDelta = new Point(delta.X / vm.CanvasZoom, delta.Y / vm.CanvasZoom);
+            // The 4-pixel threshold is measured in screen pixels (canvasDelta times zoom), so a
+            // click without real motion never moves the selection; once passed, _dragMoved keeps
+            // every later move applying even if the pointer returns near the start.
+            if (_dragMoved || Math.Abs(canvasDelta.X) * vm.CanvasZoom >= (4) || Math.Abs(canvasDelta.Y) * vm.CanvasZoom >= (4))
             {
                 _dragMoved = true;
-                vm.MoveSelection(temp.X, temp.Y);
+                vm.MoveSelection(canvasDelta.X, canvasDelta.Y);
             }
             e.Handled = true;
         }
