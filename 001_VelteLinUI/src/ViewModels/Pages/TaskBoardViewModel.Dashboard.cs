@@ -57,7 +57,7 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
         // subtasks are not counted twice.
         DashboardTotalTasks = _allTasks.Count;
         DashboardCompletedCount = tasks.Count(t => ProjectDashboard.Completed(t, done));
-        DashboardIncompleteCount = main.Count;
+        DashboardIncompleteCount = main.Count(t => !ProjectDashboard.Completed(t, done));
         DashboardOverdueCount = main.Count(t => ProjectDashboard.Overdue(t, done, today));
         DashboardUnassignedCount = main.Count(ProjectDashboard.Unassigned);
         DashboardPendingCount = tasks.Count(t => ProjectDashboard.Pending(t, done));
@@ -214,9 +214,9 @@ public partial class TaskBoardViewModel : ViewModelBase, IAsyncDisposable
 
     private static DateTime? TryParseTaskDate(string? value)
     {
-        // A parse failure returns null. A value parsed as local time is passed through ToLocalTime
-        // as well.
-        return DateTime.TryParse(value, out var parsed) ? parsed.ToLocalTime() : null;
+        // A parse failure returns null. A value with an offset is converted to local time; a
+        // date-only value has no offset and stays on its calendar day.
+        return DateTime.TryParse(value, out var parsed) ? (parsed.Kind == DateTimeKind.Unspecified ? parsed : parsed.ToLocalTime()) : null;
     }
 
     private string? InitialColumnId => Columns.FirstOrDefault()?.Column.ColumnId ?? "todo";
