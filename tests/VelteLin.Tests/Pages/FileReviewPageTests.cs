@@ -60,6 +60,22 @@ public sealed class FileReviewPageTests(StubFixture stub)
     });
 
     [Fact]
+    public Task A_text_too_large_to_preview_cannot_be_saved_over_with_its_notice() => HeadlessUi.RunAsync(async () =>
+    {
+        var user = await stub.Server.NewUserAsync("Deniz");
+        var text = new string('a', 2_100_000);
+        var fileId = await UploadAsync(user, "log.txt", text);
+        var asset = OpenAsset(user, fileId, []);
+        await PageTestKit.Until(() => !asset.IsLoading);
+
+        asset.BeginEditTextCommand.Execute(null);
+        await asset.SaveTextCommand.ExecuteAsync(null);
+
+        Assert.False(asset.CanEditText);
+        Assert.Equal(text, Encoding.UTF8.GetString(await user.ApiClient.DownloadFileAsync(fileId)));
+    });
+
+    [Fact]
     public Task A_comment_added_at_a_timecode_in_video_review_reaches_another_reviewer_in_timecode_order() => HeadlessUi.RunAsync(async () =>
     {
         var director = await stub.Server.NewUserAsync("Yönetmen");

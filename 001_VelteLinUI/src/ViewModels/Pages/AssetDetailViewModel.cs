@@ -31,6 +31,7 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
     private LibVLC? _libVlc;
     private bool _audioReady;
     private string? _assetFolderId;
+    private long _fileSizeBytes;
     public string FileId { get; }
 
     [ObservableProperty]
@@ -142,7 +143,7 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
     public bool HasBackNavigation => _goBack is not null;
     public string ZoomLabel => $"{Zoom * 100:0}%";
     public bool CanReview => !FileId.StartsWith("reference:", StringComparison.Ordinal);
-    public bool CanEditText => CanReview && IsText && !IsDocx && !IsBusy;
+    public bool CanEditText => CanReview && IsText && !IsDocx && !IsBusy && _fileSizeBytes <= MaxTextBytes;
 
     public bool ShowMarkdownTabs => IsMarkdown && IsText && !IsEditingText;
     public bool ShowMarkdownRaw => ShowMarkdownTabs && MarkdownViewMode == "raw";
@@ -556,6 +557,7 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
     {
         FileName = file.Name;
         MimeType = file.MimeType ?? string.Empty;
+        _fileSizeBytes = file.SizeBytes;
 
         // DOCX is checked first and the other kinds are tested only when it is false, so a Word
         // file is never also treated as text, image or audio even if its name or MIME type matches
@@ -616,7 +618,7 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
     private async Task LoadTextContentAsync(AppFile file)
     {
         // Text larger than 2 MiB (2,097,152 bytes) is not downloaded; the notice is placed in the
-        // content and the draft instead.
+        // content and the draft instead, and CanEditText keeps it from being saved as the file.
         if (file.SizeBytes > MaxTextBytes)
         {
             TextContent = "File is too large to preview in-app (" + FormatSize(file.SizeBytes) +
