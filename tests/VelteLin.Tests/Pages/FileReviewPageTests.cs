@@ -60,6 +60,24 @@ public sealed class FileReviewPageTests(StubFixture stub)
     });
 
     [Fact]
+    public Task A_comment_asking_for_a_task_without_a_project_is_not_posted_until_one_is_chosen() => HeadlessUi.RunAsync(async () =>
+    {
+        var user = await stub.Server.NewUserAsync("Deniz");
+        var fileId = await UploadAsync(user, "notlar.txt", "Sahne 4");
+        var asset = OpenAsset(user, fileId, []);
+        await PageTestKit.Until(() => !asset.IsLoading);
+        asset.CommentDraft = "Ses düşük";
+        asset.CreateTaskWithComment = true;
+
+        await asset.AddCommentCommand.ExecuteAsync(null);
+
+        Assert.Equal(("Choose a project and section for the task.", "Ses düşük"), (asset.ErrorMessage, asset.CommentDraft));
+        var again = OpenAsset(user, fileId, []);
+        await PageTestKit.Until(() => !again.IsLoading);
+        Assert.Empty(again.Comments);
+    });
+
+    [Fact]
     public Task A_text_too_large_to_preview_cannot_be_saved_over_with_its_notice() => HeadlessUi.RunAsync(async () =>
     {
         var user = await stub.Server.NewUserAsync("Deniz");

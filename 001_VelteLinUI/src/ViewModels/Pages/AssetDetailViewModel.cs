@@ -304,6 +304,14 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
 
         try
         {
+            // A task needs a project and section, so without them nothing is uploaded or posted;
+            // the draft and pending attachments are kept so the user can pick them and try again.
+            if (CreateTaskWithComment && (SelectedProject is null || SelectedSection is null))
+            {
+                ErrorMessage = "Choose a project and section for the task.";
+                return;
+            }
+
             // Uploads run before the comment is posted; if any upload throws, no comment is
             // created and the pending list is kept, although files uploaded before the failure
             // stay on the server.
@@ -323,9 +331,8 @@ public partial class AssetDetailViewModel : ViewModelBase, IAsyncDisposable
 
             if (CreateTaskWithComment)
             {
-                // The comment has already been posted at this point, so it is still shown in the
-                // list before returning; the draft and pending attachments are kept so the user
-                // can pick a project and section and try again.
+                // The check above ran before the awaits; a project or section cleared since then
+                // still leaves the posted comment shown.
                 if (SelectedProject is null || SelectedSection is null)
                 {
                     ErrorMessage = "Choose a project and section for the task.";
